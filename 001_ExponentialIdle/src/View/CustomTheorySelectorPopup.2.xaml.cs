@@ -1,0 +1,6 @@
+namespace ExponentialIdle.View
+{
+    public partial class CustomTheorySelectorPopup : PopupContentView
+    {
+    }
+}
