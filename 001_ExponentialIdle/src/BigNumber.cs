@@ -184,6 +184,10 @@ namespace ExponentialIdle
 		{
 			return new BigNumber(this);
 		}
+		public static implicit operator BigNumber(double value)
+		{
+			return new BigNumber(value);
+		}
 		// Unary negation
 		public static BigNumber operator -(BigNumber value)
 		{

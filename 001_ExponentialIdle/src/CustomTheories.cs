@@ -213,7 +213,7 @@ namespace ExponentialIdle
                 state.Tau = customTheory.IsTauSupported() ? customTheory.Tau : null;
                 // -1 marks a theory that does not support completion.
                 state.Completion = customTheory.IsCompletionSupported() ? customTheory.GetCompletion() : -1;
-                state.Flags = (customTheory.AchievementList.Count > 0 ? CustomTheoryState.TheoryFlags.Achievement : 0) | (customTheory.StoryChapterList.Count > 0 ? CustomTheoryState.TheoryFlags.StoryChapter : 0);
+                state.Flags = (customTheory.AchievementList.Count > 0 ? CustomTheoryState.TheoryFlags.HasAchievements : 0) | (customTheory.StoryChapterList.Count > 0 ? CustomTheoryState.TheoryFlags.HasStoryChapters : 0);
                 state.State = serialized;
 
                 if (GetDescriptorById(state.Id, out var desc))

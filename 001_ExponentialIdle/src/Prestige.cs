@@ -138,7 +138,7 @@ namespace ExponentialIdle
 
 			// Currencies are assigned after the resets, so each new value replaces what its reset
 			// zeroed. Each layer writes only its own currency.
-			if (resetType == ResetType.Exponentiation)
+			if (resetType == ResetType.Prestige)
 			{
 				_function.B = newB;
 				_prestigeCurrency.Prestige = newMu;

@@ -79,7 +79,7 @@ namespace ExponentialIdle
 
             double l2 = l;
             // A free term counts a tenth per level. For example, level 30 gives 3.
-            if (CostModel.IsFree())
+            if (CostModel.IsFree(BoughtLevel))
             {
                 l2 /= 10;
             }
@@ -100,7 +100,7 @@ namespace ExponentialIdle
         {
             int l = (this == variable) ? level : Level;
 
-            BigNumber constantFactor = BigNumber.From(l / (CostModel.IsFree() ? 10d : 1d)) * (BigNumber.Two.Pow(BigNumber.From(GetConstantFactorExponent(l))));
+            BigNumber constantFactor = BigNumber.From(l / (CostModel.IsFree(BoughtLevel) ? 10d : 1d)) * (BigNumber.Two.Pow(BigNumber.From(GetConstantFactorExponent(l))));
             // The constant part must be computed the same way as in Compose, or the shares stop
             // adding up to the total.
             if (total < _powerTotalLimit || power < _powerLimit) return 0;
@@ -223,7 +223,7 @@ namespace ExponentialIdle
 
             // Free terms show a tenth of the level with one decimal, matching the value used in
             // Compose.
-            if (CostModel.IsFree())
+            if (CostModel.IsFree(BoughtLevel))
             {
                 sb.Append((level / 10d).ToString("0.0"));
             }
@@ -245,7 +245,7 @@ namespace ExponentialIdle
         /// </summary>
         public int GetConstantFactorExponent(int level)
         {
-            int l = CostModel.IsFree() ? System.Math.Min(50, level) : level;
+            int l = CostModel.IsFree(BoughtLevel) ? System.Math.Min(50, level) : level;
 
             if (l < 10) return 0;
             if (l < 25) return 1;
@@ -262,7 +262,7 @@ namespace ExponentialIdle
         /// </summary>
         public double GetConstantFactorExponentContinuous(int level)
         {
-            int l = CostModel.IsFree() ? System.Math.Min(50, level) : level;
+            int l = CostModel.IsFree(BoughtLevel) ? System.Math.Min(50, level) : level;
 
             if (l < 10) return level / 10d;
             if (l < 25) return 1d + ((l - 10) / 15d);
@@ -279,7 +279,7 @@ namespace ExponentialIdle
         /// </summary>
         public int GetConstantFactorStage(int level)
         {
-            int l = CostModel.IsFree() ? System.Math.Min(50, level) : level;
+            int l = CostModel.IsFree(BoughtLevel) ? System.Math.Min(50, level) : level;
              
             if (l < 10) return 0;
             if (l < 25) return 10;

@@ -337,7 +337,7 @@ namespace ExponentialIdle.Controller
     {
       if (_automation.SupremacyEnable && _automation.SupremacyActive)
       {
-        if (_automation.SupremacyMode == Automation.SupremacyModes.DeltaTau)
+        if (_automation.SupremacyMode == Automation.SupremacyModes.Ratio)
           return _prestige.GetDeltaPsiRatio() > _automation.SupremacyRatio;
         // A null result counts as false. Any nonzero result triggers the reset.
         if (_automation.SupremacyMode == Automation.SupremacyModes.MathExpression)
@@ -358,7 +358,7 @@ namespace ExponentialIdle.Controller
     {
       if (_automation.PrestigeEnable && _automation.PrestigeActive)
       {
-        if (_automation.PrestigeMode == Automation.PrestigeModes.DeltaIntegral)
+        if (_automation.PrestigeMode == Automation.PrestigeModes.Ratio)
           return _prestige.GetDeltaBRatio() > _automation.PrestigeRatio;
         if (_automation.PrestigeMode == Automation.PrestigeModes.Time)
           return _statistics.RealElapsedTimeSinceLastPrestige > _automation.PrestigeTime;

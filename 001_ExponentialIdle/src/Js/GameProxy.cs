@@ -1,4 +1,3 @@
-using ExponentialIdle.Exceptions;
 using Jint.Native.Function;
 using System;
 using System.Collections.Generic;

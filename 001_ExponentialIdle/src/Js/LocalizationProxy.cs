@@ -1,4 +1,3 @@
-using ExponentialIdle.Exceptions;
 
 namespace ExponentialIdle.Js
 {

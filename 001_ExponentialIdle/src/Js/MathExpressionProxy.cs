@@ -1,4 +1,3 @@
-using ExponentialIdle.Exceptions;
 using ExponentialIdle.Expressions;
 using System;
 using System.Text;

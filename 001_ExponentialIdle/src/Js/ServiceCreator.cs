@@ -1,5 +1,4 @@
 using System;
-using ExponentialIdle.Js.Forms;
 using Jint.Native;
 using Xamarin.Forms;
 

@@ -1,7 +1,5 @@
 using System;
 using ExponentialIdle.Controller;
-using ExponentialIdle.Helpers;
-using ExponentialIdle.Model;
 
 namespace ExponentialIdle.Js
 {

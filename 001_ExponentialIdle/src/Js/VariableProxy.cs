@@ -1,6 +1,4 @@
 using ExponentialIdle.Controller;
-using ExponentialIdle.Helpers;
-using ExponentialIdle.Model;
 
 namespace ExponentialIdle.Js
 {

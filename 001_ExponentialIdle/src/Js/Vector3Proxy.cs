@@ -1,5 +1,3 @@
-using ExponentialIdle.Helpers;
-using ExponentialIdle.Model;
 
 namespace ExponentialIdle.Js
 {

@@ -1,5 +1,4 @@
 using ExponentialIdle.Controller;
-using ExponentialIdle.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
-using ExponentialIdle.Shared;
 
 using static System.FormattableString;
 

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Windows.Input;
 using Xamarin.Forms;
-using ExponentialIdle.Shared;
 
 using static System.FormattableString;
 

@@ -1,4 +1,3 @@
-using ExponentialIdle.Logic.Theory;
 using Rg.Plugins.Popup.Pages;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

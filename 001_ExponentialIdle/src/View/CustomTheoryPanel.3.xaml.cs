@@ -6,7 +6,6 @@ using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Popup = ExponentialIdle.View.Popup.Popup;
 
 namespace ExponentialIdle.View
 {

@@ -1,6 +1,4 @@
 using CSharpMath.Forms;
-using ExponentialIdle.Model;
-using ExponentialIdle.ViewModel;
 using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;

@@ -1,4 +1,3 @@
-using ExponentialIdle.Model;
 using Microcharts;
 using Microcharts.Forms;
 using Rg.Plugins.Popup.Extensions;

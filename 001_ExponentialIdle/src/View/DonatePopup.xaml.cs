@@ -1,5 +1,3 @@
-using ExponentialIdle.Logic.Integration;
-using ExponentialIdle.Logic.Integration.MtAdmob;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

@@ -1,6 +1,5 @@
 namespace ExponentialIdle.View
 {
-    using ExponentialIdle.Model;
     using Xamarin.Forms;
 
     public partial class ImportExportPopup : PopupContentView

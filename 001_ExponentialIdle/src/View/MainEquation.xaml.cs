@@ -2,9 +2,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ExponentialIdle.Controller;
-using Localization = ExponentialIdle.Utils.Localization;
-using LatexUtils = ExponentialIdle.Utils.LatexUtils;
-using ExponentialIdle.ViewModel;
 
 namespace ExponentialIdle.View
 {

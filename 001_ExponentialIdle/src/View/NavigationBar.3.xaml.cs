@@ -1,6 +1,3 @@
-using ExponentialIdle.Constants.Values;
-using ExponentialIdle.Utils.Singletons;
-using ExponentialIdle.Utils.Logic;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;

@@ -1,15 +1,9 @@
-using ExponentialIdle.Languages;
-using ExponentialIdle.Model;
-using ExponentialIdle.Model.Helper;
-using ExponentialIdle.ViewModel;
-using ExponentialIdle.ViewModel.Helper;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using System;
 using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ExponentialIdle.InAppBilling;
 using Math = System.Math;
 
 namespace ExponentialIdle.View {

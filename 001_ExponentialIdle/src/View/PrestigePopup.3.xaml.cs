@@ -1,8 +1,6 @@
 using CSharpMath.Forms;
 using Esprima;
 using ExponentialIdle.Controller;
-using ExponentialIdle.Model;
-using ExponentialIdle.Util;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using System;

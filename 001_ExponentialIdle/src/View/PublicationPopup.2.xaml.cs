@@ -1,7 +1,3 @@
-using ExponentialIdle.Database;
-using ExponentialIdle.Managers;
-using ExponentialIdle.Model;
-using ExponentialIdle.Utility;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ExponentialIdle.ViewModel;
 using Rg.Plugins.Popup.Services;
 using System.Collections;
 using System.Collections.Generic;

@@ -3,12 +3,7 @@ using System.Reflection;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup.Pages;
-using ExponentialIdle.Util;
 using Xamarin.Essentials;
-using ExponentialIdle.Util.Statics;
-using ExponentialIdle.Util.Logic;
-using ExponentialIdle.Util.Logic.Loading;
-using ExponentialIdle.Util.Services;
 using Plugin.InAppBilling;
 
 namespace ExponentialIdle.View

@@ -1,5 +1,4 @@
 using ExponentialIdle.Controller;
-using ExponentialIdle.Model;
 using Rg.Plugins.Popup.Pages;
 using System;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using ExponentialIdle.ViewModel;
 using Rg.Plugins.Popup.Pages;
 using System;
 using System.Collections.Generic;

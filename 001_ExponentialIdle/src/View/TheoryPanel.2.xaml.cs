@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CSharpMath.Forms;
-using ExponentialIdle.Services;
-using ExponentialIdle.View.Pages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,3 @@
-using ExponentialIdle.Localization;
-using ExponentialIdle.Model;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using System.Collections.Generic;

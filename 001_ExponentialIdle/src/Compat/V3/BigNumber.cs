@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Text.Json.Serialization;
-using CSharpMath;
 
 namespace ExponentialIdle.Compat.V3
 {
@@ -107,7 +106,7 @@ namespace ExponentialIdle.Compat.V3
             else if (array.Length == 2)
             {
                 // An empty or bare '-' mantissa, as in "e5" or "-e^{3}2.5", stands for 1 or -1.
-                if (array[0].IsEmpty())
+                if (string.IsNullOrEmpty(array[0]))
                 {
                     array[0] = "1";
                 }
