@@ -1,0 +1,56 @@
+namespace ExponentialIdle
+{
+	/// <summary>
+	/// Stars come from taps, ticks, minigames and achievements, and are spent on star bonuses.
+	/// </summary>
+	public class Stars
+	{
+		/// <summary>
+		/// The chance of a star for one tap, or for one unit of game time (one second at dt 1).
+		/// </summary>
+		private const double BaseProbability = 0.01;
+
+		public Stars()
+		{
+			Reset(ResetType.FullReset);
+		}
+
+		/// <summary>
+		/// Stars are kept through every reset but a full one.
+		/// </summary>
+		public void Reset(ResetType resetType)
+		{
+			if (resetType == ResetType.FullReset)
+			{
+				TapAmount = BigNumber.Zero;
+				TickAmount = BigNumber.Zero;
+				MinigameAmount = BigNumber.Zero;
+				AchievementAmount = BigNumber.Zero;
+				UsedAmount = BigNumber.Zero;
+				PermanentUsedAmount = BigNumber.Zero;
+			}
+		}
+
+		/// <summary>
+		/// The expected number of stars for rate seconds (or taps) at the given dt. The code does
+		/// not give the rule; the plainest one that fits every caller is taken: the chance follows
+		/// the game time that passes, rate * dt. It can exceed 1; StarManager grants the whole
+		/// part and draws the fraction. Example: 50 seconds at dt 5 give 2.5.
+		/// </summary>
+		public double GetEffectiveProbability(double rate, double dt) => BaseProbability * rate * dt;
+
+		public BigNumber TapAmount { get; set; }
+		public BigNumber TickAmount { get; set; }
+		public BigNumber MinigameAmount { get; set; }
+		public BigNumber AchievementAmount { get; set; }
+		public BigNumber UsedAmount { get; set; }
+		/// <summary>
+		/// Stars invested in permanent variables.
+		/// </summary>
+		public BigNumber PermanentUsedAmount { get; set; }
+
+		public BigNumber Amount => TapAmount + TickAmount + MinigameAmount + AchievementAmount;
+		public BigNumber TotalUsedAmount => UsedAmount + PermanentUsedAmount;
+		public BigNumber UsableAmount => Amount - TotalUsedAmount;
+	}
+}
