@@ -26,14 +26,14 @@ namespace ExponentialIdle.Js
         /// </summary>
         private static bool _isDelegate = typeof(T).IsSubclassOf(typeof(MulticastDelegate));
 
-        public UIProperty(ViewProxy control, IDictionary<string, object> parameters, string name, Func<T> getValue, Action<T> setValue, Func<object, object> convertValue = null, Action<T> assertValue = null)
+        public UIProperty(ViewProxy control, IDictionary<string, object> parameters, string name, Func<T> getValue = null, Action<T> setValue = null, Func<object, object> convert = null, Action<T> validate = null)
         {
             _control = control;
             _name = name;
             _getValue = getValue;
             _setValue = setValue;
-            _convertValue = convertValue;
-            _assertValue = assertValue;
+            _convertValue = convert;
+            _assertValue = validate;
 
             _modelActionId = control.AllocateTemporaryModelActionId();
             _uiActionId = control.AllocateTemporaryUIActionId();
@@ -59,6 +59,15 @@ namespace ExponentialIdle.Js
                 // state, and nothing is queued.
                 _value = getValue();
             }
+        }
+
+        /// <summary>
+        /// The form called with named arguments. The name leads so that positional calls keep
+        /// binding to the constructor above.
+        /// </summary>
+        public UIProperty(string name, ViewProxy proxy, IDictionary<string, object> parameters, Func<T> getter = null, Action<T> setter = null, Action<T> assertion = null, Func<object, object> prepare = null)
+            : this(proxy, parameters, name, getter, setter, prepare, assertion)
+        {
         }
 
         public T Get()

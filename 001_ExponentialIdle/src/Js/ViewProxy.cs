@@ -682,7 +682,7 @@ namespace ExponentialIdle.Js
             }, View.TranslationY, valueY, length, easing);
         }
 
-        protected void AnimateTo(Animation animation, Action<double> action, double from, double to, uint length, EasingProxy easing)
+        protected void AnimateTo(Animation animation, Action<double> setterOnTick, double initialValue, double targetValue, uint length, EasingProxy easing)
         {
             // A null easing fails at call time, before anything is queued.
             AssertionHelper.AssertNotNull(nameof(easing), easing);
@@ -692,7 +692,7 @@ namespace ExponentialIdle.Js
                 // The running animation of this name is stopped before the new one is committed,
                 // so the two never fight over the same property.
                 View.AbortAnimation(animation.Name);
-                animation.Instance = new Xamarin.Forms.Animation(action, from, to);
+                animation.Instance = new Xamarin.Forms.Animation(setterOnTick, initialValue, targetValue);
                 animation.Instance.Commit(View, animation.Name, length: length, easing: easing.Easing);
             });
         }
@@ -700,6 +700,27 @@ namespace ExponentialIdle.Js
         internal void CreateAction<T>(string key, object value, Action<object> setValue)
         {
             FunctionCallHelper.CreateAction<T>(Services.Context, key, value, setValue);
+        }
+
+        /// <summary>
+        /// The setter casts the value to the property's type; a value of another type becomes a
+        /// script error naming both types.
+        /// </summary>
+        internal void CreateSetter<T>(string key, object value, Action<object> setValue)
+        {
+            try
+            {
+                setValue(value);
+            }
+            catch (InvalidCastException)
+            {
+                ExceptionHelper.Throw(key + ": Expected type: " + CSharpRepresentation.Get(typeof(T)) + ". Actual type: " + CSharpRepresentation.Get(value));
+            }
+        }
+
+        internal void CreateSetter(string key, object value, Action<object> setValue)
+        {
+            CreateSetter<object>(key, value, setValue);
         }
 
         protected object TryConvertToInt32(object value)
