@@ -1,4 +1,4 @@
-using Esprima.Ast;
+using Acornima.Ast;
 using ExponentialIdle.Js;
 using Jint;
 using Jint.Native;

@@ -141,7 +141,8 @@ public class Context
     }
 
     /// <summary>
-    /// Script errors read "message (line L, column C)", with both counted from 1.
+    /// Script errors read "message (line L, column C)", with both counted from 1. An error thrown
+    /// outside any script has no position.
     /// </summary>
     public string GetErrorMessage(Exception exception)
     {
@@ -152,7 +153,7 @@ public class Context
 
         switch (exception)
         {
-            case JavaScriptException e:
+            case JavaScriptException e when e.Location.Start.Line > 0:
                 return $"{e.Message} (line {e.Location.Start.Line}, column {e.Location.Start.Column + 1})";
             case ParseErrorException e:
                 return $"{e.Description} (line {e.LineNumber}, column {e.Column + 1})";
