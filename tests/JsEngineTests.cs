@@ -70,6 +70,48 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
+        public void BigNumberArithmeticMixesWithScriptNumbers()
+        {
+            var context = new Context();
+            context.SetValue("BigNumber", context.CreateTypeReference(typeof(BigNumberProxy)));
+            context.SetValue("Rounding", context.CreateTypeReference(typeof(BigNumberRoundingRuleProxy)));
+
+            context.Execute(context.ParseScript(
+                "var a = (2 * BigNumber.TEN + 1).pow(2) / 3 - BigNumber.ONE;" +
+                "var big = BigNumber.from(1e300).pow(10).toString(1, 2, Rounding.DOWN);" +
+                "var cmp = [BigNumber.ONE < 2, 2 <= BigNumber.ONE, BigNumber.TWO == BigNumber.from(2)];"));
+
+            Assert.Equal(146d, ((BigNumberProxy)context.GetValue("a").ToObject()).toNumber(), 9);
+            Assert.Equal("1.0e3000", context.GetValue("big").ToString());
+            Assert.Equal(new object[] { true, false, true }, (object[])context.GetValue("cmp").ToObject());
+            var e = Assert.ThrowsAny<Exception>(() => context.Evaluate("BigNumber.from(NaN)"));
+            Assert.StartsWith("Double precision floating point NaN", context.GetErrorMessage(e));
+        }
+
+        [Fact]
+        public void CurrencyAndCostProxiesReachTheModels()
+        {
+            var context = new Context();
+            var model = new CustomAdditiveCurrencyModel("x", "x", 2);
+            context.SetValue("rho", new CurrencyProxy(model, false));
+            context.SetValue("locked", new CurrencyProxy(model, true));
+            context.SetValue("ExponentialCost", context.CreateTypeReference(typeof(ExponentialCostProxy)));
+            context.SetValue("FirstFreeCost", context.CreateTypeReference(typeof(FirstFreeCostProxy)));
+            context.SetValue("ConstantCost", context.CreateTypeReference(typeof(ConstantCostProxy)));
+
+            context.Execute(context.ParseScript(
+                "rho.value = rho.value + 5;" +
+                "var cost = new FirstFreeCost(new ExponentialCost(10, 1));" +
+                "var costs = [cost.getCost(0).toString(0), cost.getCost(3).toString(0), new ExponentialCost(10, 1).getSum(0, 3).toString(0)];"));
+
+            Assert.Equal(5d, model.Value.ToDouble(), 9);
+            Assert.Equal(new object[] { "0", "40", "70" }, (object[])context.GetValue("costs").ToObject());
+            Assert.Throws<JavaScriptException>(() => context.Evaluate("locked.value = 1"));
+            Assert.Throws<JavaScriptException>(() => context.Evaluate("new ConstantCost(-1)"));
+            Assert.Equal(5d, model.Value.ToDouble(), 9);
+        }
+
+        [Fact]
         public void SyntaxErrorMessageHasPosition()
         {
             var context = new Context();
