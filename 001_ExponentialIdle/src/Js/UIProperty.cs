@@ -26,12 +26,12 @@ namespace ExponentialIdle.Js
         /// </summary>
         private static bool _isDelegate = typeof(T).IsSubclassOf(typeof(MulticastDelegate));
 
-        public UIProperty(ViewProxy control, IDictionary<string, object> parameters, string name, Func<T> getValue = null, Action<T> setValue = null, Func<object, object> convert = null, Action<T> validate = null)
+        public UIProperty(ViewProxy control, IDictionary<string, object> parameters, string name, Func<T> getter = null, Action<T> setter = null, Func<object, object> convert = null, Action<T> validate = null)
         {
             _control = control;
             _name = name;
-            _getValue = getValue;
-            _setValue = setValue;
+            _getValue = getter;
+            _setValue = setter;
             _convertValue = convert;
             _assertValue = validate;
 
@@ -53,19 +53,20 @@ namespace ExponentialIdle.Js
                 // Unlike a script value, it is applied directly.
                 SetValue((T)defaultValue);
             }
-            else if (getValue != null)
+            else if (getter != null)
             {
                 // With no parameter and no default, the cache starts from the control's current
                 // state, and nothing is queued.
-                _value = getValue();
+                _value = getter();
             }
         }
 
         /// <summary>
-        /// The form called with named arguments. The name leads so that positional calls keep
-        /// binding to the constructor above.
+        /// The form called with named arguments (proxy:, name:, assertion:, prepare:). The name is
+        /// always given, by name; it stands last so that positional calls keep binding to the
+        /// constructor above.
         /// </summary>
-        public UIProperty(string name, ViewProxy proxy, IDictionary<string, object> parameters, Func<T> getter = null, Action<T> setter = null, Action<T> assertion = null, Func<object, object> prepare = null)
+        public UIProperty(ViewProxy proxy, IDictionary<string, object> parameters, Func<T> getter = null, Action<T> setter = null, Action<T> assertion = null, Func<object, object> prepare = null, string name = null)
             : this(proxy, parameters, name, getter, setter, prepare, assertion)
         {
         }
