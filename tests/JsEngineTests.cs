@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using ExponentialIdle.Js;
 using Jint;
@@ -61,7 +62,7 @@ namespace ExponentialIdle.Tests
             var context = new Context();
             var script = context.ParseScript("while (true) {}");
             var run = Task.Run(() => context.Execute(script));
-            while (context.GetStatementCount() == 0) { }
+            Thread.Sleep(50);
 
             context.ForceStop();
 
@@ -109,6 +110,23 @@ namespace ExponentialIdle.Tests
             Assert.Throws<JavaScriptException>(() => context.Evaluate("locked.value = 1"));
             Assert.Throws<JavaScriptException>(() => context.Evaluate("new ConstantCost(-1)"));
             Assert.Equal(5d, model.Value.ToDouble(), 9);
+        }
+
+        [Fact]
+        public void BuyAmountsAcceptOnlyTheListedAmountsWhenAllowed()
+        {
+            var context = new Context();
+            var amounts = new BuyAmounts();
+            context.SetValue("allowed", new BuyAmountsProxy(amounts, true));
+            context.SetValue("denied", new BuyAmountsProxy(amounts, false));
+
+            context.Execute(context.ParseScript("allowed.upgrades = -1; allowed.researches = 25;"));
+
+            Assert.True(amounts.Upgrades.IsMax);
+            Assert.Equal(25, amounts.Researches.Amount);
+            Assert.Throws<JavaScriptException>(() => context.Evaluate("allowed.variables = 2"));
+            Assert.Throws<JavaScriptException>(() => context.Evaluate("denied.variables = 10"));
+            Assert.Equal(1, amounts.Variables.Amount);
         }
 
         [Fact]
