@@ -130,6 +130,43 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
+        public void DescriptorParserReadsTheScriptHeader()
+        {
+            var d = CustomTheoryDescriptorJsParser.Parse(
+                "import { theory } from './api/Theory';\n" +
+                "var id = 'my-theory';\nvar name = 'My theory';\nvar description = `First line\nsecond` + ' line.';\n" +
+                "var authors = 'someone';\nvar version = 3;\nvar releaseOrder = '7';\n" +
+                "var permissions = Permissions.PERFORM_GAME_ACTIONS;\nvar currency = theory.createCurrency();");
+
+            Assert.Equal(("my-theory", "My theory", "First line\nsecond line.", "someone", 3, 7, "|PGA|"),
+                (d.Id, d.Name, d.Description, d.Authors, d.Version, d.ReleaseOrder, d.Permissions));
+        }
+
+        [Fact]
+        public void DescriptorParserAsksGetNameForTheActiveLanguage()
+        {
+            var d = CustomTheoryDescriptorJsParser.Parse(
+                "var id = 'x'; var name = 'Fallback'; const names = { en: 'English name' };\n" +
+                "var currency = theory.createCurrency();\n" +
+                "var getName = (language) => names[language];\nfunction getDescription(language) { return undefined; }\n" +
+                "var description = 'Static';");
+
+            Assert.Equal("English name", d.Name);
+            Assert.Equal("Static", d.Description);
+            Assert.Equal(1, d.Version);
+        }
+
+        [Fact]
+        public void DescriptorParserRejectsScriptsThatAreNoTheory()
+        {
+            var noName = Assert.ThrowsAny<Exception>(() => CustomTheoryDescriptorJsParser.Parse("var id = 'x';"));
+            Assert.Equal("The theory must either provide 'name' or 'getName'", noName.Message);
+            Assert.ThrowsAny<Exception>(() => CustomTheoryDescriptorJsParser.Parse("var name = 'x';"));
+            var malformed = Assert.ThrowsAny<Exception>(() => CustomTheoryDescriptorJsParser.Parse("var id = 'x';\nvar name = ;"));
+            Assert.Equal("Unexpected token ';' (line 2, column 12)", new Context().GetErrorMessage(malformed));
+        }
+
+        [Fact]
         public void SyntaxErrorMessageHasPosition()
         {
             var context = new Context();
