@@ -1,0 +1,394 @@
+// Stand-in for the phone's screen and finger: the screen is printed as text, and lines typed at
+// it touch it.
+//
+// Render prints the visible texts of the current page and of the popups on top of it (labels,
+// buttons, entries, LaTeX views, switches and check boxes, the items of collection views as
+// their templates would draw them). Only the top layer takes touches: each element there that a
+// finger can use gets a number, with the texts inside it on its line.
+//
+// Lines: "N" taps element N (button click, tap gestures, touch-effect press and release, switch
+// or check box toggle), "N text" types text into entry N and completes it (or sets slider N),
+// "press N" and "release N" hold and lift a finger, "back" presses the back button, an empty
+// line prints the screen again and "quit" sends the app to sleep and ends.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using Xamarin.Forms;
+using Rg.Plugins.Popup.Pages;
+using Rg.Plugins.Popup.Services;
+
+namespace HeadlessDevice
+{
+    public class Screen
+    {
+        readonly List<Element> _targets = new List<Element>();
+        readonly Dictionary<Element, Touch> _held = new Dictionary<Element, Touch>();
+        readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews =
+            new ConditionalWeakTable<ItemsView, Dictionary<object, View>>();
+
+        /// <summary>
+        /// The elements numbered by the last Render, element N at index N - 1.
+        /// </summary>
+        public IReadOnlyList<Element> Targets => _targets;
+
+        public string Render()
+        {
+            _targets.Clear();
+            var text = new StringBuilder();
+            Page page = Platform.CurrentPage;
+            if (page == null)
+                return "(nothing on the screen)\n";
+
+            List<PopupPage> popups = PopupNavigation.Instance.PopupStack.Where(p => p.IsVisible).ToList();
+            Page top = (Page)popups.LastOrDefault(p => !p.InputTransparent) ?? page;
+
+            text.AppendLine($"== {page.GetType().Name} {page.Title}".TrimEnd());
+            Walk(page, page == top, null, text);
+            foreach (PopupPage popup in popups)
+            {
+                text.AppendLine($"== popup {popup.Title}".TrimEnd());
+                Walk(popup, popup == top, null, text);
+            }
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// The number that the last Render gave the first element whose line holds text, or 0.
+        /// </summary>
+        public int Find(string text)
+        {
+            for (int i = 0; i < _targets.Count; i++)
+            {
+                var parts = new List<string>();
+                Walk(_targets[i], false, parts, new StringBuilder());
+                if (parts.Any(p => p.Contains(text)))
+                    return i + 1;
+            }
+            return 0;
+        }
+
+        public void Tap(int number)
+        {
+            Element element = Target(number);
+            Touch touch = Touch.Press(element);
+            touch?.Release();
+
+            switch (element)
+            {
+                case Button button:
+                    button.SendPressed();
+                    button.SendReleased();
+                    button.SendClicked();
+                    break;
+                case ImageButton imageButton:
+                    imageButton.SendPressed();
+                    imageButton.SendReleased();
+                    imageButton.SendClicked();
+                    break;
+                case Switch toggle when touch == null:
+                    toggle.IsToggled = !toggle.IsToggled;
+                    break;
+                case CheckBox checkBox when touch == null:
+                    checkBox.IsChecked = !checkBox.IsChecked;
+                    break;
+            }
+            if (element is View view)
+                foreach (TapGestureRecognizer tap in view.GestureRecognizers.OfType<TapGestureRecognizer>())
+                    tap.SendTapped(view);
+        }
+
+        /// <summary>
+        /// Types text into an entry or editor, as the keyboard does, and completes it; on a
+        /// slider, moves it to the value.
+        /// </summary>
+        public void Type(int number, string text)
+        {
+            switch (Target(number))
+            {
+                case Entry entry:
+                    entry.Text = text;
+                    entry.SendCompleted();
+                    break;
+                case Editor editor:
+                    editor.Text = text;
+                    editor.SendCompleted();
+                    break;
+                case Slider slider:
+                    slider.Value = double.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                    break;
+                default:
+                    throw new ArgumentException($"Element {number} takes no text.");
+            }
+        }
+
+        public void Press(int number)
+        {
+            Element element = Target(number);
+            if (element is Button button)
+                button.SendPressed();
+            Touch touch = Touch.Press(element);
+            if (touch != null)
+                _held[element] = touch;
+        }
+
+        public void Release(int number)
+        {
+            Element element = Target(number);
+            if (_held.Remove(element, out Touch touch))
+                touch.Release();
+            if (element is Button button)
+            {
+                button.SendReleased();
+                button.SendClicked();
+            }
+        }
+
+        /// <summary>
+        /// The back button, as the Android host takes it: the top popup gets it and closes unless
+        /// it keeps it; with no popup, the page gets it. Returns false when nothing took it (the
+        /// phone would then put the app in the background).
+        /// </summary>
+        public bool Back()
+        {
+            bool taken = true;
+            Rg.Plugins.Popup.Popup.SendBackPressed(() => taken = Application.Current?.MainPage?.SendBackButtonPressed() ?? false);
+            return taken;
+        }
+
+        /// <summary>
+        /// Sends the app to sleep, as a phone does when it is left (the app saves then).
+        /// </summary>
+        public void Quit()
+        {
+            Application.Current?.SendSleep();
+            Platform.RunPending();
+        }
+
+        /// <summary>
+        /// Does what the line says and writes what follows; returns false after quit.
+        /// </summary>
+        public bool Execute(string line, TextWriter output)
+        {
+            string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            try
+            {
+                if (words.Length == 0)
+                    output.Write(Render());
+                else if (words[0] == "quit")
+                {
+                    Quit();
+                    return false;
+                }
+                else if (words[0] == "back")
+                {
+                    if (!Back())
+                        output.WriteLine("(nothing to go back to: the phone would put the app in the background)");
+                }
+                else if ((words[0] == "press" || words[0] == "release") && words.Length == 2 && int.TryParse(words[1], out int held))
+                {
+                    if (words[0] == "press")
+                        Press(held);
+                    else
+                        Release(held);
+                }
+                else if (int.TryParse(words[0], out int number))
+                {
+                    if (words.Length == 2)
+                        Type(number, words[1]);
+                    else
+                        Tap(number);
+                }
+                else
+                    output.WriteLine("Type N, N text, press N, release N, back, quit, or an empty line.");
+            }
+            catch (ArgumentException e)
+            {
+                output.WriteLine(e.Message);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The phone in a terminal: reads lines from input on a thread of its own and runs them,
+        /// one at a time, on the main thread (which this must be called on), printing the screen
+        /// after each once the app has had a moment to answer. Ends after quit or at the end of
+        /// input.
+        /// </summary>
+        public void RunConsole(TextReader input, TextWriter output)
+        {
+            bool isRunning = true;
+            var answered = new AutoResetEvent(false);
+
+            void Answer(string line)
+            {
+                isRunning = isRunning && Execute(line, output);
+                if (isRunning && line.Trim().Length > 0)
+                    Device.StartTimer(TimeSpan.FromMilliseconds(300), () =>
+                    {
+                        output.Write(Render());
+                        answered.Set();
+                        return false;
+                    });
+                else
+                    answered.Set();
+            }
+
+            var reader = new Thread(() =>
+            {
+                string line;
+                while (isRunning && (line = input.ReadLine()) != null)
+                {
+                    Platform.BeginInvokeOnMainThread(() => Answer(line));
+                    answered.WaitOne();
+                }
+                Platform.BeginInvokeOnMainThread(() => Answer("quit"));
+            }) { IsBackground = true };
+
+            Platform.RunUntil(() => false, TimeSpan.FromMilliseconds(300));
+            output.Write(Render());
+            reader.Start();
+            Platform.Run(() => !isRunning);
+        }
+
+        Element Target(int number)
+        {
+            if (number < 1 || number > _targets.Count)
+                throw new ArgumentException($"There is no element {number} on the screen.");
+            Element element = _targets[number - 1];
+            if (element is VisualElement visual && !visual.IsEnabled)
+                throw new ArgumentException($"Element {number} is disabled.");
+            return element;
+        }
+
+        /// <summary>
+        /// Writes the element's texts: into parts when inside a numbered element, else a line
+        /// each. A numbered element gets its line, with the texts inside it; the numbered
+        /// elements inside it follow on lines of their own.
+        /// </summary>
+        void Walk(Element element, bool isTouchable, List<string> parts, StringBuilder lines)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+                return;
+            bool isTransparent = element is VisualElement v && v.InputTransparent;
+            bool childrenTouchable = isTouchable && !(isTransparent && (element as Layout)?.CascadeInputTransparent != false);
+
+            if (isTouchable && !isTransparent && IsTarget(element))
+            {
+                _targets.Add(element);
+                string number = $"[{_targets.Count}] ";
+                var inside = new List<string>();
+                var after = new StringBuilder();
+                AddText(element, inside, true);
+                foreach (Element child in Children(element))
+                    Walk(child, childrenTouchable, inside, after);
+                if (element is VisualElement target && !target.IsEnabled)
+                    inside.Add("(disabled)");
+                lines.AppendLine(number + string.Join(" | ", inside));
+                lines.Append(after);
+                return;
+            }
+
+            if (parts != null)
+                AddText(element, parts, true);
+            else
+            {
+                var own = new List<string>();
+                AddText(element, own, false);
+                foreach (string text in own)
+                    lines.AppendLine("    " + text);
+            }
+            foreach (Element child in Children(element))
+                Walk(child, childrenTouchable, parts, lines);
+        }
+
+        static bool IsTarget(Element element) =>
+            element is Button || element is ImageButton || element is Entry || element is Editor || element is Switch
+            || element is CheckBox || element is Slider || Touch.FindEffect(element) != null
+            || (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
+
+        static void AddText(Element element, List<string> texts, bool withImages)
+        {
+            string text = null;
+            switch (element)
+            {
+                case Label label:
+                    text = label.FormattedText?.ToString() ?? label.Text;
+                    break;
+                case Button button:
+                    text = string.IsNullOrEmpty(button.Text) && withImages ? ImageName(button.ImageSource) : button.Text;
+                    break;
+                case ImageButton imageButton:
+                    text = ImageName(imageButton.Source);
+                    break;
+                case Image image when withImages:
+                    text = ImageName(image.Source);
+                    break;
+                case Entry entry:
+                    text = string.IsNullOrEmpty(entry.Text) ? $"entry ({entry.Placeholder})" : $"entry \"{(entry.IsPassword ? "****" : entry.Text)}\"";
+                    break;
+                case Editor editor:
+                    text = $"editor \"{editor.Text}\"";
+                    break;
+                case Switch toggle:
+                    text = toggle.IsToggled ? "[on]" : "[off]";
+                    break;
+                case CheckBox checkBox:
+                    text = checkBox.IsChecked ? "[x]" : "[ ]";
+                    break;
+                case Slider slider:
+                    text = $"slider {slider.Value:0.###} ({slider.Minimum:0.###} to {slider.Maximum:0.###})";
+                    break;
+                case ProgressBar progressBar:
+                    text = $"progress {progressBar.Progress:P0}";
+                    break;
+                case ActivityIndicator indicator when indicator.IsRunning:
+                    text = "(working)";
+                    break;
+                default:
+                    // The LaTeX views of CSharpMath.
+                    text = element.GetType().GetProperty("LaTeX")?.GetValue(element) as string;
+                    break;
+            }
+            if (!string.IsNullOrWhiteSpace(text))
+                texts.Add(text.Trim().Replace("\n", " / "));
+        }
+
+        static string ImageName(ImageSource source) => source is FileImageSource file ? $"<{file.File}>" : null;
+
+        /// <summary>
+        /// The children on the screen: the logical ones, or for a collection view the views of
+        /// its items, made from its item template as a phone's renderer would make them.
+        /// </summary>
+        IEnumerable<Element> Children(Element element)
+        {
+            if (!(element is ItemsView itemsView))
+                return element.LogicalChildren;
+
+            Dictionary<object, View> views = _itemViews.GetValue(itemsView, _ => new Dictionary<object, View>());
+            var shown = new List<Element>();
+            var items = (itemsView.ItemsSource ?? Array.Empty<object>()).Cast<object>().Where(i => i != null).ToList();
+            foreach (object item in items)
+            {
+                if (!views.TryGetValue(item, out View view))
+                {
+                    DataTemplate template = itemsView.ItemTemplate is DataTemplateSelector selector
+                        ? selector.SelectTemplate(item, itemsView)
+                        : itemsView.ItemTemplate;
+                    view = template?.CreateContent() as View ?? new Label { Text = item.ToString() };
+                    view.BindingContext = item;
+                    view.Parent = itemsView;
+                    views[item] = view;
+                }
+                shown.Add(view);
+            }
+            foreach (object gone in views.Keys.Except(items).ToList())
+                views.Remove(gone);
+            return shown;
+        }
+    }
+}
