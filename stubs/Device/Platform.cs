@@ -1,7 +1,8 @@
 // Stand-in for the phone's side of Xamarin.Forms: what Forms.Init and the Android activity do.
 // The thread that calls Init is the main thread; its work (BeginInvokeOnMainThread, timers,
 // animation frames, await continuations) runs when that thread pumps the dispatcher with
-// RunPending, RunUntil or Run.
+// RunPending, RunUntil or Run. Init also makes that thread's synchronization context the main
+// thread's, so a test that uses the device pumps it and does not await on that thread.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
