@@ -51,11 +51,14 @@ namespace ExponentialIdle
 			string stringDeltaTitle = Localization.Get("UpgradeDeltaTitle");
 			string stringFactorTitle = Localization.Get("UpgradeFactorTitle");
 			string stringUnlockTitle = Localization.Get("UpgradeUnlockVariableTitle");
-			string stringExponentTitle = Localization.Get("UpgradeXSupUpTitle");
+			// The exponent title starts with a bare \uparrow, made math the way Researches does it.
+			string stringExponentTitle = Localization.Get("UpgradeXSupUpTitle")
+				.Replace("\\uparrow", "\\(\\uparrow\\)")
+				.Replace("\\) ", "\\: \\) ");
 			string stringHigherExponentTitle = Localization.Get("UpgradeHigherExponentTitle");
 			string stringLayerTitle = Localization.Get("UpgradeLayerTitle");
 
-			string math(string latex) => "\\(" + latex + "\\)";
+			static string math(string latex) => "\\(" + latex + "\\)";
 
 			// Ids: regular upgrades use 0 to 4, prestige upgrades 100 to 105 and supremacy upgrades
 			// 200 and 201. The prices and steps below are design values of this game.
