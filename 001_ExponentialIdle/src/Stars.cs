@@ -45,7 +45,8 @@ namespace ExponentialIdle
 		public BigNumber AchievementAmount { get; set; }
 		public BigNumber UsedAmount { get; set; }
 		/// <summary>
-		/// Stars invested in permanent variables.
+		/// Stars spent for good, such as the minigames unlocked in RewardsPopup. Star bonuses,
+		/// the permanent variable levels among them, are paid from UsedAmount.
 		/// </summary>
 		public BigNumber PermanentUsedAmount { get; set; }
 
