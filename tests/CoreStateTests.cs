@@ -27,15 +27,16 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void StarProbabilityFollowsGameTimeAndCanHoldWholeStars()
+        public void StarProbabilityGrowsWithTheDigitsOfDtAndCanHoldWholeStars()
         {
             var stars = new Stars();
             var perTap = stars.GetEffectiveProbability(1, 1);
 
             Assert.InRange(perTap, 0.0, 1.0);
-            var probability = stars.GetEffectiveProbability(50, 5);
-            Assert.Equal(250 * perTap, probability, 9);
-            Assert.Equal(2.5, probability, 9);
+            var probability = stars.GetEffectiveProbability(50, 1000);
+            Assert.Equal(200 * perTap, probability, 9);
+            Assert.Equal(2.0, probability, 9);
+            Assert.True(stars.GetEffectiveProbability(0.1, double.MaxValue) < 1);
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+
 namespace ExponentialIdle
 {
 	/// <summary>
@@ -33,11 +35,12 @@ namespace ExponentialIdle
 
 		/// <summary>
 		/// The expected number of stars for rate seconds (or taps) at the given dt. The code does
-		/// not give the rule; the plainest one that fits every caller is taken: the chance follows
-		/// the game time that passes, rate * dt. It can exceed 1; StarManager grants the whole
-		/// part and draws the fraction. Example: 50 seconds at dt 5 give 2.5.
+		/// not give the rule; the plainest one that fits every caller is taken: the chance grows with
+		/// the number of digits of dt, since dt doubles with each upgrade level and reaches sizes
+		/// where a linear rule would pay billions of stars a tick. It can exceed 1; StarManager
+		/// grants the whole part and draws the fraction. Example: 50 seconds at dt 1000 give 2.
 		/// </summary>
-		public double GetEffectiveProbability(double rate, double dt) => BaseProbability * rate * dt;
+		public double GetEffectiveProbability(double rate, double dt) => BaseProbability * rate * (1 + Math.Log10(Math.Max(1, dt)));
 
 		public BigNumber TapAmount { get; set; }
 		public BigNumber TickAmount { get; set; }
