@@ -13,7 +13,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ExponentialIdle.View
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CustomTheoryAddPopup : PopupContentView
     {
         private App _app;
@@ -37,6 +36,7 @@ namespace ExponentialIdle.View
         {
             base.OnAppearing();
 
+            BindableLayout.SetItemTemplate(TheoryLayout, CreateTheoryTemplate());
             BindableLayout.SetItemsSource(TheoryLayout, _context);
         }
 
