@@ -238,7 +238,7 @@ namespace ExponentialIdle.View
                     _mainPage.OnStart();
             }
 
-            if( _app.Options.OfflineProgressMode == OfflineProgressMode.Default )
+            if( _app.Options.OfflineProgressMode == Options.OfflineProgressModes.Enabled )
             {
                 var offlineTime = DateTime.UtcNow - _app.Session.SessionClosedTime;
                 // Longer than two minutes away, or on first launch, progress is computed behind a

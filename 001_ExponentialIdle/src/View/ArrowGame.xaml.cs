@@ -462,7 +462,7 @@ namespace ExponentialIdle.View
             SwapTile(row, col);
 
             // Animation
-            if (_animationMode == Options.PuzzleAnimationModes.ShowAnimations)
+            if (_animationMode == Options.PuzzleAnimationModes.Enabled)
             {
                 List<Task> tasks = new List<Task> { };
                 for (int i = 0; i < _size; i++)
@@ -688,7 +688,7 @@ namespace ExponentialIdle.View
         private async void OnClaimClicked(object sender, EventArgs e)
         {
             AppServices.Instance.Sound.PlayClick();
-            if (_restartMode == Options.PuzzleRestartModes.Restart)
+            if (_restartMode == Options.PuzzleRestartModes.Enabled)
             {
                 _app.TimeUpdater.SynchronizeWithGameThread(() =>
                 {

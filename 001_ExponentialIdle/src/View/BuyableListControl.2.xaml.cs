@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ExponentialIdle.View
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class BuyableList : ContentView
     {
         /// <summary>

@@ -5,6 +5,9 @@ using CSharpMath.Forms;
 namespace ExponentialIdle.View {
 	public partial class BuyableList : ContentView {
 		private sealed partial class fv {
+			internal BuyableList root;
+			internal object[] parentValues;
+
 			/// <summary>
 			/// Builds one row: a two-column grid holding the toggle and refund icon in column 0 and
 			/// the buy card plus the deactivated cover in column 1.

@@ -24,11 +24,6 @@ namespace ExponentialIdle.View
         volatile bool _tickCompletedFlag = false;
 
         private BuyableOptions _options = new BuyableOptions();
-        /// <summary>
-        /// Static, so the display mode and settings toggle are shared by every list. Pressing info
-        /// on one list switches all of them.
-        /// </summary>
-        private static GlobalBuyableOptions _globalOptions;
 
         private string _stringBuyAmountXn = Localization.Get("BuyablesCostN");
         private string _stringBuyAmountMax = Localization.Get("BuyablesCostMax");
@@ -40,6 +35,7 @@ namespace ExponentialIdle.View
         public BuyableList()
         {
             InitializeComponent();
+            BuyableLayout.ItemTemplate = new DataTemplate(() => new fv { root = this, parentValues = new object[] { this } }.LoadDataTemplate());
             BuyableTitleCost.BindingContext = _latexBindingContext;
         }
 

@@ -155,63 +155,25 @@ namespace ExponentialIdle.View
 
             MainThread.InvokeOrQueue("CustomTheoryPanel", () =>
             {
-                _context.TheoryName = theoryName;
-
-                _context.PrimaryEquation = primaryEquation;
-                _context.SecondaryEquation = secondaryEquation;
-                _context.TertiaryEquation = tertiaryEquation;
-                _context.QuaternaryNames = quaternaryNames;
-                _context.QuaternaryValues = quaternaryValuesList;
-                _context.IsPublicationAvailable = isPublicationAvailable;
-                _context.CanPublish = canPublish;
-                _context.IsResetStageSupported = isResetStageSupported;
-                _context.PrimaryEquationHeight = primaryEquationHeight;
-                _context.PrimaryEquationScale = primaryEquationScale;
-                _context.SecondaryEquationHeight = secondaryEquationHeight;
-                _context.SecondaryEquationScale = secondaryEquationScale;
-                _context.IsLeftArrowVisible = isLeftArrowVisible;
-                _context.IsRightArrowVisible = isRightArrowVisible;
-                _context.IsUpgradeAffordable = isUpgradeAffordable;
-                _context.IsPermanentAffordable = isPermanentAffordable;
-
-                // The labels are left untouched while there is no theory or while its script
-                // context reports an error.
-                if (theory != null && (!hasError))
+                if (theory != null)
                 {
-                    for (int i = 0; i < _quaternaryValues.Count; i++)
-                    {
-                        // Labels beyond the value count, and labels whose value is null, are
-                        // hidden rather than cleared.
-                        if (i < quaternaryValuesList.Count)
-                        {
-                            var value = quaternaryValuesList[i];
-                            if (value != null)
-                            {
-                                _quaternaryValues[i].IsVisible = true;
-                                _quaternaryValues[i].Text = value;
-                            }
-                            else
-                            {
-                                _quaternaryValues[i].IsVisible = false;
-                            }
-                        }
-                        else
-                        {
-                            _quaternaryValues[i].IsVisible = false;
-                        }
-                    }
+                    UpdateUI(theory, theoryName, isResetStageSupported, isPublicationAvailable, canPublish,
+                        isPermanentAffordable, isUpgradeAffordable,
+                        primaryEquation, primaryEquationHeight, primaryEquationScale, secondaryEquation, secondaryEquationHeight, secondaryEquationScale, tertiaryEquation,
+                        isLeftArrowVisible, isRightArrowVisible,
+                        quaternaryValuesList, quaternaryNames);
                 }
             });
 
             // View proxies refresh only when the theory's script context has no error.
             if (theory != null && (!hasError))
             {
-                UdpateViewProxy("CTEquationUnderlay", _equationUnderlay);
-                UdpateViewProxy("CTEquationOverlay", _equationOverlay);
-                UdpateViewProxy("CTEquationDelegate", _equationDelegate);
-                UdpateViewProxy("CTCurrencyDelegate", _currencyBarDelegate);
-                UdpateViewProxy("CTUpgradeListDelegate", _upgradeListDelegate);
-                UdpateViewProxy("CTUIDelegate", _uiDelegate);
+                UpdateViewProxy(theory, "CTEquationUnderlay", _equationUnderlay);
+                UpdateViewProxy(theory, "CTEquationOverlay", _equationOverlay);
+                UpdateViewProxy(theory, "CTEquationDelegate", _equationDelegate);
+                UpdateViewProxy(theory, "CTCurrencyDelegate", _currencyBarDelegate);
+                UpdateViewProxy(theory, "CTUpgradeListDelegate", _upgradeListDelegate);
+                UpdateViewProxy(theory, "CTUIDelegate", _uiDelegate);
             }
         }
 

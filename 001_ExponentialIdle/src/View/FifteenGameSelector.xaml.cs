@@ -21,7 +21,7 @@ namespace ExponentialIdle.View
             InitializeComponent();
             Title = Localization.Get("Minigame10");
 
-            Minigame.Minigame m = _app.Minigames.Fifteen;
+            Minigame m = _app.Minigames.Fifteen;
             _easyStarReward = GetReward(m.EasySize);
             _mediumStarReward = GetReward(m.MediumSize);
             _hardStarReward = GetReward(m.HardSize);
@@ -43,7 +43,7 @@ namespace ExponentialIdle.View
             _app.TimeUpdater.SynchronizeWithGameThread(() =>
             {
                 double effectiveProbability = _app.Stars.GetEffectiveProbability(1, (_app.Statistics.MaxBaseDt * _app.Time.DeltaMultipliers).ToDouble());
-                Minigame.Minigame m = _app.Minigames.Fifteen;
+                Minigame m = _app.Minigames.Fifteen;
                 starReward = m.GetReward(size, effectiveProbability);
             });
             return starReward;

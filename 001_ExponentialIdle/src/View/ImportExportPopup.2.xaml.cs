@@ -9,9 +9,14 @@ using Xamarin.Forms.Xaml;
 
 namespace ExponentialIdle.View
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ImportExportPopup : PopupContentView
 	{
+		private Button ImportButton;
+		private Entry ImportEntry;
+		private Label SaveLabel1, SaveLabel2, SaveLabel3, SaveLabel4, SaveLabel5;
+		private TextView FunctionValue1, FunctionValue2, FunctionValue3, FunctionValue4, FunctionValue5;
+		private Button SaveButton1, SaveButton2, SaveButton3, SaveButton4, SaveButton5;
+
 		/// <summary>
 		/// Setter.Value is looked up by reflection so OnIdiom can be handed the PropertyInfo of the
 		/// setter's Value as its target property, the same pair XAML would supply.

@@ -171,9 +171,9 @@ namespace ExponentialIdle.View
                     await Popup.PopAllAsync(Navigation);
                     if (offlineProgress)
                     {
-                        // Importing with progress sets the mode to TimeBased even when the save
+                        // Importing with progress sets the mode to Enabled even when the save
                         // had it Disabled; that is what the confirmation warns about.
-                        _app.TimeUpdater.SynchronizeWithGameThread(() => { _app.Options.OfflineProgressMode = Options.OfflineProgressModes.TimeBased; return _app.Options.OfflineProgressMode; });
+                        _app.TimeUpdater.SynchronizeWithGameThread(() => { _app.Options.OfflineProgressMode = Options.OfflineProgressModes.Enabled; return _app.Options.OfflineProgressMode; });
                         AppUI.Instance.ImportCatchup();
                     }
                     else

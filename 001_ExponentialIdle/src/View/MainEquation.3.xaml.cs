@@ -1,11 +1,17 @@
+using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace ExponentialIdle.View
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MainEquation : ContentView
 	{
+		// The last values Update read from the game, for UpdateMain
+		private int functionActiveLayerCount;
+		private List<BigNumber> functionLayerValues;
+		private bool isPhiUnlocked;
+		private bool isTauUnlocked;
+
 		// Update the equation and the layer labels
 		void UpdateMain() {
 

@@ -59,21 +59,11 @@ namespace ExponentialIdle.View
 
             MainThread.InvokeOrQueue("MainEquation", () =>
             {
-                _context.FunctionActiveLayerCount = functionActiveLayerCount;
-                for (int i = 0; i < functionLayerValues.Count; i++)
-                {
-                    _context.FunctionLayerValues[i] = functionLayerValues[i];
-                }
-                // Slots past the last layer repeat its value, so this needs at least one layer; an
-                // empty list would index -1.
-                for (int i = functionLayerValues.Count; i < FunctionLayer.MaxCount; i++)
-                {
-                    _context.FunctionLayerValues[i] = functionLayerValues[functionLayerValues.Count - 1];
-                }
-                _context.IsXi1Unlocked = true;
-                _context.IsPsiUnlocked = functionActiveLayerCount >= FunctionLayer.MaxCount;
-                _context.IsPhiUnlocked = isPhiUnlocked;
-                _context.IsTauUnlocked = isTauUnlocked;
+                this.functionActiveLayerCount = functionActiveLayerCount;
+                this.functionLayerValues = functionLayerValues;
+                this.isPhiUnlocked = isPhiUnlocked;
+                this.isTauUnlocked = isTauUnlocked;
+                UpdateMain();
 
                 // Layers at or past the active count show the locked text; this assumes the active
                 // count never exceeds the layer list length.

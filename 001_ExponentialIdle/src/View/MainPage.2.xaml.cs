@@ -56,13 +56,13 @@ namespace ExponentialIdle.View {
     }
     private async Task WaitAndQueryInAppProduct(string productId, bool checkIAP, Action<bool> setPurchased, Action<string> setPrice) {
       if(checkIAP) {
-        var purchased = await AppServices.Instance.InAppPurchase.WasItemPurchased(productId);
+        var purchased = await AppServices.Instance.InAppPurchase.WasItemPurchased(productId, _ => Task.CompletedTask);
         // A null result leaves the stored flag or price unchanged. Writes go through _app.Sync
         // rather than running on the await continuation.
         if(purchased != null) _app.Sync(() => setPurchased(purchased.Value));
       }
 
-      var price = await AppServices.Instance.InAppPurchase.GetLocalizedPrice(productId);
+      var price = await AppServices.Instance.InAppPurchase.GetLocalizedPrice(productId, _ => Task.CompletedTask);
       if(price != null) _app.Sync(() => setPrice(price));
     }
   }

@@ -10,27 +10,27 @@ namespace ExponentialIdle.View {
     
     public partial class MainPage : global::Xamarin.Forms.ContentPage {
         
+        private global::ExponentialIdle.View.SummaryBar SummaryBar;
+        private global::ExponentialIdle.View.EquationPanel EquationPanel;
+        private global::ExponentialIdle.View.StudentsPanel StudentsPanel;
+        private global::ExponentialIdle.View.TheoryPanel TheoryPanel;
+        private global::ExponentialIdle.View.CustomTheoryPanel CustomTheoryPanel;
+        private global::ExponentialIdle.View.NavigationBar NavigationBar;
+        private global::Xamarin.Forms.StackLayout TriggerOverlay;
+        private global::Xamarin.Forms.Frame TriggerFrame;
+        private global::Xamarin.Forms.Label TriggerLabel;
+        private global::Xamarin.Forms.StackLayout InfinityOverlay;
+        private global::Xamarin.Forms.Frame InfinityFrame;
+        private global::Xamarin.Forms.Label InfinityReachedTitle;
+        private global::Xamarin.Forms.Label InfinityReachedMessage;
+        private global::Xamarin.Forms.StackLayout AchievementOverlay;
+        private global::Xamarin.Forms.Label AchievementTitle;
+        private global::Xamarin.Forms.Label AchievementOverlayName;
+        private global::Xamarin.Forms.Label AchievementOverlayStars;
+        private global::Xamarin.Forms.StackLayout StoryOverlay;
+        
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private void InitializeComponent() {
-            if (global::Xamarin.Forms.Internals.ResourceLoader.IsEnabled) {
-                var resourceLocator = new global::Xamarin.Forms.Internals.ResourceLoader.ResourceLoadingQuery {
-                    AssemblyName = typeof(MainPage).GetTypeInfo().Assembly.GetName(),
-                    ResourcePath = "View/MainPage.xaml",
-                    Instance = this
-                };
-                
-                if (Xamarin.Forms.Internals.ResourceLoader.CanProvideContentFor(resourceLocator)) {
-                    this.__InitComponentRuntime();
-                    return;
-                }
-            }
-            
-            if ((((global::Xamarin.Forms.Xaml.Internals.XamlLoader.XamlFileProvider != null) 
-                        && (global::Xamarin.Forms.Xaml.Internals.XamlLoader.XamlFileProvider(this.GetType()) != null)))) {
-                this.__InitComponentRuntime();
-                return;
-            }
-
             var resources = new ResourceDictionary();
 
             var mainLayoutStyle = new Style(typeof(Grid)) {
@@ -53,7 +53,7 @@ namespace ExponentialIdle.View {
                 Setters = {
                     new Setter { Property = VisualElement.BackgroundColorProperty, Value = new DynamicResource("ColorMediumBackground") },
                     new Setter { Property = Frame.BorderColorProperty, Value = new DynamicResource("ColorBorder") },
-                    CreateIdiomSetter(Layout.PaddingProperty, "0,10,0,10"),
+                    CreateIdiomSetter(global::Xamarin.Forms.Layout.PaddingProperty, "0,10,0,10"),
                     new Setter { Property = Frame.HasShadowProperty, Value = false }
                 }
             };
@@ -144,7 +144,7 @@ namespace ExponentialIdle.View {
                 Setters = {
                     new Setter { Property = VisualElement.BackgroundColorProperty, Value = new DynamicResource("ColorDarkBackground") },
                     new Setter { Property = Frame.BorderColorProperty, Value = new DynamicResource("ColorBorder") },
-                    CreateIdiomSetter(Layout.PaddingProperty, "5,1,5,1"),
+                    CreateIdiomSetter(global::Xamarin.Forms.Layout.PaddingProperty, "5,1,5,1"),
                     CreateIdiomSetter(Frame.CornerRadiusProperty, "4"),
                     CreateIdiomSetter(VisualElement.TranslationYProperty, "-4"),
                     CreateIdiomSetter(VisualElement.HeightRequestProperty, "22")
@@ -167,7 +167,7 @@ namespace ExponentialIdle.View {
             var infinityFrameStyle = new Style(typeof(Frame)) {
                 BasedOn = triggerFrameStyle,
                 Setters = {
-                    CreateIdiomSetter(Layout.PaddingProperty, "5,6,5,1")
+                    CreateIdiomSetter(global::Xamarin.Forms.Layout.PaddingProperty, "5,6,5,1")
                 }
             };
             resources.Add("InfinityFrame", infinityFrameStyle);

@@ -174,7 +174,7 @@ namespace ExponentialIdle.View
 
     async void ShowMinigameSelector(PopupContentView popup)
     {
-      await this.Navigation.ShowPopup(popup);
+      await Popup.TryPush(Navigation, popup);
     }
 
     async Task ShowMinigameLocked(int starCost, Action onBought)
@@ -207,7 +207,7 @@ namespace ExponentialIdle.View
         popup.Button1Label = Localization.Get("GenPopupClose");
       }
 
-      await this.Navigation.ShowPopup(popup);
+      await Popup.TryPush(Navigation, popup);
     }
 
     // ######################
@@ -344,7 +344,7 @@ namespace ExponentialIdle.View
 
     private void OnSessionPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-      if ((e.PropertyName == nameof(SessionState.RemoveAdsPurchased)) || (e.PropertyName == nameof(SessionState.RemoveAdsActive)))
+      if ((e.PropertyName == nameof(Session.RemoveAdsPurchased)) || (e.PropertyName == nameof(Session.RemoveAdsActive)))
       {
         UpdateWatchAdButton();
         UpdateRemoveAdsToggle();

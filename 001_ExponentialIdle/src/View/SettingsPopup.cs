@@ -10,6 +10,10 @@ namespace ExponentialIdle.View
 {
     public partial class SettingsPopup : PopupContentView
     {
+        private ToggleControl ThemeToggle, GraphQualityToggle, AccelerationPlacementToggle, OfflineProgressToggle;
+        private ToggleControl SoundToggleT, MusicToggleT, SoundToggle, MusicToggle, UISizeToggle;
+        private Button SignInButton, BetaToolsButton;
+
         private void InitializeComponent()
         {
             var resources = new ResourceDictionary();
@@ -28,7 +32,7 @@ namespace ExponentialIdle.View
             resources.Add("HorizontalLine", horizontalLineStyle);
 
             var clickableLabelLayoutStyle = new Style(typeof(StackLayout));
-            clickableLabelLayoutStyle.Setters.Add(new Setter { Property = Layout.PaddingProperty, Value = new Thickness(0d) });
+            clickableLabelLayoutStyle.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(0d) });
             clickableLabelLayoutStyle.Setters.Add(new Setter { Property = Xamarin.Forms.View.VerticalOptionsProperty, Value = LayoutOptions.Start });
             resources.Add("ClickableLabelLayout", clickableLabelLayoutStyle);
 

@@ -67,7 +67,7 @@ namespace ExponentialIdle.View
             UISizeToggle.Init(_app, Localization.Get("SettingsPopupToggleUISize"), "UISize", () => _app.Options.UISize, async v =>
             {
                 _app.Options.UISize = v;
-                await AppUI.Instance.RestartApp(quickReload: true);
+                await AppUI.Instance.RestartApp(saveSession: true);
                 await Popup.TryPush(Navigation, new SettingsPopup(_app));
             });
 

@@ -4,7 +4,6 @@ using SkiaSharp;
 
 namespace ExponentialIdle.View
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SplashScreen : ContentPage
     {
         /// <summary>

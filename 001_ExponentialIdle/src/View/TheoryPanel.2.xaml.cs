@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ExponentialIdle.View
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class TheoryPanel : ContentView
 	{
 		private static string _invalidValue = "Invalid Value";
@@ -32,7 +31,7 @@ namespace ExponentialIdle.View
 			string secondaryEquation = null, double secondaryEquationHeight = 20, string tertiaryEquation = "", bool isResetStageSupported = true,
 			bool isPublicationAvailable = false, bool canPublish = false, bool isLeftArrowVisible = false, bool isRightArrowVisible = false,
 			List<string> quaternaryValues = null, double primaryEquationScale = 1, double secondaryEquationScale = 1, bool isPermanentAffordable = false,
-			bool isUpgradeAffordable = false, bool fromInit = false)
+			bool isUpgradeAffordable = false, bool fromInit = false, int unlockedTheoryCount = 0, BigNumber firstCurrency = null)
 		{
 			// The scale applies to heights and the quaternary width only. Font sizes use the
 			// resource size times the per-equation scale instead.
@@ -123,10 +122,8 @@ namespace ExponentialIdle.View
 			// it counts as seen even if TryPush shows nothing.
 			var hasSeenFirstTheory = _app.Session.HasSeenFirstTheory;
 			var hasSeenSecondTheory = _app.Session.HasSeenSecondTheory;
-			var unlockedTheoryCount = GameData.Instance.UnlockedTheoryCount;
 			var hasSeenLastTheory = _app.Session.HasSeenLastTheory;
 			var hasSeenTheoryUpgradePanel = _app.Session.HasSeenTheoryUpgradePanel;
-			var firstCurrency = Model.Instance.CurrencyTertiary;
 			var hasSeenPublication = _app.Session.HasSeenPublication;
 
 			// This runs without being awaited, so SetContext returns before any popup closes. The

@@ -151,14 +151,16 @@ namespace ExponentialIdle.View
 					UpgradeGrid.ColumnDefinitions[1].Width = GridLength.Star;
 
 				if (theory != null)
-					ApplyTheory(theoryName, primaryEquation, secondaryEquation, tertiaryEquation,
-						primaryEquationHeight, primaryEquationScale,
-						secondaryEquationHeight, secondaryEquationScale, quaternaryValues);
+					SetContext(theory, theoryName, primaryEquation, primaryEquationHeight,
+						secondaryEquation, secondaryEquationHeight, tertiaryEquation, isResetStageSupported,
+						isPublicationAvailable, canPublish, isLeftArrowVisible, isRightArrowVisible,
+						quaternaryValues, primaryEquationScale, secondaryEquationScale, isPermanentAffordable,
+						isUpgradeAffordable, fromInit, unlockedTheoryCount, firstCurrency);
 
 				// Labels beyond the theory's QuaternaryEntries are hidden; with no theory, all are
 				// hidden.
 				for (var i = 1; i <= _quaternaryValues.Count; i++)
-					_quaternaryValues[i - 1].IsVisible = theory != null && theory.QuaternaryEntries > i - 1;
+					_quaternaryValues[i - 1].IsVisible = theory != null && (theory.QuaternaryValues?.Count ?? 0) > i - 1;
 
 				if (_upgradeList != null)
 				{
@@ -278,8 +280,8 @@ namespace ExponentialIdle.View
 							_upgradeList = new BuyableList();
 							_upgradeList.StyleClass = new[] { "BuyableListClass" };
 							_upgradeList.Init(_app, theory.UpgradeList, Localization.Get("MainPageUpgrades"),
-								true, BuyableTypes.Upgrades, theory.UpgradesBuyAmount, 
-								onTabChanged: hasPermanentUpgradeList ? async () => await OnSwitchBuyableList() : null);
+								true, BuyableTypes.TheoryUpgrades, theory.UpgradesBuyAmount, 
+								onBuyableTapped: hasPermanentUpgradeList ? async () => await OnSwitchBuyableList() : null);
 							_upgradeList.SetShowRefund(theory.AlwaysShowRefundButtons());
 						}
 
@@ -289,7 +291,7 @@ namespace ExponentialIdle.View
 							_permanentUpgradeList.StyleClass = new[] { "BuyableListClass" };
 							_permanentUpgradeList.Init(_app, theory.PermanentUpgradeList,
 								Localization.Get("TheoryPanelPermanent"), false, BuyableTypes.TheoryPermamentUpgrades,
-								theory.PermanentUpgradesBuyAmount, onTabChanged: hasPermanentUpgradeList ? async () => await OnSwitchBuyableList() : null);
+								theory.PermanentUpgradesBuyAmount, onBuyableTapped: hasPermanentUpgradeList ? async () => await OnSwitchBuyableList() : null);
 						}
 
 						if (hasSingularUpgradeList)

@@ -393,7 +393,7 @@ namespace ExponentialIdle.View
 		{
 			if (_isCompleted) return;
 
-			if (_freeControlMode == Options.PuzzleFreeControlModes.Off)
+			if (_freeControlMode == Options.PuzzleFreeControlModes.Disabled)
 			{
 				await OnGridTouchLockMode(e);
 			}
@@ -627,7 +627,7 @@ namespace ExponentialIdle.View
 		{
 			var tasks = new List<Task>();
 
-			var duration = _animationMode == Options.PuzzleAnimationModes.On ? 100U : 0U;
+			var duration = _animationMode == Options.PuzzleAnimationModes.Enabled ? 100U : 0U;
 
 			double tileWidth = GameGrid.Width / _size;
 			double tileHeight = GameGrid.Height / _size;
@@ -802,7 +802,7 @@ namespace ExponentialIdle.View
 		{
 			AppServices.Instance.Sound.PlayClick();
 
-			if (_restartMode == Options.PuzzleRestartModes.RestartImmediately) _app.TimeUpdater.SynchronizeWithGameThread(() => Restart());
+			if (_restartMode == Options.PuzzleRestartModes.Enabled) _app.TimeUpdater.SynchronizeWithGameThread(() => Restart());
 			else await Popup.PopAsync(Navigation);
 		}
 

@@ -7,9 +7,17 @@ using Xamarin.Forms.Xaml.Internals;
 
 namespace ExponentialIdle.View
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class CustomTheorySelectorPopup : PopupContentView
+    /// <summary>
+    /// One entry of the custom theory list in CustomTheorySelectorPopup, bound to a
+    /// CustomTheoryViewModel.
+    /// </summary>
+    public class TheoryView : ContentView
     {
+        public TheoryView()
+        {
+            Content = CreateTheoryView();
+        }
+
         private static Xamarin.Forms.View CreateTheoryView()
         {
             var layout = new StackLayout { Orientation = StackOrientation.Horizontal };

@@ -1,6 +1,0 @@
-namespace ExponentialIdle.View
-{
-    public partial class CustomTheorySelectorPopup : PopupContentView
-    {
-    }
-}
