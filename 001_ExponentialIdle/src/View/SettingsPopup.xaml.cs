@@ -286,7 +286,7 @@ namespace ExponentialIdle.View
         private async void OnWhatsNewClicked(object sender, EventArgs e)
         {
             AppServices.Instance.Sound.PlayClick();
-            await Popup.TryPush(Navigation, new WhatsNewPopup(_app));
+            await Popup.TryPush(Navigation, new WhatsNewPopup(_app, null));
         }
 
         private async void OnImportExportClicked(object sender, EventArgs e)
