@@ -20,20 +20,20 @@ namespace ExponentialIdle.View {
             // Each setter saves the new value to the app options before telling the caller, so the
             // caller reads the updated value; onChange may be null.
             ColorSchemeToggle.Init<Options.ArrowGameColorModes>(_app, Localization.Get("MinigameColorScheme"), "Puzzle",
-                getCurrent: () => _app.Options.ArrowGameColorMode,
-                setNext: v => { _app.Options.ArrowGameColorMode = v; _onChange?.Invoke(); });
+                getValue: () => _app.Options.ArrowGameColorMode,
+                setValue: v => { _app.Options.ArrowGameColorMode = v; _onChange?.Invoke(); });
 
             GameDisplayModeToggle.Init<Options.ArrowGameDisplayModes>(_app, Localization.Get("MinigameArrowGameDisplayMode"), "ArrowGameDisplayMode",
-                getCurrent: () => _app.Options.ArrowGameDisplayMode,
-                setNext: v => { _app.Options.ArrowGameDisplayMode = v; _onChange?.Invoke(); });
+                getValue: () => _app.Options.ArrowGameDisplayMode,
+                setValue: v => { _app.Options.ArrowGameDisplayMode = v; _onChange?.Invoke(); });
 
             AnimationToggle.Init<Options.PuzzleAnimationModes>(_app, Localization.Get("SettingsPopupToggleAnimation"), "Animation",
-                getCurrent: () => _app.Options.ArrowGameAnimationMode,
-                setNext: v => { _app.Options.ArrowGameAnimationMode = v; _onChange?.Invoke(); });
+                getValue: () => _app.Options.ArrowGameAnimationMode,
+                setValue: v => { _app.Options.ArrowGameAnimationMode = v; _onChange?.Invoke(); });
 
             RestartToggle.Init<Options.PuzzleRestartModes>(_app, Localization.Get("SettingsPopupToggleRestart"), "Restart",
-                getCurrent: () => _app.Options.ArrowGameRestartMode,
-                setNext: v => { _app.Options.ArrowGameRestartMode = v; _onChange?.Invoke(); });
+                getValue: () => _app.Options.ArrowGameRestartMode,
+                setValue: v => { _app.Options.ArrowGameRestartMode = v; _onChange?.Invoke(); });
         }
 
         /// <summary>
