@@ -6,7 +6,7 @@ namespace ExponentialIdle
    {
       public static bool UseBetaUrl { get; set; } = false;
 
-      public static readonly string RepositoryUrlPrefix = "https://raw.githubusercontent.com/solvevel/custom-theories/";
+      public static readonly string RepositoryUrlPrefix = Environment.GetEnvironmentVariable("CUSTOM_THEORY_REPOSITORY_URL") ?? "https://raw.githubusercontent.com/solvevel/custom-theories/";
       public static readonly string RepositoryUrlBeta = $"{RepositoryUrlPrefix}main/";
       public static readonly string RepositoryUrlRelease = $"{RepositoryUrlPrefix}v{ AppVersion.VersionString}/";
       public static readonly string RepositoryOfficialFolder = "official/";
