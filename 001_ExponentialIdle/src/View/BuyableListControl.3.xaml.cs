@@ -76,9 +76,9 @@ namespace ExponentialIdle.View {
 
 				var description = new TextView ();
 				description.Style = FindStyle ("BuyableDescription");
-				// OneTime: the LaTeX description is read only when the row is bound, and later
-				// changes to Description are not shown.
-				description.SetBinding (BaseView<CSharpMath.SkiaSharp.TextPainter, CSharpMath.Rendering.Text.TextAtom>.LaTeXProperty, new Binding ("Description", BindingMode.OneTime));
+				// The description follows the view model, so holding info shows each row's info
+				// text in its place.
+				description.SetBinding (BaseView<CSharpMath.SkiaSharp.TextPainter, CSharpMath.Rendering.Text.TextAtom>.LaTeXProperty, new Binding ("Description"));
 				description.SetBinding (BaseView<CSharpMath.SkiaSharp.TextPainter, CSharpMath.Rendering.Text.TextAtom>.FontSizeProperty, new Binding ("DescriptionFontSize"));
 				content.Children.Add (description);
 

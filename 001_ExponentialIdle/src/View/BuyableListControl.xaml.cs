@@ -35,7 +35,7 @@ namespace ExponentialIdle.View
         public BuyableList()
         {
             InitializeComponent();
-            BuyableLayout.ItemTemplate = new DataTemplate(() => new fv { root = this, parentValues = new object[] { this } }.LoadDataTemplate());
+            BindableLayout.SetItemTemplate(BuyableLayout, new DataTemplate(() => new fv { root = this, parentValues = new object[] { this } }.LoadDataTemplate()));
             BuyableTitleCost.BindingContext = _latexBindingContext;
         }
 
@@ -146,7 +146,7 @@ namespace ExponentialIdle.View
             // Captured once. Connect and Disconnect both use this same instance, so every
             // subscription is undone.
             _activeTheory = _app.Theories.ActiveTheory;
-            BuyableLayout.ItemsSource = BuyableViewModels;
+            BindableLayout.SetItemsSource(BuyableLayout, BuyableViewModels);
 
             // The title and cost text are prefixed with direction characters from the active
             // language.
@@ -239,6 +239,14 @@ namespace ExponentialIdle.View
         public void SetSwitchHighlight(bool highlight)
         {
             SwitchImage.Opacity = highlight ? 1.0 : 0.5;
+        }
+
+        /// <summary>
+        /// Dims the title while nothing in the list can be bought.
+        /// </summary>
+        public void SetAffordableTitle(bool isUnaffordable)
+        {
+            BuyableTitle.Opacity = isUnaffordable ? 0.5 : 1.0;
         }
 
         public void SetShowRefund(bool showRefund)

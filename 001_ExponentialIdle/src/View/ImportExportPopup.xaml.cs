@@ -142,18 +142,11 @@ namespace ExponentialIdle.View
                 }
                 else
                 {
-                    // An empty slot is switched to at once, then the game is reset, saved,
-                    // reloaded and restarted as a fresh save on the game thread.
+                    // An empty slot is switched to at once, then the game restarts from it as a
+                    // fresh save; the running game is not saved into the new slot.
                     Serializer.SetCurrentStateName(stateName);
                     InstanceTracker.SlotIndex = index;
-                    _app.TimeUpdater.SynchronizeWithGameThread(() =>
-                    {
-                        _app.Reset();
-                        _app.Save();
-                        AppUI.Instance.Load();
-                        AppUI.Instance.LoadShortyStatementStatus();
-                        _app.Start();
-                    });
+                    await AppUI.Instance.RestartApp(false);
                     // This closes every popup, this one included, so the slot buttons and values
                     // shown here are never left stale.
                     await Popup.PopAllAsync(Navigation);

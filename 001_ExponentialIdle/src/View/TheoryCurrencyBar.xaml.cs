@@ -49,6 +49,19 @@ namespace ExponentialIdle.View
 
         
 
+        /// <summary>
+        /// Outlines the bar to draw the eye to it, until StopHighlight.
+        /// </summary>
+        public void StartHighlight()
+        {
+            Content.SetDynamicResource(Frame.BorderColorProperty, "ColorText");
+        }
+
+        public void StopHighlight()
+        {
+            Content.SetDynamicResource(Frame.BorderColorProperty, "ColorBorder");
+        }
+
         private void Update()
         {
             Theory theory = _theories.ActiveTheory;

@@ -133,7 +133,6 @@ namespace ExponentialIdle.View
 
 			MainThread.InvokeOrQueue("TheoryPanel", () =>
 			{
-				CurrencyBar.ApplyUpdate();
 				UpdateCurrencyBar();
 
 				if (fromInit)
@@ -145,7 +144,6 @@ namespace ExponentialIdle.View
 						CurrencyBar.StartHighlight();
 				}
 
-				FunctionLayerValue1.HeightRequest = UI.FunctionLayerFontSize;
 				UpgradeGrid.ColumnDefinitions[0].Width = GridLength.Star;
 				if (UpgradeGrid.ColumnDefinitions.Count > 1)
 					UpgradeGrid.ColumnDefinitions[1].Width = GridLength.Star;
