@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using ExponentialIdle;
 using ExponentialIdle.Controller;
 using Xunit;
@@ -7,44 +6,31 @@ namespace ExponentialIdle.Tests
 {
     public class TheoriesTests
     {
-        // Until Theories (whose base also counts the custom theories) comes into the build, the
-        // theories are built as its constructor builds them, and started as StartTheory starts
-        // them; TimeUpdater ticks the active theory with the elapsed time and the reward
-        // multiplier, and purchases go through the Buyer.
-        private readonly List<Theory> _theories = new List<Theory>
-        {
-            new TheoryRecurrenceRelations(0), new TheoryDifferentialCalculus(1), new TheoryLinearAlgebra(2),
-            new TheoryPolynomials(3), new TheoryLogisticFunction(4), new TheoryIntegralCalculus(5),
-            new TheoryNumericalMethods(6), new TheoryChaosTheory(7), new TheoryConvergenceTest(8)
-        };
+        // Built as App builds them; TimeUpdater ticks the active theory with the elapsed time and
+        // the reward multiplier, and purchases go through the Buyer.
+        private readonly Theories _theories = new Theories();
         private readonly Buyer _buyer = new Buyer();
-        private Theory _active;
 
         private Theory Start(int id)
         {
-            _active = _theories[id];
-            _active.IsUnlocked = true;
-            _active.Resume();
-            return _active;
+            _theories.GetTheoryById(id, out Theory theory);
+            theory.IsUnlocked = true;
+            _theories.StartTheory(theory);
+            return theory;
         }
 
         private void Tick(int count)
         {
             for (int i = 0; i < count; i++)
-                _active.DoTick(0.1, 1);
-        }
-
-        private void Reset()
-        {
-            _active = null;
-            foreach (var theory in _theories)
-                theory.Reset(ResetType.FullReset);
+                _theories.ActiveTheory.DoTick(0.1, 1);
         }
 
         [Fact]
         public void EachTheoryGrowsItsFirstCurrencyOnceItsFirstUpgradeIsBought()
         {
-            foreach (var theory in _theories)
+            Assert.Equal(9, _theories.TheoryList.Count);
+
+            foreach (var theory in _theories.TheoryList)
             {
                 Start(theory.Id);
                 Tick(10);
@@ -70,7 +56,7 @@ namespace ExponentialIdle.Tests
             Assert.True(theory.CanPublish());
             Assert.Equal(BigNumber.One, theory.GetBonus(theory.LastPublication));
 
-            _active.Publish();
+            _theories.PublishActiveTheory();
             Assert.True(rho.Value.IsZero);
             Assert.Equal(0, theory.UpgradeList[0].Level);
             Assert.Equal(tau, theory.LastPublication);
@@ -81,7 +67,7 @@ namespace ExponentialIdle.Tests
             Assert.False(theory.CanPublish());
             _buyer.Buy(theory.UpgradeList[0], 1);
             Tick(10);
-            _active.Publish();
+            _theories.PublishActiveTheory();
             Assert.Equal(tau, theory.LastPublication);
             Assert.Equal(multiplier, theory.GetBonus(theory.LastPublication));
 
@@ -89,7 +75,7 @@ namespace ExponentialIdle.Tests
             rho.Value = BigNumber.From(1e12);
             Tick(10);
             Assert.True(theory.CanPublish());
-            _active.Publish();
+            _theories.PublishActiveTheory();
             Assert.True(theory.LastPublication > tau);
             Assert.True(theory.GetBonus(theory.LastPublication) > multiplier);
         }
@@ -141,8 +127,9 @@ namespace ExponentialIdle.Tests
             theory.GoToNextStage();
             Assert.Equal(1, lemma.Level);
 
-            Reset();
-                        Assert.False(theory.IsUnlocked);
+            _theories.Reset(ResetType.FullReset);
+            Assert.Null(_theories.ActiveTheory);
+            Assert.False(theory.IsUnlocked);
             Assert.Equal(0, lemma.Level);
             Assert.Equal(0, theory.GetCompletion());
             Assert.True(rho.Value.IsZero);
@@ -161,7 +148,7 @@ namespace ExponentialIdle.Tests
             _buyer.Buy(theory.UpgradeList[0], 1);
             Tick(5);
             Assert.NotEqual(start.x, theory.Get3DGraphPoint().x);
-            _active.Publish();
+            _theories.PublishActiveTheory();
             Assert.Equal(start.x, theory.Get3DGraphPoint().x);
 
             // A milestone point buys the next attractor, which restarts the point and the graph.
@@ -175,7 +162,7 @@ namespace ExponentialIdle.Tests
             Assert.Contains("400(y-x)", theory.SecondaryEquation);
             Assert.NotEqual(start.x, theory.Get3DGraphPoint().x);
 
-            Reset();
+            _theories.Reset(ResetType.FullReset);
             Assert.Equal(0, equation.Level);
             Assert.Equal(lorenz, theory.SecondaryEquation);
             Assert.Equal(start.x, theory.Get3DGraphPoint().x);
