@@ -99,10 +99,18 @@ namespace ExponentialIdle
 		public bool Donate1Purchased { get; set; }
 		public bool Donate2Purchased { get; set; }
 		public bool Donate3Purchased { get; set; }
-		public string RemoveAdsLocalizedPrice { get; set; }
-		public string Donate1LocalizedPrice { get; set; }
-		public string Donate2LocalizedPrice { get; set; }
-		public string Donate3LocalizedPrice { get; set; }
+		/// <summary>
+		/// Prices the host sets before the game starts (MainActivity), shown until the store
+		/// answers with its own.
+		/// </summary>
+		public static string DefaultRemoveAdsLocalizedPrice { get; set; }
+		public static string DefaultDonate1LocalizedPrice { get; set; }
+		public static string DefaultDonate2LocalizedPrice { get; set; }
+		public static string DefaultDonate3LocalizedPrice { get; set; }
+		public string RemoveAdsLocalizedPrice { get; set; } = DefaultRemoveAdsLocalizedPrice;
+		public string Donate1LocalizedPrice { get; set; } = DefaultDonate1LocalizedPrice;
+		public string Donate2LocalizedPrice { get; set; } = DefaultDonate2LocalizedPrice;
+		public string Donate3LocalizedPrice { get; set; } = DefaultDonate3LocalizedPrice;
 
 		/// <summary>
 		/// Each game gets its own id; a loaded save brings its own.
