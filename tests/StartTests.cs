@@ -1,0 +1,23 @@
+using ExponentialIdle.View;
+using Xunit;
+
+namespace ExponentialIdle.Tests
+{
+    /// <summary>
+    /// The start: the app on the headless phone, as the start program runs it.
+    /// </summary>
+    public class StartTests
+    {
+        [Fact]
+        public void TheAppStartsAndItsMainPageShowsTheEquation()
+        {
+            using var game = GameHarness.AtMainPage();
+
+            Assert.IsType<MainPage>(game.Page);
+            Assert.NotNull(game.Find<MainEquation>("MainEquation"));
+            string screen = game.Render();
+            Assert.Contains(@"f(t+dt)=f(t)\times e^{b x dt}", screen);
+            Assert.Contains(@"f(t)&=&", screen);
+        }
+    }
+}
