@@ -15,6 +15,8 @@ namespace ExponentialIdle.Tests
             Assert.Equal(@"\frac{a}{b} x 07 {5}", Localization.Format(@"\frac{a}{b} {0} {1:00} {5}", "x", 7));
             // TheoryLocalization fills its templates in two passes.
             Assert.Equal(@"\(\uparrow\: \)\(b_1\) by \(2\)", new TheoryLocalization().GetUpgradeIncCustomDesc("b_1", "2"));
+            // Doubled braces are escapes, as in string.Format (TheoryRecurrenceRelations' tickspeed).
+            Assert.Equal(@"\text{t }q\text{ = }3", Localization.Format(@"\text{{t }}q\text{{ = }}{0}", 3));
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace ExponentialIdle
         /// <summary>
         /// {n} or {n:format}. Other braces belong to the LaTeX of the templates and stay.
         /// </summary>
-        private static readonly Regex _placeholder = new Regex(@"\{(\d+)(?::([^{}]*))?\}");
+        private static readonly Regex _placeholder = new Regex(@"\{\{|\}\}|\{(\d+)(?::([^{}]*))?\}");
 
         static Localization()
         {
@@ -109,13 +109,20 @@ namespace ExponentialIdle
         }
 
         /// <summary>
-        /// Fills {n} with the n-th argument, {n:format} with it formatted. A placeholder without an
-        /// argument stays, so that a template can be filled in two passes.
+        /// Fills {n} with the n-th argument, {n:format} with it formatted, and turns {{ and }} into
+        /// single braces, as string.Format does (TheoryRecurrenceRelations builds a template with
+        /// them). A placeholder without an argument stays, so that a template can be filled in two
+        /// passes; other braces (LaTeX groups) stay as they are.
         /// </summary>
         public static string Format(string template, params object[] args)
         {
             return _placeholder.Replace(template, match =>
             {
+                if (match.Value == "{{" || match.Value == "}}")
+                {
+                    return match.Value.Substring(1);
+                }
+
                 if (!int.TryParse(match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out int index) || index >= args.Length)
                 {
                     return match.Value;
