@@ -1,0 +1,218 @@
+using System;
+using System.Linq;
+using ExponentialIdle.View;
+using Microcharts.Forms;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Forms;
+using Xunit;
+
+namespace ExponentialIdle.Tests
+{
+    /// <summary>
+    /// The jobs of the theories and the custom theories, used as a player uses them on the headless
+    /// phone: choosing, playing, publishing and the stages of a theory, then the custom theories
+    /// through their selector, settings and panel, and the rules they rest on.
+    /// </summary>
+    public class JobsTheoriesTests
+    {
+        static readonly BigNumber Rich = BigNumber.From(1e31);
+
+        /// <summary>
+        /// A player with students who has bought theories levels of the theories research and looks
+        /// at the theory panel, past its instructions (and every chapter but the last).
+        /// </summary>
+        static GameHarness AtTheories(int theories, int active = -1, Action<App> setUp = null) =>
+            GameHarness.AtMainPage(app =>
+            {
+                app.Variables.VariableList[0].BoughtLevel = 1;
+                app.Students.Amount = BigNumber.From(200);
+                app.Buyer.Buy(app.Researches.TheoriesResearch, theories);
+                foreach (var chapter in app.Story.ChapterList.Where(c => c != app.Story.QEDChapter))
+                    chapter.IsUnlocked = true;
+                var session = app.Session;
+                session.CurrentPanel = Session.Panel.Theory;
+                session.HasSeenTheories = session.HasSeenFirstTheory = session.HasSeenTheoryUpgradePanel = true;
+                session.HasSeenSecondTheory = session.HasSeenLastTheory = session.HasSeenPublication = true;
+                if (active >= 0)
+                    app.Theories.StartTheory(active);
+                setUp?.Invoke(app);
+            });
+
+        /// <summary>
+        /// Stops the game's clock and runs ticks of it, each as the clock runs one.
+        /// </summary>
+        static void Tick(GameHarness game, int ticks)
+        {
+            game.App.TimeUpdater.Pause();
+            for (int i = 0; i < ticks; i++)
+            {
+                game.App.Sync(() => game.App.TimeUpdater.DoTick(1, 0, TickOrigin.Tick));
+                game.App.TimeUpdater.TickCompleted?.Invoke();
+                game.RunPending();
+            }
+        }
+
+        static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+            new[] { element }.Concat(element.LogicalChildren.SelectMany(Descendants));
+
+        [Fact]
+        public void J31_ALockedTheorySaysSoAndAnUnlockedOneIsSwitchedToAfterTheConfirmation()
+        {
+            using var game = AtTheories(2, active: 0);
+            game.Tap("Recurrence Relations");
+            Assert.True(game.RunUntil(() => game.TopContent is TheorySelectorPopup));
+
+            game.Tap("Linear Algebra");
+            Assert.True(game.RunUntil(() => game.TopContent is GenericPopup));
+            Assert.Contains(Localization.Get("TheoryPopupLockedMsg"), game.Render());
+            game.Tap(Localization.Get("GenPopupClose"));
+            Assert.True(game.RunUntil(() => game.TopContent is TheorySelectorPopup));
+
+            game.Tap("Differential Calculus");
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("ChangeTheoryConfirmMsg"))));
+            game.Tap(Localization.Get("GenPopupYes"));
+            Assert.True(game.RunUntil(() => game.TopPopup == null));
+            Assert.Equal(1, game.App.Theories.ActiveTheory.Id);
+            Assert.True(game.RunUntil(() => game.Render().Contains("\\dot{\\rho}=q_1r_1")));
+        }
+
+        [Fact]
+        public void J32_ATheoryIsPlayedWithItsUpgradesItsPermanentUpgradesBuyAllAndTheAutoBuyer()
+        {
+            using var game = AtTheories(1, active: 0, app => app.Theories.ActiveTheory.CurrencyList[0].Value = BigNumber.From(200));
+            var theory = game.App.Theories.ActiveTheory;
+            var rho = theory.CurrencyList[0];
+            game.Tap("q_1=0");
+            game.Tap("q_2=2^{0}");
+            Assert.Equal(1, theory.UpgradeList[0].Level);
+            var before = rho.Value;
+            Tick(game, 10);
+            Assert.True(rho.Value > before);
+
+            rho.Value = Rich;
+            game.Tap("<updownarrows.png>");
+            Assert.True(game.RunUntil(() => !game.Render().Contains("q_1=")));
+            game.Tap("Buy all");
+            game.Tap("Upgrade auto-buyer");
+            Assert.True(theory.BuyAllAvailable && theory.AutoBuyerAvailable);
+            game.Tap("<updownarrows.png>");
+            Assert.True(game.RunUntil(() => !game.Render().Contains("Upgrade auto-buyer")));
+            game.Tap(Localization.Get("BuyablesBuyAll"));
+            Assert.True(theory.UpgradeList.Take(4).All(u => u.Level > 10));
+
+            game.Tap("Auto");
+            Assert.True(theory.AutoBuyerActive);
+            rho.Value = Rich * BigNumber.From(1000);
+            int level = theory.UpgradeList[0].Level;
+            game.App.Sync(game.App.TimeUpdater.DoAutomation);
+            Assert.True(theory.UpgradeList[0].Level > level);
+        }
+
+        [Fact]
+        public void J33_TheGraphsFollowTheTheoryAndThe3DGraphTurnsWhenPannedAndShrinksWhenPinched()
+        {
+            using var game = AtTheories(8, active: 0, app => app.Theories.ActiveTheory.UpgradeList[0].BoughtLevel = 1);
+            var panel = game.Find<TheoryPanel>("TheoryPanel");
+            var chart = (Microcharts.LineChart)panel.FindByName<GraphView>("EquationGraph").FindByName<ChartView>("EquationGraph").Chart;
+            Tick(game, 30);
+            Assert.NotEmpty(chart.Entries);
+            Assert.True(chart.Entries.Last().Value > chart.Entries.First().Value);
+
+            game.App.Sync(() => game.App.Theories.StartTheory(7));
+            game.App.Sync(() => game.App.Buyer.Buy(game.App.Theories.ActiveTheory.UpgradeList[0], 1));
+            var canvas = panel.FindByName<Graph3DView>("Equation3DGraph").FindByName<SKCanvasView>("Graph3D");
+            SKRectI drawn = SKRectI.Empty;
+            canvas.PaintSurface += (s, e) =>
+            {
+                using var image = e.Surface.Snapshot();
+                using var bitmap = SKBitmap.FromImage(image);
+                var xs = Enumerable.Range(0, bitmap.Width).Where(x => Enumerable.Range(0, bitmap.Height).Any(y => bitmap.GetPixel(x, y).Alpha > 0));
+                drawn = xs.Any() ? new SKRectI(xs.First(), 0, xs.Last(), 0) : SKRectI.Empty;
+            };
+            Tick(game, 30);
+            Assert.True(game.RunUntil(() => drawn.Width > 0));
+            var wide = drawn;
+
+            var pan = (IPanGestureController)canvas.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
+            for (int x = 0; x <= 150; x += 10)
+                pan.SendPan(canvas, x, 0, 1);
+            canvas.InvalidateSurface();
+            Assert.True(game.RunUntil(() => drawn != wide));
+
+            var turned = drawn;
+            var pinch = (IPinchGestureController)canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().Single();
+            pinch.SendPinchStarted(canvas, Point.Zero);
+            pinch.SendPinch(canvas, 0.5, Point.Zero);
+            pinch.SendPinchEnded(canvas);
+            canvas.InvalidateSurface();
+            Assert.True(game.RunUntil(() => drawn.Width < turned.Width * 0.6));
+        }
+
+        [Fact]
+        public void J34_APublicationRestartsTheTheoryWithItsBonusAfterAMilestoneAndTheMultiplierInfo()
+        {
+            using var game = AtTheories(1, active: 0, app =>
+            {
+                app.Theories.ActiveTheory.CurrencyList[0].Value = Rich;
+                app.Theories.ActiveTheory.PermanentUpgradeList[0].BoughtLevel = 1;
+            });
+            var theory = game.App.Theories.ActiveTheory;
+            Tick(game, 1);
+            var tau = theory.Tau;
+            game.Tap(Localization.Get("PublicationPopupPublish"));
+            Assert.True(game.RunUntil(() => game.TopContent is PublicationPopup));
+
+            game.Tap("<info.png>");
+            Assert.True(game.RunUntil(() => game.TopContent is PublicationMultiplierPopup));
+            game.Tap(Localization.Get("GenPopupClose"));
+            Assert.True(game.RunUntil(() => game.TopContent is PublicationPopup));
+            game.Tap("exponent by");
+            Assert.Equal(1, theory.MilestoneUpgradeList[0].Level);
+
+            game.Tap(Localization.Get("PublicationPopupPublish"));
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("PublicationPopupConfirm"))));
+            game.Tap(Localization.Get("GenPopupYes"));
+            Assert.True(game.RunUntil(() => game.TopPopup == null));
+            Assert.Equal(tau, theory.LastPublication);
+            Assert.True(theory.CurrencyList[0].Value.IsZero);
+            Assert.Equal(1, theory.MilestoneUpgradeList[0].Level);
+            Assert.True(theory.GetBonus(theory.LastPublication) > BigNumber.One);
+        }
+
+        [Fact]
+        public void J35_TheLastLemmaOpensTheStageArrowsAndAStageResetClearsItsProgress()
+        {
+            using var game = AtTheories(9, active: 8, app =>
+            {
+                app.Story.QEDChapter.IsUnlocked = true;
+                var theory = app.Theories.ActiveTheory;
+                for (int i = 0; i < 6; i++)
+                {
+                    theory.CurrencyList[0].Value = BigNumber.From("1e300");
+                    app.Buyer.Buy(theory.SingularUpgradeList[0], 1);
+                }
+                theory.CurrencyList[0].Value = BigNumber.From("1e300");
+            });
+            var theory = game.App.Theories.ActiveTheory;
+            var lemma = theory.SingularUpgradeList[0];
+            game.Tap("Prove lemma 7");
+            Assert.Equal(7, lemma.Level);
+            Tick(game, 1);
+
+            game.Tap("<arrow_120_left.png>");
+            Assert.Equal(6, lemma.Level);
+            Tick(game, 10);
+            game.Tap("q_1=0");
+            var q1 = theory.UpgradeList.Single(u => u.IsAvailable && u.Level == 1);
+            Assert.False(theory.CurrencyList[0].Value.IsZero);
+            game.Tap(Localization.Get("TheoryPanelResetStage"));
+            Assert.True(game.RunUntil(() => game.Render().Contains(theory.GetResetStageMessage())));
+            game.Tap(Localization.Get("GenPopupYes"));
+            Assert.True(game.RunUntil(() => game.TopPopup == null));
+            Assert.True(theory.CurrencyList[0].Value.IsZero);
+            Assert.Equal(0, q1.Level);
+            Assert.Equal(6, lemma.Level);
+        }
+    }
+}
