@@ -173,5 +173,61 @@ namespace ExponentialIdle.Tests
             var e = Assert.ThrowsAny<Exception>(() => context.ParseScript("var x = 1;\nvar y = ;"));
             Assert.Equal("Unexpected token ';' (line 2, column 9)", context.GetErrorMessage(e));
         }
+
+        [Fact]
+        public void SmallTheoryTicksBuysAndPublishes()
+        {
+            using var app = new App();
+            var theory = JsProxiesTests.Start(app,
+                "var name = 'Small';\n" +
+                "var rho = theory.createCurrency();\n" +
+                "var c1 = theory.createUpgrade(0, rho, new ExponentialCost(5, 1));\n" +
+                "var publication = theory.createPublicationUpgrade(1, rho, 100);\n" +
+                "var tick = (elapsedTime, multiplier) => rho.value += (1 + c1.level) * elapsedTime * multiplier;\n" +
+                "var getPublicationMultiplier = (tau) => tau.pow(0.5);\n" +
+                "var getPublicationMultiplierFormula = (symbol) => '\\\\sqrt{' + symbol + '}';\n" +
+                "var getTau = () => rho.value;\n", PermissionsProxy.PERFORM_GAME_ACTIONS);
+            var rho = theory.CurrencyList[0];
+
+            theory.DoTick(10, 1);
+            theory.Services.Context.Evaluate("c1.buy(1)");
+            theory.DoTick(10, 1);
+
+            Assert.Equal(1, theory.UpgradeList[0].Level);
+            Assert.Equal(25d, rho.Value.ToDouble(), 9);
+            rho.Value = BigNumber.From(500);
+            theory.Services.Context.Evaluate("publication.buy(1)");
+            theory.DoTick(0, 1);
+            theory.Services.Context.Evaluate("theory.publish()");
+            Assert.Null(theory.Services.Context.Error);
+            Assert.Equal(0d, rho.Value.ToDouble());
+            Assert.Equal(20d, theory.GetBonus(theory.LastPublication).ToDouble(), 9);
+        }
+
+        [Fact]
+        public void ScriptErrorsAreReportedOnTheContext()
+        {
+            using var app = new App();
+            var theory = JsProxiesTests.Start(app, "var name = 'Broken';\nvar tick = () => {\n  missing.value = 1;\n};");
+            theory.DoTick(1, 1);
+            Assert.Equal("missing is not defined (line 3, column 3)", theory.Services.Context.Error);
+
+            Assert.Equal("The theory must either provide 'name' or 'getName'",
+                JsProxiesTests.Start(app, "var id = 'x';").Services.Context.Error);
+        }
+
+        [Fact]
+        public void EndlessLoopIsStopped()
+        {
+            using var app = new App();
+            var theory = JsProxiesTests.Start(app, "var name = 'Loop';\nvar tick = () => { while (true) {} };");
+            var run = Task.Run(() => theory.DoTick(1, 1));
+            Thread.Sleep(50);
+
+            theory.Services.Context.ForceStop();
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal("The script execution was canceled.", theory.Services.Context.Error);
+        }
     }
 }

@@ -18,7 +18,11 @@ public class AutomationProxy
         _areActionsAllowed = areActionsAllowed;
     }
 
-    public bool isVariableAutoBuyerEnabled => _automation.VariableAutoBuyer.IsEnabled;
+    public bool isVariableAutoBuyerEnabled
+    {
+        get => _automation.VariableAutoBuyer.IsEnabled;
+        set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
 
     public bool isVariableAutoBuyerActive
     {
@@ -30,7 +34,11 @@ public class AutomationProxy
         }
     }
 
-    public bool isUpgradeAutoBuyerEnabled => _automation.UpgradeAutoBuyer.IsEnabled;
+    public bool isUpgradeAutoBuyerEnabled
+    {
+        get => _automation.UpgradeAutoBuyer.IsEnabled;
+        set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
 
     public bool isUpgradeAutoBuyerActive
     {
@@ -42,11 +50,19 @@ public class AutomationProxy
         }
     }
 
-    public bool isBuyAllEnabled => _automation.BuyAllButton;
+    public bool isBuyAllEnabled
+    {
+        get => _automation.BuyAllButton;
+        set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
 
     // Prestige
 
-    public bool isAutoPrestigeEnabled => _automation.PrestigeEnable;
+    public bool isAutoPrestigeEnabled
+    {
+        get => _automation.PrestigeEnable;
+        set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
 
     public bool isAutoPrestigeActive
     {
@@ -114,11 +130,19 @@ public class AutomationProxy
     /// <summary>
     /// db/b, the value the ratio mode compares with its ratio.
     /// </summary>
-    public BigNumberProxy currentPrestigeRatio => new BigNumberProxy(_prestige.GetDeltaBRatio());
+    public BigNumberProxy currentPrestigeRatio
+    {
+        get => new BigNumberProxy(_prestige.GetDeltaBRatio());
+        set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
 
     // Supremacy
 
-    public bool isAutoSupremacyEnabled => _automation.SupremacyEnable;
+    public bool isAutoSupremacyEnabled
+    {
+        get => _automation.SupremacyEnable;
+        set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
 
     public bool isAutoSupremacyActive
     {
@@ -175,7 +199,11 @@ public class AutomationProxy
     /// <summary>
     /// The dψ ratio, the value the ratio mode compares with its ratio.
     /// </summary>
-    public BigNumberProxy currentSupremacyRatio => new BigNumberProxy(_prestige.GetDeltaPsiRatio());
+    public BigNumberProxy currentSupremacyRatio
+    {
+        get => new BigNumberProxy(_prestige.GetDeltaPsiRatio());
+        set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
 
     private void AssertActionsAllowed()
     {
