@@ -260,6 +260,15 @@ namespace HeadlessDevice
             if (number < 1 || number > _targets.Count)
                 throw new ArgumentException($"There is no element {number} on the screen.");
             Element element = _targets[number - 1];
+            // What the screen showed may have gone since (hidden, covered or closed): a finger
+            // can no longer reach it.
+            var shown = _targets.ToList();
+            Render();
+            bool isShown = _targets.Contains(element);
+            _targets.Clear();
+            _targets.AddRange(shown);
+            if (!isShown)
+                throw new ArgumentException($"Element {number} is no longer on the screen.");
             if (element is VisualElement visual && !visual.IsEnabled)
                 throw new ArgumentException($"Element {number} is disabled.");
             return element;
@@ -313,6 +322,10 @@ namespace HeadlessDevice
 
         static void AddText(Element element, List<string> texts, bool withImages)
         {
+            // Fully faded out (or inside what is) cannot be seen.
+            for (Element e = element; e != null; e = e.Parent)
+                if (e is VisualElement faded && faded.Opacity == 0)
+                    return;
             string text = null;
             switch (element)
             {
