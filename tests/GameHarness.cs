@@ -152,16 +152,31 @@ namespace ExponentialIdle.Tests
             RunPending();
         }
 
+        /// <summary>
+        /// The player leaves and starts the app again: the app sleeps (it saves) and ends, and a
+        /// new one starts on the same preferences.
+        /// </summary>
+        public GameHarness Restart(IGameServices services = null)
+        {
+            End();
+            Platform.Init();
+            Platform.RegisterAppStore<IAppRating>();
+            return Start(services);
+        }
+
+        void End()
+        {
+            Sleep();
+            App.TimeUpdater.Pause();
+            App.Dispose();
+            PopupNavigation.Instance.PopAllAsync(false);
+            RunPending();
+        }
+
         public void Dispose()
         {
             if (UI != null)
-            {
-                Sleep();
-                App.TimeUpdater.Pause();
-                App.Dispose();
-                PopupNavigation.Instance.PopAllAsync(false);
-                RunPending();
-            }
+                End();
             Environment.SetEnvironmentVariable("PREFERENCES_FILE", _previousPreferencesFile);
             File.Delete(PreferencesFile);
         }
