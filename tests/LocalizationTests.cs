@@ -28,19 +28,27 @@ namespace ExponentialIdle.Tests
         public void FormatTimeFollowsTheChosenFormats()
         {
             var time = new DateTime(2024, 3, 7, 15, 5, 0, DateTimeKind.Unspecified);
+            void forget()
+            {
+                Xamarin.Essentials.Preferences.Remove("TimeFormat");
+                Xamarin.Essentials.Preferences.Remove("DateFormat");
+                Localization.CreateLanguages();
+            }
             try
             {
-                Localization.CreateLanguages();
+                forget();
                 Assert.Equal("03/07/2024 3:05 PM", Localization.FormatTime(time));
                 Localization.SetTimeFormat(Localization.TimeFormat.Hours24);
                 Localization.SetDateFormat(Localization.DateFormat.DayMonthYear);
                 Assert.Equal("07/03/2024 15:05", Localization.FormatTime(time));
                 Localization.SetDateFormat(Localization.DateFormat.YearMonthDay);
+                // The choice holds over the next start.
+                Localization.CreateLanguages();
                 Assert.Equal("2024-03-07 15:05", Localization.FormatTime(time));
             }
             finally
             {
-                Localization.CreateLanguages();
+                forget();
             }
         }
 

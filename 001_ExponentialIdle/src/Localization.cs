@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
+using Xamarin.Essentials;
 
 namespace ExponentialIdle
 {
@@ -81,10 +82,11 @@ namespace ExponentialIdle
             var english = new Language("en", "English", false, TimeFormat.Hours12, DateFormat.MonthDayYear);
             Languages.Add(english.Code, english);
 
+            // The player's choice is kept on the device, not in a save slot, and holds over launches.
             DefaultLanguage = english;
-            ActiveLanguage = english;
-            _timeFormat = english.DefaultTimeFormat;
-            _dateFormat = english.DefaultDateFormat;
+            ActiveLanguage = Languages.TryGetValue(Preferences.Get("Language", ""), out Language language) ? language : english;
+            _timeFormat = Enum.TryParse(Preferences.Get("TimeFormat", ""), out TimeFormat timeFormat) ? timeFormat : ActiveLanguage.DefaultTimeFormat;
+            _dateFormat = Enum.TryParse(Preferences.Get("DateFormat", ""), out DateFormat dateFormat) ? dateFormat : ActiveLanguage.DefaultDateFormat;
         }
 
         /// <summary>
@@ -95,6 +97,7 @@ namespace ExponentialIdle
             if (Languages.TryGetValue(code, out Language language))
             {
                 ActiveLanguage = language;
+                Preferences.Set("Language", code);
             }
         }
 
@@ -142,11 +145,19 @@ namespace ExponentialIdle
 
         public static TimeFormat GetTimeFormat() => _timeFormat;
 
-        public static void SetTimeFormat(TimeFormat timeFormat) => _timeFormat = timeFormat;
+        public static void SetTimeFormat(TimeFormat timeFormat)
+        {
+            _timeFormat = timeFormat;
+            Preferences.Set("TimeFormat", timeFormat.ToString());
+        }
 
         public static DateFormat GetDateFormat() => _dateFormat;
 
-        public static void SetDateFormat(DateFormat dateFormat) => _dateFormat = dateFormat;
+        public static void SetDateFormat(DateFormat dateFormat)
+        {
+            _dateFormat = dateFormat;
+            Preferences.Set("DateFormat", dateFormat.ToString());
+        }
 
         /// <summary>
         /// Date and time of day in the chosen formats; a UTC time is shown in local time.
