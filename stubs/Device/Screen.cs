@@ -9,7 +9,9 @@
 // Lines: "N" taps element N (button click, tap gestures, touch-effect press and release, switch
 // or check box toggle), "N text" types text into entry N and completes it (or sets slider N),
 // "press N" and "release N" hold and lift a finger, "back" presses the back button, an empty
-// line prints the screen again and "quit" sends the app to sleep and ends.
+// line prints the screen again and "quit" sends the app to sleep and ends. A board (the tiles of
+// a puzzle, each moved to its square) prints its tiles in their order on the screen, a hidden
+// one as "·"; "N.k" taps square k of board N and "drag N.a N.b …" slides a finger over squares.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -149,6 +151,34 @@ namespace HeadlessDevice
         }
 
         /// <summary>
+        /// Puts a finger on the first square ("N.k": square k of board N), slides it over the
+        /// others in turn and lifts it.
+        /// </summary>
+        public void Drag(IEnumerable<string> squares)
+        {
+            var points = new List<Point>();
+            Element board = null;
+            foreach (string square in squares)
+            {
+                string[] parts = square.Split('.');
+                if (parts.Length != 2 || !int.TryParse(parts[0], out int number) || !int.TryParse(parts[1], out int k))
+                    throw new ArgumentException($"\"{square}\" is no square: type N.k for square k of board N.");
+                board = board ?? Target(number);
+                if (board != Target(number) || !IsBoard(board))
+                    throw new ArgumentException($"Element {number} is no board, or not the first one named.");
+                List<View> cells = Cells((Layout)board).ToList();
+                if (k < 1 || k > cells.Count)
+                    throw new ArgumentException($"Board {number} has no square {k}.");
+                View cell = cells[k - 1], shown = cells.First(c => c.Width > 0);
+                points.Add(new Point(cell.X + cell.TranslationX + shown.Width / 2, cell.Y + cell.TranslationY + shown.Height / 2));
+            }
+            Touch touch = Touch.Press(board, points[0]) ?? throw new ArgumentException("The board takes no touch.");
+            foreach (Point point in points.Skip(1))
+                touch.MoveTo(point, 4);
+            touch.Release();
+        }
+
+        /// <summary>
         /// The back button, as the Android host takes it: the top popup gets it and closes unless
         /// it keeps it; with no popup, the page gets it. Returns false when nothing took it (the
         /// phone would then put the app in the background).
@@ -196,6 +226,10 @@ namespace HeadlessDevice
                     else
                         Release(held);
                 }
+                else if (words[0] == "drag" && words.Length == 2)
+                    Drag(words[1].Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                else if (words[0].Contains('.') && words.Length == 1)
+                    Drag(words);
                 else if (int.TryParse(words[0], out int number))
                 {
                     if (words.Length == 2)
@@ -273,7 +307,11 @@ namespace HeadlessDevice
         void Walk(Element element, bool isTouchable, List<string> parts, StringBuilder lines)
         {
             if (element is VisualElement visual && !visual.IsVisible)
+            {
+                if (parts != null && IsBoard(element.Parent))
+                    parts.Add("·");
                 return;
+            }
             bool isTransparent = element is VisualElement v && v.InputTransparent;
             bool childrenTouchable = isTouchable && !(isTransparent && (element as Layout)?.CascadeInputTransparent != false);
 
@@ -326,7 +364,7 @@ namespace HeadlessDevice
                     text = ImageName(imageButton.Source);
                     break;
                 case Image image when withImages:
-                    text = ImageName(image.Source);
+                    text = ImageName(image.Source) + (image.Rotation % 360 != 0 ? $" turned {image.Rotation % 360:0}°" : "");
                     break;
                 case Entry entry:
                     text = string.IsNullOrEmpty(entry.Text) ? $"entry ({entry.Placeholder})" : $"entry \"{(entry.IsPassword ? "****" : entry.Text)}\"";
@@ -358,6 +396,24 @@ namespace HeadlessDevice
                 texts.Add(text.Trim().Replace("\n", " / "));
         }
 
+        /// <summary>
+        /// A board: a layout whose tiles all stand in one place, each moved to its square by
+        /// translation (the puzzles' grids).
+        /// </summary>
+        static bool IsBoard(Element element)
+        {
+            var tiles = (element as Layout)?.LogicalChildren.OfType<View>().ToList();
+            var shown = tiles?.Where(t => t.IsVisible).ToList();
+            return tiles != null && tiles.Count > 1 && tiles.Any(t => t.TranslationX != 0 || t.TranslationY != 0)
+                && shown.All(t => t.X == shown[0].X && t.Y == shown[0].Y);
+        }
+
+        /// <summary>
+        /// The tiles of a board in their order on the screen, row by row.
+        /// </summary>
+        static IEnumerable<View> Cells(Layout board) =>
+            board.LogicalChildren.OfType<View>().OrderBy(t => Math.Round(t.TranslationY)).ThenBy(t => Math.Round(t.TranslationX));
+
         static string ImageName(ImageSource source) => source is FileImageSource file ? $"<{file.File}>" : null;
 
         /// <summary>
@@ -366,6 +422,8 @@ namespace HeadlessDevice
         /// </summary>
         IEnumerable<Element> Children(Element element)
         {
+            if (IsBoard(element))
+                return Cells((Layout)element);
             if (!(element is ItemsView itemsView))
                 return element.LogicalChildren;
 

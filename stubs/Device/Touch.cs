@@ -2,8 +2,9 @@
 // and attached Pressed/Released/LongPress/LongPressReleased commands), which no platform here
 // implements. It is reached by its member names, so this device needs no game assembly: a press
 // sends Pressed, a hold of LongPressTime sends Longpress (again every LongPressRepeatTime while
-// LongPressRepeat), and a release sends Released, or LongpressReleased after a long press. Each
-// touch runs the view's command of that name, and the pointer count follows the finger.
+// LongPressRepeat), a move sends Moved, and a release sends Released, or LongpressReleased after
+// a long press. Each touch runs the view's command of that name, and the pointer count follows
+// the finger. A finger lands on the middle of the element unless a point in it is given.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -21,6 +22,7 @@ namespace HeadlessDevice
         readonly long _id = ++_lastId;
         bool _isHeld;
         bool _hasLongPressed;
+        Point _location;
 
         Touch(Element element, Effect effect)
         {
@@ -34,17 +36,31 @@ namespace HeadlessDevice
         /// <summary>
         /// Puts a finger on the element's touch effect; returns null when it has none.
         /// </summary>
-        public static Touch Press(Element element)
+        public static Touch Press(Element element, Point? at = null)
         {
             Effect effect = FindEffect(element);
             if (effect == null)
                 return null;
 
-            var touch = new Touch(element, effect) { _isHeld = true };
+            var view = element as VisualElement;
+            var touch = new Touch(element, effect) { _isHeld = true, _location = at ?? new Point((view?.Width ?? 0) / 2, (view?.Height ?? 0) / 2) };
             SetPointerCount(effect, 1);
             touch.Send("Pressed", "PressedCommand", true);
             touch.HoldFor(Get(effect, "LongPressTime", 500));
             return touch;
+        }
+
+        /// <summary>
+        /// Slides the held finger to the point (in the element), in steps.
+        /// </summary>
+        public void MoveTo(Point to, int steps)
+        {
+            Point from = _location;
+            for (int i = 1; _isHeld && i <= steps; i++)
+            {
+                _location = new Point(from.X + (to.X - from.X) * i / steps, from.Y + (to.Y - from.Y) * i / steps);
+                Send("Moved", null, true);
+            }
         }
 
         public void Release()
@@ -78,14 +94,15 @@ namespace HeadlessDevice
             MethodInfo onTouchAction = _effect.GetType().GetMethod("OnTouchAction");
             ConstructorInfo create = onTouchAction.GetParameters()[1].ParameterType.GetConstructors()[0];
             Type typeEnum = create.GetParameters()[1].ParameterType;
-            var view = _element as VisualElement;
-            var location = new Point((view?.Width ?? 0) / 2, (view?.Height ?? 0) / 2);
+            Point location = _location;
             var args = create.Invoke(new object[]
             {
                 _id, Enum.Parse(typeEnum, type), location, location.Offset(AbsoluteX(_element), AbsoluteY(_element)), isInContact
             });
             onTouchAction.Invoke(_effect, new object[] { _element, args });
 
+            if (command == null)
+                return;
             var commandProperty = StaticField<BindableProperty>(command + "Property");
             var parameterProperty = StaticField<BindableProperty>(command + "ParameterProperty");
             if (commandProperty != null && _element.GetValue(commandProperty) is ICommand action)
