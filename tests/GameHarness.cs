@@ -54,10 +54,20 @@ namespace ExponentialIdle.Tests
         /// </summary>
         public static GameHarness AtMainPage(Action<App> setUp = null, IGameServices services = null)
         {
-            var harness = new GameHarness().SeedSave(setUp).Start(services);
-            if (!harness.RunUntil(() => harness.Page is MainPage))
-                throw new TimeoutException("The main page did not show.");
-            return harness;
+            var harness = new GameHarness();
+            try
+            {
+                harness.SeedSave(setUp).Start(services);
+                if (!harness.RunUntil(() => harness.Page is MainPage))
+                    throw new TimeoutException("The main page did not show.");
+                return harness;
+            }
+            catch
+            {
+                // The test never gets the harness to dispose.
+                harness.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
