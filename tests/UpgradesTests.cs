@@ -1,45 +1,43 @@
+using System;
 using ExponentialIdle;
 using ExponentialIdle.Controller;
 using Xunit;
 
 namespace ExponentialIdle.Tests
 {
-    public class UpgradesTests
+    public class UpgradesTests : IDisposable
     {
-        private readonly Time _time = new Time();
-        private readonly Function _function = new Function();
-        private readonly PrestigeCurrency _prestigeCurrency = new PrestigeCurrency();
-        private readonly Automation _automation = new Automation();
-        private readonly Stars _stars = new Stars();
-        private readonly Minigames _minigames = new Minigames();
-        private readonly Buyer _buyer = new Buyer();
+        private readonly App _app;
+        private readonly Time _time;
+        private readonly Function _function;
+        private readonly PrestigeCurrency _prestigeCurrency;
+        private readonly Automation _automation;
+        private readonly Stars _stars;
+        private readonly Minigames _minigames;
+        private readonly Buyer _buyer;
         private readonly Variables _variables;
-        private readonly Statistics _statistics;
         private readonly Upgrades _upgrades;
         private readonly StarBonuses _starBonuses;
 
         public UpgradesTests()
         {
-            _variables = new Variables(_function);
-            _statistics = new Statistics(_function);
-            _upgrades = new Upgrades(_time, _function, _variables, _prestigeCurrency, _stars, _statistics);
-            _starBonuses = new StarBonuses(_time, _function, _variables, _stars, _automation, _minigames, _buyer);
+            Localization.CreateLanguages();
+            _app = new App();
+            _time = _app.Time;
+            _function = _app.Function;
+            _prestigeCurrency = _app.PrestigeCurrency;
+            _automation = _app.Automation;
+            _stars = _app.Stars;
+            _minigames = _app.Minigames;
+            _buyer = _app.Buyer;
+            _variables = _app.Variables;
+            _upgrades = _app.Upgrades;
+            _starBonuses = _app.StarBonuses;
         }
 
-        /// <summary>
-        /// The resets of these parts in Prestige.Perform's order, then the star bonus update.
-        /// </summary>
-        private void Perform(ResetType resetType)
-        {
-            _function.Reset(resetType);
-            _prestigeCurrency.Reset(resetType);
-            _starBonuses.Reset(resetType);
-            _stars.Reset(resetType);
-            _time.Reset(resetType);
-            _upgrades.Reset(resetType);
-            _variables.Reset(resetType);
-            _starBonuses.Update();
-        }
+        public void Dispose() => _app.Dispose();
+
+        private void Perform(ResetType resetType) => _app.Prestige.Perform(resetType);
 
         private void Buy(Buyable buyable, int amount = 1) => _buyer.Buy(buyable, amount);
 
