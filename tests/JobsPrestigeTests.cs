@@ -1,0 +1,159 @@
+using System;
+using ExponentialIdle.Controller;
+using ExponentialIdle.View;
+using Xamarin.Forms;
+using Xunit;
+
+namespace ExponentialIdle.Tests
+{
+    /// <summary>
+    /// The jobs of the reset layers, the stars and the students on the headless phone, used
+    /// through the screen; then the rules they rest on.
+    /// </summary>
+    public class JobsPrestigeTests
+    {
+        static BigNumber EE(double exponent) => BigNumber.From(exponent).Exp10().Exp10();
+
+        /// <summary>
+        /// The game at its main page with its clock stopped, so that time passes only when a test
+        /// ticks. The story chapters are read already (QED aside, which moves the cap), so that no
+        /// chapter hides the popups.
+        /// </summary>
+        static GameHarness Game(Action<App> setUp)
+        {
+            var game = GameHarness.AtMainPage(app =>
+            {
+                foreach (var chapter in app.Story.ChapterList)
+                    chapter.IsUnlocked = chapter != app.Story.QEDChapter;
+                app.Session.HasAskedToRate = true;
+                setUp(app);
+            });
+            game.App.TimeUpdater.Pause();
+            game.RunPending();
+            return game;
+        }
+
+        /// <summary>
+        /// A pass of the game thread: ticks, then what listens to them.
+        /// </summary>
+        static void Tick(GameHarness game, double ticks = 1)
+        {
+            game.App.Sync(() =>
+            {
+                game.App.TimeUpdater.DoTick(ticks, 0, TickOrigin.Tick);
+                game.App.TimeUpdater.TickCompleted?.Invoke();
+            });
+            game.RunPending();
+        }
+
+        static void ReadyToPrestige(App app)
+        {
+            app.Variables.VariableList[0].BoughtLevel = 1;
+            app.Function.B = BigNumber.One;
+            app.Function.CumulativeValue = BigNumber.From(10000000).Exp10();
+        }
+
+        static void Type(GameHarness game, string entryName, string text)
+        {
+            game.Screen.Type(game.Number(game.Find<Entry>(entryName)), text);
+            game.RunPending();
+        }
+
+        static void Back(GameHarness game)
+        {
+            game.Screen.Back();
+            game.RunPending();
+        }
+
+        [Fact]
+        public void PrestigeIsConfirmedAndGivesTheValuesThePopupShows()
+        {
+            using var game = Game(ReadyToPrestige);
+            var app = game.App;
+
+            game.Tap("<prestige.png>");
+            Assert.IsType<PrestigePopup>(game.TopContent);
+            string before = game.Render();
+            game.Tap("Prestige");
+            Assert.IsType<GenericPopup>(game.TopContent);
+            Assert.Equal(0, app.Statistics.PrestigeCount);
+            game.Tap("Yes");
+
+            Assert.True(game.RunUntil(() => game.TopPopup == null));
+            Assert.Equal(1, app.Statistics.PrestigeCount);
+            Assert.Equal(1e7, app.PrestigeCurrency.Prestige.ToDouble(), 3);
+            Assert.Equal(2.77, app.Function.B.ToDouble(), 2);
+            Assert.Equal(0, app.Variables.VariableList[0].Level);
+            Assert.Contains(@"\(2.769\)", before);
+            Assert.Contains(@"\(1.0000e7\)", before);
+            game.Tap("<prestige.png>");
+            string after = game.Render();
+            Assert.Contains(@"\(2.769\)", after);
+            Assert.Contains(@"\(1.0000e7\)", after);
+        }
+
+        [Fact]
+        public void SupremacyIsConfirmedAndGivesTheShownPsi()
+        {
+            using var game = Game(app =>
+            {
+                ReadyToPrestige(app);
+                app.Statistics.PrePrestigeCumulativeFunctionValue = EE(100);
+            });
+            var app = game.App;
+
+            game.Tap("<prestige.png>");
+            Assert.True(game.Find<StackLayout>("SupremacyLayout").IsVisible);
+            Assert.Contains(@"\(7.49\)", game.Render());
+            game.Tap("Supremacy");
+            game.Tap("Yes");
+
+            Assert.True(game.RunUntil(() => game.TopPopup == null));
+            Assert.Equal(1, app.Statistics.SupremacyCount);
+            Assert.Equal(7.5, app.PrestigeCurrency.Supremacy.ToDouble(), 6);
+            Assert.True(app.PrestigeCurrency.Prestige.IsZero);
+            Assert.Equal(Function.DefaultB, app.Function.B);
+        }
+
+        [Fact]
+        public void AutoPrestigeTakesARatioATimeAndAnExpressionAndItsSwitchPrestiges()
+        {
+            using var game = Game(app =>
+            {
+                ReadyToPrestige(app);
+                app.Stars.TapAmount = BigNumber.From(30);
+                app.Buyer.Buy(app.StarBonuses.AutoPrestigeBonus, 1);
+            });
+            var automation = game.App.Automation;
+            game.Tap("<prestige.png>");
+            Assert.True(game.Find<StackLayout>("AutoPrestigeLayout").IsVisible);
+            game.Tap("<settings.png>");
+            Assert.IsType<AutoPrestigeSettingsPopup>(game.TopContent);
+
+            Type(game, "RatioEntry", "0.05");
+            Assert.Contains(Localization.Get("AutoPrestigeRatioWarnMsg"), game.Render());
+            Back(game);
+            Type(game, "RatioEntry", "2");
+            Assert.Equal(2.0, automation.PrestigeRatio.ToDouble(), 9);
+
+            game.Tap("Mode:");
+            Assert.Equal(Automation.PrestigeModes.Time, automation.PrestigeMode);
+            Type(game, "TimeEntry", "0:10");
+            Assert.Contains(Localization.Get("AutoPrestigeTimeWarnMsg"), game.Render());
+            Back(game);
+            Type(game, "TimeEntry", "1:05");
+            Assert.Equal(65, automation.PrestigeTime);
+
+            game.Tap("Mode:");
+            Type(game, "MathExpressionEntry", "f > 1");
+            Assert.Equal("f > 1", automation.PrestigeExpression.ExpressionString);
+            Back(game);
+            game.Tap("Auto");
+            Assert.True(automation.PrestigeActive);
+
+            Tick(game);
+            game.App.Sync(game.App.TimeUpdater.DoAutomation);
+            Assert.Equal(1, game.App.Statistics.PrestigeCount);
+        }
+    }
+}
