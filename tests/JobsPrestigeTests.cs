@@ -155,5 +155,63 @@ namespace ExponentialIdle.Tests
             game.App.Sync(game.App.TimeUpdater.DoAutomation);
             Assert.Equal(1, game.App.Statistics.PrestigeCount);
         }
+
+        [Fact]
+        public void AutoSupremacyTakesARatioAndAnExpressionAndItsSwitchRaisesPsi()
+        {
+            using var game = Game(app =>
+            {
+                ReadyToPrestige(app);
+                app.Statistics.PrePrestigeCumulativeFunctionValue = EE(100);
+                app.Stars.TapAmount = BigNumber.From(100);
+                app.Buyer.Buy(app.StarBonuses.StarBonusList[9], 1);
+            });
+            var automation = game.App.Automation;
+            game.Tap("<prestige.png>");
+            game.Tap("<settings.png>");
+            Assert.IsType<AutoSupremacySettingsPopup>(game.TopContent);
+
+            Type(game, "RatioEntry", "0.05");
+            Assert.Contains(Localization.Get("AutoPrestigeRatioWarnMsg"), game.Render());
+            Back(game);
+            Type(game, "RatioEntry", "0.5");
+            Assert.Equal(0.5, automation.SupremacyRatio.ToDouble(), 9);
+            game.Tap("Mode:");
+            Type(game, "MathExpressionEntry", "psi < 1");
+            Assert.Equal("psi < 1", automation.SupremacyExpression.ExpressionString);
+            game.Tap("Mode:");
+            Back(game);
+            game.Tap("Auto");
+            Assert.True(automation.SupremacyActive);
+
+            game.App.Sync(game.App.TimeUpdater.DoAutomation);
+            Assert.Equal(1, game.App.Statistics.SupremacyCount);
+            Assert.Equal(7.5, game.App.PrestigeCurrency.Supremacy.ToDouble(), 6);
+        }
+
+        [Fact]
+        public void TheInfoPopupTestsAnExpressionAndTellsWhyAnInvalidOneFails()
+        {
+            using var game = Game(app =>
+            {
+                ReadyToPrestige(app);
+                app.Stars.TapAmount = BigNumber.From(30);
+                app.Buyer.Buy(app.StarBonuses.AutoPrestigeBonus, 1);
+                app.Automation.PrestigeMode = Automation.PrestigeModes.MathExpression;
+            });
+            game.Tap("<prestige.png>");
+            game.Tap("<settings.png>");
+            game.Tap("<info.png>");
+            Assert.IsType<MathExpressionInfoPopup>(game.TopContent);
+
+            Type(game, "MathExpressionEntry", "f > 1");
+            Tick(game);
+            Assert.Equal("f > 1", game.App.Session.PrestigeTestExpression.ExpressionString);
+            Assert.Contains(@"\text{" + Localization.Get("BooleanTrue") + "}", game.Render());
+
+            Type(game, "MathExpressionEntry", "f >");
+            Tick(game);
+            Assert.Contains(@"\text{Incomplete expression}", game.Render());
+        }
     }
 }
