@@ -38,6 +38,7 @@ namespace ExponentialIdle.Tests
         /// </summary>
         static void Tick(GameHarness game, double ticks = 1)
         {
+            game.RunPending();
             game.App.Sync(() =>
             {
                 game.App.TimeUpdater.DoTick(ticks, 0, TickOrigin.Tick);
@@ -212,6 +213,76 @@ namespace ExponentialIdle.Tests
             Type(game, "MathExpressionEntry", "f >");
             Tick(game);
             Assert.Contains(@"\text{Incomplete expression}", game.Render());
+        }
+
+        [Fact]
+        public void StarBonusesAreBoughtRefundedAndRespecced()
+        {
+            using var game = Game(app =>
+            {
+                app.Function.B = BigNumber.One;
+                app.Stars.TapAmount = BigNumber.From(100);
+            });
+            var stars = game.App.Stars;
+            var bonuses = game.App.StarBonuses.StarBonusList;
+            double usable = game.App.Sync(() => stars.UsableAmount.ToDouble());
+            game.Tap("<star_full.png>");
+            Assert.IsType<StarBonusesPopup>(game.TopContent);
+
+            game.Tap("Unlocks the variable");
+            Assert.Equal(1, bonuses[0].Level);
+            Assert.True(game.App.Variables.VariableList[4].IsAvailable);
+            Assert.Equal(usable - 10, stars.UsableAmount.ToDouble(), 9);
+            Tick(game);
+            Assert.Contains($"    {usable - 10}\n", game.Render());
+
+            game.Tap("<checklist.png>");
+            Tick(game);
+            game.Tap("<refund.png>");
+            Assert.Equal(0, bonuses[0].Level);
+            Assert.Equal(usable, stars.UsableAmount.ToDouble(), 9);
+            game.Tap("<checklist.png>");
+
+            game.Tap("A level of \\(y\\)");
+            game.Tap("A level of \\(y\\)");
+            game.Tap("Buy all");
+            game.Tap("Refund all");
+            Assert.Contains("(+3★)", game.Render());
+            game.Tap("(+3★)");
+            Assert.Equal(0, bonuses[2].Level);
+            Assert.Equal(1, bonuses[4].Level);
+            Assert.Equal(usable - 5, stars.UsableAmount.ToDouble(), 9);
+
+            game.Tap("Refund all");
+            game.Tap("Yes");
+            Assert.Equal(0, bonuses[4].Level);
+            Assert.Equal(usable, stars.UsableAmount.ToDouble(), 9);
+        }
+
+        [Fact]
+        public void StarsComeFromTicksTapsAndAchievements()
+        {
+            using var game = Game(app => app.Variables.VariableList[0].BoughtLevel = 1);
+            var app = game.App;
+            var stars = app.Stars;
+            var fiftyTaps = app.Achievements.AchievementList.Find(a => a.Id == 16);
+            double achieved = app.Sync(() => stars.AchievementAmount.ToDouble());
+
+            // 1000 seconds at dt 1 hold ten stars.
+            Tick(game, 10000);
+            Assert.Equal(10.0, stars.TickAmount.ToDouble(), 9);
+
+            // The game thread takes the taps with its next tick.
+            var equation = game.Find<MainEquation>("MainEquation");
+            for (int i = 0; i < 100; i++)
+                game.Tap(equation);
+            app.TimeUpdater.Start();
+            Assert.True(game.RunUntil(() => app.Sync(() => app.Statistics.EquationTapCount) == 100));
+            Assert.Equal(1.0, stars.TapAmount.ToDouble(), 9);
+
+            Assert.True(game.RunUntil(() => fiftyTaps.IsUnlocked));
+            Assert.True(stars.AchievementAmount.ToDouble() >= achieved + fiftyTaps.Stars);
+            Assert.True(game.RunUntil(() => game.Render().Contains($"<star_empty.png> | {app.Sync(() => stars.UsableAmount.ToDouble())}\n")));
         }
     }
 }
