@@ -284,5 +284,61 @@ namespace ExponentialIdle.Tests
             Assert.True(stars.AchievementAmount.ToDouble() >= achieved + fiftyTaps.Stars);
             Assert.True(game.RunUntil(() => game.Render().Contains($"<star_empty.png> | {app.Sync(() => stars.UsableAmount.ToDouble())}\n")));
         }
+
+        [Fact]
+        public void GraduationHiresTheStudentsThePanelShows()
+        {
+            using var game = Game(app =>
+            {
+                ReadyToPrestige(app);
+                app.Statistics.PreSupremacyCumulativeFunctionValue = EE(2400);
+            });
+            var app = game.App;
+            game.Tap("<arrow_120_left.png>");
+            Assert.Contains("Next student at $ee2600.0", game.Render());
+
+            game.Tap("7dσ");
+            game.Tap("Yes");
+
+            Assert.Equal(7.0, app.Students.Amount.ToDouble(), 9);
+            Assert.Equal(1, app.Statistics.GraduationCount);
+            Assert.True(app.PrestigeCurrency.Prestige.IsZero);
+            Assert.Equal(0, app.Variables.VariableList[0].Level);
+            Tick(game);
+            Assert.Contains("    7σ\n", game.Render());
+            Assert.Equal(0, game.Screen.Find("dσ"));
+        }
+
+        [Fact]
+        public void StudentsAreAssignedToResearchesAndComeBackByRefundAndRespec()
+        {
+            using var game = Game(app => app.Students.Amount = BigNumber.From(25));
+            var app = game.App;
+            var theories = app.Researches.TheoriesResearch;
+            var phi1 = app.Researches.ResearchList[0];
+            game.Tap("<arrow_120_left.png>");
+
+            game.Tap("Theory: Recurrence Relations");
+            game.Tap("\\varphi_1");
+            Assert.Equal(1, theories.Level);
+            Assert.True(app.Theories.TheoryList[0].IsUnlocked);
+            Assert.Equal(1, phi1.Level);
+            Assert.Equal(4.0, app.Students.UsableAmount.ToDouble(), 9);
+            Tick(game);
+            Assert.Contains("    4σ\n", game.Render());
+
+            game.Tap("<checklist.png>");
+            Tick(game);
+            game.Tap("<refund.png>");
+            Assert.Equal(0, phi1.Level);
+            Assert.Equal(5.0, app.Students.UsableAmount.ToDouble(), 9);
+            game.Tap("<checklist.png>");
+
+            game.Tap("Refund all");
+            game.Tap("Yes");
+            Assert.Equal(0, theories.Level);
+            Assert.False(app.Theories.TheoryList[0].IsUnlocked);
+            Assert.Equal(25.0, app.Students.UsableAmount.ToDouble(), 9);
+        }
     }
 }
