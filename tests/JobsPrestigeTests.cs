@@ -340,5 +340,138 @@ namespace ExponentialIdle.Tests
             Assert.False(app.Theories.TheoryList[0].IsUnlocked);
             Assert.Equal(25.0, app.Students.UsableAmount.ToDouble(), 9);
         }
+
+        /// <summary>
+        /// The model as App builds it, for the rules alone.
+        /// </summary>
+        static App Model()
+        {
+            Localization.CreateLanguages();
+            return new App();
+        }
+
+        [Fact]
+        public void NextBGrowsWithTheDigitsOfTheRunAndIsCappedBeforeTheFirstSupremacy()
+        {
+            using var app = Model();
+            var prestige = app.Prestige;
+            Assert.True(prestige.GetDeltaB().IsZero);
+            Assert.False(prestige.IsAvailable());
+
+            // From b = 10^5 on, the divider is 4,000,000.
+            app.Function.B = BigNumber.From(1e5);
+            app.Function.CumulativeValue = BigNumber.From(1000).Exp10();
+            Assert.Equal(1e5 + Math.Pow(1000, 0.8) / 4e6, prestige.GetNextB().ToDouble(), 6);
+
+            // At b = 1 the divider is 10^3.75, and before the first supremacy the gain stops at
+            // 10^(1/3) times b.
+            app.Function.B = BigNumber.One;
+            app.Function.CumulativeValue = BigNumber.From(1e9).Exp10();
+            Assert.Equal(10 * Math.Pow(10, 1 / 3.0), prestige.GetDeltaB().ToDouble(), 6);
+            Assert.True(prestige.IsAvailable());
+            app.Statistics.SupremacyCount = 1;
+            Assert.Equal(Math.Pow(1e9, 0.8) / (40 * Math.Pow(10, 3.75)), prestige.GetDeltaB().ToDouble(), 6);
+
+            // A run that reached the cap may always prestige.
+            app.Function.B = BigNumber.From(1e300);
+            app.Function.CumulativeValue = Prestige.FirstInfinity;
+            Assert.True(prestige.GetDeltaB() < app.Function.B);
+            Assert.True(prestige.IsAvailable());
+        }
+
+        [Fact]
+        public void NextMuPsiAndSigmaComeFromTheRunsOfTheirLayers()
+        {
+            using var app = Model();
+            var prestige = app.Prestige;
+            app.PrestigeCurrency.Prestige = BigNumber.From(7);
+            app.Function.CumulativeValue = BigNumber.From(0.5);
+            Assert.Equal(7.0, prestige.GetNextMu().ToDouble(), 9);
+            app.Function.CumulativeValue = BigNumber.From(1e20);
+            Assert.Equal(27.0, prestige.GetNextMu().ToDouble(), 9);
+
+            // psi counts the prestige runs of this supremacy run with the current one.
+            Assert.True(prestige.GetDeltaPsi(BigNumber.Ten).IsZero);
+            app.Function.CumulativeValue = BigNumber.One;
+            app.Statistics.PrePrestigeCumulativeFunctionValue = EE(25);
+            Assert.Equal(0.5, prestige.GetDeltaPsi().ToDouble(), 6);
+            Assert.Equal(0.5, prestige.GetDeltaPsiRatio().ToDouble(), 6);
+            app.Statistics.PrePrestigeCumulativeFunctionValue = EE(50);
+            app.PrestigeCurrency.Supremacy = BigNumber.From(3);
+            Assert.Equal(4.5, prestige.GetNextPsi().ToDouble(), 6);
+            Assert.Equal(0.5, prestige.GetDeltaPsiRatio().ToDouble(), 6);
+
+            // Students come from ee2000 on, five there and one more each 200 digits of digits,
+            // less those held already, and never fewer than none.
+            app.Statistics.PreSupremacyCumulativeFunctionValue = EE(1999);
+            Assert.True(prestige.GetDeltaStudents().IsZero);
+            app.Students.Amount = BigNumber.From(3);
+            app.Statistics.PreSupremacyCumulativeFunctionValue = EE(2250);
+            Assert.Equal(3.0, prestige.GetDeltaStudents().ToDouble(), 9);
+            Assert.Equal(6.0, prestige.GetNextStudents().ToDouble(), 9);
+            Assert.Equal(EE(2400), prestige.GetNextStudentCheckpoint());
+            app.Students.Amount = BigNumber.From(9);
+            Assert.True(prestige.GetDeltaStudents().IsZero);
+            Assert.Equal(9.0, prestige.GetNextStudents().ToDouble(), 9);
+        }
+
+        [Fact]
+        public void ResetsThatAreNotAvailableSayWhatTheyNeed()
+        {
+            using (var game = Game(app => { }))
+            {
+                game.Tap("<prestige.png>");
+                Assert.IsType<GenericPopup>(game.TopContent);
+                Assert.Contains(Localization.Format(Localization.Get("PrestigePopupPrestigeCannot"), "db", "100%"), game.Render());
+                Back(game);
+                game.Tap("<star_empty.png>");
+                Assert.False(game.Find<StackLayout>("StarBonusListLayout").IsVisible);
+                Assert.Contains(Localization.Format(Localization.Get("StarPopupAtLeast"), "b"), game.Render());
+            }
+
+            // psi would grow by about 1, less than the 1.5 the cheapest supremacy upgrade costs;
+            // and the run is short of ee2000, so no student is there to hire.
+            using (var game = Game(app =>
+            {
+                ReadyToPrestige(app);
+                app.Statistics.PrePrestigeCumulativeFunctionValue = EE(40);
+                app.Statistics.PreSupremacyCumulativeFunctionValue = EE(1900);
+            }))
+            {
+                game.Tap("<prestige.png>");
+                Assert.True(game.Find<StackLayout>("SupremacyLayout").IsVisible);
+                game.Tap("Supremacy");
+                Assert.Contains(Localization.Format(Localization.Get("PrestigePopupSupremacyCannot"), "dψ>1.5"), game.Render());
+                Assert.Equal(0, game.Screen.Find("Yes"));
+                Back(game);
+                Back(game);
+                game.Tap("<arrow_120_left.png>");
+                Assert.Contains("Next student at", game.Render());
+                Assert.Equal(0, game.Screen.Find("dσ"));
+                Assert.Equal(0, game.App.Statistics.SupremacyCount);
+            }
+        }
+
+        [Fact]
+        public void TheoryResearchRefundsLockTheirTheoriesAndWaitForTheMultiplier()
+        {
+            using var app = Model();
+            var researches = app.Researches;
+            app.Students.Amount = BigNumber.From(100);
+            app.Buyer.Buy(researches.TheoriesResearch, 8);
+            app.Buyer.Buy(researches.TheoryMultiplierResearch, 1);
+            app.Theories.StartTheory(7);
+            Assert.Equal(35.0, app.Students.UsableAmount.ToDouble(), 9);
+
+            app.Buyer.Refund(researches.TheoriesResearch, 1);
+            Assert.Equal(8, researches.TheoriesResearch.Level);
+
+            app.Buyer.RefundAll(researches.ResearchList);
+            Assert.Equal(0, researches.TheoriesResearch.Level + researches.TheoryMultiplierResearch.Level);
+            Assert.False(app.Theories.TheoryList[7].IsUnlocked);
+            Assert.Null(app.Theories.ActiveTheory);
+            Assert.Equal(100.0, app.Students.UsableAmount.ToDouble(), 9);
+            Assert.Equal(8, researches.MaxUnlockedTheories);
+        }
     }
 }
