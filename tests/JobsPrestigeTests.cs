@@ -225,22 +225,21 @@ namespace ExponentialIdle.Tests
             });
             var stars = game.App.Stars;
             var bonuses = game.App.StarBonuses.StarBonusList;
-            double usable = game.App.Sync(() => stars.UsableAmount.ToDouble());
             game.Tap("<star_full.png>");
             Assert.IsType<StarBonusesPopup>(game.TopContent);
 
             game.Tap("Unlocks the variable");
             Assert.Equal(1, bonuses[0].Level);
             Assert.True(game.App.Variables.VariableList[4].IsAvailable);
-            Assert.Equal(usable - 10, stars.UsableAmount.ToDouble(), 9);
+            Assert.Equal(10.0, stars.UsedAmount.ToDouble(), 9);
             Tick(game);
-            Assert.Contains($"    {usable - 10}\n", game.Render());
+            Assert.Contains($"    {game.App.Sync(() => stars.UsableAmount.ToDouble())}\n", game.Render());
 
             game.Tap("<checklist.png>");
             Tick(game);
             game.Tap("<refund.png>");
             Assert.Equal(0, bonuses[0].Level);
-            Assert.Equal(usable, stars.UsableAmount.ToDouble(), 9);
+            Assert.True(stars.UsedAmount.IsZero);
             game.Tap("<checklist.png>");
 
             game.Tap("A level of \\(y\\)");
@@ -251,12 +250,12 @@ namespace ExponentialIdle.Tests
             game.Tap("(+3★)");
             Assert.Equal(0, bonuses[2].Level);
             Assert.Equal(1, bonuses[4].Level);
-            Assert.Equal(usable - 5, stars.UsableAmount.ToDouble(), 9);
+            Assert.Equal(5.0, stars.UsedAmount.ToDouble(), 9);
 
             game.Tap("Refund all");
             game.Tap("Yes");
             Assert.Equal(0, bonuses[4].Level);
-            Assert.Equal(usable, stars.UsableAmount.ToDouble(), 9);
+            Assert.True(stars.UsedAmount.IsZero);
         }
 
         [Fact]
