@@ -67,7 +67,7 @@ namespace ExponentialIdle.View
             MainThread.InvokeOrQueue("StudentsPanel", () =>
             {
                 _context.Students = studentUsableAmount.ToString(0) + "σ";
-                _context.TotalStudents = Localization.Format(_stringTotalStudent, studentTotalAmount.ToString(0) + "ԁ");
+                _context.TotalStudents = Localization.Format(_stringTotalStudent, studentTotalAmount.ToString(0) + "σ");
                 _context.DeltaStudents = _stringAntiDirectionCharacter + deltaStudents.ToString(0) + "dσ";
                 _context.NextDeltaStudents = Localization.Format(_stringNextDeltaStudent,
                     _stringAntiDirectionCharacter + "$" + nextStudentCheckpoint.ToString() + Localization.ActiveLanguage.DirectionCharacter);
