@@ -1,4 +1,4 @@
-// Stand-in for the theory SDK (see TheorySdk.cs): the console front end.
+// Stand-in for the theory SDK (see SdkServer.cs): the console front end.
 // Usage: TheorySdk SCRIPT.js [PORT]   (PORT defaults to 5555)
 // Sends SCRIPT.js, read again at each connection, as the development theory; each line typed is
 // sent as a script to execute in that theory; what the game sends back is printed.
@@ -22,7 +22,7 @@ namespace TheorySdk
             var path = args[0];
             var port = args.Length == 2 ? int.Parse(args[1]) : 5555;
 
-            using (var sdk = new TheorySdk(port))
+            using (var sdk = new SdkServer(port))
             {
                 sdk.Received = (command, data) =>
                 {

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace TheorySdk
 {
-    public class TheorySdk : IDisposable
+    public class SdkServer : IDisposable
     {
         private readonly TcpListener _listener;
         private readonly object _sendMutex = new object();
@@ -30,7 +30,7 @@ namespace TheorySdk
         /// <summary>
         /// Port 0 takes a free port.
         /// </summary>
-        public TheorySdk(int port)
+        public SdkServer(int port)
         {
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
