@@ -8,7 +8,9 @@
 //
 // Lines: "N" taps element N (button click, tap gestures, touch-effect press and release, switch
 // or check box toggle), "N text" types text into entry N and completes it (or sets slider N),
-// "press N" and "release N" hold and lift a finger, "back" presses the back button, an empty
+// "press N" and "release N" hold and lift a finger, "drag N dy" presses, moves the finger dy
+// units down (up when negative) and lifts it, "back" presses the back button, "home" puts the
+// app in the background (so does back with nothing to go back to) until the next line opens it again, an empty
 // line prints the screen again and "quit" sends the app to sleep and ends.
 using System;
 using System.Collections;
@@ -28,6 +30,7 @@ namespace HeadlessDevice
     {
         readonly List<Element> _targets = new List<Element>();
         readonly Dictionary<Element, Touch> _held = new Dictionary<Element, Touch>();
+        bool _isInBackground;
         readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews =
             new ConditionalWeakTable<ItemsView, Dictionary<object, View>>();
 
@@ -136,6 +139,19 @@ namespace HeadlessDevice
                 _held[element] = touch;
         }
 
+        /// <summary>
+        /// Presses element N, moves the finger dy units down in steps of at most 20, and lifts it.
+        /// </summary>
+        public void Drag(int number, double dy)
+        {
+            Touch touch = Touch.Press(Target(number));
+            if (touch == null)
+                throw new ArgumentException($"Element {number} cannot be dragged.");
+            for (double moved = 0; Math.Abs(moved) < Math.Abs(dy); moved += Math.Sign(dy) * 20)
+                touch.Move(0, Math.Sign(dy) * Math.Min(20, Math.Abs(dy - moved)));
+            touch.Release();
+        }
+
         public void Release(int number)
         {
             Element element = Target(number);
@@ -177,6 +193,13 @@ namespace HeadlessDevice
             string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             try
             {
+                // Opening the app again brings it back from the background first.
+                if (_isInBackground && words.FirstOrDefault() != "quit")
+                {
+                    _isInBackground = false;
+                    Application.Current?.SendResume();
+                    Platform.RunPending();
+                }
                 if (words.Length == 0)
                     output.Write(Render());
                 else if (words[0] == "quit")
@@ -184,10 +207,12 @@ namespace HeadlessDevice
                     Quit();
                     return false;
                 }
-                else if (words[0] == "back")
+                // With nothing to go back to, the phone puts the app in the background.
+                else if (words[0] == "home" || (words[0] == "back" && !Back()))
                 {
-                    if (!Back())
-                        output.WriteLine("(nothing to go back to: the phone would put the app in the background)");
+                    Application.Current?.SendSleep();
+                    _isInBackground = true;
+                    output.WriteLine("(the app is in the background: the next line opens it again)");
                 }
                 else if ((words[0] == "press" || words[0] == "release") && words.Length == 2 && int.TryParse(words[1], out int held))
                 {
@@ -196,6 +221,9 @@ namespace HeadlessDevice
                     else
                         Release(held);
                 }
+                else if (words[0] == "drag" && words.Length == 2 && words[1].Split(' ') is var drag && drag.Length == 2
+                    && int.TryParse(drag[0], out int dragged) && double.TryParse(drag[1], out double dy))
+                    Drag(dragged, dy);
                 else if (int.TryParse(words[0], out int number))
                 {
                     if (words.Length == 2)
@@ -204,7 +232,7 @@ namespace HeadlessDevice
                         Tap(number);
                 }
                 else
-                    output.WriteLine("Type N, N text, press N, release N, back, quit, or an empty line.");
+                    output.WriteLine("Type N, N text, press N, release N, drag N dy, back, home, quit, or an empty line.");
             }
             catch (ArgumentException e)
             {
@@ -262,6 +290,10 @@ namespace HeadlessDevice
             Element element = _targets[number - 1];
             if (element is VisualElement visual && !visual.IsEnabled)
                 throw new ArgumentException($"Element {number} is disabled.");
+            // A finger finds only what is still shown: the screen may have changed since it was printed.
+            for (Element e = element; e != null; e = e.Parent)
+                if (e is VisualElement shown && !shown.IsVisible)
+                    throw new ArgumentException($"Element {number} is no longer on the screen.");
             return element;
         }
 

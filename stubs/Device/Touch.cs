@@ -2,7 +2,7 @@
 // and attached Pressed/Released/LongPress/LongPressReleased commands), which no platform here
 // implements. It is reached by its member names, so this device needs no game assembly: a press
 // sends Pressed, a hold of LongPressTime sends Longpress (again every LongPressRepeatTime while
-// LongPressRepeat), and a release sends Released, or LongpressReleased after a long press. Each
+// LongPressRepeat), a move sends Moved, and a release sends Released, or LongpressReleased after a long press. Each
 // touch runs the view's command of that name, and the pointer count follows the finger.
 using System;
 using System.Linq;
@@ -21,6 +21,7 @@ namespace HeadlessDevice
         readonly long _id = ++_lastId;
         bool _isHeld;
         bool _hasLongPressed;
+        Point _moved;
 
         Touch(Element element, Effect effect)
         {
@@ -59,6 +60,17 @@ namespace HeadlessDevice
                 Send("Released", "ReleasedCommand", false);
         }
 
+        /// <summary>
+        /// Moves the held finger by dx, dy from where it is.
+        /// </summary>
+        public void Move(double dx, double dy)
+        {
+            if (!_isHeld)
+                return;
+            _moved = _moved.Offset(dx, dy);
+            Send("Moved", "MovedCommand", true);
+        }
+
         void HoldFor(int milliseconds)
         {
             Device.StartTimer(TimeSpan.FromMilliseconds(milliseconds), () =>
@@ -79,7 +91,7 @@ namespace HeadlessDevice
             ConstructorInfo create = onTouchAction.GetParameters()[1].ParameterType.GetConstructors()[0];
             Type typeEnum = create.GetParameters()[1].ParameterType;
             var view = _element as VisualElement;
-            var location = new Point((view?.Width ?? 0) / 2, (view?.Height ?? 0) / 2);
+            var location = new Point((view?.Width ?? 0) / 2 + _moved.X, (view?.Height ?? 0) / 2 + _moved.Y);
             var args = create.Invoke(new object[]
             {
                 _id, Enum.Parse(typeEnum, type), location, location.Offset(AbsoluteX(_element), AbsoluteY(_element)), isInContact
