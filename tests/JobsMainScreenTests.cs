@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ExponentialIdle.View;
@@ -169,6 +170,7 @@ namespace ExponentialIdle.Tests
         public void J12_TappingARowBuysAVariableAndAnUpgradeWithF()
         {
             using var game = GameHarness.AtMainPage(app => app.Function.Value = Rich);
+            Assert.True(game.RunUntil(() => !game.Render().Contains("(disabled)")));
 
             game.Tap(@"\(y =z+0\)");
             Assert.Equal(1, game.App.Variables.VariableList[1].Level);
@@ -198,6 +200,8 @@ namespace ExponentialIdle.Tests
                 Assert.True(game.RunUntil(() => game.Render().Contains(header)));
             }
 
+            // The rows price the new amount at the next tick.
+            Assert.True(game.RunUntil(() => !game.Render().Contains("(disabled)")));
             var z = game.App.Variables.VariableList[2];
             int max = game.App.Buyer.GetMaxBuyableAmount(z);
             Assert.True(max > 1);
@@ -347,6 +351,163 @@ namespace ExponentialIdle.Tests
             var time = game.App.Time.Value;
             Pause(game, 300);
             Assert.Equal(time.ToString(), game.App.Time.Value.ToString());
+        }
+            // The rules the jobs rest on, on the App alone.
+
+        [Fact]
+        public void ATickGrowsTimeByDtAndFByEToTheDampenedBXDtOnceXIsBought()
+        {
+            using var app = new App();
+            app.TimeUpdater.DoTick(10, 1, TickOrigin.Tick);
+            Assert.Equal(1, app.Function.Value.ToDouble());
+            Assert.True(app.Time.Value.IsZero);
+            Assert.Equal(0, app.Statistics.TickCount);
+            Assert.Equal(1, app.Statistics.EquationTapCount);
+
+            // x = 0.1 and b = 0.001; one second of dt 1 and two taps of one dt each.
+            app.Variables.VariableList[0].BoughtLevel = 1;
+            app.TimeUpdater.DoTick(10, 2, TickOrigin.Tick);
+            Assert.Equal(3, app.Time.Value.ToDouble(), 9);
+            Assert.Equal(10, app.Statistics.TickCount);
+            double dilation = 1 / (1 + Math.Exp(-1 / 50.0));
+            Assert.Equal(Math.Pow(1 + 0.001 * 0.1 * 3, dilation) - 1, Math.Log(app.Function.Value.ToDouble()), 12);
+
+            // Past infinity nothing grows, but taps still count.
+            app.Function.Value = app.Prestige.Infinity;
+            app.TimeUpdater.DoTick(10, 1, TickOrigin.Tick);
+            Assert.Equal(3, app.Time.Value.ToDouble(), 9);
+            Assert.Equal(4, app.Statistics.EquationTapCount);
+        }
+
+        [Fact]
+        public void BuyingIsAllOrNothingMaxBuysWhatTheBalancePaysAndAFreeLevelComesAlone()
+        {
+            using var app = new App();
+            var x = app.Variables.VariableList[0];
+            var y = app.Variables.VariableList[1];
+            app.Function.Value = BigNumber.From(1.03);
+            app.Buyer.Buy(y, 1);
+            Assert.Equal(0, y.Level);
+            Assert.Equal(1.03, app.Function.Value.ToDouble(), 9);
+
+            app.Function.Value = Rich;
+            int max = app.Buyer.GetMaxBuyableAmount(y);
+            BigNumber cost = app.Buyer.GetCost(y, max);
+            Assert.True(cost <= Rich && app.Buyer.GetCost(y, max + 1) > Rich);
+            app.BuyAmounts.Variables.Amount = BuyAmount.Max;
+            app.Buyer.Buy(y, app.BuyAmounts.Variables);
+            Assert.Equal(max, y.Level);
+            // f is a multiplicative currency: a cost divides it.
+            Assert.Equal((Rich / cost).ToString(), app.Function.Value.ToString());
+
+            app.Buyer.Buy(x, 100);
+            Assert.Equal(1, x.Level);
+        }
+
+        [Fact]
+        public void BuyAllBuysInStepsOfTheBuyAmountAndLeavesOutWhatIsNotAutoBuyable()
+        {
+            using var app = new App();
+            var list = app.Variables.VariableList;
+            app.Function.Value = Rich;
+            app.BuyAmounts.Variables.Amount = 10;
+            list[1].IsAutoBuyable = false;
+
+            app.Buyer.BuyAll(list, app.BuyAmounts.Variables);
+            Assert.Equal(new[] { 1, 0, 10 }, list.Take(3).Select(v => v.Level));
+
+            app.Buyer.BuyAll(list, app.BuyAmounts.Variables, true);
+            Assert.Equal(10, list[1].Level);
+        }
+
+        [Fact]
+        public void AutomationActsOnlyWhenBoughtAndSwitchedOnSupremacyFirstThenPrestigeByItsMode()
+        {
+            using var app = new App();
+            var automation = app.Automation;
+            var updater = app.TimeUpdater;
+            app.Function.Value = Rich;
+            // db/b is about 2.4 at b = 0.001.
+            app.Function.CumulativeValue = BigNumber.From(1e300);
+
+            automation.VariableAutoBuyer.IsActive = true;
+            automation.PrestigeActive = true;
+            updater.DoAutomation();
+            Assert.Equal(0, app.Statistics.PrestigeCount);
+            Assert.Equal(0, app.Variables.VariableList[1].Level);
+
+            // The star bonuses 5, 8 and 9 switch on the variable auto-buyer, auto-prestige and
+            // auto-supremacy.
+            foreach (int bonus in new[] { 5, 8, 9 })
+                app.StarBonuses.StarBonusList[bonus].BoughtLevel = 1;
+            app.StarBonuses.Update();
+            automation.VariableAutoBuyer.IsActive = false;
+            Assert.True(updater.WouldAutoPrestige());
+            automation.PrestigeRatio = BigNumber.From(3);
+            Assert.False(updater.WouldAutoPrestige());
+            automation.PrestigeMode = Automation.PrestigeModes.Time;
+            app.Statistics.RealElapsedTimeSinceLastPrestige = 61;
+            Assert.True(updater.WouldAutoPrestige());
+            automation.PrestigeMode = Automation.PrestigeModes.MathExpression;
+            automation.PrestigeExpression.ExpressionString = "f < 10";
+            updater.DoTick(1, 0, TickOrigin.Tick);
+            Assert.False(updater.WouldAutoPrestige());
+            automation.PrestigeExpression.ExpressionString = "f > 10";
+            updater.DoTick(1, 0, TickOrigin.Tick);
+            Assert.True(updater.WouldAutoPrestige());
+
+            // dpsi = 2^(log10 log10 f / 25 - 1) - 0.5 = 1.5 at f = ee50, above the ratio 1.
+            app.Statistics.PrePrestigeCumulativeFunctionValue = BigNumber.From(50).Exp10().Exp10();
+            automation.SupremacyActive = true;
+            automation.PrestigeMode = Automation.PrestigeModes.Time;
+            updater.DoAutomation();
+            Assert.Equal(1, app.Statistics.SupremacyCount);
+            Assert.Equal(0, app.Statistics.PrestigeCount);
+            Assert.Equal(0, app.Variables.VariableList[0].Level);
+
+            automation.VariableAutoBuyer.IsActive = true;
+            updater.DoAutomation();
+            Assert.Equal(1, app.Variables.VariableList[0].Level);
+        }
+
+        [Fact]
+        public void CatchUpRunsTheTimeAwayInSlicesOfTheAutomationRateAtMostTenThousandAndFasterWhenAccelerated()
+        {
+            using var app = new App();
+            app.Variables.VariableList[0].BoughtLevel = 1;
+            var reports = new List<double>();
+            void Count(double progress, out double acceleration)
+            {
+                reports.Add(progress);
+                acceleration = 1;
+            }
+
+            // 100 s at 5 s a slice: a report before, one after each slice and one at the end.
+            app.TimeUpdater.CatchUp(DateTime.UtcNow.AddSeconds(-100), Count);
+            Assert.InRange(reports.Count, 21, 23);
+            Assert.Equal(0, reports[0]);
+            Assert.Equal(1, reports[^1]);
+            Assert.Equal(100, app.Time.Value.ToDouble(), 2);
+            Assert.InRange(app.Statistics.TickCount, 999, 1000);
+
+            reports.Clear();
+            app.TimeUpdater.CatchUp(DateTime.UtcNow.AddDays(-10), Count);
+            Assert.InRange(reports.Count, 10001, 10003);
+
+            reports.Clear();
+            var time = app.Time.Value;
+            app.TimeUpdater.CatchUp(DateTime.UtcNow.AddSeconds(-100), (double progress, out double acceleration) =>
+            {
+                reports.Add(progress);
+                acceleration = 2;
+            });
+            Assert.InRange(reports.Count, 11, 13);
+            Assert.Equal(100, (app.Time.Value - time).ToDouble(), 2);
+
+            // A clock set back gives nothing.
+            time = app.Time.Value;
+            app.TimeUpdater.CatchUp(DateTime.UtcNow.AddHours(1));
+            Assert.Equal(time.ToDouble(), app.Time.Value.ToDouble(), 6);
         }
     }
 }
