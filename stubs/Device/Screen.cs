@@ -11,9 +11,10 @@
 // "press N" and "release N" hold and lift a finger, "drag N dy" presses N, moves the finger dy
 // units down (up when negative) and lifts it, "back" presses the back button, "home" (and back
 // with nothing to go back to) puts the app in the background until the next line opens it
-// again, an empty line prints the screen again and "quit" sends the app to sleep and ends. A board (the tiles of
-// a puzzle, each moved to its square) prints its tiles in their order on the screen, a hidden
-// one as "·"; "N.k" taps square k of board N and "drag N.a N.b …" slides a finger over squares.
+// again, an empty line prints the screen again and "quit" sends the app to sleep and ends. A
+// board (the tiles of a puzzle, each moved to its square) prints its tiles in their order on the
+// screen, a hidden one as "·"; "N.k" taps square k of board N and "drag N.a N.b …" slides a
+// finger over squares.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -237,12 +238,15 @@ namespace HeadlessDevice
                     Quit();
                     return false;
                 }
-                // With nothing to go back to, the phone puts the app in the background.
-                else if (words[0] == "home" || (words[0] == "back" && !Back()))
+                else if (words[0] == "back" || words[0] == "home")
                 {
-                    Application.Current?.SendSleep();
-                    _isInBackground = true;
-                    output.WriteLine("(the app is in the background: the next line opens it again)");
+                    // With nothing to go back to, the phone puts the app in the background.
+                    if (words[0] == "home" || !Back())
+                    {
+                        Application.Current?.SendSleep();
+                        _isInBackground = true;
+                        output.WriteLine("(the app is in the background: the next line opens it again)");
+                    }
                 }
                 else if ((words[0] == "press" || words[0] == "release") && words.Length == 2 && int.TryParse(words[1], out int held))
                 {
