@@ -88,7 +88,7 @@ namespace ExponentialIdle.Tests
                 System.Threading.Thread.Sleep(1100);
             });
             Assert.True(game.RunUntil(() => game.Find<Label>("ProgressLabel").Text == Localization.Get("SplashScreen4")));
-            Assert.True(double.Parse(game.Find<Label>("FastForwardLabel").Text.Substring(1)) >= 2);
+            Assert.True(double.Parse(game.Find<Label>("FastForwardLabel").Text.Substring(1), System.Globalization.CultureInfo.InvariantCulture) >= 2);
             Assert.True(game.App.Time.Value >= BigNumber.From(3600));
 
             game.Tap(game.Find<StackLayout>("MainLayout"));
@@ -125,7 +125,7 @@ namespace ExponentialIdle.Tests
 
             game.Tap(Localization.Get("LockScreen3"));
 
-            Assert.True(game.RunUntil(() => game.Page is MainPage), game.Render());
+            Assert.True(game.RunUntil(() => game.Page is MainPage));
             Assert.True(game.App.Session.HasGoneBackwardInTime);
             Assert.True(game.App.Session.SessionClosedTime <= DateTime.UtcNow);
             Assert.True(game.RunUntil(() => game.App.Statistics.TickCount > 0));
