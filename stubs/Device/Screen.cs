@@ -8,10 +8,13 @@
 //
 // Lines: "N" taps element N (button click, tap gestures, touch-effect press and release, switch
 // or check box toggle), "N text" types text into entry N and completes it (or sets slider N),
-// "press N" and "release N" hold and lift a finger, "back" presses the back button, an empty
-// line prints the screen again and "quit" sends the app to sleep and ends. A board (the tiles of
-// a puzzle, each moved to its square) prints its tiles in their order on the screen, a hidden
-// one as "·"; "N.k" taps square k of board N and "drag N.a N.b …" slides a finger over squares.
+// "press N" and "release N" hold and lift a finger, "drag N dy" presses N, moves the finger dy
+// units down (up when negative) and lifts it, "back" presses the back button, "home" (and back
+// with nothing to go back to) puts the app in the background until the next line opens it
+// again, an empty line prints the screen again and "quit" sends the app to sleep and ends. A
+// board (the tiles of a puzzle, each moved to its square) prints its tiles in their order on the
+// screen, a hidden one as "·"; "N.k" taps square k of board N and "drag N.a N.b …" slides a
+// finger over squares.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,6 +33,7 @@ namespace HeadlessDevice
     {
         readonly List<Element> _targets = new List<Element>();
         readonly Dictionary<Element, Touch> _held = new Dictionary<Element, Touch>();
+        bool _isInBackground;
         readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews =
             new ConditionalWeakTable<ItemsView, Dictionary<object, View>>();
 
@@ -179,6 +183,19 @@ namespace HeadlessDevice
         }
 
         /// <summary>
+        /// Presses element N, moves the finger dy units down (up when negative), in steps of at
+        /// most 20, and lifts it.
+        /// </summary>
+        public void Drag(int number, double dy)
+        {
+            var view = Target(number) as VisualElement;
+            var start = new Point((view?.Width ?? 0) / 2, (view?.Height ?? 0) / 2);
+            Touch touch = Touch.Press(view, start) ?? throw new ArgumentException($"Element {number} takes no touch.");
+            touch.MoveTo(start.Offset(0, dy), (int)Math.Ceiling(Math.Abs(dy) / 20));
+            touch.Release();
+        }
+
+        /// <summary>
         /// The back button, as the Android host takes it: the top popup gets it and closes unless
         /// it keeps it; with no popup, the page gets it. Returns false when nothing took it (the
         /// phone would then put the app in the background).
@@ -207,6 +224,13 @@ namespace HeadlessDevice
             string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             try
             {
+                // Opening the app again brings it back from the background first.
+                if (_isInBackground && words.FirstOrDefault() != "quit")
+                {
+                    _isInBackground = false;
+                    Application.Current?.SendResume();
+                    Platform.RunPending();
+                }
                 if (words.Length == 0)
                     output.Write(Render());
                 else if (words[0] == "quit")
@@ -214,10 +238,15 @@ namespace HeadlessDevice
                     Quit();
                     return false;
                 }
-                else if (words[0] == "back")
+                else if (words[0] == "back" || words[0] == "home")
                 {
-                    if (!Back())
-                        output.WriteLine("(nothing to go back to: the phone would put the app in the background)");
+                    // With nothing to go back to, the phone puts the app in the background.
+                    if (words[0] == "home" || !Back())
+                    {
+                        Application.Current?.SendSleep();
+                        _isInBackground = true;
+                        output.WriteLine("(the app is in the background: the next line opens it again)");
+                    }
                 }
                 else if ((words[0] == "press" || words[0] == "release") && words.Length == 2 && int.TryParse(words[1], out int held))
                 {
@@ -226,6 +255,9 @@ namespace HeadlessDevice
                     else
                         Release(held);
                 }
+                else if (words[0] == "drag" && words.Length == 2 && words[1].Split(' ') is var drag && drag.Length == 2
+                    && int.TryParse(drag[0], out int dragged) && double.TryParse(drag[1], out double dy))
+                    Drag(dragged, dy);
                 else if (words[0] == "drag" && words.Length == 2)
                     Drag(words[1].Split(' ', StringSplitOptions.RemoveEmptyEntries));
                 else if (words[0].Contains('.') && words.Length == 1)
@@ -238,7 +270,7 @@ namespace HeadlessDevice
                         Tap(number);
                 }
                 else
-                    output.WriteLine("Type N, N text, press N, release N, back, quit, or an empty line.");
+                    output.WriteLine("Type N, N text, press N, release N, drag N dy, back, home, quit, or an empty line.");
             }
             catch (ArgumentException e)
             {
