@@ -404,7 +404,7 @@ namespace HeadlessDevice
         {
             var tiles = (element as Layout)?.LogicalChildren.OfType<View>().ToList();
             var shown = tiles?.Where(t => t.IsVisible).ToList();
-            return tiles != null && tiles.Count > 1 && tiles.Any(t => t.TranslationX != 0 || t.TranslationY != 0)
+            return tiles != null && shown.Count > 1 && tiles.Any(t => t.TranslationX != 0 || t.TranslationY != 0)
                 && shown.All(t => t.X == shown[0].X && t.Y == shown[0].Y);
         }
 
