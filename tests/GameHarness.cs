@@ -129,6 +129,17 @@ namespace ExponentialIdle.Tests
         }
 
         /// <summary>
+        /// Slides a finger, through the screen, over squares of a board (a puzzle's grid), counted
+        /// from 1 row by row; one square is a tap.
+        /// </summary>
+        public void Drag(Element board, params int[] squares)
+        {
+            int number = Number(board);
+            Screen.Drag(squares.Select(k => $"{number}.{k}"));
+            RunPending();
+        }
+
+        /// <summary>
         /// The number the screen gives the element (or the tappable element it is inside).
         /// </summary>
         public int Number(Element element)
