@@ -404,9 +404,7 @@ namespace ExponentialIdle.View
         if (isRewardActive)
         {
           var remaining = rewardEndTime - DateTime.UtcNow;
-          // Minutes is the minutes component only: 5 min 7 s gives "5:07", but 1 h 2 min 3 s gives
-          // "2:03".
-          this.TimeLabel.Text = Localization.Format(Localization.Get("RewardsPopupHaveTime"), remaining.Minutes + ":" + remaining.Seconds.ToString("D2"));
+          this.TimeLabel.Text = Localization.Format(Localization.Get("RewardsPopupHaveTime"), (int)remaining.TotalHours + ":" + remaining.Minutes.ToString("D2") + ":" + remaining.Seconds.ToString("D2"));
           this.TimeLabel.IsVisible = true;
         }
         else
