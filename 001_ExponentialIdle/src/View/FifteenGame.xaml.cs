@@ -48,6 +48,11 @@ namespace ExponentialIdle.View
 		static readonly int[] ColSteps = { 0, 0, -1, 1 };
 
 		bool _isCompleted;
+		/// <summary>
+		/// Touches since the round began. A round solved within its first touch (a finger dragged
+		/// over the tiles with hover control) is solved with one hand.
+		/// </summary>
+		int _touchCount;
 
 		Options.FifteenGameColorModes _colorMode;
 		Options.PuzzleHoverControlModes _hoverMode;
@@ -190,6 +195,7 @@ namespace ExponentialIdle.View
 			// Not started here. The first move starts it.
 			_time = new Stopwatch();
 			_moveCount = 0;
+			_touchCount = 0;
 			_isCompleted = false;
 			_currentRows.Clear();
 			_currentCols.Clear();
@@ -406,6 +412,7 @@ namespace ExponentialIdle.View
 
 			if (e.Type == TouchActionType.Pressed)
 			{
+				_touchCount++;
 				_currentRows[e.Id] = row;
 				_currentCols[e.Id] = col;
 				await OnTileTapped(row, col);
@@ -581,6 +588,8 @@ namespace ExponentialIdle.View
 				_time.Stop();
 				var time = TimeSpan.FromMilliseconds(_time.ElapsedMilliseconds);
 				_app.TimeUpdater.SynchronizeWithGameThread(() => _app.Minigames.Fifteen.TrySetBestTime(_size, time, _moveCount));
+				if (_touchCount == 1)
+					_app.TimeUpdater.SynchronizeWithGameThread(() => _app.Achievements.FlagOneHandedPuzzler = true);
 				_isCompleted = true;
 
 				var bestTime = _app.Minigames.Fifteen.GetBestTime(_size);
