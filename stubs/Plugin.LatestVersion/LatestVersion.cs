@@ -1,5 +1,6 @@
 // Stand-in for Xam.Plugin.LatestVersion: there is no app store here, so the running version is
-// the latest one, and opening the store only prints that it would.
+// the latest one, and opening the store only prints that it would. Only a test's own call to
+// CrossLatestVersion.NewerVersionForTest makes a newer version come out.
 using System;
 using System.Threading.Tasks;
 
@@ -13,11 +14,20 @@ namespace Plugin.LatestVersion
 
     public static class CrossLatestVersion
     {
-        public static ILatestVersion Current { get; } = new NoStore();
+        static readonly NoStore _current = new NoStore();
+
+        public static ILatestVersion Current => _current;
+
+        /// <summary>
+        /// Test hook: a newer version than the running one is out (or not, again).
+        /// </summary>
+        public static void NewerVersionForTest(bool isOut) => _current.IsNewerVersionOut = isOut;
 
         class NoStore : ILatestVersion
         {
-            public Task<bool> IsUsingLatestVersion() => Task.FromResult(true);
+            public bool IsNewerVersionOut;
+
+            public Task<bool> IsUsingLatestVersion() => Task.FromResult(!IsNewerVersionOut);
 
             public Task OpenAppInStore()
             {
