@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
+using Xamarin.Essentials;
 
 namespace ExponentialIdle
 {
@@ -68,7 +69,7 @@ namespace ExponentialIdle
         /// <summary>
         /// {n} or {n:format}. Other braces belong to the LaTeX of the templates and stay.
         /// </summary>
-        private static readonly Regex _placeholder = new Regex(@"\{(\d+)(?::([^{}]*))?\}");
+        private static readonly Regex _placeholder = new Regex(@"\{\{|\}\}|\{(\d+)(?::([^{}]*))?\}");
 
         static Localization()
         {
@@ -81,10 +82,11 @@ namespace ExponentialIdle
             var english = new Language("en", "English", false, TimeFormat.Hours12, DateFormat.MonthDayYear);
             Languages.Add(english.Code, english);
 
+            // The player's choice is kept on the device, not in a save slot, and holds over launches.
             DefaultLanguage = english;
-            ActiveLanguage = english;
-            _timeFormat = english.DefaultTimeFormat;
-            _dateFormat = english.DefaultDateFormat;
+            ActiveLanguage = Languages.TryGetValue(Preferences.Get("Language", ""), out Language language) ? language : english;
+            _timeFormat = Enum.TryParse(Preferences.Get("TimeFormat", ""), out TimeFormat timeFormat) ? timeFormat : ActiveLanguage.DefaultTimeFormat;
+            _dateFormat = Enum.TryParse(Preferences.Get("DateFormat", ""), out DateFormat dateFormat) ? dateFormat : ActiveLanguage.DefaultDateFormat;
         }
 
         /// <summary>
@@ -95,6 +97,7 @@ namespace ExponentialIdle
             if (Languages.TryGetValue(code, out Language language))
             {
                 ActiveLanguage = language;
+                Preferences.Set("Language", code);
             }
         }
 
@@ -109,13 +112,20 @@ namespace ExponentialIdle
         }
 
         /// <summary>
-        /// Fills {n} with the n-th argument, {n:format} with it formatted. A placeholder without an
-        /// argument stays, so that a template can be filled in two passes.
+        /// Fills {n} with the n-th argument, {n:format} with it formatted, and turns {{ and }} into
+        /// single braces, as string.Format does (TheoryRecurrenceRelations builds a template with
+        /// them). A placeholder without an argument stays, so that a template can be filled in two
+        /// passes; other braces (LaTeX groups) stay as they are.
         /// </summary>
         public static string Format(string template, params object[] args)
         {
             return _placeholder.Replace(template, match =>
             {
+                if (match.Value == "{{" || match.Value == "}}")
+                {
+                    return match.Value.Substring(1);
+                }
+
                 if (!int.TryParse(match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out int index) || index >= args.Length)
                 {
                     return match.Value;
@@ -142,11 +152,19 @@ namespace ExponentialIdle
 
         public static TimeFormat GetTimeFormat() => _timeFormat;
 
-        public static void SetTimeFormat(TimeFormat timeFormat) => _timeFormat = timeFormat;
+        public static void SetTimeFormat(TimeFormat timeFormat)
+        {
+            _timeFormat = timeFormat;
+            Preferences.Set("TimeFormat", timeFormat.ToString());
+        }
 
         public static DateFormat GetDateFormat() => _dateFormat;
 
-        public static void SetDateFormat(DateFormat dateFormat) => _dateFormat = dateFormat;
+        public static void SetDateFormat(DateFormat dateFormat)
+        {
+            _dateFormat = dateFormat;
+            Preferences.Set("DateFormat", dateFormat.ToString());
+        }
 
         /// <summary>
         /// Date and time of day in the chosen formats; a UTC time is shown in local time.
