@@ -162,7 +162,7 @@ namespace ExponentialIdle.Tests
             App app = game.App;
 
             ((IButtonController)restore).SendClicked();
-            game.RunUntil(() => false, TimeSpan.FromMilliseconds(200));
+            game.RunPending();
             Assert.False(app.Sync(() => app.Session.RemoveAdsPurchased));
 
             CrossInAppBilling.OwnForTest(InAppPurchase.ProductIdRemoveAds);
