@@ -54,10 +54,20 @@ namespace ExponentialIdle.Tests
         /// </summary>
         public static GameHarness AtMainPage(Action<App> setUp = null, IGameServices services = null)
         {
-            var harness = new GameHarness().SeedSave(setUp).Start(services);
-            if (!harness.RunUntil(() => harness.Page is MainPage))
-                throw new TimeoutException("The main page did not show.");
-            return harness;
+            var harness = new GameHarness();
+            try
+            {
+                harness.SeedSave(setUp).Start(services);
+                if (!harness.RunUntil(() => harness.Page is MainPage))
+                    throw new TimeoutException("The main page did not show.");
+                return harness;
+            }
+            catch
+            {
+                // The test never gets the harness to dispose.
+                harness.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -129,6 +139,17 @@ namespace ExponentialIdle.Tests
         }
 
         /// <summary>
+        /// Slides a finger, through the screen, over squares of a board (a puzzle's grid), counted
+        /// from 1 row by row; one square is a tap.
+        /// </summary>
+        public void Drag(Element board, params int[] squares)
+        {
+            int number = Number(board);
+            Screen.Drag(squares.Select(k => $"{number}.{k}"));
+            RunPending();
+        }
+
+        /// <summary>
         /// The number the screen gives the element (or the tappable element it is inside).
         /// </summary>
         public int Number(Element element)
@@ -152,16 +173,31 @@ namespace ExponentialIdle.Tests
             RunPending();
         }
 
+        /// <summary>
+        /// The player leaves and starts the app again: the app sleeps (it saves) and ends, and a
+        /// new one starts on the same preferences.
+        /// </summary>
+        public GameHarness Restart(IGameServices services = null)
+        {
+            End();
+            Platform.Init();
+            Platform.RegisterAppStore<IAppRating>();
+            return Start(services);
+        }
+
+        void End()
+        {
+            Sleep();
+            App.TimeUpdater.Pause();
+            App.Dispose();
+            PopupNavigation.Instance.PopAllAsync(false);
+            RunPending();
+        }
+
         public void Dispose()
         {
             if (UI != null)
-            {
-                Sleep();
-                App.TimeUpdater.Pause();
-                App.Dispose();
-                PopupNavigation.Instance.PopAllAsync(false);
-                RunPending();
-            }
+                End();
             Environment.SetEnvironmentVariable("PREFERENCES_FILE", _previousPreferencesFile);
             File.Delete(PreferencesFile);
         }
