@@ -61,8 +61,7 @@ namespace HeadlessDevice
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) =>
             _http.GetStreamAsync(uri, cancellationToken);
 
-        public IIsolatedStorageFile GetUserStoreForApplication() =>
-            throw new NotSupportedException("This device keeps no isolated storage.");
+        public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStorage();
 
         public void OpenUriAction(Uri uri) => Console.WriteLine($"Open: {uri}");
 
