@@ -56,6 +56,55 @@ namespace ExponentialIdle.Tests
         static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
             new[] { element }.Concat(element.LogicalChildren.SelectMany(Descendants));
 
+        /// <summary>
+        /// A player past the last chapter who looks at the custom theory panel, with these theories
+        /// installed (none started).
+        /// </summary>
+        static GameHarness AtCustomTheories(params CustomTheoryDescriptor[] installed) =>
+            GameHarness.AtMainPage(app =>
+            {
+                app.Variables.VariableList[0].BoughtLevel = 1;
+                foreach (var chapter in app.Story.ChapterList)
+                    chapter.IsUnlocked = true;
+                app.Session.CurrentPanel = Session.Panel.CustomTheory;
+                app.Session.HasSeenCustomTheories = true;
+                foreach (var descriptor in installed)
+                    app.CustomTheories.AddOrReplaceDescriptor(descriptor);
+                new Serializer().Serialize(app.CustomTheories.Descriptors);
+            });
+
+        static CustomTheoryDescriptor Installed(string path)
+        {
+            var descriptor = CustomTheoryDescriptorJsParser.Parse(RepositoryServer.Read(path));
+            descriptor.Url = RepositoryServer.Url + path.Substring(1);
+            return descriptor;
+        }
+
+        /// <summary>
+        /// A theory that acts on the game from buttons over its equation, shows its own popup and
+        /// a web image, and has an achievement and a story chapter.
+        /// </summary>
+        const string Actions =
+            "var id = 'actions'; var name = 'Actions'; var permissions = Permissions.PERFORM_GAME_ACTIONS;\n" +
+            "var rho = theory.createCurrency(); var a = theory.createUpgrade(0, rho, new FreeCost());\n" +
+            "theory.createAchievement(0, 'First a', 'Buy a.', () => a.level > 0);\n" +
+            "theory.createStoryChapter(0, 'Begin', 'The script begins.', () => false);\n" +
+            "var popup = ui.createPopup({ title: 'Script popup', content: ui.createLabel({ text: 'Made by the script' }) });\n" +
+            "var getEquationOverlay = () => ui.createStackLayout({ children: [\n" +
+            "  ui.createButton({ text: 'Prestige now', onClicked: () => game.prestige() }),\n" +
+            "  ui.createButton({ text: 'Show popup', onClicked: () => popup.show() }),\n" +
+            "  ui.createImage({ source: ImageSource.fromUri('http://127.0.0.1/pic.png') }) ] });\n" +
+            "var tick = (elapsedTime, multiplier) => rho.value += a.level * elapsedTime;\n";
+
+        static CustomTheoryDescriptor Script(string script)
+        {
+            var descriptor = CustomTheoryDescriptorJsParser.Parse(script);
+            descriptor.Url = "http://127.0.0.1/" + descriptor.Id + ".js";
+            return descriptor;
+        }
+
+        static CustomTheory ActiveCustomTheory(GameHarness game) => game.App.Sync(() => game.App.CustomTheories.ActiveCustomTheory);
+
         [Fact]
         public void J31_ALockedTheorySaysSoAndAnUnlockedOneIsSwitchedToAfterTheConfirmation()
         {
@@ -213,6 +262,103 @@ namespace ExponentialIdle.Tests
             Assert.True(theory.CurrencyList[0].Value.IsZero);
             Assert.Equal(0, q1.Level);
             Assert.Equal(6, lemma.Level);
+        }
+
+        [Fact]
+        public void J45_TheCustomTheoryPanelOpensTheSelectorWithTheInstalledTheoriesAndItsInfo()
+        {
+            using var game = AtCustomTheories(Installed("/v1.4.40/official/linear-growth.js"), Installed("/v1.4.40/community/two-rates.js"));
+            game.Tap(Localization.Get("TheoryPanelTapToSelect"));
+            Assert.True(game.RunUntil(() => game.TopContent is CustomTheorySelectorPopup));
+            Assert.True(game.RunUntil(() => game.Render().Contains("Linear Growth | " + Localization.Get("CustomTheoryNew"))));
+            Assert.Contains("Two Rates | " + Localization.Get("CustomTheoryNew"), game.Render());
+
+            game.Tap("<info.png>");
+            Assert.True(game.RunUntil(() => game.TopContent is CustomTheoryInfoPopup));
+        }
+
+        [Fact]
+        public void J49_ACustomTheoryStartsFromTheSelectorAndAnotherIsSwitchedToAfterTheConfirmation()
+        {
+            using var game = AtCustomTheories(Installed("/v1.4.40/official/linear-growth.js"), Installed("/v1.4.40/community/two-rates.js"));
+            game.Tap(Localization.Get("TheoryPanelTapToSelect"));
+            game.Tap("Linear Growth");
+            Assert.True(game.RunUntil(() => game.TopPopup == null && game.Render().Contains("a_1=0")));
+            var linear = ActiveCustomTheory(game);
+            game.Tap("a_1=0");
+            Tick(game, 10);
+            Assert.True(linear.CurrencyList[0].Value > BigNumber.Zero);
+
+            game.Tap("Linear Growth");
+            game.Tap("Two Rates");
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("ChangeTheoryConfirmMsg"))));
+            game.Tap(Localization.Get("GenPopupYes"));
+            Assert.True(game.RunUntil(() => game.TopPopup == null && game.Render().Contains("b_1=0")));
+            Assert.Equal("local_two_rates", ActiveCustomTheory(game).ScriptId);
+            Assert.True(game.App.Sync(() => game.App.CustomTheories.GetStateById("local_linear_growth", out _)));
+        }
+
+        [Fact]
+        public void J50_TheSettingsOfACustomTheoryCopyItsAddressShowItsAchievementsAndChaptersResetAndDeleteIt()
+        {
+            var actions = Script(Actions);
+            using var game = AtCustomTheories(actions);
+            game.App.Sync(() => game.App.CustomTheories.StartTheory("actions"));
+            Assert.True(game.RunUntil(() => game.Render().Contains("Actions")));
+            game.Tap("Actions");
+            game.Tap("<settings.png>");
+            Assert.True(game.RunUntil(() => game.TopContent is CustomTheorySettingsPopup));
+
+            game.Tap("<copy.png>");
+            Assert.True(game.RunUntil(() => Xamarin.Essentials.Clipboard.GetTextAsync().Result == actions.Url));
+            game.Tap(Localization.Get("StatsPopupStatAchiev"));
+            Assert.True(game.RunUntil(() => game.Render().Contains("First a")));
+            Assert.True(game.Screen.Back() && game.RunUntil(() => game.TopContent is CustomTheorySettingsPopup));
+            game.Tap(Localization.Get("StatsPopupStatStory"));
+            Assert.True(game.RunUntil(() => game.TopContent is StoryChaptersPopup && game.Render().Contains("Begin")));
+            Assert.True(game.Screen.Back() && game.RunUntil(() => game.TopContent is CustomTheorySettingsPopup));
+
+            var theory = ActiveCustomTheory(game);
+            game.App.Sync(() => game.App.Buyer.Buy(theory.UpgradeList[0], 1));
+            game.Tap(Localization.Get("CustomTheoryReset"));
+            game.Tap(Localization.Get("GenPopupYes"));
+            Assert.True(game.RunUntil(() => game.TopPopup == null));
+            Assert.NotSame(theory, ActiveCustomTheory(game));
+            Assert.Equal(0, ActiveCustomTheory(game).UpgradeList[0].Level);
+
+            game.Tap("Actions");
+            game.Tap("<settings.png>");
+            game.Tap(Localization.Get("CustomTheoryDelete"));
+            game.Tap(Localization.Get("GenPopupYes"));
+            Assert.True(game.RunUntil(() => game.TopContent is CustomTheorySelectorPopup));
+            Assert.Null(ActiveCustomTheory(game));
+            Assert.Empty(game.App.Sync(() => game.App.CustomTheories.Descriptors));
+            Assert.DoesNotContain("actions", Xamarin.Essentials.Preferences.Get(Serializer.GetCurrentStateName() + "CustomTheoryDescriptors", ""));
+        }
+
+        [Fact]
+        public void J51_AScriptAllowedGameActionsPrestigesFromItsButtonAndShowsItsPopupAndAWebImage()
+        {
+            using var game = AtCustomTheories();
+            RepositoryServer.Files["/dev/actions.js"] = Actions;
+            game.Tap(Localization.Get("TheoryPanelTapToSelect"));
+            game.Tap("<add.png>");
+            Assert.True(game.RunUntil(() => game.TopContent is CustomTheoryAddPopup));
+            game.Screen.Type(game.Number(game.Find<Entry>("TheoryUrlEntry")), RepositoryServer.Url + "dev/actions.js");
+            game.Tap(Localization.Get("CustomTheoryAddDownload"));
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("CustomTheoryDownloadPermPGA"))));
+            game.Tap(Localization.Get("GenPopupYes"));
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("CustomTheoryAddSuccess"))));
+            game.Tap(Localization.Get("GenPopupClose"));
+
+            game.Tap("Actions");
+            Assert.True(game.RunUntil(() => game.TopPopup == null && game.Render().Contains("Prestige now")));
+            Assert.Null(ActiveCustomTheory(game).Services.Context.Error);
+            long prestiges = game.App.Statistics.PrestigeCount;
+            game.Tap("Prestige now");
+            Assert.True(game.RunUntil(() => game.App.Statistics.PrestigeCount == prestiges + 1));
+            game.Tap("Show popup");
+            Assert.True(game.RunUntil(() => game.Render().Contains("Made by the script")));
         }
     }
 }
