@@ -205,7 +205,7 @@ namespace ExponentialIdle.View
             }
             // Read after the SetError calls above, so a LaTeX error found in this call shows the
             // overlay in the same call. The script context is only touched through _app.Sync here.
-            bool hasError = _app.Sync(() => theory.Services.Context.HasError);
+            bool hasError = _app.Sync(() => theory?.Services.Context.HasError ?? false);
             if (hasError)
             {
                 // The overlay is built once. The error text is captured at creation, so a later

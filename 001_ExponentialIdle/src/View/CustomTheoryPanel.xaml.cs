@@ -155,14 +155,11 @@ namespace ExponentialIdle.View
 
             MainThread.InvokeOrQueue("CustomTheoryPanel", () =>
             {
-                if (theory != null)
-                {
-                    UpdateUI(theory, theoryName, isResetStageSupported, isPublicationAvailable, canPublish,
-                        isPermanentAffordable, isUpgradeAffordable,
-                        primaryEquation, primaryEquationHeight, primaryEquationScale, secondaryEquation, secondaryEquationHeight, secondaryEquationScale, tertiaryEquation,
-                        isLeftArrowVisible, isRightArrowVisible,
-                        quaternaryValuesList, quaternaryNames);
-                }
+                UpdateUI(theory, theoryName, isResetStageSupported, isPublicationAvailable, canPublish,
+                    isPermanentAffordable, isUpgradeAffordable,
+                    primaryEquation, primaryEquationHeight, primaryEquationScale, secondaryEquation, secondaryEquationHeight, secondaryEquationScale, tertiaryEquation,
+                    isLeftArrowVisible, isRightArrowVisible,
+                    quaternaryValuesList, quaternaryNames);
             });
 
             // View proxies refresh only when the theory's script context has no error.

@@ -148,12 +148,11 @@ namespace ExponentialIdle.View
 				if (UpgradeGrid.ColumnDefinitions.Count > 1)
 					UpgradeGrid.ColumnDefinitions[1].Width = GridLength.Star;
 
-				if (theory != null)
-					SetContext(theory, theoryName, primaryEquation, primaryEquationHeight,
-						secondaryEquation, secondaryEquationHeight, tertiaryEquation, isResetStageSupported,
-						isPublicationAvailable, canPublish, isLeftArrowVisible, isRightArrowVisible,
-						quaternaryValues, primaryEquationScale, secondaryEquationScale, isPermanentAffordable,
-						isUpgradeAffordable, fromInit, unlockedTheoryCount, firstCurrency);
+				SetContext(theory, theoryName, primaryEquation, primaryEquationHeight,
+					secondaryEquation, secondaryEquationHeight, tertiaryEquation, isResetStageSupported,
+					isPublicationAvailable, canPublish, isLeftArrowVisible, isRightArrowVisible,
+					quaternaryValues, primaryEquationScale, secondaryEquationScale, isPermanentAffordable,
+					isUpgradeAffordable, fromInit, unlockedTheoryCount, firstCurrency);
 
 				// Labels beyond the theory's QuaternaryEntries are hidden; with no theory, all are
 				// hidden.
