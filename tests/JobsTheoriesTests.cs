@@ -332,6 +332,7 @@ namespace ExponentialIdle.Tests
             game.Tap(Localization.Get("GenPopupYes"));
             Assert.True(game.RunUntil(() => game.TopContent is CustomTheorySelectorPopup));
             Assert.Null(ActiveCustomTheory(game));
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("TheoryPanelTapToSelect"))));
             Assert.Empty(game.App.Sync(() => game.App.CustomTheories.Descriptors));
             Assert.DoesNotContain("actions", Xamarin.Essentials.Preferences.Get(Serializer.GetCurrentStateName() + "CustomTheoryDescriptors", ""));
         }
@@ -359,6 +360,87 @@ namespace ExponentialIdle.Tests
             Assert.True(game.RunUntil(() => game.App.Statistics.PrestigeCount == prestiges + 1));
             game.Tap("Show popup");
             Assert.True(game.RunUntil(() => game.Render().Contains("Made by the script")));
+        }
+
+        [Fact]
+        public void TheSelectorNamesTheNextTheoryToResearchOnlyAndARefundLocksAndStopsTheActiveOne()
+        {
+            using var game = AtTheories(8, active: 7);
+            game.Tap("Chaos Theory");
+            Assert.True(game.RunUntil(() => game.TopContent is TheorySelectorPopup));
+            Assert.DoesNotContain("Convergence Test", game.Render());
+            Assert.True(game.Screen.Back() && game.RunUntil(() => game.TopPopup == null));
+
+            var app = game.App;
+            app.Sync(() => app.Buyer.Refund(app.Researches.TheoriesResearch, 6));
+            Assert.Null(app.Theories.ActiveTheory);
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("TheoryPanelTapToSelect"))), game.Render());
+            game.Tap(Localization.Get("TheoryPanelTapToSelect"));
+            Assert.True(game.RunUntil(() => game.TopContent is TheorySelectorPopup));
+            Assert.Contains("Chaos Theory", game.Render());
+            game.Tap("Polynomials");
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("TheoryPopupLockedMsg"))));
+            Assert.Null(app.Theories.ActiveTheory);
+        }
+
+        [Fact]
+        public void PublishingNeedsItsUpgradeAndATauAboveTheLastPublication()
+        {
+            using var game = AtTheories(1, active: 0, app => app.Theories.ActiveTheory.CurrencyList[0].Value = Rich);
+            var theory = game.App.Theories.ActiveTheory;
+            Tick(game, 1);
+            Assert.DoesNotContain(Localization.Get("PublicationPopupPublish"), game.Render());
+
+            game.App.Sync(() => game.App.Buyer.Buy(theory.PermanentUpgradeList[0], 1));
+            Tick(game, 1);
+            game.App.Sync(game.App.Theories.PublishActiveTheory);
+            var last = theory.LastPublication;
+            Tick(game, 1);
+            game.Tap(Localization.Get("PublicationPopupPublish"));
+            Assert.True(game.RunUntil(() => game.TopContent is PublicationPopup));
+            game.Tap(Localization.Get("PublicationPopupPublish"));
+            game.RunPending();
+            Assert.IsType<PublicationPopup>(game.TopContent);
+            Assert.Equal(last, theory.LastPublication);
+        }
+
+        [Fact]
+        public void ATheoryAskingForGameActionsIsNotInstalledWhenThePlayerRefuses()
+        {
+            using var game = AtCustomTheories();
+            RepositoryServer.Files["/dev/refused.js"] = Actions;
+            game.Tap(Localization.Get("TheoryPanelTapToSelect"));
+            game.Tap("<add.png>");
+            Assert.True(game.RunUntil(() => game.TopContent is CustomTheoryAddPopup));
+            game.Screen.Type(game.Number(game.Find<Entry>("TheoryUrlEntry")), RepositoryServer.Url + "dev/refused.js");
+            game.Tap(Localization.Get("CustomTheoryAddDownload"));
+            Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("CustomTheoryDownloadPermPGA"))));
+            game.Tap(Localization.Get("GenPopupNo"));
+            Assert.True(game.RunUntil(() => game.TopContent is CustomTheoryAddPopup));
+            Assert.Empty(game.App.Sync(() => game.App.CustomTheories.Descriptors));
+        }
+
+        [Fact]
+        public void AFailingScriptShowsItsErrorAndStaysInertWithItsLastGoodStateSaved()
+        {
+            using var game = AtCustomTheories(Script(
+                "var id = 'failing'; var name = 'Failing'; var rho = theory.createCurrency();\n" +
+                "var tick = (elapsedTime, multiplier) => { rho.value += 1; if (rho.value > 2) missing.value = 1; };\n"));
+            game.Tap(Localization.Get("TheoryPanelTapToSelect"));
+            game.Tap("Failing");
+            Assert.True(game.RunUntil(() => game.TopPopup == null && ActiveCustomTheory(game) != null));
+            var theory = ActiveCustomTheory(game);
+            Tick(game, 2);
+            game.App.Sync(game.App.CustomTheories.CommitActiveTheoryState);
+            Tick(game, 5);
+            Assert.Equal(3, theory.CurrencyList[0].Value.ToDouble());
+
+            game.Tap("<warning.png>");
+            Assert.True(game.RunUntil(() => game.Render().Contains("missing is not defined")));
+            game.Sleep();
+            using var saved = new App();
+            saved.LoadSession(Serializer.GetState(Serializer.GetCurrentStateName()), false, false);
+            Assert.Equal(2, saved.CustomTheories.ActiveCustomTheory.CurrencyList[0].Value.ToDouble());
         }
     }
 }
