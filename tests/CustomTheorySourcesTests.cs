@@ -47,6 +47,7 @@ namespace ExponentialIdle.Tests
                 {
                     Environment.SetEnvironmentVariable("PREFERENCES_FILE", preferences);
                     Platform.Init();
+                    GameHarness.ForgetEarlierGames();
                     var ui = new AppUI(new EmptyGameServices());
                     Platform.LoadApplication(ui);
                     _app = ui.AppInstance;

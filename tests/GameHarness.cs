@@ -46,6 +46,25 @@ namespace ExponentialIdle.Tests
             Environment.SetEnvironmentVariable("PREFERENCES_FILE", PreferencesFile);
             Platform.Init();
             Platform.RegisterAppStore<IAppRating>();
+            ForgetEarlierGames();
+        }
+
+        /// <summary>
+        /// A phone starts the game in a new process; here one process runs test after test, so what
+        /// earlier games left in static state goes: popups that late work pushed after their test,
+        /// and the keys of screen updates that Platform.Init dropped with the old queue (a key left
+        /// behind would stop that update for good).
+        /// </summary>
+        public static void ForgetEarlierGames()
+        {
+            foreach (var popup in PopupNavigation.Instance.PopupStack)
+                PopupNavigation.Instance.RemovePageAsync(popup, false);
+            var tokens = (HashSet<string>)typeof(ExponentialIdle.View.MainThread)
+                .GetField("_tokens", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .GetValue(null);
+            lock (tokens)
+                tokens.Clear();
+            Platform.RunPending();
         }
 
         /// <summary>
@@ -182,6 +201,7 @@ namespace ExponentialIdle.Tests
             End();
             Platform.Init();
             Platform.RegisterAppStore<IAppRating>();
+            ForgetEarlierGames();
             return Start(services);
         }
 
