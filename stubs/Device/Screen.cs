@@ -28,6 +28,9 @@ namespace HeadlessDevice
     {
         readonly List<Element> _targets = new List<Element>();
         readonly Dictionary<Element, Touch> _held = new Dictionary<Element, Touch>();
+        // The finger stays where it pressed: "release N" lifts the element that had number N at
+        // the press, even if what it pressed has since hidden it (as peeking behind a popup does).
+        readonly Dictionary<int, Element> _pressedNumbers = new Dictionary<int, Element>();
         readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews =
             new ConditionalWeakTable<ItemsView, Dictionary<object, View>>();
 
@@ -129,6 +132,7 @@ namespace HeadlessDevice
         public void Press(int number)
         {
             Element element = Target(number);
+            _pressedNumbers[number] = element;
             if (element is Button button)
                 button.SendPressed();
             Touch touch = Touch.Press(element);
@@ -138,7 +142,7 @@ namespace HeadlessDevice
 
         public void Release(int number)
         {
-            Element element = Target(number);
+            Element element = _pressedNumbers.Remove(number, out Element pressed) ? pressed : Target(number);
             if (_held.Remove(element, out Touch touch))
                 touch.Release();
             if (element is Button button)
