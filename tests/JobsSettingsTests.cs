@@ -114,6 +114,7 @@ namespace ExponentialIdle.Tests
 
             game.Tap("English");
             game.Tap("Time:");
+            game.Tap("Music:");
             Assert.Contains("Time: | 24 hours", game.Render());
             game.Tap("Close");
 
@@ -123,6 +124,7 @@ namespace ExponentialIdle.Tests
             Assert.True(game.RunUntil(() => game.Page is MainPage));
             Assert.Equal("en", Localization.ActiveLanguage.Code);
             Assert.Equal(Localization.TimeFormat.Hours24, Localization.GetTimeFormat());
+            Assert.False(game.App.Options.IsMusicEnabled);
         }
 
         // J63

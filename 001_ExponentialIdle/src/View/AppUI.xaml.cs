@@ -127,9 +127,12 @@ namespace ExponentialIdle.View
         public async Task RestartApp( bool saveSession = true )
         {
             // Captured before Restart and restored after, so a restart does not bring back the
-            // first-launch splash or the language prompt.
+            // first-launch splash or the language prompt, nor undo the sound and music chosen
+            // there (the sound service keeps them through a restart).
             bool wasFirstLaunch = _app.Session.IsFirstLaunch;
             bool hasAskedToSelectLanguage = _app.Session.HasAskedToSelectLanguage;
+            bool isSoundEnabled = _app.Options.IsSoundEnabled;
+            bool isMusicEnabled = _app.Options.IsMusicEnabled;
 
             if( saveSession )
                 SaveSession();
@@ -146,6 +149,8 @@ namespace ExponentialIdle.View
             _app.Options.PropertyChanged += OnOptionsPropertyChanged;
             _app.Session.IsFirstLaunch = wasFirstLaunch;
             _app.Session.HasAskedToSelectLanguage = hasAskedToSelectLanguage;
+            _app.Options.IsSoundEnabled = isSoundEnabled;
+            _app.Options.IsMusicEnabled = isMusicEnabled;
             UpdateLocalization();
             UpdateUISize();
 
