@@ -46,6 +46,8 @@ namespace ExponentialIdle.Tests
             Environment.SetEnvironmentVariable("PREFERENCES_FILE", PreferencesFile);
             Platform.Init();
             Platform.RegisterAppStore<IAppRating>();
+            // Popups that an earlier test left on the stack are not this game's.
+            PopupNavigation.Instance.PopAllAsync(false);
         }
 
         /// <summary>
