@@ -136,12 +136,18 @@ namespace ExponentialIdle.Tests
         }
 
         /// <summary>
-        /// Taps, through the screen, the first element whose line holds text.
+        /// Taps, through the screen, the first element whose line holds text, once it shows (some
+        /// lists fill in after their popup opens).
         /// </summary>
         public void Tap(string text)
         {
-            Render();
-            int number = Screen.Find(text);
+            int number = 0;
+            RunUntil(() =>
+            {
+                Render();
+                number = Screen.Find(text);
+                return number != 0;
+            });
             if (number == 0)
                 throw new InvalidOperationException($"Nothing to tap holds \"{text}\":\n{Render()}");
             Screen.Tap(number);
