@@ -242,7 +242,8 @@ namespace ExponentialIdle.Tests
             using var game = Start(app => app.Stars.TickAmount = BigNumber.From(80));
             App app = game.App;
             var rewards = OpenRewards(game);
-            double usable = app.Sync(() => app.Stars.UsableAmount.ToDouble());
+            // Achievements may pay stars meanwhile, so the spent stars are compared.
+            double spent = app.Sync(() => app.Stars.PermanentUsedAmount.ToDouble());
 
             game.Tap("Arrow puzzle");
             Assert.True(game.RunUntil(() => game.Render().Contains("You do not have enough stars.")));
@@ -252,7 +253,7 @@ namespace ExponentialIdle.Tests
 
             Assert.True(app.Sync(() => app.Minigames.Fifteen.IsAvailable));
             Assert.False(app.Sync(() => app.Minigames.Torus.IsAvailable));
-            Assert.Equal(usable - 10, app.Sync(() => app.Stars.UsableAmount.ToDouble()));
+            Assert.Equal(spent + 10, app.Sync(() => app.Stars.PermanentUsedAmount.ToDouble()));
             Assert.False(Field<Image>(rewards, "FifteenLock").IsVisible);
         }
 
