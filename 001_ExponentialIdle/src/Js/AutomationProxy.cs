@@ -93,11 +93,7 @@ public class AutomationProxy
         get => new BigNumberProxy(_automation.PrestigeRatio);
         set
         {
-            AssertActionsAllowed();
-            AssertionHelper.AssertNotNull(nameof(autoPrestigeRatio), value);
-            var ratio = value.ToBigNumber();
-            if (ratio < BigNumber.From(0.1))
-                ExceptionHelper.Throw("The ratio must be at least 0.1.");
+            var ratio = AssertRatio(nameof(autoPrestigeRatio), value);
             _automation.PrestigeRatio = ratio;
             _automation.PrestigeRatioString = ratio.ToString(1);
         }
@@ -176,11 +172,7 @@ public class AutomationProxy
         get => new BigNumberProxy(_automation.SupremacyRatio);
         set
         {
-            AssertActionsAllowed();
-            AssertionHelper.AssertNotNull(nameof(autoSupremacyRatio), value);
-            var ratio = value.ToBigNumber();
-            if (ratio < BigNumber.From(0.1))
-                ExceptionHelper.Throw("The ratio must be at least 0.1.");
+            var ratio = AssertRatio(nameof(autoSupremacyRatio), value);
             _automation.SupremacyRatio = ratio;
             _automation.SupremacyRatioString = ratio.ToString(1);
         }
@@ -203,6 +195,19 @@ public class AutomationProxy
     {
         get => new BigNumberProxy(_prestige.GetDeltaPsiRatio());
         set => ExceptionHelper.ThrowErrorPropertyModified();
+    }
+
+    /// <summary>
+    /// Ratios below 0.1 are refused, as in the settings popups.
+    /// </summary>
+    private BigNumber AssertRatio(string name, BigNumberProxy value)
+    {
+        AssertActionsAllowed();
+        AssertionHelper.AssertNotNull(name, value);
+        var ratio = value.ToBigNumber();
+        if (ratio < BigNumber.From(0.1))
+            ExceptionHelper.Throw("The ratio must be at least 0.1.");
+        return ratio;
     }
 
     private void AssertActionsAllowed()
