@@ -144,6 +144,12 @@ namespace ExponentialIdle.Tests
                 Assert.Equal("Error: Unexpected token ';' (2:12)", received.First(m => m.Data.StartsWith("Error: ")).Data);
                 Assert.Same(theory, _app.Sync(() => _app.CustomTheories.ActiveTheory));
 
+                // Sent again, as at each connection, the theory carries on from where it was.
+                sdk.Send("ExecuteScript", "a1.level = 3");
+                sdk.Send("SetDevelopmentTheoryScript", RepositoryServer.Read("/v1.4.40/official/linear-growth.js"));
+                Assert.True(Platform.RunUntil(() => _app.Sync(() => _app.CustomTheories.ActiveTheory) != theory, TimeLimit));
+                Assert.Equal(3, _app.Sync(() => _app.CustomTheories.ActiveCustomTheory.Services.Context.Evaluate("a1.level").AsNumber()));
+
                 _app.SdkConnection.Disconnect();
                 Assert.True(Platform.RunUntil(() => serving.IsCompleted, TimeLimit));
             }

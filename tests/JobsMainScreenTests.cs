@@ -380,6 +380,17 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
+        public void ADtBeyondTheRangeOfADoubleStillCountsOneDtPerDt()
+        {
+            using var app = new App();
+            app.Variables.VariableList[0].BoughtLevel = 1;
+            app.Time.Delta = BigNumber.From(400).Exp10();
+            app.TimeUpdater.DoTick(10, 0, TickOrigin.Tick);
+            app.TimeUpdater.DoTick(10, 0, TickOrigin.Tick);
+            Assert.Equal(2, app.Statistics.ElapsedTimeSinceLastPrestige, 9);
+        }
+
+        [Fact]
         public void BuyingIsAllOrNothingMaxBuysWhatTheBalancePaysAndAFreeLevelComesAlone()
         {
             using var app = new App();

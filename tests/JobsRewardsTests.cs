@@ -138,6 +138,8 @@ namespace ExponentialIdle.Tests
                 using var game = Start();
                 App app = game.App;
                 Assert.True(game.RunUntil(() => app.Sync(() => app.Session.RemoveAdsPurchased)));
+                Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("InAppRestoreMsg"))));
+                Assert.True(game.Screen.Back());
                 OpenRewards(game);
 
                 Assert.DoesNotContain("Watch an ad", game.Render());
@@ -207,6 +209,7 @@ namespace ExponentialIdle.Tests
                 App app = game.App;
                 Assert.True(game.RunUntil(() => app.Sync(() => !app.Session.RemoveAdsPurchased && app.Session.Donate3Purchased)));
                 Assert.Equal(1, app.Sync(() => app.Time.DeltaMultiplier.ToDouble()));
+                Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("InAppRestoreMsg"))));
             }
             finally
             {

@@ -331,6 +331,35 @@ namespace ExponentialIdle.Tests
             Assert.Equal(4, game.App.Variables.VariableList[0].Level);
         }
 
+        // J70, an empty slot
+        [Fact]
+        public void SwitchingToAnEmptySlotStartsAFreshGameWithThePlayersOptions()
+        {
+            using var game = AtMainPage(app =>
+            {
+                app.Variables.VariableList[0].BoughtLevel = 4;
+                app.Options.Theme = Options.ThemeDark;
+            });
+            App app = game.App;
+            OpenImportExport(game);
+
+            game.Tap(ButtonOf(game, Localization.Get("ImpExpPopupSelect")));
+
+            Assert.True(game.RunUntil(() => game.TopPopup == null));
+            Assert.Equal("SaveState1", Serializer.GetCurrentStateName());
+            Assert.Equal(2, InstanceTracker.SlotIndex);
+            Assert.Equal(0, app.Sync(() => app.Variables.VariableList[0].Level));
+            Assert.Equal(Options.ThemeDark, app.Sync(() => app.Options.Theme));
+            Assert.True(IsTicking(game));
+            Assert.False(app.Sync(() => app.Achievements.AchievementList.Single(a => a.Id == 89).IsUnlocked));
+
+            OpenImportExport(game);
+            game.Tap(ButtonOf(game, Localization.Get("ImpExpPopupSelect")));
+            game.Tap("Import without offline progress");
+            Assert.Equal(4, app.Sync(() => app.Variables.VariableList[0].Level));
+            Assert.Equal("MainState", Serializer.GetCurrentStateName());
+        }
+
         // Slot names
         [Fact]
         public void TheSlotsHaveTheirOwnNamesAndTheGameSavesUnderTheCurrentOne()
@@ -418,6 +447,10 @@ namespace ExponentialIdle.Tests
         {
             using var game = AtMainPage();
             game.Tap("<achievements.png>");
+            // One unlocked while the popup is open gets its full star at once.
+            int fullStars = game.Render().Split("<star_full.png>").Length;
+            game.App.Sync(() => game.App.Function.Value = BigNumber.From(10));
+            Assert.True(game.RunUntil(() => game.Render().Split("<star_full.png>").Length > fullStars));
 
             game.Tap("Sort by:");
             Assert.Equal(Options.AchievementSortingModes.LastUnlocked, game.App.Options.AchievementSortingMode);

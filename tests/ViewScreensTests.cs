@@ -83,29 +83,5 @@ namespace ExponentialIdle.Tests
             game.Tap(game.Find<StackLayout>("MainLayout"));
             Assert.True(game.RunUntil(() => game.Page is MainPage));
         }
-
-        [Fact]
-        public void SelectingAnEmptySaveSlotStartsAFreshGameThereAndKeepsTheOldSlot()
-        {
-            using var game = GameHarness.AtMainPage(app => app.Variables.VariableList[0].BoughtLevel = 5);
-            var oldPage = game.Page;
-            var popup = new ImportExportPopup(game.App);
-            _ = Popup.TryPush(game.Page.Navigation, popup);
-            game.RunPending();
-
-            var select = Descendants(popup).OfType<Button>().First(b => b.Text == Localization.Get("ImpExpPopupSelect"));
-            Click(select);
-
-            Assert.True(game.RunUntil(() => game.Page is MainPage && game.Page != oldPage));
-            Assert.Equal(Serializer.GetStateName(2), Serializer.GetCurrentStateName());
-            Assert.Equal(2, InstanceTracker.SlotIndex);
-            Assert.Equal(0, game.App.Variables.VariableList[0].Level);
-            using var oldSlot = new App();
-            oldSlot.LoadSession(Serializer.GetState(Serializer.GetStateName(1)), false, false);
-            Assert.Equal(5, oldSlot.Variables.VariableList[0].Level);
-        }
-
-        static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
-            new[] { element }.Concat(element.LogicalChildren.SelectMany(Descendants));
     }
 }

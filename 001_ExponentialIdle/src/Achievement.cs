@@ -6,7 +6,7 @@ namespace ExponentialIdle
 	/// A goal that unlocks once its condition holds. Whoever calls TryUnlock announces the
 	/// unlock, and the stars are paid from that announcement.
 	/// </summary>
-	public class Achievement
+	public class Achievement : NotifyPropertyChangedBase
 	{
 		private Func<bool> _canBeUnlocked;
 
@@ -24,7 +24,12 @@ namespace ExponentialIdle
 		public bool IsActive { get; set; } = true;
 		public bool IsCustom { get; set; }
 
-		public bool IsUnlocked { get; set; }
+		private bool _isUnlocked;
+		public bool IsUnlocked
+		{
+			get => _isUnlocked;
+			set => SetField(ref _isUnlocked, value);
+		}
 		/// <summary>
 		/// UTC.
 		/// </summary>

@@ -1,6 +1,7 @@
 // Stand-in for Rg.Plugins.Popup's navigation: the stack of popups over the application's pages.
 // A pushed popup gets the application as parent (for its resources) and the main page's size,
-// then appears; a removed one disappears and Popped is raised.
+// then appears; a removed one disappears and Popped is raised. Calls from another thread are
+// carried to the main thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,6 +68,8 @@ namespace Rg.Plugins.Popup.Services
 
         public Task PushAsync(PopupPage page, bool animate = true)
         {
+            if (Device.IsInvokeRequired)
+                return Device.InvokeOnMainThreadAsync(() => PushAsync(page, animate));
             lock (_stack)
             {
                 if (_stack.Contains(page))
@@ -98,6 +101,8 @@ namespace Rg.Plugins.Popup.Services
 
         public Task RemovePageAsync(PopupPage page, bool animate = true)
         {
+            if (Device.IsInvokeRequired)
+                return Device.InvokeOnMainThreadAsync(() => RemovePageAsync(page, animate));
             lock (_stack)
             {
                 if (!_stack.Remove(page))

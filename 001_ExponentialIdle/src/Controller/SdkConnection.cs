@@ -214,10 +214,14 @@ namespace ExponentialIdle.Controller
 						{
 							_app.Sync(() =>
 							{
+								// A running development theory is stopped, and so saved, before it is
+								// replaced, so the restart carries on from where it was.
+								if (resetTheory || _developmentTheory != null)
+								{
+									_app.CustomTheories.StopActiveTheory();
+								}
 								if (resetTheory)
 								{
-									// Stop and reset the development theory (i.e. remove state)
-									_app.CustomTheories.StopActiveTheory();
 									// State is removed after stopping so the restart begins from
 									// nothing.
 									_app.CustomTheories.RemoveState(descriptor.Id);

@@ -228,7 +228,7 @@ namespace ExponentialIdle.Controller
 
         // The integral expressed in units of the base Delta. For example, if EffectiveDelta is
         // 3×Delta, 0.1 s gives 0.3.
-        var effectiveDeltaTime = deltaIntegral.ToDouble() / _time.Delta.ToDouble();
+        var effectiveDeltaTime = (deltaIntegral / _time.Delta).ToDouble();
 
         /* add game effects only if the player had started playing. This prevents
          * the game from leaping forward in Theory mode. */

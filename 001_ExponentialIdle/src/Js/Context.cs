@@ -36,6 +36,8 @@ public class Context
         _engine = new Engine(options =>
         {
             options.Interop.AllowOperatorOverloading = true;
+            // Static fields, such as the built-in images of ImageSource, are read like properties.
+            options.Interop.ObjectWrapperReportedFieldBindingFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static;
             options.CatchClrExceptions();
             options.LimitRecursion(500);
             options.Constraint(_statementCounter);

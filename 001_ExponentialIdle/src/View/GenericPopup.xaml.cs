@@ -49,6 +49,7 @@ namespace ExponentialIdle.View
 
         public string Message1 { get; set; }
         public string Message2 { get; set; }
+        public string Message3 { get; set; }
 
         public string Button1Label { get; set; } = "";
         public string Button2Label { get; set; } = "";
@@ -91,6 +92,12 @@ namespace ExponentialIdle.View
             {
                 Message2Label.IsVisible = true;
                 Message2Label.Text = Message2;
+            }
+
+            if (!string.IsNullOrEmpty(Message3))
+            {
+                Message3Label.IsVisible = true;
+                Message3Label.Text = Message3;
             }
 
             if (!string.IsNullOrEmpty(Button1Label))

@@ -142,11 +142,19 @@ namespace ExponentialIdle.View
                 }
                 else
                 {
-                    // An empty slot is switched to at once, then the game restarts from it as a
-                    // fresh save; the running game is not saved into the new slot.
+                    // An empty slot is switched to at once, then the game is reset, saved and
+                    // restarted as a fresh save on the game thread, keeping the options.
                     Serializer.SetCurrentStateName(stateName);
                     InstanceTracker.SlotIndex = index;
-                    await AppUI.Instance.RestartApp(false);
+                    _app.TimeUpdater.SynchronizeWithGameThread(() =>
+                    {
+                        _app.TimeUpdater.Pause();
+                        _app.Prestige.Perform(ResetType.FullReset);
+                        _app.Session.SessionClosedTime = DateTime.UtcNow;
+                        _app.SaveSession();
+                        new Serializer().Serialize(_app.CustomTheories.Descriptors);
+                        _app.TimeUpdater.Start();
+                    });
                     // This closes every popup, this one included, so the slot buttons and values
                     // shown here are never left stale.
                     await Popup.PopAllAsync(Navigation);

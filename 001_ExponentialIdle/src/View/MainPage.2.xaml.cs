@@ -29,34 +29,39 @@ namespace ExponentialIdle.View {
       await Popup.TryPush(Navigation, new WhatsNewPopup(_app, AskToRateIfPlayerStarted));
     }
 
-    private async Task WaitAndQueryInAppProducts() {
+    /// <summary>
+    /// True when the store holds a purchase that the save did not.
+    /// </summary>
+    private async Task<bool> WaitAndQueryInAppProducts() {
       var isIOS = Device.RuntimePlatform == Device.iOS;
 
       var productId = InAppPurchase.ProductIdRemoveAds;
       // On iOS the purchase state is queried only when the session already marks it purchased; on
       // other platforms it is always queried. The price is fetched either way.
-      await WaitAndQueryInAppProduct(productId, !isIOS || _app.Session.RemoveAdsPurchased,
+      var restored = await WaitAndQueryInAppProduct(productId, _app.Session.RemoveAdsPurchased, !isIOS || _app.Session.RemoveAdsPurchased,
         v => _app.Session.RemoveAdsPurchased = v,
         v => _app.Session.RemoveAdsLocalizedPrice = v);
 
       productId = InAppPurchase.ProductDonate1;
-      await WaitAndQueryInAppProduct(productId, !isIOS || _app.Session.Donate1Purchased,
+      restored |= await WaitAndQueryInAppProduct(productId, _app.Session.Donate1Purchased, !isIOS || _app.Session.Donate1Purchased,
         v => _app.Session.Donate1Purchased = v,
         v => _app.Session.Donate1LocalizedPrice = v);
 
       productId = InAppPurchase.ProductDonate2;
-      await WaitAndQueryInAppProduct(productId, !isIOS || _app.Session.Donate2Purchased,
+      restored |= await WaitAndQueryInAppProduct(productId, _app.Session.Donate2Purchased, !isIOS || _app.Session.Donate2Purchased,
         v => _app.Session.Donate2Purchased = v,
         v => _app.Session.Donate2LocalizedPrice = v);
 
       productId = InAppPurchase.ProductDonate3;
-      await WaitAndQueryInAppProduct(productId, !isIOS || _app.Session.Donate3Purchased,
+      restored |= await WaitAndQueryInAppProduct(productId, _app.Session.Donate3Purchased, !isIOS || _app.Session.Donate3Purchased,
         v => _app.Session.Donate3Purchased = v,
         v => _app.Session.Donate3LocalizedPrice = v);
+      return restored;
     }
-    private async Task WaitAndQueryInAppProduct(string productId, bool checkIAP, Action<bool> setPurchased, Action<string> setPrice) {
+    private async Task<bool> WaitAndQueryInAppProduct(string productId, bool wasPurchased, bool checkIAP, Action<bool> setPurchased, Action<string> setPrice) {
+      bool? purchased = null;
       if(checkIAP) {
-        var purchased = await AppServices.Instance.InAppPurchase.WasItemPurchased(productId, _ => Task.CompletedTask);
+        purchased = await AppServices.Instance.InAppPurchase.WasItemPurchased(productId, _ => Task.CompletedTask);
         // A null result leaves the stored flag or price unchanged. Writes go through _app.Sync
         // rather than running on the await continuation.
         if(purchased != null) _app.Sync(() => setPurchased(purchased.Value));
@@ -64,6 +69,7 @@ namespace ExponentialIdle.View {
 
       var price = await AppServices.Instance.InAppPurchase.GetLocalizedPrice(productId, _ => Task.CompletedTask);
       if(price != null) _app.Sync(() => setPrice(price));
+      return purchased == true && !wasPurchased;
     }
   }
 }

@@ -64,7 +64,7 @@ namespace ExponentialIdle.View
             _app.Achievements.AchievementUnlocked += OnAchievementUnlocked;
             _app.Story.ChapterUnlocked += OnStoryChapterUnlocked;
 
-            _ = WaitAndQueryInAppProducts();
+            CheckInAppPurchases();
         }
 
         protected override void OnAppearing()
@@ -619,6 +619,60 @@ namespace ExponentialIdle.View
                     await Popup.TryPush(Navigation, new InstructionsPopup(type));
                 }
             }
+        }
+
+        /// <summary>
+        /// Performs IAP verification. Shows appropriate confirmation messages on restores.
+        /// </summary>
+        private void CheckInAppPurchases()
+        {
+            // The platform is read before Task.Run, and the store name it selects is used in the
+            // error text.
+            var isIOS = Device.RuntimePlatform == Device.iOS;
+            Task.Run(async () =>
+            {
+                var storeName = isIOS ? "App Store" : "Google Play Store";
+                try
+                {
+                    var restored = false;
+                    if (await WaitAndQueryInAppProducts())
+                    {
+                        restored = true;
+                    }
+                    if (restored)
+                    {
+                        if (!isIOS)
+                        {
+                            // Restoration on Android in particular has a substantial time gap between InAppBilling.PurchaseAsync
+                            // and the moment Google Play Store offers in-app purchases to Get. Probably because it first wants
+                            // to check if the device has already bought the content before.
+                            await Task.Delay(2000);
+                        }
+                        var popup = new GenericPopup(_app);
+                        popup.Title = Localization.Get("InAppRestoreTitle");
+                        popup.Message1 = Localization.Get("InAppRestoreMsg");
+                        await Popup.TryPush(Navigation, popup);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.ToString());
+                    await Device.InvokeOnMainThreadAsync(async () =>
+                    {
+                        // A restore failure counts as a refund case when the exception message
+                        // contains "Already owned" or "Cancel", ignoring case. Any other message
+                        // gets the generic error popup.
+                        var refund = ex.Message.IndexOf("Already owned", StringComparison.OrdinalIgnoreCase) >= 0
+                                  || ex.Message.IndexOf("Cancel", StringComparison.OrdinalIgnoreCase) >= 0;
+                        var popup = new GenericPopup(_app);
+                        popup.Title = Localization.Get(refund ? "InAppRefundTitle" : "InAppErrorTitle");
+                        popup.Message1 = Localization.Get(refund ? "InAppRefundMsg1" : "InAppErrorMsg1");
+                        popup.Message2 = Localization.Get(refund ? "InAppRefundMsg2" : "InAppErrorMsg2");
+                        popup.Message3 = Localization.Format(Localization.Get(refund ? "InAppRefundMsg3" : "InAppErrorMsg3"), storeName);
+                        await Popup.TryPush(Navigation, popup);
+                    });
+                }
+            }).ConfigureAwait(false);
         }
 
         /// <summary>
