@@ -58,6 +58,27 @@ namespace ExponentialIdle
       }
 
       /// <summary>
+      /// A full reset on the game thread, saved at once; the game then ticks again.
+      /// </summary>
+      public void ResetAndSave()
+      {
+         Sync(() =>
+         {
+            // Ticks are paused before the full reset and restarted only after saving,
+            // so no tick runs on a half-reset state.
+            TimeUpdater.Pause();
+            Prestige.Perform(ResetType.FullReset);
+            // The closing time is stamped as now before saving, so the saved session
+            // carries the reset moment.
+            Session.SessionClosedTime = DateTime.UtcNow;
+            SaveSession();
+            var serializer = new Serializer();
+            serializer.Serialize(CustomTheories.Descriptors);
+            TimeUpdater.Start();
+         });
+      }
+
+      /// <summary>
       /// Construction order follows constructor dependencies. Researches is built before Prestige
       /// and others, so it receives them later through Init.
       /// </summary>

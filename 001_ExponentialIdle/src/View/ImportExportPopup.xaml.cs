@@ -146,15 +146,7 @@ namespace ExponentialIdle.View
                     // restarted as a fresh save on the game thread, keeping the options.
                     Serializer.SetCurrentStateName(stateName);
                     InstanceTracker.SlotIndex = index;
-                    _app.TimeUpdater.SynchronizeWithGameThread(() =>
-                    {
-                        _app.TimeUpdater.Pause();
-                        _app.Prestige.Perform(ResetType.FullReset);
-                        _app.Session.SessionClosedTime = DateTime.UtcNow;
-                        _app.SaveSession();
-                        new Serializer().Serialize(_app.CustomTheories.Descriptors);
-                        _app.TimeUpdater.Start();
-                    });
+                    _app.ResetAndSave();
                     // This closes every popup, this one included, so the slot buttons and values
                     // shown here are never left stale.
                     await Popup.PopAllAsync(Navigation);

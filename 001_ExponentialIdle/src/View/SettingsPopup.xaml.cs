@@ -307,20 +307,7 @@ namespace ExponentialIdle.View
                 Button2Label = Localization.Get("GenPopupNo"),
                 Button1ActionAsync = async () =>
                 {
-                    _app.TimeUpdater.SynchronizeWithGameThread(() =>
-                    {
-                        // Ticks are paused before the full reset and restarted only after saving,
-                        // so no tick runs on a half-reset state.
-                        _app.TimeUpdater.Pause();
-                        _app.Prestige.Perform(ResetType.FullReset);
-                        // The closing time is stamped as now before saving, so the saved session
-                        // carries the reset moment.
-                        _app.Session.SessionClosedTime = DateTime.UtcNow;
-                        _app.SaveSession();
-                        var serializer = new Serializer();
-                        serializer.Serialize(_app.CustomTheories.Descriptors);
-                        _app.TimeUpdater.Start();
-                    });
+                    _app.ResetAndSave();
 
                     // Close all popups
                     await Popup.PopAllAsync(Navigation);
