@@ -30,6 +30,10 @@ namespace ExponentialIdle.Tests
             Near(-2, -BigNumber.From(2));
             Assert.True((BigNumber.From(5) - 5).IsZero);
             Assert.True((BigNumber.From(5) * 0).IsZero);
+            // A zero result is a number of its own: changing it in place leaves BigNumber.Zero alone.
+            (BigNumber.From(5) * 0).AddInPlace(BigNumber.One);
+            BigNumber.Zero.Sqrt().AddInPlace(BigNumber.One);
+            Assert.True(BigNumber.Zero.IsZero);
             Assert.Throws<BigNumber.BigNumberException>(() => BigNumber.One / BigNumber.Zero);
         }
 
@@ -60,6 +64,8 @@ namespace ExponentialIdle.Tests
             Assert.Equal(ee400, ee400 + BigNumber.From(1e300));
             Assert.Equal(ee400, ee400 * BigNumber.From(1e300) / BigNumber.From(1e300));
             Assert.True((ee400 - ee400).IsZero);
+            // A negative divided by a larger deep number stays negative: -10^2000000 / 10^2000005.
+            Assert.Equal(-1, (-BigNumber.Ten.Pow(2e6) / BigNumber.Ten.Pow(2e6 + 5)).Sign);
             // ee400² = 10^(2·10^400): the exponent of the exponent grows by log10(2).
             var square = ee400 * ee400;
             Assert.Equal(2, square.Depth);

@@ -308,7 +308,7 @@ namespace ExponentialIdle
 
 		public static BigNumber operator *(BigNumber lhs, BigNumber rhs)
 		{
-			if (lhs.IsZero || rhs.IsZero) { return Zero; }
+			if (lhs.IsZero || rhs.IsZero) { return Zero.Copy(); }
 			return lhs.Copy().MultiplyInPlace(rhs);
 		}
 		public BigNumber MultiplyInPlace(BigNumber rhs)
@@ -441,7 +441,7 @@ namespace ExponentialIdle
 				else
 				{
 					Exponent = Math.Pow(10, -Math.Pow(10, log2) * Math.Abs(ratio));
-					Sign = Math.Sign(Exponent); // Deals with 10^-Inf being 0
+					Sign *= Math.Sign(Exponent); // Deals with 10^-Inf being 0
 					Depth = 0;
 				}
 
@@ -646,7 +646,7 @@ namespace ExponentialIdle
 		public BigNumber Sqrt()
 		{
 			if (Sign < 0) { throw _exception; }
-			if (Sign == 0) { return Zero; }
+			if (Sign == 0) { return Zero.Copy(); }
 			return Pow(Half);
 		}
 		public BigNumber Square()
