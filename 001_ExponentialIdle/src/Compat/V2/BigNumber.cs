@@ -109,6 +109,10 @@ namespace ExponentialIdle.Compat.V2
                     Exponent += From(Math.Log10(Significand) - _logLimit, null);
                     Significand = _limit;
                 }
+                else
+                {
+                    Exponent = null;
+                }
             }
 
             // A significand past 1e50 sends its excess up: 1e60 becomes 1e50 * 10^10.
