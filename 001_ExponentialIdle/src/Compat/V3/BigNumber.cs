@@ -881,7 +881,7 @@ namespace ExponentialIdle.Compat.V3
                 || (lhs.Depth > rhs.Depth || (lhs.Depth == rhs.Depth && lhs.Exponent > rhs.Exponent));
             }
 
-            return rhs.Sign >= 0
+            return rhs.Sign < 0
                 && (lhs.Depth < rhs.Depth || (lhs.Depth == rhs.Depth && lhs.Exponent < rhs.Exponent));
         }
 
