@@ -105,7 +105,10 @@ namespace ExponentialIdle
 
 			var remaining = _secondCostModel.GetMaxAffordableAmountMult(consumedCurrency, 0);
 			var offset = _maxLevel - baseLevel;
-
+			if (int.MaxValue - offset < remaining)
+			{
+				return int.MaxValue;
+			}
 			return remaining + offset;
 		}
 
