@@ -16,7 +16,7 @@ namespace ExponentialIdle.Js
 {
     public partial class CornerRadiusProxy
     {
-        internal static CornerRadiusProxy From(Xamarin.Forms.CornerRadius t) => new CornerRadiusProxy(t.TopLeft, t.TopRight, t.BottomLeft, t.BottomRight);
+        internal static CornerRadiusProxy From(Xamarin.Forms.CornerRadius t) => new CornerRadiusProxy { _cornerRadius = t };
 
         internal Xamarin.Forms.CornerRadius ToCornerRadius() => _cornerRadius;
     }
