@@ -60,23 +60,21 @@ namespace ExponentialIdle.Js {
         nameof(horizontalTextAlignment),
         () => TextAlignmentProxy.From(GetHorizontalTextAlignment(_label.TextAlignment)),
         v => _label.TextAlignment = ReplaceHorizontalAlignment(_label.TextAlignment, v.TextAlignment));
-      // Displacements are restricted to zero or above, just like magnification.
+      // Displacements may be negative to shift the text in either direction.
       _displacementX = new UIProperty<float>(
         this,
         parameters,
         nameof(displacementX),
         () => _label.DisplacementX,
         v => _label.DisplacementX = v,
-        convert: TryConvertToFloat,
-        validate: v => AssertionHelper.AssertGE(v, 0));
+        convert: TryConvertToFloat);
       _displacementY = new UIProperty<float>(
         this,
         parameters,
         nameof(displacementY),
         () => _label.DisplacementY,
         v => _label.DisplacementY = v,
-        convert: TryConvertToFloat,
-        validate: v => AssertionHelper.AssertGE(v, 0));
+        convert: TryConvertToFloat);
       // Stored as v * UIScale, narrowed to float, and divided back on read. With UIScale 2, a size
       // of 13 is stored as 26f.
       _fontSize = new UIProperty<float>(
