@@ -22,8 +22,8 @@ namespace ExponentialIdle.Js
         public static readonly LineBreakModeProxy WORD_WRAP = From(Xamarin.Forms.LineBreakMode.WordWrap);
         public static readonly LineBreakModeProxy CHARACTER_WRAP = From(Xamarin.Forms.LineBreakMode.CharacterWrap);
         public static readonly LineBreakModeProxy HEAD_TRUNCATION = From(Xamarin.Forms.LineBreakMode.HeadTruncation);
-        public static readonly LineBreakModeProxy MIDDLE_TRUNCATION = From(Xamarin.Forms.LineBreakMode.TailTruncation);
-        public static readonly LineBreakModeProxy TAIL_TRUNCATION = From(Xamarin.Forms.LineBreakMode.MiddleTruncation);
+        public static readonly LineBreakModeProxy MIDDLE_TRUNCATION = From(Xamarin.Forms.LineBreakMode.MiddleTruncation);
+        public static readonly LineBreakModeProxy TAIL_TRUNCATION = From(Xamarin.Forms.LineBreakMode.TailTruncation);
     }
 }
 namespace ExponentialIdle.Js
