@@ -123,12 +123,11 @@ namespace ExponentialIdle.Js
         }
 
         /// <summary>
-        /// The sides pass through the scaling constructor, so they must each be non-negative to
-        /// pass its checks.
+        /// The given thickness already holds scaled lengths, so it is stored as is.
         /// </summary>
         internal static ThicknessProxy From(Thickness t)
         {
-            return new ThicknessProxy(t.Left, t.Top, t.Right, t.Bottom);
+            return new ThicknessProxy { _thickness = t };
         }
 
         /// <summary>
