@@ -1080,15 +1080,18 @@ namespace ExponentialIdle
 
             if (!ignoreActiveCustomTheory)
             {
-                // StartTheory runs whether or not _keepActiveCT is set. The flag only decides
-                // whether the loaded id is remembered for the next save.
+                // While _keepActiveCT is set, the loaded id is only remembered for the next save.
+                // Otherwise the loaded theory is started.
                 Deserialize<string>("CustomTheoriesActiveTheoryId", id =>
                 {
                     if (_keepActiveCT)
                     {
                         _activeCTId = id; // Keep it, because we ignore it here to preserve the currently active theory
                     }
-                    customTheories.StartTheory(id);
+                    else
+                    {
+                        customTheories.StartTheory(id);
+                    }
                 });
             }
         }
