@@ -75,6 +75,11 @@ namespace ExponentialIdle.Tests
 
             var mult = new StepwiseCostModel(new ConstantCostModel(3), 2);
             Near(Math.Pow(3, 5), mult.GetCumulativeCostMult(1, 5));
+            // Whole blocks bought multiplicatively: the currency is rooted by the block length.
+            var blocks = new StepwiseCostModel(new DoubleExponentialCostModel(BigNumber.From(4), 1), 2);
+            var cost = blocks.GetCumulativeCostMult(1, 7);
+            Assert.Equal(7, blocks.GetMaxAffordableAmountMult(cost * 1.000001, 1));
+            Assert.Equal(6, blocks.GetMaxAffordableAmountMult(cost * 0.999999, 1));
         }
 
         [Fact]

@@ -121,7 +121,7 @@ namespace ExponentialIdle
 			if (maxFirstPassAmount <= _steps - step) return maxFirstPassAmount;
 			maxFirstPassAmount = _steps - step;
 			currency /= cost.Pow(maxFirstPassAmount);
-			BigNumber secondPassCurrency = currency.LogB(_steps);
+			BigNumber secondPassCurrency = currency.Pow(BigNumber.One / _stepsBigNumber);
 
 			int maxSecondPassChunkAmount = _costModel.GetMaxAffordableAmountMult(secondPassCurrency, chunk + 1);
 			if (maxSecondPassChunkAmount > 0) currency /= _costModel.GetCumulativeCostMult(chunk + 1, maxSecondPassChunkAmount).Pow(_stepsBigNumber);
@@ -129,7 +129,7 @@ namespace ExponentialIdle
 			int lastChunk = chunk + maxSecondPassChunkAmount + 1;
 			var lastStepCost = _costModel.GetCost(lastChunk);
 			var maxThirdPassAmount = (int)System.Math.Min(int.MaxValue, currency.LogB(lastStepCost).ToDouble());
-			return maxFirstPassAmount + maxSecondPassChunkAmount * _steps + maxThirdPassAmount;
+			return (int)System.Math.Min(int.MaxValue, maxFirstPassAmount + (long)maxSecondPassChunkAmount * _steps + System.Math.Min(maxThirdPassAmount, _steps));
 		}
 
 		public bool IsFree(int level) => _costModel.IsFree(level / _steps);
