@@ -115,7 +115,8 @@ namespace ExponentialIdle
 			var values = state.Split();
 			if (values.Length == 0)
 				return;
-			BigNumber.TryParse(values[0], out _q);
+			if (BigNumber.TryParse(values[0], out var q))
+				_q = q;
 		}
 
 		protected override void ResetInternalState() => _q = BigNumber.One;
