@@ -98,6 +98,28 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
+        public void J3_APopupHiddenByTheSplashComesBackWhenThePhoneIsLeftAndResumedDuringIt()
+        {
+            using var game = GameHarness.AtMainPage();
+            game.Tap("<achievements.png>");
+            Assert.True(game.RunUntil(() => game.TopPopup != null));
+            game.Sleep();
+            game.App.Session.SessionClosedTime = DateTime.UtcNow.AddHours(-1);
+
+            game.App.Sync(() =>
+            {
+                game.UI.SendResume();
+                Assert.True(game.RunUntil(() => game.Page is SplashScreen));
+                game.UI.SendSleep();
+                game.UI.SendResume();
+            });
+            Assert.True(game.RunUntil(() => game.Find<Label>("ProgressLabel").Text == Localization.Get("SplashScreen4")));
+            game.Tap(game.Find<StackLayout>("MainLayout"));
+
+            Assert.True(game.RunUntil(() => game.Page is MainPage && game.TopPopup.IsVisible && !game.TopPopup.InputTransparent));
+        }
+
+        [Fact]
         public void J4_InTheBackgroundTheGameIsSavedAndPausedAndItGoesOnWhenItComesBack()
         {
             using var game = GameHarness.AtMainPage(app => app.Variables.VariableList[0].BoughtLevel = 1);

@@ -304,6 +304,8 @@ namespace ExponentialIdle.View
                     // The inline catch-up covers any deferred request, so the schedule flag is
                     // cleared.
                     _scheduleCatchUp = false;
+                    if( _isInSplashScreen )
+                        SetPopupVisibility( true );
                     _isInSplashScreen = false;
                     finish();
                     SaveSession();
