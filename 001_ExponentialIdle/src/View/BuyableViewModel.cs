@@ -223,7 +223,7 @@ namespace ExponentialIdle.View
 				// Must follow the IsToggleVisible assignment, which it reads back.
 				IsBoxVisible = !isActive && !IsToggleVisible;
 
-				IsAffordable = level < maxLevel && (cost <= currency || Buyable.CostModel.IsFree(level));
+				IsAffordable = level < maxLevel && (cost <= currency || isFree);
 				_stringBuilder.Clear();
 				if (isInfo || isMinimal)
 				{
