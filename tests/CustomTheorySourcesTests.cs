@@ -159,7 +159,16 @@ namespace ExponentialIdle.Tests
         public void FailedDownloadAndMalformedScriptShowTheirErrors() => OnPhone(() =>
         {
             RepositoryServer.Files["/dev/malformed.js"] = "var id = 'x';\nvar name = ;";
-            Tap("<add.png>");
+            RepositoryServer.Files["/v1.4.40/theories.json"] = null;
+            try
+            {
+                Tap("<add.png>");
+                WaitFor(Localization.Get("CustomTheoryAddErrorFetch"));
+            }
+            finally
+            {
+                RepositoryServer.Files.TryRemove("/v1.4.40/theories.json", out _);
+            }
 
             Download(RepositoryServer.Url + "dev/missing.js");
             Tap(Localization.Get("CustomTheoryAddError"), Localization.Get("GenPopupClose"));
@@ -254,7 +263,8 @@ namespace ExponentialIdle.Tests
                 while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
                 { }
 
-                byte[] body = Files.TryGetValue(path, out string text) ? Encoding.UTF8.GetBytes(text)
+                // A file set to null is missing, even where the stand-in repository holds it.
+                byte[] body = Files.TryGetValue(path, out string text) ? (text == null ? null : Encoding.UTF8.GetBytes(text))
                     : File.Exists(_root + path) ? File.ReadAllBytes(_root + path) : null;
                 var head = body == null ? "404 Not Found" : "200 OK";
                 var response = Encoding.ASCII.GetBytes($"HTTP/1.1 {head}\r\nContent-Length: {body?.Length ?? 0}\r\nConnection: close\r\n\r\n");

@@ -116,6 +116,14 @@ namespace ExponentialIdle.View
                                 UpdateTheoryList();
                             });
                         }
+                        else
+                        {
+                            MainThread.InvokeOrQueue(() =>
+                            {
+                                _allDescriptors = null;
+                                UpdateTheoryList();
+                            });
+                        }
                     }
                 }
                 catch (System.Exception)
