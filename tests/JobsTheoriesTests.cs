@@ -299,6 +299,22 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
+        public void J49_TheTheoryAfterOneThatDrawsItsOwnEquationAreaShowsItsEquations()
+        {
+            var drawn = Script("var id = 'drawn'; var name = 'Drawn'; var rho = theory.createCurrency();\n" +
+                "var getEquationDelegate = () => ui.createLabel({ text: 'Drawn by the script' });\n");
+            var linear = Installed("/v1.4.40/official/linear-growth.js");
+            using var game = AtCustomTheories(drawn, linear);
+            game.App.Sync(() => game.App.CustomTheories.StartTheory("drawn"));
+            Assert.True(game.RunUntil(() => game.Render().Contains("Drawn by the script")));
+            Assert.False(game.Find<Grid>("EquationsGrid").IsVisible);
+
+            game.App.Sync(() => game.App.CustomTheories.StartTheory(linear.Id));
+            Assert.True(game.RunUntil(() => ActiveCustomTheory(game)?.ScriptId == linear.Id && !game.Render().Contains("Drawn by the script")));
+            Assert.True(game.RunUntil(() => game.Find<Grid>("EquationsGrid").IsVisible));
+        }
+
+        [Fact]
         public void J50_TheSettingsOfACustomTheoryCopyItsAddressShowItsAchievementsAndChaptersResetAndDeleteIt()
         {
             var actions = Script(Actions);

@@ -377,6 +377,7 @@ namespace ExponentialIdle.View
                             }
                             else
                             {
+                                EquationsGrid.IsVisible = true;
                                 _equationUnderlay = customTheory.GetEquationUnderlay();
                                 if (_equationUnderlay != null)
                                 {
