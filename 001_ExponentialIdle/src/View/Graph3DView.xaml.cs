@@ -25,6 +25,7 @@ namespace ExponentialIdle.View
         private float _scale = 1.0f;
 
         private List<Vector3> _newPoints = new List<Vector3>();
+        private readonly object _newPointsLock = new object();
         private List<Vector3> _points = new List<Vector3>();
 
         private Vector3 _newTranslation = Vector3.Zero, _translation = Vector3.Zero;
@@ -136,7 +137,7 @@ namespace ExponentialIdle.View
         /// <param name="point">3D value to put onto graph</param>
         public void AddValue(Vector3 point, Vector3 translation)
         {
-            lock (_newPoints)
+            lock (_newPointsLock)
             {
                 _newPoints.Add(point);
                 _newTranslation = translation;
@@ -160,7 +161,7 @@ namespace ExponentialIdle.View
                     List<Vector3> newPoints = null;
 
                     //Grab the new values
-                    lock (_newPoints)
+                    lock (_newPointsLock)
                     {
                         // Take the whole batch and leave a fresh list, so AddValue can keep adding
                         // while this batch is merged.
@@ -320,7 +321,8 @@ namespace ExponentialIdle.View
                 _tilt = 0.0f;
                 _scale = 1.0f;
 
-                _newPoints.Clear();
+                lock (_newPointsLock)
+                    _newPoints.Clear();
                 _points.Clear();
 
                 _translation = Vector3.Zero;
