@@ -261,9 +261,9 @@ namespace ExponentialIdle.View
 
         async Task Close()
         {
-            // This pops the topmost popup, which is only this page when it is on top.
+            // This removes this page from the popup stack, wherever it sits.
             if (_content.CanClose())
-                await PopAsync(Navigation);
+                await PopAsync(Navigation, this);
         }
 
         void OnContentPropertyChanged(object sender, PropertyChangedEventArgs e)
