@@ -124,7 +124,7 @@ namespace ExponentialIdle.View
 
 		public override void OnDisappearing()
 		{
-			base.OnAppearing();
+			base.OnDisappearing();
 
 			_timer.Dispose();
 			ApplyReward();
