@@ -28,6 +28,7 @@ namespace ExponentialIdle.View {
         private string _name;
 
         private List<float> _values = new List<float>();
+        private readonly object _valuesLock = new object();
         private List<float> _equationGraphValues = new List<float>();
         private List<ChartEntry> _equationGraphEntries = new List<ChartEntry>();
 
@@ -55,7 +56,7 @@ namespace ExponentialIdle.View {
         }
 
         public void AddValue(float value) {
-            lock (_values) {                
+            lock (_valuesLock) {                
                 _values.Add(value);
 
                 if (_values.Count > 150)
@@ -69,7 +70,7 @@ namespace ExponentialIdle.View {
             MainThread.InvokeOrQueue(_name, () => {                
                 List<float> localValues = null;
                 // Swaps the list under the lock so AddValue never waits on drawing.
-                lock (_values) {    
+                lock (_valuesLock) {    
                     localValues = _values;
                     _values = new List<float>();
                 }
@@ -214,7 +215,7 @@ namespace ExponentialIdle.View {
         }
 
         public void ClearGraph() {
-            lock (_values) {
+            lock (_valuesLock) {
                 _values.Clear();
             }
             
