@@ -55,7 +55,7 @@ namespace ExponentialIdle.Tests
         }
 
         /// <summary>
-        /// Reads every file under 001_ExponentialIdle/src, built or not yet: literal keys of Get and
+        /// Reads every file under ExponentialIdle/src, built or not yet: literal keys of Get and
         /// Pluralize, the text resources of the XAML, and the toggles' computed Enum{prefix}{value}.
         /// </summary>
         [Fact]
@@ -64,7 +64,7 @@ namespace ExponentialIdle.Tests
             string dir = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "ExponentialIdle.sln")))
                 dir = Path.GetDirectoryName(dir);
-            string src = Path.Combine(dir, "001_ExponentialIdle", "src");
+            string src = Path.Combine(dir, "ExponentialIdle", "src");
             string cs = string.Join("\n", Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
             string xaml = string.Join("\n", Directory.GetFiles(src, "*.xaml", SearchOption.AllDirectories).Select(File.ReadAllText));
             IEnumerable<string> all(string text, string pattern) => Regex.Matches(text, pattern).Select(m => m.Groups[1].Value);
