@@ -35,7 +35,7 @@ namespace ExponentialIdle.View
         public BuyableList()
         {
             InitializeComponent();
-            BindableLayout.SetItemTemplate(BuyableLayout, new DataTemplate(() => new fv { root = this, parentValues = new object[] { this } }.LoadDataTemplate()));
+            BindableLayout.SetItemTemplate(BuyableLayout, new DataTemplate(() => new RowTemplate { root = this, parentValues = new object[] { this } }.LoadDataTemplate()));
             BuyableTitleCost.BindingContext = _latexBindingContext;
         }
 

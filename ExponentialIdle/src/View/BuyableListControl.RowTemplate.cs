@@ -4,7 +4,7 @@ using CSharpMath.Forms;
 
 namespace ExponentialIdle.View {
 	public partial class BuyableList : ContentView {
-		private sealed partial class fv {
+		private sealed partial class RowTemplate {
 			internal BuyableList root;
 			internal object[] parentValues;
 
