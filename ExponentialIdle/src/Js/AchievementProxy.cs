@@ -52,7 +52,7 @@ public class AchievementProxy
         get => _achievement.IsUnlocked;
         set
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             if (value && !_achievement.IsUnlocked)
                 _achievement.DateUnlocked = DateTime.UtcNow;
             _achievement.IsUnlocked = value;
@@ -68,7 +68,7 @@ public class AchievementProxy
         set => ExceptionHelper.ThrowErrorPropertyModified();
     }
 
-    private void AssertReadOnly()
+    private void AssertNotReadOnly()
     {
         if (_isReadOnly)
             ExceptionHelper.Throw($"The achievement cannot be modified.");

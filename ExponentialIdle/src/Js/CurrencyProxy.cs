@@ -19,7 +19,7 @@ public class CurrencyProxy
         get => new BigNumberProxy(_currency.Value);
         set
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertionHelper.AssertNotNull(nameof(value), value);
             _currency.Value = value.ToBigNumber();
         }
@@ -41,7 +41,7 @@ public class CurrencyProxy
 
     internal ICurrencyModel ToCurrency() => _currency;
 
-    private void AssertReadOnly()
+    private void AssertNotReadOnly()
     {
         if (_isReadOnly)
             ExceptionHelper.Throw("The currency cannot be modified.");

@@ -63,40 +63,40 @@ namespace ExponentialIdle.Js
                 _currencies.Add(new CurrencyProxy(currency, isReadOnly));
             }
 
-            var upgradeReadOnly = !isReadOnly;
+            var canModifyUpgrades = !isReadOnly;
             foreach (var upgrade in theory.UpgradeList)
             {
-                _upgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Regular, areActionsAllowed, upgradeReadOnly));
+                _upgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Regular, areActionsAllowed, canModifyUpgrades));
             }
 
             foreach (var upgrade in theory.PermanentUpgradeList)
             {
-                _permanentUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, upgradeReadOnly));
+                _permanentUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, canModifyUpgrades));
             }
 
             foreach (var upgrade in theory.MilestoneUpgradeList)
             {
-                _milestoneUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Milestone, areActionsAllowed, upgradeReadOnly));
+                _milestoneUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Milestone, areActionsAllowed, canModifyUpgrades));
             }
 
             foreach (var upgrade in theory.SingularUpgradeList)
             {
-                _singularUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Singular, areActionsAllowed, upgradeReadOnly));
+                _singularUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Singular, areActionsAllowed, canModifyUpgrades));
             }
 
             if (theory.PublicationUpgrade != null)
             {
-                _publicationUpgrade = new UpgradeProxy(services, theory.PublicationUpgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, upgradeReadOnly);
+                _publicationUpgrade = new UpgradeProxy(services, theory.PublicationUpgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, canModifyUpgrades);
             }
 
             if (theory.BuyAllUpgrade != null)
             {
-                _buyAllUpgrade = new UpgradeProxy(services, theory.BuyAllUpgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, upgradeReadOnly);
+                _buyAllUpgrade = new UpgradeProxy(services, theory.BuyAllUpgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, canModifyUpgrades);
             }
 
             if (theory.AutoBuyerUpgrade != null)
             {
-                _autoBuyerUpgrade = new UpgradeProxy(services, theory.AutoBuyerUpgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, upgradeReadOnly);
+                _autoBuyerUpgrade = new UpgradeProxy(services, theory.AutoBuyerUpgrade, UpgradeProxy.UpgradeType.Permanent, areActionsAllowed, canModifyUpgrades);
             }
 
             if (_theory is CustomTheory customTheory)
@@ -347,7 +347,7 @@ namespace ExponentialIdle.Js
             get => _theory.PrimaryEquationScale;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertScale(value);
                 _theory.PrimaryEquationScale = value;
             }
@@ -358,7 +358,7 @@ namespace ExponentialIdle.Js
             get => _theory.PrimaryEquationHeight;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertHeight(value);
                 _theory.PrimaryEquationHeight = value;
             }
@@ -369,7 +369,7 @@ namespace ExponentialIdle.Js
             get => _theory.SecondaryEquationScale;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertScale(value);
                 _theory.SecondaryEquationScale = value;
             }
@@ -380,7 +380,7 @@ namespace ExponentialIdle.Js
             get => _theory.SecondaryEquationHeight;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertHeight(value);
                 _theory.SecondaryEquationHeight = value;
             }
@@ -419,16 +419,16 @@ namespace ExponentialIdle.Js
 
             switch (amount)
             {
-                case 1:
-                case 10:
-                case 25:
-                case 100:
-                case -1:
+                case BuyAmount.One:
+                case BuyAmount.Ten:
+                case BuyAmount.TwentyFive:
+                case BuyAmount.Hundred:
+                case BuyAmount.Max:
                     return amount;
             }
 
             ExceptionHelper.Throw("The amount must be either 1, 10, 25, 100, or -1 (for maxmimum).");
-            return 1;
+            return BuyAmount.One;
         }
 
         #endregion
@@ -447,7 +447,7 @@ namespace ExponentialIdle.Js
 
         public CurrencyProxy createCurrency(string symbol, string latexSymbol)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertCurrencySymbol(symbol, latexSymbol);
 
             return AddCurrencyProxy(_theory.AddCurrency(symbol, latexSymbol));
@@ -455,7 +455,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createUpgrade(int id, CurrencyProxy currency, CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_upgrades, id);
             AssertCurrency(currency);
             AssertCost(cost);
@@ -465,7 +465,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createPermanentUpgrade(int id, CurrencyProxy currency, CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
             AssertCurrency(currency);
             AssertCost(cost);
@@ -475,7 +475,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createMilestoneUpgrade(int id, int maxLevel)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_milestoneUpgrades, id);
 
             var upgrade = new TheoryUpgrade(id) { MaxLevel = maxLevel };
@@ -484,7 +484,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createSingularUpgrade(int id, CurrencyProxy currency, CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_singularUpgrades, id);
 
             AssertCurrency(currency);
@@ -495,7 +495,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createPublicationUpgrade(int id, CurrencyProxy currency, BigNumberProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
 
             AssertCurrency(currency);
@@ -512,7 +512,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createBuyAllUpgrade(int id, CurrencyProxy currency, BigNumberProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
 
             AssertCurrency(currency);
@@ -529,7 +529,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createAutoBuyerUpgrade(int id, CurrencyProxy currency, BigNumberProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
 
             AssertCurrency(currency);
@@ -546,7 +546,7 @@ namespace ExponentialIdle.Js
 
         public void setMilestoneCost(CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertCost(cost);
 
             _theory.SetMilestoneCostModel(ToCost(cost));
@@ -554,43 +554,43 @@ namespace ExponentialIdle.Js
 
         public void invalidatePrimaryEquation()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidatePrimaryEquation();
         }
 
         public void invalidateSecondaryEquation()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateSecondaryEquation();
         }
 
         public void invalidateTertiaryEquation()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateTertiaryEquation();
         }
 
         public void invalidateQuaternaryValues()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateQuaternaryValues();
         }
 
         public void invalidateMaxMilestones()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateMaxMilestones();
         }
 
         public void clearGraph()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.ClearGraphRequested?.Invoke();
         }
 
         public void tick(double elapsedTime, double multiplier)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertionHelper.AssertNumber(elapsedTime);
             AssertionHelper.AssertNumber(multiplier);
             _theory.DoTick(elapsedTime, multiplier);
@@ -653,7 +653,7 @@ namespace ExponentialIdle.Js
 
         public AchievementCategoryProxy createAchievementCategory(int id, string name)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
 
             if (!(_theory is CustomTheory customTheory))
             {
@@ -713,7 +713,7 @@ namespace ExponentialIdle.Js
 
         private AchievementProxy CreateAchievement(int id, AchievementCategoryProxy category, string name, string description, string hint, bool isSecret, object unlockCondition, object progress)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
 
             if (!(_theory is CustomTheory customTheory))
             {
@@ -765,7 +765,7 @@ namespace ExponentialIdle.Js
 
         public StoryChapterProxy createStoryChapter(int id, string title, string text, object unlockCondition)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
 
             if (!(_theory is CustomTheory customTheory))
             {
@@ -921,7 +921,7 @@ namespace ExponentialIdle.Js
             return cost.ToCostModel();
         }
 
-        private void AssertReadOnly()
+        private void AssertNotReadOnly()
         {
             if (_isReadOnly)
             {

@@ -48,6 +48,6 @@ namespace ExponentialIdle.Js
         /// </summary>
         private EasingProxy() { }
 
-        internal static EasingProxy From(Xamarin.Forms.Easing Easing) => new EasingProxy { Easing = Easing };
+        internal static EasingProxy From(Xamarin.Forms.Easing easing) => new EasingProxy { Easing = easing };
     }
 }

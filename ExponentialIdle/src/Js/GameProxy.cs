@@ -56,24 +56,24 @@ namespace ExponentialIdle.Js
 				_variables.Add(new VariableProxy(services, variables, variable, areActionsAllowed, false));
 
 			// Collect upgrades.
-			foreach (var variable in _app.Upgrades.RegularUpgradeList)
-				_regularUpgrades.Add(new UpgradeProxy(services, variable, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
-			foreach (var variable in _app.Upgrades.PrestigeUpgradeList)
-				_prestigeUpgrades.Add(new UpgradeProxy(services, variable, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
-			foreach (var variable in _app.Upgrades.SupremacyUpgradeList)
-				_supremacyUpgrades.Add(new UpgradeProxy(services, variable, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
-			foreach (var variable in _app.StarBonuses.StarBonusList)
-				_starBonuses.Add(new UpgradeProxy(services, variable, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
-			foreach (var variable in _app.Researches.ResearchList)
-				_researchUpgrades.Add(new ResearchProxy(services, _app.Researches, variable, areActionsAllowed, false));
+			foreach (var upgrade in _app.Upgrades.RegularUpgradeList)
+				_regularUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
+			foreach (var upgrade in _app.Upgrades.PrestigeUpgradeList)
+				_prestigeUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
+			foreach (var upgrade in _app.Upgrades.SupremacyUpgradeList)
+				_supremacyUpgrades.Add(new UpgradeProxy(services, upgrade, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
+			foreach (var starBonus in _app.StarBonuses.StarBonusList)
+				_starBonuses.Add(new UpgradeProxy(services, starBonus, UpgradeProxy.UpgradeType.Other, areActionsAllowed, false));
+			foreach (var research in _app.Researches.ResearchList)
+				_researchUpgrades.Add(new ResearchProxy(services, _app.Researches, research, areActionsAllowed, false));
 
 			// Collect theories.
-			foreach (var variable in _app.Theories.TheoryList)
-				_theories.Add(new TheoryProxy(services, _app.Theories, variable, false, true, false));
+			foreach (var theory in _app.Theories.TheoryList)
+				_theories.Add(new TheoryProxy(services, _app.Theories, theory, false, true, false));
 
 			// Collect achievements.
-			foreach (var variable in _app.Achievements.AchievementList)
-				_achievements.Add(new AchievementProxy(variable, true));
+			foreach (var achievement in _app.Achievements.AchievementList)
+				_achievements.Add(new AchievementProxy(achievement, true));
 
 			// Collect story chapters.
 			foreach (var chapter in _app.Story.ChapterList)
@@ -377,7 +377,7 @@ namespace ExponentialIdle.Js
 
 			// Graduation needs at least 10^(10^2000) and a nonzero student gain. Otherwise it
 			// returns silently.
-			if (_app.Statistics.LifetimeCumulativeFunctionValue < BigNumber.From(2000).Exp10().Exp10())
+			if (_app.Statistics.LifetimeCumulativeFunctionValue < Prestige.SecondInfinity)
 				return;
 
 			if (_app.Prestige.GetDeltaStudents().IsZero)
@@ -388,8 +388,8 @@ namespace ExponentialIdle.Js
 
 		public void buy(IEnumerable<UpgradeProxy> upgrades)
 		{
-			// Forwards an amount of -1 with the toggle respected (ignoreToggle false).
-			buy(upgrades, -1);
+			// Forwards the maximum amount with the toggle respected (ignoreToggle false).
+			buy(upgrades, BuyAmount.Max);
 		}
 
 		public void buy(IEnumerable<UpgradeProxy> upgrades, int amount)

@@ -171,8 +171,7 @@ namespace ExponentialIdle.Js
         {
           _app.Sync(() =>
           {
-            var error = "No more than 10 popups are allowed on the stack.";
-            _app.CustomTheories.ActiveCustomTheory?.Services.Context.SetError(error);
+            _app.CustomTheories.ActiveCustomTheory?.Services.Context.SetError("No more than 10 popups are allowed on the stack.");
           });
 
           return;

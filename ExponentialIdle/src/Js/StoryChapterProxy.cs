@@ -26,7 +26,7 @@ public class StoryChapterProxy
         get => _chapter.IsUnlocked;
         set
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _chapter.IsUnlocked = value;
         }
     }
@@ -46,10 +46,7 @@ public class StoryChapterProxy
         set => ExceptionHelper.ThrowErrorPropertyModified();
     }
 
-    /// <summary>
-    /// Despite its name, this throws when the chapter is read-only.
-    /// </summary>
-    private void AssertReadOnly()
+    private void AssertNotReadOnly()
     {
         if (_isReadOnly)
             ExceptionHelper.Throw($"The story chapter cannot be modified.");

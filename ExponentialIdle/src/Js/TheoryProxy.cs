@@ -45,42 +45,42 @@ namespace ExponentialIdle.Js
                 _currencies.Add(new CurrencyProxy(currency, isReadOnly));
             }
 
-            bool isUpgradeReadOnly = !isReadOnly;
+            bool canModifyUpgrades = !isReadOnly;
 
             foreach (var upgrade in theory.UpgradeList)
             {
                 _upgrades.Add(new UpgradeProxy(_services, upgrade, UpgradeProxy.UpgradeType.Regular,
-                    areActionsAllowed, isUpgradeReadOnly));
+                    areActionsAllowed, canModifyUpgrades));
             }
             foreach (var upgrade in theory.PermanentUpgradeList)
             {
                 _permanentUpgrades.Add(new UpgradeProxy(_services, upgrade, UpgradeProxy.UpgradeType.Permanent,
-                    areActionsAllowed, isUpgradeReadOnly));
+                    areActionsAllowed, canModifyUpgrades));
             }
             foreach (var upgrade in theory.MilestoneUpgradeList)
             {
                 _milestoneUpgrades.Add(new UpgradeProxy(_services, upgrade, UpgradeProxy.UpgradeType.Milestone,
-                    areActionsAllowed, isUpgradeReadOnly));
+                    areActionsAllowed, canModifyUpgrades));
             }
             foreach (var upgrade in theory.SingularUpgradeList)
             {
                 _singularUpgrades.Add(new UpgradeProxy(_services, upgrade, UpgradeProxy.UpgradeType.Singular,
-                    areActionsAllowed, isUpgradeReadOnly));
+                    areActionsAllowed, canModifyUpgrades));
             }
             if (theory.PublicationUpgrade != null)
             {
                 _publicationUpgrade = new UpgradeProxy(_services, theory.PublicationUpgrade, UpgradeProxy.UpgradeType.Permanent,
-                    areActionsAllowed, isUpgradeReadOnly);
+                    areActionsAllowed, canModifyUpgrades);
             }
             if (theory.BuyAllUpgrade != null)
             {
                 _buyAllUpgrade = new UpgradeProxy(_services, theory.BuyAllUpgrade, UpgradeProxy.UpgradeType.Permanent,
-                    areActionsAllowed, isUpgradeReadOnly);
+                    areActionsAllowed, canModifyUpgrades);
             }
             if (theory.AutoBuyerUpgrade != null)
             {
                 _autoBuyerUpgrade = new UpgradeProxy(_services, theory.AutoBuyerUpgrade, UpgradeProxy.UpgradeType.Permanent,
-                    areActionsAllowed, isUpgradeReadOnly);
+                    areActionsAllowed, canModifyUpgrades);
             }
 
             var customTheory = _theory as CustomTheory;
@@ -294,7 +294,7 @@ namespace ExponentialIdle.Js
             get => _theory.PrimaryEquationScale;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertScale(value);
                 _theory.PrimaryEquationScale = value;
             }
@@ -304,7 +304,7 @@ namespace ExponentialIdle.Js
             get => _theory.PrimaryEquationHeight;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertHeight(value);
                 _theory.PrimaryEquationHeight = value;
             }
@@ -314,7 +314,7 @@ namespace ExponentialIdle.Js
             get => _theory.SecondaryEquationScale;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertScale(value);
                 _theory.SecondaryEquationScale = value;
             }
@@ -324,7 +324,7 @@ namespace ExponentialIdle.Js
             get => _theory.SecondaryEquationHeight;
             set
             {
-                AssertReadOnly();
+                AssertNotReadOnly();
                 AssertHeight(value);
                 _theory.SecondaryEquationHeight = value;
             }
@@ -362,16 +362,16 @@ namespace ExponentialIdle.Js
 
             switch (amount)
             {
-                case 1:
-                case 10:
-                case 25:
-                case 100:
-                case -1:
+                case BuyAmount.One:
+                case BuyAmount.Ten:
+                case BuyAmount.TwentyFive:
+                case BuyAmount.Hundred:
+                case BuyAmount.Max:
                     return amount;
             }
 
             ExceptionHelper.Throw("The amount must be either 1, 10, 25, 100, or -1 (for maxmimum).");
-            return 1;
+            return BuyAmount.One;
         }
 
         public CurrencyProxy createCurrency()
@@ -384,14 +384,14 @@ namespace ExponentialIdle.Js
         }
         public CurrencyProxy createCurrency(string symbol, string latexSymbol)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertCurrencySymbol(symbol, latexSymbol);
             return AddCurrencyProxy(_theory.AddCurrency(symbol, latexSymbol));
         }
 
         public UpgradeProxy createUpgrade(int id, CurrencyProxy currency, CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_upgrades, id);
             AssertCurrency(currency);
             AssertCost(cost);
@@ -401,7 +401,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createPermanentUpgrade(int id, CurrencyProxy currency, CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
             AssertCurrency(currency);
             AssertCost(cost);
@@ -411,7 +411,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createMilestoneUpgrade(int id, int maxLevel)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_milestoneUpgrades, id);
             return AddMilestoneUpgradeProxy(_theory.AddMilestoneUpgrade(new TheoryUpgrade(
                 id, null, null)
@@ -422,7 +422,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createSingularUpgrade(int id, CurrencyProxy currency, CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_singularUpgrades, id);
             AssertCurrency(currency);
             AssertCost(cost);
@@ -432,7 +432,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createPublicationUpgrade(int id, CurrencyProxy currency, BigNumberProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
             AssertCurrency(currency);
             AssertBigNumberCost(cost);
@@ -448,7 +448,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createBuyAllUpgrade(int id, CurrencyProxy currency, BigNumberProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
             AssertCurrency(currency);
             AssertBigNumberCost(cost);
@@ -464,7 +464,7 @@ namespace ExponentialIdle.Js
 
         public UpgradeProxy createAutoBuyerUpgrade(int id, CurrencyProxy currency, BigNumberProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertIdUnused(_permanentUpgrades, id);
             AssertCurrency(currency);
             AssertBigNumberCost(cost);
@@ -480,47 +480,47 @@ namespace ExponentialIdle.Js
 
         public void setMilestoneCost(CostProxy cost)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertCost(cost);
             _theory.SetMilestoneCostModel(ToCost(cost));
         }
 
         public void invalidatePrimaryEquation()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidatePrimaryEquation();
         }
         public void invalidateSecondaryEquation()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateSecondaryEquation();
         }
         public void invalidateTertiaryEquation()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateTertiaryEquation();
         }
         public void invalidateQuaternaryValues()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateQuaternaryValues();
         }
 
         public void invalidateMaxMilestones()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.InvalidateMaxMilestones();
         }
 
         public void clearGraph()
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             _theory.ClearGraphRequested?.Invoke();
         }
 
         public void tick(double elapsedTime, double multiplier)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             AssertionHelper.AssertNumber(elapsedTime);
             AssertionHelper.AssertNumber(multiplier);
             _theory.DoTick(elapsedTime, multiplier);
@@ -574,7 +574,7 @@ namespace ExponentialIdle.Js
 
         public AchievementCategoryProxy createAchievementCategory(int id, string name)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             var customTheory = _theory as CustomTheory;
             if (customTheory == null)
             {
@@ -629,7 +629,7 @@ namespace ExponentialIdle.Js
         private AchievementProxy CreateAchievement(int id, AchievementCategoryProxy category,
             string name, string description, string hint, bool isSecret, object unlockCondition, object progress)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             var customTheory = _theory as CustomTheory;
             if (customTheory == null)
             {
@@ -671,7 +671,7 @@ namespace ExponentialIdle.Js
 
         public StoryChapterProxy createStoryChapter(int id, string title, string text, object unlockCondition)
         {
-            AssertReadOnly();
+            AssertNotReadOnly();
             var customTheory = _theory as CustomTheory;
             if (customTheory == null)
             {
@@ -809,7 +809,7 @@ namespace ExponentialIdle.Js
             return cost.ToCostModel();
         }
 
-        private void AssertReadOnly()
+        private void AssertNotReadOnly()
         {
             if (_isReadOnly)
             {

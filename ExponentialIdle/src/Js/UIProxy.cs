@@ -15,7 +15,7 @@ namespace ExponentialIdle.Js
         /// Shared by every parameterless create method. It stays empty, because UIProperty removes
         /// only the keys it finds.
         /// </summary>
-        private static readonly IDictionary<string, object> _emptyDictionnary = new Dictionary<string, object>();
+        private static readonly IDictionary<string, object> _emptyDictionary = new Dictionary<string, object>();
 
         private Services _services;
         private App _app;
@@ -202,7 +202,7 @@ namespace ExponentialIdle.Js
         {
             // The parameterless overloads pass the shared empty dictionary. Each property then
             // falls back to the view's default or the control's current value.
-            return createActivityIndicator(_emptyDictionnary);
+            return createActivityIndicator(_emptyDictionary);
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Box</c>.</returns>
         public ViewProxy createBox()
         {
-            return createBox(_emptyDictionnary);
+            return createBox(_emptyDictionary);
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Button</c>.</returns>
         public ViewProxy createButton()
         {
-            return createButton(_emptyDictionnary);
+            return createButton(_emptyDictionary);
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>CheckBox</c>.</returns>
         public ViewProxy createCheckBox()
         {
-            return createCheckBox(_emptyDictionnary);
+            return createCheckBox(_emptyDictionary);
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Entry</c>.</returns>
         public ViewProxy createEntry()
         {
-            return createEntry(_emptyDictionnary);
+            return createEntry(_emptyDictionary);
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Frame</c>.</returns>
         public ViewProxy createFrame()
         {
-            return createFrame(_emptyDictionnary);
+            return createFrame(_emptyDictionary);
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Grid</c>.</returns>
         public ViewProxy createGrid()
         {
-            return createGrid(_emptyDictionnary);
+            return createGrid(_emptyDictionary);
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Image</c>.</returns>
         public ViewProxy createImage()
         {
-            return createImage(_emptyDictionnary);
+            return createImage(_emptyDictionary);
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Label</c>.</returns>
         public ViewProxy createLabel()
         {
-            return createLabel(_emptyDictionnary);
+            return createLabel(_emptyDictionary);
         }
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>LatexLabel</c>.</returns>
         public ViewProxy createLatexLabel()
         {
-            return createLatexLabel(_emptyDictionnary);
+            return createLatexLabel(_emptyDictionary);
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Popup</c>.</returns>
         public ViewProxy createPopup()
         {
-            return createPopup(_emptyDictionnary);
+            return createPopup(_emptyDictionary);
         }
 
         /// <summary>
@@ -301,7 +301,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>ProgressBar</c>.</returns>
         public ViewProxy createProgressBar()
         {
-            return createProgressBar(_emptyDictionnary);
+            return createProgressBar(_emptyDictionary);
         }
 
         /// <summary>
@@ -310,7 +310,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Slider</c>.</returns>
         public ViewProxy createSlider()
         {
-            return createSlider(_emptyDictionnary);
+            return createSlider(_emptyDictionary);
         }
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>ScrollView</c>.</returns>
         public ViewProxy createScrollView()
         {
-            return createScrollView(_emptyDictionnary);
+            return createScrollView(_emptyDictionary);
         }
 
         /// <summary>
@@ -328,7 +328,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>StackLayout</c>.</returns>
         public ViewProxy createStackLayout()
         {
-            return createStackLayout(_emptyDictionnary);
+            return createStackLayout(_emptyDictionary);
         }
 
         /// <summary>
@@ -337,7 +337,7 @@ namespace ExponentialIdle.Js
         /// <returns>The created <c>Switch</c>.</returns>
         public ViewProxy createSwitch()
         {
-            return createSwitch(_emptyDictionnary);
+            return createSwitch(_emptyDictionary);
         }
 
         /// <summary>
