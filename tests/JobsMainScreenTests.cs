@@ -50,7 +50,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J1_TheStartedGameRunsAndFGrowsOnTheScreen()
+        public void TheStartedGameRunsAndFGrowsOnTheScreen()
         {
             using var game = GameHarness.AtMainPage(app => app.Variables.VariableList[0].BoughtLevel = 1);
             string summary = Summary(game);
@@ -60,7 +60,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J7_TheBackButtonClosesTheTopPopup()
+        public void TheBackButtonClosesTheTopPopup()
         {
             using var game = GameHarness.AtMainPage();
             game.Tap("<achievements.png>");
@@ -72,7 +72,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J3_OnResumeTheSplashCatchesUpFasterWhileFastForwardIsHeldAndATapGoesOn()
+        public void OnResumeTheSplashCatchesUpFasterWhileFastForwardIsHeldAndATapGoesOn()
         {
             using var game = GameHarness.AtMainPage(app => app.Variables.VariableList[0].BoughtLevel = 1);
             game.Sleep();
@@ -98,7 +98,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J3_APopupHiddenByTheSplashComesBackWhenThePhoneIsLeftAndResumedDuringIt()
+        public void APopupHiddenByTheSplashComesBackWhenThePhoneIsLeftAndResumedDuringIt()
         {
             using var game = GameHarness.AtMainPage();
             game.Tap("<achievements.png>");
@@ -120,7 +120,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J4_InTheBackgroundTheGameIsSavedAndPausedAndItGoesOnWhenItComesBack()
+        public void InTheBackgroundTheGameIsSavedAndPausedAndItGoesOnWhenItComesBack()
         {
             using var game = GameHarness.AtMainPage(app => app.Variables.VariableList[0].BoughtLevel = 1);
             Assert.True(game.RunUntil(() => game.App.Statistics.TickCount > 0));
@@ -138,7 +138,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J5_WithTheClockSetBackTheGameWaitsUntilThePlayerSaysTheyMessedUp()
+        public void WithTheClockSetBackTheGameWaitsUntilThePlayerSaysTheyMessedUp()
         {
             using var game = ClosedAt(DateTime.UtcNow.AddHours(1), app => app.Variables.VariableList[0].BoughtLevel = 1);
             Assert.True(game.RunUntil(() => game.Page is BackwardTimePage));
@@ -154,7 +154,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J6_TheAutosaveTimerSavesTheGameEveryMinute()
+        public void TheAutosaveTimerSavesTheGameEveryMinute()
         {
             using var game = GameHarness.AtMainPage();
             var timer = (System.Timers.Timer)typeof(AppUI).GetField("_autoSaveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.UI);
@@ -171,7 +171,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J11_TappingTheEquationPushesTime()
+        public void TappingTheEquationPushesTime()
         {
             using var game = GameHarness.AtMainPage(app => app.Variables.VariableList[0].BoughtLevel = 1);
             game.App.TimeUpdater.Pause();
@@ -189,7 +189,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J12_TappingARowBuysAVariableAndAnUpgradeWithF()
+        public void TappingARowBuysAVariableAndAnUpgradeWithF()
         {
             using var game = GameHarness.AtMainPage(app => app.Function.Value = Rich);
             Assert.True(game.RunUntil(() => !game.Render().Contains("(disabled)")));
@@ -207,7 +207,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J13_TheCostHeaderStepsTheBuyAmountAndMaxBuysAllThatCanBePaid()
+        public void TheCostHeaderStepsTheBuyAmountAndMaxBuysAllThatCanBePaid()
         {
             using var game = GameHarness.AtMainPage(app => app.Function.Value = Rich);
             var amounts = new[] { 10, 25, 100, BuyAmount.Max, 1, 10, 25, 100, BuyAmount.Max };
@@ -232,7 +232,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J14_TheArrowsSwitchBetweenTheVariablesAndTheUpgrades()
+        public void TheArrowsSwitchBetweenTheVariablesAndTheUpgrades()
         {
             using var game = GameHarness.AtMainPage(app => app.Function.Value = Rich);
             var switchToUpgrades = Variables(game).FindByName<Image>("SwitchImage");
@@ -246,7 +246,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J15_BuyAllBuysTheVariablesOnceItsStarBonusIsBought()
+        public void BuyAllBuysTheVariablesOnceItsStarBonusIsBought()
         {
             using var game = GameHarness.AtMainPage(app =>
             {
@@ -262,7 +262,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J17_TheGearShowsTheAutoBuyCheckBoxesAndACheckBoxLeavesItsRowToThePlayer()
+        public void TheGearShowsTheAutoBuyCheckBoxesAndACheckBoxLeavesItsRowToThePlayer()
         {
             using var game = GameHarness.AtMainPage(app =>
             {
@@ -288,7 +288,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J18_HoldingAccelerateRaisesTheTimeMultiplierAndLettingGoStopsIt()
+        public void HoldingAccelerateRaisesTheTimeMultiplierAndLettingGoStopsIt()
         {
             using var game = GameHarness.AtMainPage(app => app.StarBonuses.StarBonusList[7].BoughtLevel = 1);
             int accelerate = game.Number(game.Find<Image>("AccelerateButton"));
@@ -302,7 +302,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J19_DraggingTheCurrencyBarResizesTheEquationAreaWithinItsBounds()
+        public void DraggingTheCurrencyBarResizesTheEquationAreaWithinItsBounds()
         {
             using var game = GameHarness.AtMainPage();
             var frame = game.Find<Grid>("MainEquationFrame");
@@ -319,7 +319,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J20_TheArrowsMoveToTheStudentsOnceTheirChapterIsUnlocked()
+        public void TheArrowsMoveToTheStudentsOnceTheirChapterIsUnlocked()
         {
             using var game = GameHarness.AtMainPage(app => app.Story.SuccessfulCarreer.IsUnlocked = true);
 
@@ -334,7 +334,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J26_TheAutoSwitchStartsTheAutoBuyerAndTheAutomationPassPrestigesAndBuys()
+        public void TheAutoSwitchStartsTheAutoBuyerAndTheAutomationPassPrestigesAndBuys()
         {
             using var game = GameHarness.AtMainPage(app =>
             {
@@ -360,7 +360,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J36_AtInfinityFStopsAndTheOverlaySaysSo()
+        public void AtInfinityFStopsAndTheOverlaySaysSo()
         {
             using var game = GameHarness.AtMainPage(app =>
             {

@@ -83,7 +83,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J52_OpeningRewardsOffersTheAdThePermanentBonusAndTheLockedMinigames()
+        public void OpeningRewardsOffersTheAdThePermanentBonusAndTheLockedMinigames()
         {
             using var game = Start();
 
@@ -98,7 +98,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J53_TheBlankAdGivesTwoHoursOfHalfAgainFasterTime()
+        public void TheBlankAdGivesTwoHoursOfHalfAgainFasterTime()
         {
             using var game = Start();
             OpenRewards(game);
@@ -115,7 +115,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J54_BuyingRemoveAdsEndsInTheStoresRefusalAndLeavesTheGameUnpaid()
+        public void BuyingRemoveAdsEndsInTheStoresRefusalAndLeavesTheGameUnpaid()
         {
             using var game = Start();
             OpenRewards(game);
@@ -130,7 +130,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J54_RemoveAdsTheStoreOwnsIsRestoredAndItsToggleSwitchesTheBonus()
+        public void RemoveAdsTheStoreOwnsIsRestoredAndItsToggleSwitchesTheBonus()
         {
             CrossInAppBilling.OwnForTest(InAppPurchase.ProductIdRemoveAds);
             try
@@ -156,7 +156,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J55_RestoringGrantsRemoveAdsOnlyWhenTheStoreOwnsIt()
+        public void RestoringGrantsRemoveAdsOnlyWhenTheStoreOwnsIt()
         {
             using var game = Start();
             // The button is hidden on Android, as here; on iOS it is shown and pressed.
@@ -180,7 +180,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J56_DonatingEndsInTheStoresRefusalAndLeavesTheTierUnpaid()
+        public void DonatingEndsInTheStoresRefusalAndLeavesTheTierUnpaid()
         {
             using var game = Start();
             game.Tap("<settings.png>");
@@ -195,7 +195,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J9_TheStartClearsAPurchaseTheStoreDoesNotHoldAndTakesOneItHolds()
+        public void TheStartClearsAPurchaseTheStoreDoesNotHoldAndTakesOneItHolds()
         {
             CrossInAppBilling.OwnForTest(InAppPurchase.ProductDonate3);
             try
@@ -218,7 +218,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J8_ANewerVersionIsOfferedAtTheStartAndOpensTheStore()
+        public void ANewerVersionIsOfferedAtTheStartAndOpensTheStore()
         {
             CrossLatestVersion.NewerVersionForTest(true);
             TextWriter console = Console.Out;
@@ -240,7 +240,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J57_AMinigameUnlocksForItsStarsAndIsRefusedWithTooFew()
+        public void AMinigameUnlocksForItsStarsAndIsRefusedWithTooFew()
         {
             using var game = Start(app => app.Stars.TickAmount = BigNumber.From(80));
             App app = game.App;
@@ -261,7 +261,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J58_TheFifteenPuzzleSolvedOnTheBoardPaysItsStarKeepsTheBestTimeAndSubmitsIt()
+        public void TheFifteenPuzzleSolvedOnTheBoardPaysItsStarKeepsTheBestTimeAndSubmitsIt()
         {
             var services = new ScoreLog();
             using var game = Start(app => app.Minigames.Fifteen.IsAvailable = true, services);
@@ -276,7 +276,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J59_TheTorusPuzzleSolvedOnTheBoardPaysItsStarKeepsTheBestTimeAndSubmitsIt()
+        public void TheTorusPuzzleSolvedOnTheBoardPaysItsStarKeepsTheBestTimeAndSubmitsIt()
         {
             var services = new ScoreLog();
             using var game = Start(app => app.Minigames.Torus.IsAvailable = true, services);
@@ -290,7 +290,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J60_TheArrowPuzzleSolvedOnTheBoardPaysItsStarKeepsTheBestTimeAndSubmitsIt()
+        public void TheArrowPuzzleSolvedOnTheBoardPaysItsStarKeepsTheBestTimeAndSubmitsIt()
         {
             var services = new ScoreLog();
             using var game = Start(app => app.Minigames.Arrow.IsAvailable = true, services);

@@ -103,7 +103,6 @@ namespace ExponentialIdle.Tests
             game.Tap("Import / Export");
         }
 
-        // J2
         [Fact]
         public void TheFirstRunAsksForTheLanguageAndTheChoiceHoldsAtTheNextStart()
         {
@@ -127,7 +126,6 @@ namespace ExponentialIdle.Tests
             Assert.False(game.App.Options.IsMusicEnabled);
         }
 
-        // J63
         [Fact]
         public void TheDateFormatChosenInTheSettingsHoldsAtTheNextStart()
         {
@@ -146,7 +144,6 @@ namespace ExponentialIdle.Tests
             Assert.Equal(Localization.DateFormat.YearMonthDay, Localization.GetDateFormat());
         }
 
-        // J61
         [Fact]
         public void TheThemeToggleRecoloursTheApp()
         {
@@ -163,7 +160,6 @@ namespace ExponentialIdle.Tests
             Assert.Contains("Theme: | Light", game.Render());
         }
 
-        // J62
         [Fact]
         public void TheOtherTogglesSetTheirOptionsAndOfflineProgressAsksFirst()
         {
@@ -187,7 +183,7 @@ namespace ExponentialIdle.Tests
             Assert.True(game.RunUntil(() => game.Render().Contains("Offline progress: | Off")));
         }
 
-        // J62, on a tablet, where the interface size is offered
+        // On a tablet, where the interface size is offered
         [Fact]
         public void TheInterfaceSizeRestartsTheAppAndReopensTheSettings()
         {
@@ -212,7 +208,6 @@ namespace ExponentialIdle.Tests
             }
         }
 
-        // J68
         [Fact]
         public void ExportCopiesTheEncodedSaveToTheClipboard()
         {
@@ -227,7 +222,7 @@ namespace ExponentialIdle.Tests
             Assert.Equal("3", state["VariableLevel" + game.App.Variables.VariableList[0].Id]);
         }
 
-        // J69, with offline progress: the save had it off, so the import asks first
+        // With offline progress: the save had it off, so the import asks first
         [Fact]
         public void ImportWithOfflineProgressLoadsTheSaveAndCatchesUp()
         {
@@ -260,7 +255,7 @@ namespace ExponentialIdle.Tests
             Assert.True(IsTicking(game));
         }
 
-        // J69, cancelled, then without offline progress
+        // Cancelled, then without offline progress
         [Fact]
         public void ImportCanBeCancelledAndThenMadeWithoutOfflineProgress()
         {
@@ -307,7 +302,6 @@ namespace ExponentialIdle.Tests
             Assert.True(IsTicking(game));
         }
 
-        // J70
         [Fact]
         public void SwitchingToASlotThatHoldsASaveImportsItAndSavesThereFromThen()
         {
@@ -331,7 +325,7 @@ namespace ExponentialIdle.Tests
             Assert.Equal(4, game.App.Variables.VariableList[0].Level);
         }
 
-        // J70, an empty slot
+        // An empty slot
         [Fact]
         public void SwitchingToAnEmptySlotStartsAFreshGameWithThePlayersOptions()
         {
@@ -379,7 +373,6 @@ namespace ExponentialIdle.Tests
             Assert.False(Serializer.StateExists("MainState"));
         }
 
-        // J71
         [Fact]
         public void ResetEverythingStartsAFreshGameAndSavesIt()
         {
@@ -428,7 +421,6 @@ namespace ExponentialIdle.Tests
             Assert.Equal(Options.OfflineProgressModes.Enabled, options.OfflineProgressMode);
         }
 
-        // J41
         [Fact]
         public void TheStatisticsShowTheGamesCounts()
         {
@@ -441,7 +433,6 @@ namespace ExponentialIdle.Tests
             Assert.True(game.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(game.Render(), @"Equation taps\s+\\\(3\\\)")));
         }
 
-        // J39
         [Fact]
         public void AchievementsSortCollapseByCategoryAndShowTheirDetails()
         {
@@ -467,7 +458,7 @@ namespace ExponentialIdle.Tests
             Assert.Contains(Localization.Pluralize("Star", (int)game.App.Achievements.AchievementList[0].Stars), game.Render());
         }
 
-        // J40: the answer is not made here, only that a wrong one unlocks nothing
+        // The answer is not made here, only that a wrong one unlocks nothing
         [Fact]
         public void TheFifthTapOnTheTopSecretAchievementOpensItsPopup()
         {
@@ -491,7 +482,6 @@ namespace ExponentialIdle.Tests
             Assert.False(game.App.Achievements.FlagTopSecret);
         }
 
-        // J37
         [Fact]
         public void AnUnlockedChapterPlaysOverTheGameAndLeadsToItsInstructions()
         {
@@ -502,7 +492,6 @@ namespace ExponentialIdle.Tests
             Assert.True(IsTicking(game));
         }
 
-        // J38
         [Fact]
         public void AnUnlockedChapterCanBePlayedAgainFromTheSettings()
         {
@@ -516,7 +505,6 @@ namespace ExponentialIdle.Tests
             PlayPreface(game);
         }
 
-        // J42
         [Fact]
         public void TheInstructionsOpenFromTheSettings()
         {
@@ -529,7 +517,6 @@ namespace ExponentialIdle.Tests
             Assert.Equal(Localization.Get("InstructionsIntroTitle"), game.TopContent.Title);
         }
 
-        // J43
         [Fact]
         public void WhatsNewOpensTheChangesAndTellsOfTheFirstRelease()
         {
@@ -545,7 +532,6 @@ namespace ExponentialIdle.Tests
             Assert.True(game.App.Achievements.FlagInitialRelease);
         }
 
-        // J44
         [Fact]
         public void HoldingTheEyeHidesThePopupsUntilReleased()
         {
@@ -565,7 +551,6 @@ namespace ExponentialIdle.Tests
             Assert.True(popup.IsVisible);
         }
 
-        // J10
         [Fact]
         public void AfterAnUpdateWhatsNewShowsThenTheGameAsksForARating()
         {
@@ -588,7 +573,7 @@ namespace ExponentialIdle.Tests
             Assert.False(game.App.Session.HasVersionChanged);
         }
 
-        // J64, through the game's own EmptyGameServices: nobody signs in there
+        // Through the game's own EmptyGameServices: nobody signs in there
         [Fact]
         public void SigningInThroughTheEmptyGameServicesLeavesThePlayerSignedOut()
         {
@@ -601,7 +586,6 @@ namespace ExponentialIdle.Tests
             Assert.True(ButtonOf(game, Localization.Get("SettingsPopupSignInB")).IsVisible);
         }
 
-        // J65
         [Fact]
         public void TheLeaderboardAsksToSignInFirst()
         {
@@ -613,7 +597,6 @@ namespace ExponentialIdle.Tests
             Assert.True(game.RunUntil(() => game.Render().Contains(Localization.Get("SettingsPopupLeaderErr2"))));
         }
 
-        // J66
         [Fact]
         public void TheCommunityLinksOpenInTheBrowser()
         {
@@ -633,7 +616,6 @@ namespace ExponentialIdle.Tests
             Assert.True(game.App.Achievements.FlagOpenPrivacyPolicy);
         }
 
-        // J67
         [Fact]
         public void RateTheGameOpensTheStore()
         {
@@ -643,7 +625,7 @@ namespace ExponentialIdle.Tests
             Assert.Contains("App store: RateApp", Printed(() => game.Tap("Rate the game")));
         }
 
-        // J72: the tools stay behind their code; the popup behind it is built here directly
+        // The tools stay behind their code; the popup behind it is built here directly
         [Fact]
         public void TheBetaToolsAreHiddenAndTheirPopupSetsValues()
         {

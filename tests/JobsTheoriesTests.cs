@@ -106,7 +106,7 @@ namespace ExponentialIdle.Tests
         static CustomTheory ActiveCustomTheory(GameHarness game) => game.App.Sync(() => game.App.CustomTheories.ActiveCustomTheory);
 
         [Fact]
-        public void J31_ALockedTheorySaysSoAndAnUnlockedOneIsSwitchedToAfterTheConfirmation()
+        public void ALockedTheorySaysSoAndAnUnlockedOneIsSwitchedToAfterTheConfirmation()
         {
             using var game = AtTheories(2, active: 0);
             game.Tap("Recurrence Relations");
@@ -127,7 +127,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J32_ATheoryIsPlayedWithItsUpgradesItsPermanentUpgradesBuyAllAndTheAutoBuyer()
+        public void ATheoryIsPlayedWithItsUpgradesItsPermanentUpgradesBuyAllAndTheAutoBuyer()
         {
             using var game = AtTheories(1, active: 0, app => app.Theories.ActiveTheory.CurrencyList[0].Value = BigNumber.From(200));
             var theory = game.App.Theories.ActiveTheory;
@@ -159,7 +159,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J33_TheGraphsFollowTheTheoryAndThe3DGraphTurnsWhenPannedAndShrinksWhenPinched()
+        public void TheGraphsFollowTheTheoryAndThe3DGraphTurnsWhenPannedAndShrinksWhenPinched()
         {
             using var game = AtTheories(8, active: 0, app => app.Theories.ActiveTheory.UpgradeList[0].BoughtLevel = 1);
             var panel = game.Find<TheoryPanel>("TheoryPanel");
@@ -199,7 +199,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J34_APublicationRestartsTheTheoryWithItsBonusAfterAMilestoneAndTheMultiplierInfo()
+        public void APublicationRestartsTheTheoryWithItsBonusAfterAMilestoneAndTheMultiplierInfo()
         {
             using var game = AtTheories(1, active: 0, app =>
             {
@@ -230,7 +230,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J35_TheLastLemmaOpensTheStageArrowsAndAStageResetClearsItsProgress()
+        public void TheLastLemmaOpensTheStageArrowsAndAStageResetClearsItsProgress()
         {
             using var game = AtTheories(9, active: 8, app =>
             {
@@ -265,7 +265,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J45_TheCustomTheoryPanelOpensTheSelectorWithTheInstalledTheoriesAndItsInfo()
+        public void TheCustomTheoryPanelOpensTheSelectorWithTheInstalledTheoriesAndItsInfo()
         {
             using var game = AtCustomTheories(Installed("/v1.4.40/official/linear-growth.js"), Installed("/v1.4.40/community/two-rates.js"));
             game.Tap(Localization.Get("TheoryPanelTapToSelect"));
@@ -278,7 +278,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J49_ACustomTheoryStartsFromTheSelectorAndAnotherIsSwitchedToAfterTheConfirmation()
+        public void ACustomTheoryStartsFromTheSelectorAndAnotherIsSwitchedToAfterTheConfirmation()
         {
             using var game = AtCustomTheories(Installed("/v1.4.40/official/linear-growth.js"), Installed("/v1.4.40/community/two-rates.js"));
             game.Tap(Localization.Get("TheoryPanelTapToSelect"));
@@ -299,7 +299,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J49_TheTheoryAfterOneThatDrawsItsOwnEquationAreaShowsItsEquations()
+        public void TheTheoryAfterOneThatDrawsItsOwnEquationAreaShowsItsEquations()
         {
             var drawn = Script("var id = 'drawn'; var name = 'Drawn'; var rho = theory.createCurrency();\n" +
                 "var getEquationDelegate = () => ui.createLabel({ text: 'Drawn by the script' });\n");
@@ -315,7 +315,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J50_TheSettingsOfACustomTheoryCopyItsAddressShowItsAchievementsAndChaptersResetAndDeleteIt()
+        public void TheSettingsOfACustomTheoryCopyItsAddressShowItsAchievementsAndChaptersResetAndDeleteIt()
         {
             var actions = Script(Actions);
             using var game = AtCustomTheories(actions);
@@ -354,7 +354,7 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void J51_AScriptAllowedGameActionsPrestigesFromItsButtonAndShowsItsPopupAndAWebImage()
+        public void AScriptAllowedGameActionsPrestigesFromItsButtonAndShowsItsPopupAndAWebImage()
         {
             using var game = AtCustomTheories();
             RepositoryServer.Files["/dev/actions.js"] = Actions;
