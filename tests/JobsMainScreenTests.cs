@@ -321,7 +321,7 @@ namespace ExponentialIdle.Tests
         [Fact]
         public void TheArrowsMoveToTheStudentsOnceTheirChapterIsUnlocked()
         {
-            using var game = GameHarness.AtMainPage(app => app.Story.SuccessfulCarreer.IsUnlocked = true);
+            using var game = GameHarness.AtMainPage(app => app.Story.SuccessfulCareer.IsUnlocked = true);
 
             game.Tap("<arrow_120_right.png>");
 

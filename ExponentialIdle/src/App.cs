@@ -270,10 +270,10 @@ namespace ExponentialIdle
          CustomTheories.SetDescriptors(customTheoryDescriptors);
          // The flag is held true only while custom theories are read. Its previous value is
          // restored rather than forced to false.
-         var temp = Session.IsCalculatingOfflineProgress;
+         var wasCalculatingOfflineProgress = Session.IsCalculatingOfflineProgress;
          Session.IsCalculatingOfflineProgress = true;
          serializer.Deserialize(CustomTheories, ignoreActiveCustomTheory);
-         Session.IsCalculatingOfflineProgress = temp;
+         Session.IsCalculatingOfflineProgress = wasCalculatingOfflineProgress;
          serializer.Deserialize(Time);
          serializer.Deserialize(Upgrades);
          serializer.Deserialize(Variables);
@@ -392,7 +392,7 @@ namespace ExponentialIdle
 
          if (previousSaveVersion < 96)
          {
-            Story.SuccessfulCarreer.IsUnlocked = false;
+            Story.SuccessfulCareer.IsUnlocked = false;
          }
 
          if (previousSaveVersion < 100)
@@ -529,8 +529,7 @@ namespace ExponentialIdle
       {
          // Spaces and line breaks around pasted text are trimmed before decoding.
          char[] charsToTrim = { ' ', '\n', '\r' };
-         var decodedState = Encryption.Decrypt(encodedState.Trim(charsToTrim));
-         return decodedState;
+         return Encryption.Decrypt(encodedState.Trim(charsToTrim));
       }
 
       public string GetState()
@@ -590,11 +589,11 @@ namespace ExponentialIdle
          // The score is log10(log10(value)). Values of 10 or less give 0, because log10(log10(10))
          // is 0 and smaller values would give a negative result or NaN. For example, ee100 scores
          // 100.
-         var mantissa = lifetimeCumulativeFunctionValue <= BigNumber.Ten ? 0 : lifetimeCumulativeFunctionValue.Log10().Log10().ToDouble();
+         var score = lifetimeCumulativeFunctionValue <= BigNumber.Ten ? 0 : lifetimeCumulativeFunctionValue.Log10().Log10().ToDouble();
          // NaN, infinite and very large scores are never submitted.
-         if (!double.IsNaN(mantissa) && !double.IsInfinity(mantissa) && mantissa < 125000)
+         if (!double.IsNaN(score) && !double.IsInfinity(score) && score < 125000)
          {
-            AppServices.Instance.GameServices.SubmitScore(mantissa > 0 ? mantissa : 0, this);
+            AppServices.Instance.GameServices.SubmitScore(score > 0 ? score : 0, this);
          }
       }
 
@@ -707,13 +706,13 @@ namespace ExponentialIdle
          // B is capped at 10^140 and the lifetime value at ee200 before they feed the prestige
          // formulas.
          var b = functionB.Min(BigNumber.From(140).Exp10());
-         var preInfinityLimitBigNumber1 = lifetimeCumulativeFunctionValue.Min(BigNumber.From(200).Exp10().Exp10());
+         var cappedLifetimeValue = lifetimeCumulativeFunctionValue.Min(BigNumber.From(200).Exp10().Exp10());
          // This scales the double logarithm by 1/0.8. For example, a lifetime value of ee100 gives
          // 100 / 0.8 = 125, so mu and psi are computed from ee125.
-         var preInfinityLimitBigNumber2 = (preInfinityLimitBigNumber1.Log10().Log10() / BigNumber.From(0.8)).Exp10().Exp10();
+         var scaledLifetimeValue = (cappedLifetimeValue.Log10().Log10() / BigNumber.From(0.8)).Exp10().Exp10();
          Function.B = b;
-         PrestigeCurrency.Prestige = Prestige.GetNextMu(preInfinityLimitBigNumber2);
-         PrestigeCurrency.Supremacy = Prestige.GetNextPsi(preInfinityLimitBigNumber2);
+         PrestigeCurrency.Prestige = Prestige.GetNextMu(scaledLifetimeValue);
+         PrestigeCurrency.Supremacy = Prestige.GetNextPsi(scaledLifetimeValue);
          var preInfinityLimit = lifetimeCumulativeFunctionValue.Log10().Log10().ToDouble();
          var preInfinityLimitSquared = preInfinityLimit * preInfinityLimit;
          // x is the double logarithm of the uncapped lifetime value, with a floor of 100. For

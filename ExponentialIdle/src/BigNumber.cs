@@ -25,9 +25,9 @@ namespace ExponentialIdle
 		public static BigNumber From(string value) { BigNumber.TryParse(value, out var result); return result; }
 		public static bool TryParse(string value, out BigNumber result)
 		{
-			if (TryParse(value, out var sign, out var exponet, out var depth))
+			if (TryParse(value, out var sign, out var exponent, out var depth))
 			{
-				result = new BigNumber(sign, exponet, depth);
+				result = new BigNumber(sign, exponent, depth);
 				return true;
 			}
 			result = BigNumber.Zero;
@@ -66,8 +66,7 @@ namespace ExponentialIdle
 					if (split2.Length == 2 && int.TryParse(split2[0], out depth) && double.TryParse(split2[1], out exponent) && IsDoubleFinite(exponent))
 					{
 						sign = split[0].Length >= 1 && split[0][0] == '-' ? -1 : 1;
-						//-6 = -Log10(_limit);
-						if (depth > 0) { exponent += -6; }
+						if (depth > 0) { exponent += -_logLimit; }
 						return true;
 					}
 				}
@@ -530,7 +529,7 @@ namespace ExponentialIdle
 			}
 			else if (Depth == 2 && Exponent < 302) // Large number use math
 			{
-				return Math.Pow(10, Exponent + 6);
+				return Math.Pow(10, Exponent + _logLimit);
 			}
 			else
 			{
@@ -738,7 +737,7 @@ namespace ExponentialIdle
 				if (decimals == 0)
 				{
 					var approx = (long)Round(value, 0, rounding);
-					if (maxDepth > 0 && approx == 1000000)
+					if (maxDepth > 0 && approx == _limit)
 					{
 						builder.Append("1.0000e6");
 					}

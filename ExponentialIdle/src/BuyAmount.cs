@@ -25,9 +25,9 @@ namespace ExponentialIdle
 		/// </summary>
 		public void Next()
 		{
-			if (Amount == 1)
+			if (Amount == One)
 			{
-				Amount = 10;
+				Amount = Ten;
 			}
 			else if (Amount == Ten)
 			{

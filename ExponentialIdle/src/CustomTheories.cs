@@ -33,19 +33,19 @@ namespace ExponentialIdle
         /// </summary>
         public void AddOrReplaceDescriptor(CustomTheoryDescriptor newDescriptor)
         {
-            bool added = false;
+            bool replaced = false;
 
             for (var i = 0; i < Descriptors.Count; i++)
             {
                 if (Descriptors[i].Id == newDescriptor.Id)
                 {
                     Descriptors[i] = newDescriptor;
-                    added = true;
+                    replaced = true;
                     break;
                 }
             }
 
-            if (!added)
+            if (!replaced)
             {
                 Descriptors.Add(newDescriptor);
             }

@@ -87,12 +87,12 @@ namespace ExponentialIdle
         public bool IsOfficial { get; private set; }
         public bool Paused { get; set; }
 
-        public CustomTheory(int id, string scriptId, string script, bool isOfficial, bool isFromSDK, ExponentialIdle.Js.Services _services, TheoriesBase theories)
+        public CustomTheory(int id, string scriptId, string script, bool isOfficial, bool isFromSDK, ExponentialIdle.Js.Services services, TheoriesBase theories)
             : base(id, "")
         {
             Script = SanitizeScript(script);
             ScriptId = scriptId;
-            Services = _services;
+            Services = services;
 
             IsOfficial = isOfficial;
 
@@ -1107,9 +1107,9 @@ namespace ExponentialIdle
             }
 
             // Achievements without a category are attached to a placeholder category with id -1.
-            AchievementCategory _c = category != null ? category : _dummyCategory;
+            AchievementCategory effectiveCategory = category != null ? category : _dummyCategory;
             
-            var achievement = new Achievement(id, _c, name, description, 0, canBeUnlocked);
+            var achievement = new Achievement(id, effectiveCategory, name, description, 0, canBeUnlocked);
             achievement.GetProgress = getProgress;
             achievement.IsSecret = isSecret;
             achievement.Hint = hint;
@@ -1166,10 +1166,10 @@ namespace ExponentialIdle
 
             if (dynamicValue != null)
             {
-                var tmp = Services.Context.Invoke(dynamicValue, Services.Context.FromObject(languageCode));
-                if (!tmp.IsNull() && !tmp.IsUndefined())
+                var translated = Services.Context.Invoke(dynamicValue, Services.Context.FromObject(languageCode));
+                if (!translated.IsNull() && !translated.IsUndefined())
                 {
-                    translation = tmp.ToString();
+                    translation = translated.ToString();
                 }
             }
 

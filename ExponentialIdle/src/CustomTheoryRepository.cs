@@ -44,10 +44,10 @@ namespace ExponentialIdle
       /// </summary>
       public static bool IsFromRepository(string url)
       {
-         string releacePrefix = RepositoryUrlPrefix + "v1.4.**/";
+         string releasePrefix = RepositoryUrlPrefix + "v1.4.**/";
          string betaPrefix = RepositoryUrlPrefix + "refs/tags/v1.4.**/";
 
-         return StartsWith(url, releacePrefix)
+         return StartsWith(url, releasePrefix)
             || StartsWith(url, betaPrefix)
             || UseBetaUrl && url.StartsWith(RepositoryUrlBeta);
       }

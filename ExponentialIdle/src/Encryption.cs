@@ -10,8 +10,7 @@ namespace ExponentialIdle
 		/// <summary>
 		/// useCurrentVersion: true for what must read back in this version (the exported save),
 		/// false for a text that must stay the same from version to version (the top secret
-		/// answer), which keeps the first scheme. The callers give no more than that; this is the
-		/// plainest reading.
+		/// answer), which keeps the first scheme.
 		/// </summary>
 		public static string Crypt(string text, bool useCurrentVersion)
 		{

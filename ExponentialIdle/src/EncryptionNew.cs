@@ -27,9 +27,9 @@ namespace ExponentialIdle
 		}
 		public static string Decrypt(string text, byte[] key, byte[] iv)
 		{
-			var rm = DES.Create().CreateDecryptor(key, iv);
+			var decryptor = DES.Create().CreateDecryptor(key, iv);
 			var bytes = Convert.FromBase64String(text);
-			var decryptedBytes = rm.TransformFinalBlock(bytes, 0, bytes.Length);
+			var decryptedBytes = decryptor.TransformFinalBlock(bytes, 0, bytes.Length);
 			return DecompressString(Encoding.Unicode.GetString(decryptedBytes));
 		}
 
@@ -98,9 +98,9 @@ namespace ExponentialIdle
 		}
 		public static string Decrypt(string text, byte[] key, byte[] iv)
 		{
-			var rm = DES.Create().CreateDecryptor(key, iv);
+			var decryptor = DES.Create().CreateDecryptor(key, iv);
 			var bytes = Convert.FromBase64String(text);
-			var decryptedBytes = rm.TransformFinalBlock(bytes, 0, bytes.Length);
+			var decryptedBytes = decryptor.TransformFinalBlock(bytes, 0, bytes.Length);
 			return DecompressString(Encoding.Unicode.GetString(decryptedBytes));
 		}
 

@@ -42,8 +42,7 @@ namespace ExponentialIdle
 			}
 			// Geometric sum N * (r^a - r^(a+n)) / (1 - r). Example: N = 1, r = 2, a = 0, n = 3
 			// gives (1 - 8) / (-1) = 7 = 1 + 2 + 4.
-			var z = InitialCost * (_r.Pow(baseLevel) - _r.Pow(baseLevel + amount)) / (1 - _r);
-			return z;
+			return InitialCost * (_r.Pow(baseLevel) - _r.Pow(baseLevel + amount)) / (1 - _r);
 		}
 
 		public int GetMaxAffordableAmountAdd(BigNumber currency, int baseLevel)

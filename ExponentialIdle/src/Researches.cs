@@ -271,7 +271,7 @@ namespace ExponentialIdle
 					Localization.Format(story.QEDChapter.IsUnlocked ? stringTheoryMultTitle2 : stringTheoryMultTitle, GetTheoryNextExtraBonusString());
 				research.GetInfo = (amount) =>
 				{
-					var bla = story.QEDChapter.IsUnlocked ? stringTheoryMultDesc2 : stringTheoryMultDesc;
+					var descriptionFormat = story.QEDChapter.IsUnlocked ? stringTheoryMultDesc2 : stringTheoryMultDesc;
 					string desc = "\\\\$" + GetTheoryExtraBonus().ToString();
 					if (research.Level < research.MaxLevel)
 					{
@@ -280,7 +280,7 @@ namespace ExponentialIdle
 					}
 					desc += "$";
 
-					return Localization.Format(bla, GetTheoryNextExtraBonusString()) + desc;
+					return Localization.Format(descriptionFormat, GetTheoryNextExtraBonusString()) + desc;
 				};
 				research.CanBeRefunded = (amount) => true;
 				TheoryMultiplierResearch = research;

@@ -164,10 +164,10 @@ namespace ExponentialIdle
         {
             // Turns int keys into strings for the JSON object and encodes each BigNumber on its
             // own. The resulting string-to-string map is then encoded once more by Serialize<T>.
-            void serialize(string name, Dictionary<int, BigNumber> dictionnary)
+            void serialize(string name, Dictionary<int, BigNumber> dictionary)
             {
                 var serializableDictionary = new Dictionary<string, string>();
-                foreach (var pair in dictionnary)
+                foreach (var pair in dictionary)
                 {
                     serializableDictionary[pair.Key.ToString()] = JsonSerializer.Serialize(pair.Value);
                 }

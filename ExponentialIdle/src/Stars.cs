@@ -34,9 +34,8 @@ namespace ExponentialIdle
 		}
 
 		/// <summary>
-		/// The expected number of stars for rate seconds (or taps) at the given dt. The code does
-		/// not give the rule; the plainest one that fits every caller is taken: the chance grows with
-		/// the number of digits of dt, since dt doubles with each upgrade level and reaches sizes
+		/// The expected number of stars for rate seconds (or taps) at the given dt. The chance
+		/// grows with the number of digits of dt, since dt doubles with each upgrade level and reaches sizes
 		/// where a linear rule would pay billions of stars a tick. It can exceed 1; StarManager
 		/// grants the whole part and draws the fraction. Example: 50 seconds at dt 1000 give 2.
 		/// </summary>

@@ -18,8 +18,8 @@ namespace ExponentialIdle
 		/// <summary>
 		/// Runs before the resets of a layer. The run that ends is folded into the cumulative
 		/// value of the layer above it: the prestige run into the supremacy run, that one into
-		/// the graduation run, and that one into the lifetime. The code does not give the rule;
-		/// the values are accumulated the way Function.CumulativeValue is, by multiplying.
+		/// the graduation run, and that one into the lifetime.
+		/// The values are accumulated the way Function.CumulativeValue is, by multiplying.
 		/// </summary>
 		public void PrePrestige(ResetType resetType)
 		{

@@ -6,7 +6,7 @@ namespace ExponentialIdle
 	/// <summary>
 	/// The chapters of the story, told in the order of their ids as the game opens up. Each one
 	/// unlocks once its condition holds, and ChapterUnlocked announces it. Some parts of the game
-	/// open with a named chapter: students and φ with SuccessfulCarreer, custom theories and the
+	/// open with a named chapter: students and φ with SuccessfulCareer, custom theories and the
 	/// fourth infinity with QEDChapter.
 	/// </summary>
 	public class Story
@@ -16,7 +16,7 @@ namespace ExponentialIdle
 
 		public StoryChapter Preface { get; private set; }
 		public StoryChapter DoctoralThesis { get; private set; }
-		public StoryChapter SuccessfulCarreer { get; private set; }
+		public StoryChapter SuccessfulCareer { get; private set; }
 		public StoryChapter QEDChapter { get; private set; }
 
 		/// <summary>
@@ -57,7 +57,7 @@ namespace ExponentialIdle
 			// The first infinity is behind once a supremacy at the cap has raised it.
 			DoctoralThesis = Add(10, () => prestige.Infinity >= Prestige.SecondInfinity);
 			// Graduation pays students from the second infinity on.
-			SuccessfulCarreer = Add(11, () => statistics.LifetimeCumulativeFunctionValue >= Prestige.SecondInfinity);
+			SuccessfulCareer = Add(11, () => statistics.LifetimeCumulativeFunctionValue >= Prestige.SecondInfinity);
 			Add(12, () => statistics.GraduationCount > 0);
 			Add(13, () => researches.ResearchList.Exists(research => research.Level > 0));
 			Add(14, () => prestige.Infinity >= Prestige.ThirdInfinity);

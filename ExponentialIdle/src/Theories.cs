@@ -35,16 +35,16 @@ namespace ExponentialIdle
       /// </summary>
       protected override BigNumber ComposeAllInactiveTau()
       {
-         BigNumber sum = BigNumber.One;
+         BigNumber product = BigNumber.One;
          foreach (Theory theory in TheoryList)
          {
             if (ActiveTheory == null || theory.Id != ActiveTheory.Id)
             {
                if (theory.IsUnlocked && theory.IsTauSupported())
-                  sum *= (BigNumber.One + theory.Tau);
+                  product *= (BigNumber.One + theory.Tau);
             }
          }
-         return sum;
+         return product;
       }
 
       /// <summary>

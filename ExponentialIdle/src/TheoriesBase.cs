@@ -61,7 +61,7 @@ namespace ExponentialIdle
          if (_partialTau == null)
             _partialTau = ComposeAllInactiveTau();
 
-         BigNumber sum = _partialTau;
+         BigNumber product = _partialTau;
          if (ActiveTheory != null && ActiveTheory.IsTauSupported())
          {
             BigNumber t = null;
@@ -78,10 +78,10 @@ namespace ExponentialIdle
                t = ActiveTheory.Tau;
 
             if (t != null)
-               sum *= (BigNumber.One + t);
+               product *= (BigNumber.One + t);
          }
 
-         return sum;
+         return product;
       }
 
       /// <summary>

@@ -262,11 +262,11 @@ namespace ExponentialIdle
             {
                // Costs are compared with log10 of tau, so they are exponents: a cost of 25 means
                // tau must pass 1e25, matching GetNextMilestone's Exp10.
-               BigNumber toscale = Tau.Log10();
+               BigNumber tauLog10 = Tau.Log10();
                int loopsafety = 0;
                // At most 10 milestones are granted per tick, so a large jump in tau is caught up
                // over several ticks.
-               while (_milestoneCostModel.GetCost(TotalMilestoneDone) < toscale && loopsafety++ < 10)
+               while (_milestoneCostModel.GetCost(TotalMilestoneDone) < tauLog10 && loopsafety++ < 10)
                {
                   ++TotalMilestoneDone;
                }

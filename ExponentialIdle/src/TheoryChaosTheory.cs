@@ -332,7 +332,7 @@ namespace ExponentialIdle
 
         private BigNumber GetC1(int level)
         {
-            return TheoryUtils.GetStepwisePowerSum(level, 2.0, 10, stepwisePowerFrequency: 0);
+            return TheoryUtils.GetStepwisePowerSum(level, 2.0, 10, offset: 0);
         }
 
         private BigNumber GetC2(int level)

@@ -70,7 +70,7 @@ namespace ExponentialIdle
             // The elapsed time is scaled by the multiplier, and every growth step below uses this
             // same increment.
             var dt = BigNumber.From(elapsedTime * multiplier);
-            var rho = GetBonus(LastPublication);
+            var bonus = GetBonus(LastPublication);
             _q1 += dt * GetDQ1(_dq1.Level) * _q2;
             // While q3 is locked it counts as one, so q2 grows at its bare rate. A locked term is
             // never advanced and stays at one.
@@ -83,7 +83,7 @@ namespace ExponentialIdle
             if (_rTerms.Level > 1) _r4 += dt * GetDR4(_dr4.Level);
             // The currency gain is scaled by the bonus taken from LastPublication, not from the
             // current tau.
-            CurrencyList[0].Value += rho * dt * (_q1.Pow(GetQ1Exp(_q1Exp.Level)) * _r1.Pow(GetR1Exp(_r1Exp.Level)));
+            CurrencyList[0].Value += bonus * dt * (_q1.Pow(GetQ1Exp(_q1Exp.Level)) * _r1.Pow(GetR1Exp(_r1Exp.Level)));
 
             // The q and r values change on every tick, so the cached displayed values must be
             // refreshed.

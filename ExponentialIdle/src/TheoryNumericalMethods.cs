@@ -120,10 +120,9 @@ namespace ExponentialIdle
 			// d/drho1 of c3rho1^1.5 is 1.5c3*rho1^0.5.
 			var rho1term1 = c1 * c2;
 			var rho1term2 = _r12Term.Level > 0 ? BigNumber.From(1.5) * c3 * sqrtR1 : BigNumber.Zero;
-			// Despite the rho1 prefix, this term and the next are d/drho2 terms (c4 and
-			// 1.5c5*rho2^0.5) and are added to rho2 below.
-			var rho1term3 = _dimension.Level > 0 ? c4 : BigNumber.Zero;
-			var rho1term4 = _r22Term.Level > 0 ? BigNumber.From(1.5) * c5 * sqrtR2 : BigNumber.Zero;
+			// This term and the next are d/drho2 terms (c4 and 1.5c5*rho2^0.5), added to rho2 below.
+			var rho2term3 = _dimension.Level > 0 ? c4 : BigNumber.Zero;
+			var rho2term4 = _r22Term.Level > 0 ? BigNumber.From(1.5) * c5 * sqrtR2 : BigNumber.Zero;
 			// The partial derivatives of c6*rho1^0.5*rho2^0.5 are 0.5c6*sqrt(rho2/rho1) for rho1
 			// and 0.5c6*sqrt(rho1/rho2) for rho2.
 			var rho1term5 = _r1r2Term.Level > 0 && !sqrtR1.IsZero ? BigNumber.Half * c6 * sqrtR2 / sqrtR1 : BigNumber.Zero;
@@ -137,7 +136,7 @@ namespace ExponentialIdle
 			// cross term adds at most 100*dt to rho1.
 			CurrencyList[0].Value += dt * (r * (rho1term1 + rho1term2) + (rho1term5 * r).Min(r1 * BigNumber.Hundred));
 			// This line updates rho2 from the d/drho2 terms.
-			CurrencyList[1].Value += dt * (r * (rho1term3 + rho1term4) + (rho2term5 * r).Min(r2 * BigNumber.Hundred));
+			CurrencyList[1].Value += dt * (r * (rho2term3 + rho2term4) + (rho2term5 * r).Min(r2 * BigNumber.Hundred));
 		}
 
 		public override List<BigNumber> GetTermsDebug()
@@ -157,8 +156,8 @@ namespace ExponentialIdle
 
 			var rho1term1 = c1 * c2;
 			var rho1term2 = _r12Term.Level > 0 ? BigNumber.From(1.5) * c3 * sqrtR1 : BigNumber.Zero;
-			var rho1term3 = _dimension.Level > 0 ? c4 : BigNumber.Zero;
-			var rho1term4 = _r22Term.Level > 0 ? BigNumber.From(1.5) * c5 * sqrtR2 : BigNumber.Zero;
+			var rho2term3 = _dimension.Level > 0 ? c4 : BigNumber.Zero;
+			var rho2term4 = _r22Term.Level > 0 ? BigNumber.From(1.5) * c5 * sqrtR2 : BigNumber.Zero;
 			// The cap here bounds the term before it is multiplied by q1*bonus, so these values
 			// are not the amounts the tick adds.
 			var rho1term5 = _r1r2Term.Level > 0 ? (BigNumber.Half * c6 * sqrtR2 / sqrtR1).Min(r1 * BigNumber.Hundred) : BigNumber.Zero;
@@ -166,7 +165,7 @@ namespace ExponentialIdle
 
 			// Order is rho1 components (term1, term2, term5), then rho2 components (term3, term4,
 			// rho2term5).
-			return new List<BigNumber> { rho1term1, rho1term2, rho1term5, rho1term3, rho1term4, rho2term5 };
+			return new List<BigNumber> { rho1term1, rho1term2, rho1term5, rho2term3, rho2term4, rho2term5 };
 		}
 		
 		/// <summary>

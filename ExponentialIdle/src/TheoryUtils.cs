@@ -17,10 +17,10 @@ namespace ExponentialIdle
 		/// <summary>
 		/// Value of an upgrade whose i-th bought level (i from 0) adds basePower^(i / stepLength):
 		/// the gain per level is multiplied by basePower every stepLength levels. The fourth
-		/// argument is the value at level 0 (the scripts call it offset). Example: base 2, step 10
+		/// argument is the value at level 0. Example: base 2, step 10
 		/// gives 10 at level 10, 12 at level 11 and 30 at level 20.
 		/// </summary>
-		public static BigNumber GetStepwisePowerSum(int level, double basePower, int stepLength, int stepwisePowerFrequency = 0)
+		public static BigNumber GetStepwisePowerSum(int level, double basePower, int stepLength, int offset = 0)
 		{
 			int fullSteps = level / stepLength;
 			int remainder = level - fullSteps * stepLength;
@@ -28,7 +28,7 @@ namespace ExponentialIdle
 
 			// Whole steps sum to the geometric series stepLength * (b^k - 1) / (b - 1).
 			var sum = BigNumber.From(stepLength) * (power - BigNumber.One) / BigNumber.From(basePower - 1);
-			return sum + BigNumber.From(remainder) * power + BigNumber.From(stepwisePowerFrequency);
+			return sum + BigNumber.From(remainder) * power + BigNumber.From(offset);
 		}
 
 		/// <summary>

@@ -92,16 +92,16 @@ namespace ExponentialIdle.Controller
         /// </summary>
         public void RefundAll(IEnumerable<Buyable> buyables)
         {
-            bool wasAnyBought = true;
+            bool wasAnyRefunded = true;
 
-            while (wasAnyBought)
+            while (wasAnyRefunded)
             {
-                wasAnyBought = false;
+                wasAnyRefunded = false;
                 foreach (var buyable in buyables)
                 {
                     int levelBefore = buyable.Level;
                     Refund(buyable, buyable.BoughtLevel);
-                    wasAnyBought |= (levelBefore != buyable.Level);
+                    wasAnyRefunded |= (levelBefore != buyable.Level);
                 }
             }
         }

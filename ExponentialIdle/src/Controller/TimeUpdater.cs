@@ -390,18 +390,18 @@ namespace ExponentialIdle.Controller
       if (isVariableAutoBuyerEnabled || isUpgradeAutoBuyerEnabled || isTheoryAutoBuyerEnabled || isCustomTheoryAutoBuyerEnabled)
       {
         // One buy amount per item, matched index by index with the list being bought.
-        var basicUpgradeBuyAmounts = Enumerable.Repeat(_buyAmounts.Variables, _variables.VariableList.Count);
-        var basicPurchaseBuyAmounts = Enumerable.Repeat(_buyAmounts.Upgrades, _upgrades.UpgradeList.Count);
+        var variableBuyAmounts = Enumerable.Repeat(_buyAmounts.Variables, _variables.VariableList.Count);
+        var upgradeBuyAmounts = Enumerable.Repeat(_buyAmounts.Upgrades, _upgrades.UpgradeList.Count);
 
         // When both are enabled, variables and then upgrades are bought in one combined call.
         if (isVariableAutoBuyerEnabled && isUpgradeAutoBuyerEnabled)
           _buyer.BuyAll(
             _variables.VariableList.Concat<Buyable>(_upgrades.UpgradeList),
-            basicUpgradeBuyAmounts.Concat(basicPurchaseBuyAmounts).ToList());
+            variableBuyAmounts.Concat(upgradeBuyAmounts).ToList());
         else if (isVariableAutoBuyerEnabled)
-          _buyer.BuyAll(_variables.VariableList, basicUpgradeBuyAmounts.ToList());
+          _buyer.BuyAll(_variables.VariableList, variableBuyAmounts.ToList());
         else if (isUpgradeAutoBuyerEnabled)
-          _buyer.BuyAll(_upgrades.UpgradeList, basicPurchaseBuyAmounts.ToList());
+          _buyer.BuyAll(_upgrades.UpgradeList, upgradeBuyAmounts.ToList());
 
         if (isTheoryAutoBuyerEnabled)
         {
@@ -546,6 +546,6 @@ namespace ExponentialIdle.Controller
       _gameThreadSemaphore.Release();
     }
 
-    public delegate void ReportProgressAction(double progrss, out double acceleration);
+    public delegate void ReportProgressAction(double progress, out double acceleration);
   }
 }

@@ -54,7 +54,7 @@ namespace ExponentialIdle.View
             // tick's snapshot rather than live state.
             var functionActiveLayerCount = _app.Function.ActiveLayerCount;
             var functionLayerValues = _app.Function.Layers.Select(item => item.Value).ToList();
-            bool isPhiUnlocked = _app.Story.SuccessfulCarreer.IsUnlocked;
+            bool isPhiUnlocked = _app.Story.SuccessfulCareer.IsUnlocked;
             bool isTauUnlocked = _app.Researches.IsTheoryAvailable;
 
             MainThread.InvokeOrQueue("MainEquation", () =>

@@ -367,7 +367,7 @@ namespace ExponentialIdle.View
             // main-thread lambda does not read game state itself. Without students, only the
             // equation panel is allowed. A theory or custom theory panel that is no longer
             // available falls back to the equation panel.
-            var isStudentAvailable = _app.Story.SuccessfulCarreer.IsUnlocked;
+            var isStudentAvailable = _app.Story.SuccessfulCareer.IsUnlocked;
             var isTheoryAvailable = _app.Researches.IsTheoryAvailable;
             var isCustomTheoryAvailable = _app.Story.QEDChapter.IsUnlocked;
             MainThread.InvokeOrQueue("MainPagePanels", () =>

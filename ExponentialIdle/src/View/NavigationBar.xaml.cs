@@ -68,7 +68,7 @@ namespace ExponentialIdle.View
 
         private void UpdatePanelsAvailability()
         {
-            var isStudentAvailable = _app.Story.SuccessfulCarreer.IsUnlocked;
+            var isStudentAvailable = _app.Story.SuccessfulCareer.IsUnlocked;
             var isTheoryAvailable = _app.Researches.IsTheoryAvailable;
             var hasSeenStudents = _app.Session.HasSeenStudents;
             var hasSeenTheories = _app.Session.HasSeenTheories;

@@ -52,7 +52,7 @@ namespace ExponentialIdle.View {
             BigNumber functionB = _app.Function.B;
             BigNumber deltaB = _app.Prestige.GetDeltaB();
             BigNumber variableValue = _app.Variables.ComposeAll();
-            bool isStudentAvailable = _app.Story.SuccessfulCarreer.IsUnlocked;
+            bool isStudentAvailable = _app.Story.SuccessfulCareer.IsUnlocked;
             BigNumber phiValue = _app.Researches.ComposeAllPhi();
             bool isTheoryAvailable = _app.Researches.IsTheoryAvailable;
             BigNumber tau = _app.Theories.ComposeAllTau() * _app.CustomTheories.ComposeAllTau();

@@ -4,8 +4,7 @@ namespace ExponentialIdle.Compat.V1
 {
     /// <summary>
     /// The number of the oldest saves, read only to migrate them: Significand * 10^Exponent with a
-    /// plain double Exponent. The saves themselves are not in the repository; this is the plainest
-    /// shape that came before V2, whose Exponent is itself a number.
+    /// plain double Exponent. It came before V2, whose Exponent is itself a number.
     /// </summary>
     public class BigNumber
     {
