@@ -13,7 +13,7 @@ namespace ExponentialIdle.View
     {
         private App _app;
         private int _topSecretTouchCount = 0;
-        private List<Achievement> _achievevements;
+        private List<Achievement> _achievements;
         private AchievementObservableCollection _achievementViewModels = new AchievementObservableCollection();
 
         // collapsed achievements personal for each browsing
@@ -23,7 +23,7 @@ namespace ExponentialIdle.View
         public AchievementsPopup(App app, List<Achievement> achievements = null)
 		{
             _app = app;
-            _achievevements = achievements ?? _app.Achievements.AchievementList;
+            _achievements = achievements ?? _app.Achievements.AchievementList;
             _isMainList = achievements == null;
             // The main list shares the app's set, so collapsed categories persist between
             // openings; other lists start with nothing collapsed.
@@ -139,10 +139,10 @@ namespace ExponentialIdle.View
             int unsecretIndex = 1;
             int secretIndex = 1;
 
-            List<Achievement> activeAchievemens = _achievevements.Where(a => a.IsActive).ToList();
+            List<Achievement> activeAchievements = _achievements.Where(a => a.IsActive).ToList();
             Dictionary<int, int> achievementIndexes = new Dictionary<int, int>();
             List<AchievementViewModel> newAchievementViewModels = new List<AchievementViewModel>();
-            foreach (Achievement a in activeAchievemens)
+            foreach (Achievement a in activeAchievements)
             {
                 // Numbers are assigned before sorting, so an entry keeps its number in every sort
                 // mode. Secret and non-secret entries are numbered separately, each starting at 1.
@@ -156,10 +156,10 @@ namespace ExponentialIdle.View
                     // is only -1, 0 or 1. Unlocked entries come first, newest unlock first. For
                     // example, unlocked against locked gives -2 plus at most 1, which stays
                     // negative.
-                    activeAchievemens.Sort((a1, a2) => (-a1.IsUnlocked.CompareTo(a2.IsUnlocked)) * 2 + -a1.DateUnlocked.CompareTo(a2.DateUnlocked));
+                    activeAchievements.Sort((a1, a2) => (-a1.IsUnlocked.CompareTo(a2.IsUnlocked)) * 2 + -a1.DateUnlocked.CompareTo(a2.DateUnlocked));
                     break;
                 case Options.AchievementSortingModes.Locked:
-                    activeAchievemens.Sort((a1, a2) =>
+                    activeAchievements.Sort((a1, a2) =>
                     {
                         double p1 = a1.GetProgress?.Invoke() ?? 0;
                         double p2 = a2.GetProgress?.Invoke() ?? 0;
@@ -175,7 +175,7 @@ namespace ExponentialIdle.View
             }
             
             string category = "";
-            foreach(Achievement a in activeAchievemens)
+            foreach(Achievement a in activeAchievements)
             {
                 bool isUserCategory = (a.Category.Id == -1);
                 if(!isUserCategory)
@@ -186,7 +186,7 @@ namespace ExponentialIdle.View
                     if(a.Category.Name != category && _app.Options.AchievementSortingMode == Options.AchievementSortingModes.Category)
                     {
                         category = a.Category.Name;
-                        List<Achievement> catAchievements = activeAchievemens.Where(ca => ca.Category.Name == category).ToList();
+                        List<Achievement> catAchievements = activeAchievements.Where(ca => ca.Category.Name == category).ToList();
 
                         AchievementViewModel categoryViewModel = new AchievementViewModel(a.Category, catAchievements);
                         categoryViewModel.ReleasedCommand = new Command(() => OnTouched(categoryViewModel));

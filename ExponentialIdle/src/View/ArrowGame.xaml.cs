@@ -458,7 +458,7 @@ namespace ExponentialIdle.View
             _moveCount++;
 
             // Snapshot taken before the tap so the changed tiles can be found and animated.
-            int[,] temp = (int[,])_grid.Clone();
+            int[,] gridBefore = (int[,])_grid.Clone();
             SwapTile(row, col);
 
             // Animation
@@ -469,11 +469,11 @@ namespace ExponentialIdle.View
                 {
                     for (int j = 0; j < _size; j++)
                     {
-                        if (temp[i, j] != _grid[i, j])
+                        if (gridBefore[i, j] != _grid[i, j])
                         {
                             // 360 / _maxRotations is integer division, e.g. 90 degrees per step
                             // with four rotations.
-                            int angleBefore = temp[i, j] * (360 / _maxRotations);
+                            int angleBefore = gridBefore[i, j] * (360 / _maxRotations);
                             int angleAfter = _grid[i, j] * (360 / _maxRotations);
                             // When a tile wraps from its last step back to 0 (270 to 0 with four
                             // rotations), the target becomes 360. The arrow then turns forward 90

@@ -63,9 +63,9 @@ namespace ExponentialIdle.View {
 
             // These are captured once, when the popup is built. The entries and the reset action
             // act on the theory that was active then, even if another one becomes active later.
-            var currentVirtualMachine = app.Theories.ActiveTheory;
-            if (currentVirtualMachine != null) {
-                foreach (var currency in currentVirtualMachine.CurrencyList) {
+            var activeTheory = app.Theories.ActiveTheory;
+            if (activeTheory != null) {
+                foreach (var currency in activeTheory.CurrencyList) {
                     // Each lambda captures its own loop variable, so every entry reads and writes
                     // only its own currency.
                     CreateEntry(currency.Units, getter: () => currency.Value.ToString(), setter: text => {
@@ -99,12 +99,12 @@ namespace ExponentialIdle.View {
                 }
             });
             CreateAction("Reset Current Theory", action: () => {
-                if (currentVirtualMachine != null) {
+                if (activeTheory != null) {
                     // The theory is marked unlocked again after the full reset and its graph is
                     // cleared.
-                    currentVirtualMachine.Reset(ResetType.FullReset);
-                    currentVirtualMachine.IsUnlocked = true;
-                    currentVirtualMachine.ClearGraphRequested?.Invoke();
+                    activeTheory.Reset(ResetType.FullReset);
+                    activeTheory.IsUnlocked = true;
+                    activeTheory.ClearGraphRequested?.Invoke();
                 }
             });
             CreateAction("Simulate Offline Progress", action: () => {

@@ -16,7 +16,7 @@ namespace ExponentialIdle.View
 			get => _description;
 			set => SetField(ref _description, value);
 		}
-		private short _descriptionFontSize = (short)10;
+		private short _descriptionFontSize = 10;
 		public short DescriptionFontSize
 		{
 			get => _descriptionFontSize;

@@ -226,8 +226,7 @@ namespace ExponentialIdle.View
         if (httpResponse.StatusCode != HttpStatusCode.OK)
           throw new Exception();
 
-        var contentData = await httpResponse.Content.ReadAsByteArrayAsync();
-        return contentData;
+        return await httpResponse.Content.ReadAsByteArrayAsync();
       }
     }
   }

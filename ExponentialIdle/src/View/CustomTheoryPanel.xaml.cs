@@ -25,7 +25,7 @@ namespace ExponentialIdle.View
         private double _mainEquationFrameHeight;
 
         private ViewProxy _equationOverlay, _equationUnderlay, _equationDelegate, _currencyBarDelegate, _upgradeListDelegate, _uiDelegate;
-        private TouchEffect _currencuBarDelegateTouchEffect;
+        private TouchEffect _currencyBarDelegateTouchEffect;
 
         private Grid _errorGrid;
 
@@ -292,7 +292,7 @@ namespace ExponentialIdle.View
                             TheoryGrid.Children.Remove(_currencyBarDelegate.View);
                             // Detaches the panel's touch handler from the old delegate view,
                             // because that view may outlive this panel's reference.
-                            _currencyBarDelegate.View.Effects.Remove(_currencuBarDelegateTouchEffect);
+                            _currencyBarDelegate.View.Effects.Remove(_currencyBarDelegateTouchEffect);
                             _currencyBarDelegate = null;
                         }
                         if (_upgradeListDelegate != null)
@@ -401,9 +401,9 @@ namespace ExponentialIdle.View
                                 TheoryGrid.Children.Add(_currencyBarDelegate.View, 0, 2);
                                 // A replacement currency bar still gets the drag handler, so the
                                 // equation frame stays resizable.
-                                _currencuBarDelegateTouchEffect = new TouchEffect();
-                                _currencuBarDelegateTouchEffect.TouchAction += OnCurrencyBarTouched;
-                                _currencyBarDelegate.View.Effects.Add(_currencuBarDelegateTouchEffect);
+                                _currencyBarDelegateTouchEffect = new TouchEffect();
+                                _currencyBarDelegateTouchEffect.TouchAction += OnCurrencyBarTouched;
+                                _currencyBarDelegate.View.Effects.Add(_currencyBarDelegateTouchEffect);
                             }
 
                             _upgradeListDelegate = customTheory.GetUpgradeListDelegate();
@@ -417,18 +417,18 @@ namespace ExponentialIdle.View
                         if (_upgradeListDelegate == null)
                         {
                             bool isUpgradesDisplayed = theory.UpgradeList.Count > 0;
-                            bool isPermamentUpgradesDisplayed = theory.PermanentUpgradeList.Count > 0;
+                            bool isPermanentUpgradesDisplayed = theory.PermanentUpgradeList.Count > 0;
                             bool isSingularUpgradesDisplayed = theory.SingularUpgradeList.Count > 0;
                             // The toggle callback is passed only when both regular and permanent
                             // lists exist. Otherwise the lists are built without a switch.
-                            bool isUpgradesToggleEnabled = isUpgradesDisplayed && isPermamentUpgradesDisplayed;
+                            bool isUpgradesToggleEnabled = isUpgradesDisplayed && isPermanentUpgradesDisplayed;
                             if (isUpgradesDisplayed)
                             {
                                 _upgradeList = new BuyableList() { StyleClass = new[] { "BuyableListClass" } };
                                 _upgradeList.Init(_app, theory.UpgradeList, Localization.Get("MainPageUpgrades"), true, BuyableTypes.CustomTheoryUpgrades, theory.UpgradesBuyAmount, isUpgradesToggleEnabled ? new Action(async () => await OnSwitchBuyableList()) : null);
                                 _upgradeList.SetShowRefund(theory.AlwaysShowRefundButtons());
                             }
-                            if (isPermamentUpgradesDisplayed)
+                            if (isPermanentUpgradesDisplayed)
                             {
                                 _permanentUpgradeList = new BuyableList() { StyleClass = new[] { "BuyableListClass" } };
                                 _permanentUpgradeList.Init(_app, theory.PermanentUpgradeList, Localization.Get("TheoryPanelPermanent"), false, BuyableTypes.CustomTheoryPermamentUpgrades, theory.PermanentUpgradesBuyAmount, isUpgradesToggleEnabled ? new Action(async () => await OnSwitchBuyableList()) : null);
@@ -450,7 +450,7 @@ namespace ExponentialIdle.View
                             int row = isSingularUpgradesDisplayed ? 1 : 0;
                             if (isUpgradesDisplayed)
                                 UpgradeGrid.Children.Add(_upgradeList, 0, row);
-                            if (isPermamentUpgradesDisplayed)
+                            if (isPermanentUpgradesDisplayed)
                                 UpgradeGrid.Children.Add(_permanentUpgradeList, 0, row);
                             if (isSingularUpgradesDisplayed)
                             {
@@ -461,7 +461,7 @@ namespace ExponentialIdle.View
                             // Regular and permanent lists share one cell, and only one is shown at
                             // a time. The permanent list starts hidden and disconnected, so
                             // Connect leaves it off until a toggle.
-                            if (isUpgradesDisplayed && isPermamentUpgradesDisplayed)
+                            if (isUpgradesDisplayed && isPermanentUpgradesDisplayed)
                             {
                                 _permanentUpgradeList.IsVisible = false;
                                 _permanentUpgradeList.Disconnect();

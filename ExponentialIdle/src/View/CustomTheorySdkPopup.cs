@@ -73,7 +73,7 @@ namespace ExponentialIdle.View {
 
 					Exception exception = null;
 
-					var message = new ProgressPopup(_app, async () => {
+					var progressPopup = new ProgressPopup(_app, async () => {
 						try {
 							await _app.SdkConnection.Connect();
 						} catch (Exception ex) {
@@ -99,7 +99,7 @@ namespace ExponentialIdle.View {
 					};
 
 					// Only the connect path sets this task, so a disconnect awaits nothing below.
-					popupTask = Popup.TryPush(Navigation, message);
+					popupTask = Popup.TryPush(Navigation, progressPopup);
 				}
 
 			});

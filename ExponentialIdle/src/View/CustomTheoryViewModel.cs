@@ -207,8 +207,8 @@ namespace ExponentialIdle.View
 			popup.PrePopButtonAction = _ => { isButtonClicked = true; };
 			popup.Button1ActionAsync += async () =>
 			{
-				bool result2 = await CustomTheoryDownloader.Download(_navigation, _app, state.Url);
-				result.TrySetResult(result2);
+				bool downloaded = await CustomTheoryDownloader.Download(_navigation, _app, state.Url);
+				result.TrySetResult(downloaded);
 			};
 			popup.Button2Action = () => { result.TrySetResult(false); };
 			// Dismissing the popup without a button press resolves the result as false.

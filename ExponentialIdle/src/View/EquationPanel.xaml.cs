@@ -67,7 +67,6 @@ namespace ExponentialIdle.View
             _app.TimeUpdater.TickCompleted += Update;
 
             // Refresh connection state
-            // See: PrestigePage.Connect()
             MainEquation.Connect();
             AccelerationControl.Connect();
             CurrencyBar.Connect();

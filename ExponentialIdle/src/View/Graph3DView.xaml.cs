@@ -16,7 +16,7 @@ namespace ExponentialIdle.View
         private const int _maxPoints = 1000;
 
         //Speed at which to read the device orientation
-        private SensorSpeed _deviceOrientation = SensorSpeed.UI;
+        private SensorSpeed _orientationSensorSpeed = SensorSpeed.UI;
 
         private App _app;
 
@@ -56,7 +56,7 @@ namespace ExponentialIdle.View
                 if (OrientationSensor.IsMonitoring)
                     OrientationSensor.Stop();
                 else
-                    OrientationSensor.Start(_deviceOrientation);
+                    OrientationSensor.Start(_orientationSensorSpeed);
             }
             catch (FeatureNotSupportedException)
             {
@@ -84,7 +84,7 @@ namespace ExponentialIdle.View
         /// <summary>
         /// Initialize the 3D graph by setting app and name, then synchronizing with the game thread.
         /// </summary>
-        /// <param name="app">The AppController.App reference</param>
+        /// <param name="app">The App reference</param>
         /// <param name="name">What name the graph should synchronize under</param>
         public void Init(App app, string name)
         {
@@ -131,7 +131,7 @@ namespace ExponentialIdle.View
 
         /// <summary>
         /// Add a new value to add to the 3D graph, 
-        /// must have added the GraphController 
+        /// must be connected (Connect)
         /// to be able to render anything.
         /// </summary>
         /// <param name="point">3D value to put onto graph</param>

@@ -141,8 +141,8 @@ namespace ExponentialIdle.View {
 
                         foreach (float graphValue in _equationGraphValues) {
                             // Clamped so no entry falls outside the bounds the chart is given.
-                            float value3 = Math.Max(_graphMinValue, Math.Min(graphValue, _graphMaxValue));
-                            _equationGraphEntries.Add(new ChartEntry(value3) { Color = GraphColor });
+                            float clampedValue = Math.Max(_graphMinValue, Math.Min(graphValue, _graphMaxValue));
+                            _equationGraphEntries.Add(new ChartEntry(clampedValue) { Color = GraphColor });
                         }
 
                         equationChart.MinValue = _graphMinValue;

@@ -397,12 +397,11 @@ namespace ExponentialIdle.View
                 InfinityOverlay.IsVisible = isInfinity;
                 if (isInfinity)
                 {
-                    var stringEquation = Localization.Get(isThirdInfinity
+                    InfinityReachedMessage.Text = Localization.Get(isThirdInfinity
                         ? "MainPageInfinity4"
                         : isSecondInfinity
                             ? "MainPageInfinity3"
                             : "MainPageInfinity2");
-                    InfinityReachedMessage.Text = stringEquation;
                     // Heights stay at or below zero until layout has run. The frame is sized only
                     // once both labels have been measured.
                     if (InfinityReachedTitle.Height > 0 && InfinityReachedMessage.Height > 0)

@@ -115,13 +115,13 @@ namespace ExponentialIdle.View
 
             Device.BeginInvokeOnMainThread(() => {
                 // Rounding down means a shown gain never exceeds the value it was formatted from.
-                var rr = BigNumber.ToStringRoundingRule.Down;
-                PrestigeBValueLabel.LaTeX = @"\(" + nextB.ToString(3, 1, rr) + @"\)";
-                PrestigeMuValueLabel.LaTeX = @"\(" + nextMu.ToString(2, 1, rr) + @"\)";
-                PrestigePsiValueLabel.LaTeX = @"\(" + supremacyCurrency.ToString(2, 1, rr) + @"\)";
+                var roundingRule = BigNumber.ToStringRoundingRule.Down;
+                PrestigeBValueLabel.LaTeX = @"\(" + nextB.ToString(3, 1, roundingRule) + @"\)";
+                PrestigeMuValueLabel.LaTeX = @"\(" + nextMu.ToString(2, 1, roundingRule) + @"\)";
+                PrestigePsiValueLabel.LaTeX = @"\(" + supremacyCurrency.ToString(2, 1, roundingRule) + @"\)";
                 SupremacyBValueLabel.LaTeX = @"\(0.001\)";
                 SupremacyMuValueLabel.LaTeX = @"\(0\)";
-                SupremacyPsiValueLabel.LaTeX = @"\(" + nextPsi.ToString(2, 1, rr) + @"\)";
+                SupremacyPsiValueLabel.LaTeX = @"\(" + nextPsi.ToString(2, 1, roundingRule) + @"\)";
 
                 AutoPrestigeLayout.IsVisible = autoPrestigeEnabled;
 

@@ -18,7 +18,7 @@ namespace ExponentialIdle.View
     public partial class SplashScreen : ContentPage
     {
         private readonly App _app;
-        private readonly Action _onCatchedUp;
+        private readonly Action _onCaughtUp;
         private readonly Action _onClose;
         private TaskCompletionSource<int> _tapTask;
         private List<float> _equationGraphValues = new List<float>();
@@ -44,10 +44,10 @@ namespace ExponentialIdle.View
 
         private SplashScreenContext _context = new SplashScreenContext();
 
-        public SplashScreen(App app, Action onCathedUp, Action onClose)
+        public SplashScreen(App app, Action onCaughtUp, Action onClose)
         {
             _app = app;
-            _onCatchedUp = onCathedUp;
+            _onCaughtUp = onCaughtUp;
             _onClose = onClose;
 
             InitializeComponent();
@@ -55,18 +55,18 @@ namespace ExponentialIdle.View
             BindingContext = _context;
         }
 
-        private bool isCatchingUp = false;
+        private bool _isAppearing = false;
         protected override async void OnAppearing()
         {
             base.OnAppearing();
 
             // OnAppearing can fire again while the awaits below are pending, and this guard keeps
             // the sequence from running twice.
-            if (isCatchingUp)
+            if (_isAppearing)
             {
                 return;
             }
-            isCatchingUp = true;
+            _isAppearing = true;
 
             uint fadeTime = 500;
             if (_app.Session.IsFirstLaunch)
@@ -93,7 +93,7 @@ namespace ExponentialIdle.View
             }
 
             // The flag is cleared before _onClose so a later appearance can run again.
-            isCatchingUp = false;
+            _isAppearing = false;
             _onClose.Invoke();
         }
 
@@ -199,7 +199,7 @@ namespace ExponentialIdle.View
             }, TaskCreationOptions.LongRunning);
 
             _isCatchingUp = false;
-            _onCatchedUp?.Invoke();
+            _onCaughtUp?.Invoke();
 
             ProgressLabel.Text = Localization.Get("SplashScreen4");
             FastForwardLayout.InputTransparent = true;

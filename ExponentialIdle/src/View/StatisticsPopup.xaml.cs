@@ -61,7 +61,7 @@ namespace ExponentialIdle.View
         private Entry _totalStarsEntry;
         private Entry _achievementsEntry;
         private Entry _storyChaptersEntry;
-        private Entry _automatonRate;
+        private Entry _automationRateEntry;
 
         private Entry _timeSinceLastPrestigeEntry;
         private Entry _timeSinceLastSupremacyEntry;
@@ -160,7 +160,7 @@ namespace ExponentialIdle.View
                 CreateEntry(Localization.Get("StatsPopupStatAchiev"), ref _achievementsEntry);
                 CreateEntry(Localization.Get("StatsPopupStatStory"), ref _storyChaptersEntry);
                 CreateEntry(Localization.Get("StatsPopupStatReward"), ToMathString(_app.Statistics.AdWatchedCount.ToString()));
-                CreateEntry(Localization.Get("StatsPopupStatAutoRate"), ref _automatonRate);
+                CreateEntry(Localization.Get("StatsPopupStatAutoRate"), ref _automationRateEntry);
 
                 CreateEntry(Localization.Get("StatsPopupStatTimeP"), ref _timeSinceLastPrestigeEntry);
                 if (shouldDisplaySupremacy)
@@ -213,8 +213,8 @@ namespace ExponentialIdle.View
             var supremacyCount = _app.Statistics.SupremacyCount;
             var graduationCount = _app.Statistics.GraduationCount;
             var cumulativeFunctionValue = _app.Function.CumulativeValue;
-            var supremacyFunctionValueEntry = _app.Statistics.SupremacyCumulativeFunctionValue;
-            var graduationFunctionValueEntry = _app.Statistics.GraduationCumulativeFunctionValue;
+            var supremacyFunctionValue = _app.Statistics.SupremacyCumulativeFunctionValue;
+            var graduationFunctionValue = _app.Statistics.GraduationCumulativeFunctionValue;
             var lifeTimeCumulativeFunctionValue = _app.Statistics.LifetimeCumulativeFunctionValue;
             var variableY = _app.Variables.VariableList[1].Compose(null, 0);
             var maxDt = _app.Statistics.MaxBaseDt;
@@ -246,12 +246,12 @@ namespace ExponentialIdle.View
                 SetEntry(_supremacyCountEntry, ToMathString(supremacyCount.ToString()));
                 SetEntry(_graduationCountEntry, ToMathString(graduationCount.ToString()));
                 SetEntry(_cumulativeFunctionValueEntry, ToMathString(cumulativeFunctionValue.ToString()));
-                SetEntry(_supremacyFunctionValueEntry, ToMathString(supremacyFunctionValueEntry.ToString()));
-                SetEntry(_graduationFunctionValueEntry, ToMathString(graduationFunctionValueEntry.ToString()));
+                SetEntry(_supremacyFunctionValueEntry, ToMathString(supremacyFunctionValue.ToString()));
+                SetEntry(_graduationFunctionValueEntry, ToMathString(graduationFunctionValue.ToString()));
                 SetEntry(_lifetimeFunctionValueEntry, ToMathString(lifeTimeCumulativeFunctionValue.ToString()));
                 SetEntry(_variableYEntry, ToMathString(variableY.ToString()));
                 SetEntry(_maxDtEntry, ToMathString(maxDt.ToString()));
-                SetEntry(_tickStarChanceEntry, ToMathString(tickStarChance.ToString()));
+                SetEntry(_tickStarChanceEntry, ToMathString(tickStarChance));
                 SetEntry(_tapStarsEntry, ToMathString(tapStars.ToString(0)));
                 SetEntry(_tickStarsEntry, ToMathString(tickStars.ToString(0)));
                 SetEntry(_achievementStarsEntry, ToMathString(achievementCount.ToString(0)));
@@ -261,7 +261,7 @@ namespace ExponentialIdle.View
                 // The automation rate is turned into 1000 / rate with one decimal, so a rate of
                 // 250 shows as 4.0. Spaces are ignored in LaTeX math mode, so each space is
                 // followed by explicit thick spaces to keep the words apart.
-                SetEntry(_automatonRate, ToMathString(Localization.Format(Localization.Get("StatsPopupStatAutoRateValue"), (1000.0 / automationRate).ToString("0.0"))).Replace(" ", "\\;\\; "));
+                SetEntry(_automationRateEntry, ToMathString(Localization.Format(Localization.Get("StatsPopupStatAutoRateValue"), (1000.0 / automationRate).ToString("0.0"))).Replace(" ", "\\;\\; "));
                 {
                     // Each time entry is in its own block so `ts` can be reused. Days is
                     // unbounded, while Hours, Minutes and Seconds are the remainders. For example,

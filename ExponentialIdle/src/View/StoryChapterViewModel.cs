@@ -35,9 +35,9 @@ namespace ExponentialIdle.View
             if (index > 0) previousChapter = chapters[index - 1];
 
             // Title stays hidden while the previous chapter is locked, and in the main list
-            // chapter 22 also stays hidden until it is unlocked itself.
+            // the QED chapter also stays hidden until it is unlocked itself.
             if ((previousChapter != null && !previousChapter.IsUnlocked) ||
-                (isMainList && chapter.Id == 22 && !chapter.IsUnlocked))
+                (isMainList && chapter.Id == _app.Story.QEDChapter.Id && !chapter.IsUnlocked))
             {
                 Title = Localization.Get("AchievementPage6");
             }

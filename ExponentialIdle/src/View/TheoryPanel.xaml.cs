@@ -154,7 +154,7 @@ namespace ExponentialIdle.View
 					quaternaryValues, primaryEquationScale, secondaryEquationScale, isPermanentAffordable,
 					isUpgradeAffordable, fromInit, unlockedTheoryCount, firstCurrency);
 
-				// Labels beyond the theory's QuaternaryEntries are hidden; with no theory, all are
+				// Labels beyond the theory's QuaternaryValues are hidden; with no theory, all are
 				// hidden.
 				for (var i = 1; i <= _quaternaryValues.Count; i++)
 					_quaternaryValues[i - 1].IsVisible = theory != null && (theory.QuaternaryValues?.Count ?? 0) > i - 1;
@@ -190,13 +190,13 @@ namespace ExponentialIdle.View
 		{
 			if (_currencyBarUpdateNeeded && Application.Current.MainPage != null)
 			{
-				var playPageFrameHeigthPercentage = _app.TimeUpdater.SynchronizeWithGameThread(() => _app.Options.TheoryEquationFrameSizePercentage);
+				var frameHeightPercentage = _app.TimeUpdater.SynchronizeWithGameThread(() => _app.Options.TheoryEquationFrameSizePercentage);
 
 				// Clamp value
-				playPageFrameHeigthPercentage = System.Math.Max(0.15, System.Math.Min(playPageFrameHeigthPercentage, 0.5));
+				frameHeightPercentage = System.Math.Max(0.15, System.Math.Min(frameHeightPercentage, 0.5));
 
 				// Make adjustments
-				EquationFrame.HeightRequest = Application.Current.MainPage.Height * playPageFrameHeigthPercentage;
+				EquationFrame.HeightRequest = Application.Current.MainPage.Height * frameHeightPercentage;
 
 				// Recomputed only after OnSizeAllocated sets the flag again.
 				_currencyBarUpdateNeeded = false;

@@ -49,7 +49,7 @@ namespace ExponentialIdle.View
 		}
 
 		private bool _displayName = true;
-		private string _interogationMarks = Localization.Get("AchievementPage6");
+		private string _stringInterrogationMarks = Localization.Get("AchievementPage6");
 		private string _completion = Localization.Get("TheoryCompletion");
 		private string _stringAntiDirectionCharacter = Localization.ActiveLanguage.AntiDirectionCharacter;
 
@@ -76,7 +76,7 @@ namespace ExponentialIdle.View
 			// second one still hides it until MaxUnlockedTheories reaches 9.
 			if (index > researches.MaxUnlockedTheories || (index == 8 && researches.MaxUnlockedTheories < 9))
 			{
-				Name = _interogationMarks;
+				Name = _stringInterrogationMarks;
 				_displayName = false;
 			}
 		}
@@ -119,7 +119,7 @@ namespace ExponentialIdle.View
 				{
 					// Only the tau line shows the placeholder. CompletionValue keeps its initial
 					// empty string for hidden theories.
-					TauValue = _interogationMarks;
+					TauValue = _stringInterrogationMarks;
 				}
 			});
 		}
