@@ -127,7 +127,7 @@ namespace ExponentialIdle.Tests
         /// </summary>
         public T Find<T>(string name) where T : Element
         {
-            var layers = PopupNavigation.Instance.PopupStack.Reverse().Cast<Page>().Append(Page);
+            var layers = PopupNavigation.Instance.PopupStack.Reverse().Append(Page);
             foreach (Page layer in layers)
                 foreach (Element element in Descendants(layer))
                     if (NameScope.GetNameScope(element)?.FindByName(name) is T found)

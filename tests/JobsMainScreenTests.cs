@@ -210,7 +210,7 @@ namespace ExponentialIdle.Tests
         public void TheCostHeaderStepsTheBuyAmountAndMaxBuysAllThatCanBePaid()
         {
             using var game = GameHarness.AtMainPage(app => app.Function.Value = Rich);
-            var amounts = new[] { 10, 25, 100, BuyAmount.Max, 1, 10, 25, 100, BuyAmount.Max };
+            var amounts = new[] { BuyAmount.Ten, BuyAmount.TwentyFive, BuyAmount.Hundred, BuyAmount.Max, BuyAmount.One, BuyAmount.Ten, BuyAmount.TwentyFive, BuyAmount.Hundred, BuyAmount.Max };
             var headers = new[] { "Cost (x10)", "Cost (x25)", "Cost (x100)", "Cost (max)", "Cost (x1)", "Cost (x10)", "Cost (x25)", "Cost (x100)", "Cost (max)" };
 
             string header = "Cost (x1)";
@@ -443,7 +443,7 @@ namespace ExponentialIdle.Tests
             using var app = new App();
             var list = app.Variables.VariableList;
             app.Function.Value = Rich;
-            app.BuyAmounts.Variables.Amount = 10;
+            app.BuyAmounts.Variables.Amount = BuyAmount.Ten;
             list[1].IsAutoBuyable = false;
 
             app.Buyer.BuyAll(list, app.BuyAmounts.Variables);

@@ -163,14 +163,14 @@ namespace ExponentialIdle.Tests
             var restore = Field<Button>(OpenRewards(game), "RestorePurchasesButton");
             App app = game.App;
 
-            ((IButtonController)restore).SendClicked();
+            restore.SendClicked();
             game.RunPending();
             Assert.False(app.Sync(() => app.Session.RemoveAdsPurchased));
 
             CrossInAppBilling.OwnForTest(InAppPurchase.ProductIdRemoveAds);
             try
             {
-                ((IButtonController)restore).SendClicked();
+                restore.SendClicked();
                 Assert.True(game.RunUntil(() => app.Sync(() => app.Session.RemoveAdsPurchased)));
             }
             finally

@@ -183,14 +183,14 @@ namespace ExponentialIdle.Tests
             Assert.True(game.RunUntil(() => drawn.Width > 0));
             var wide = drawn;
 
-            var pan = (IPanGestureController)canvas.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
+            var pan = canvas.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
             for (int x = 0; x <= 150; x += 10)
                 pan.SendPan(canvas, x, 0, 1);
             canvas.InvalidateSurface();
             Assert.True(game.RunUntil(() => drawn != wide));
 
             var turned = drawn;
-            var pinch = (IPinchGestureController)canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().Single();
+            var pinch = canvas.GestureRecognizers.OfType<PinchGestureRecognizer>().Single();
             pinch.SendPinchStarted(canvas, Point.Zero);
             pinch.SendPinch(canvas, 0.5, Point.Zero);
             pinch.SendPinchEnded(canvas);

@@ -13,7 +13,7 @@ namespace ExponentialIdle.Tests
     /// </summary>
     public class ViewScreensTests
     {
-        static void Click(Button button) => ((IButtonController)button).SendClicked();
+        static void Click(Button button) => button.SendClicked();
 
         [Fact]
         public void TheFullInstructionsPageThroughEveryPartAndEachPartIsOnePage()

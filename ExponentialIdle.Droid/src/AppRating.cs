@@ -17,7 +17,7 @@ namespace ExponentialIdle.Droid
         {
             Context context = Application.Context;
 
-            String appPackageName = "market://details?id=" + context?.PackageName;
+            String marketUri = "market://details?id=" + context?.PackageName;
             // GetPackageInfo throws NameNotFoundException when the store app is absent. In that
             // case the message is only logged and nothing opens.
             try
@@ -25,7 +25,7 @@ namespace ExponentialIdle.Droid
                 // check whether Google Play is installed
                 context.PackageManager.GetPackageInfo("com.android.vending", PackageInfoFlags.Activities);
 
-                Intent intent = new Intent(Intent.ActionView, Uri.Parse(appPackageName));
+                Intent intent = new Intent(Intent.ActionView, Uri.Parse(marketUri));
                 // Or FLAG_ACTIVITY_NEW_DOCUMENT if you use Android 5.0 and higher
                 intent.SetFlags(ActivityFlags.NewTask | ActivityFlags.ClearWhenTaskReset);
                 // Starting an activity from the application context rather than an activity needs

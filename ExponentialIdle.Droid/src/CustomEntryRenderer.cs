@@ -84,14 +84,14 @@ namespace ExponentialIdle.Droid
                 return;
             }
 
-            var fieldCursorDrawableRes = JNIEnv.FindClass(typeof(TextView));
+            var textViewClass = JNIEnv.FindClass(typeof(TextView));
 
             // Before API 29 there is no public cursor-drawable setter. Instead, the private
             // TextView field mCursorDrawableRes, whose JNI type "I" is an int, is written
             // directly.
             if ((int)Build.VERSION.SdkInt < 29)
             {
-                var mCursorDrawableResFieldId = JNIEnv.GetFieldID(fieldCursorDrawableRes, "mCursorDrawableRes", "I");
+                var mCursorDrawableResFieldId = JNIEnv.GetFieldID(textViewClass, "mCursorDrawableRes", "I");
                 JNIEnv.SetField(Control.Handle, mCursorDrawableResFieldId, Resource.Drawable.editor_cursor);
             }
             else

@@ -193,7 +193,7 @@ namespace ExponentialIdle.Droid
             // six digits, the highest official CT as four digits, and E for an edited session.
             // Example: installed 2021-03-05, played 2023-11-20, times 7500 and 600, CT 42 gives
             // "72103052311200001250000100042".
-            string timeTag = '7' + (installationTime.Year % 1000).ToString("00") + installationTime.Month.ToString("00") + installationTime.Day.ToString("00") + (playingTime.Year % 1000).ToString("00") + playingTime.Month.ToString("00") + playingTime.Day.ToString("00") + ((long)(elapsedGameTime / 60d)).ToString("D6") + ((long)(elapsedOnlineTime / 60d)).ToString("D6") + ((long)highestOfficialCTL).ToString("D4") + (session.Edited ? "E" : "");
+            string timeTag = '7' + (installationTime.Year % 1000).ToString("00") + installationTime.Month.ToString("00") + installationTime.Day.ToString("00") + (playingTime.Year % 1000).ToString("00") + playingTime.Month.ToString("00") + playingTime.Day.ToString("00") + ((long)(elapsedGameTime / 60d)).ToString("D6") + ((long)(elapsedOnlineTime / 60d)).ToString("D6") + highestOfficialCTL.ToString("D4") + (session.Edited ? "E" : "");
             // The widths are minimums, so larger values lengthen the tag; it is cut to at most 63
             // characters.
             timeTag = timeTag.Substring(0, System.Math.Min(63, timeTag.Length));

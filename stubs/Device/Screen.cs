@@ -54,7 +54,7 @@ namespace HeadlessDevice
                 return "(nothing on the screen)\n";
 
             List<PopupPage> popups = PopupNavigation.Instance.PopupStack.Where(p => p.IsVisible).ToList();
-            Page top = (Page)popups.LastOrDefault(p => !p.InputTransparent) ?? page;
+            Page top = popups.LastOrDefault(p => !p.InputTransparent) ?? page;
 
             text.AppendLine($"== {page.GetType().Name} {page.Title}".TrimEnd());
             Walk(page, page == top, null, text);
