@@ -118,11 +118,8 @@ namespace ExponentialIdle.View
                         }
                         else
                         {
-                            MainThread.InvokeOrQueue(() =>
-                            {
-                                _allDescriptors = null;
-                                UpdateTheoryList();
-                            });
+                            // Any other status shows the error frame, as a failed request does.
+                            throw new System.Exception();
                         }
                     }
                 }
