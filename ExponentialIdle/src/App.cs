@@ -375,17 +375,17 @@ namespace ExponentialIdle
             {
                // Keys are collected first and removed afterwards, because removing from a
                // dictionary while enumerating it throws InvalidOperationException.
-               var unplacedMinigames = new List<string>();
-               foreach (var time in minigame.BestTimes)
+               var keysToRemove = new List<string>();
+               foreach (var entry in minigame.BestTimes)
                {
-                  if (time.Value.Time < timeLimit)
+                  if (entry.Value.Time < timeLimit)
                   {
-                     unplacedMinigames.Add(time.Key);
+                     keysToRemove.Add(entry.Key);
                   }
                }
-               foreach (var unplayedMinigame in unplacedMinigames)
+               foreach (var key in keysToRemove)
                {
-                  minigame.BestTimes.Remove(unplayedMinigame);
+                  minigame.BestTimes.Remove(key);
                }
             }
          }
@@ -713,12 +713,12 @@ namespace ExponentialIdle
          Function.B = b;
          PrestigeCurrency.Prestige = Prestige.GetNextMu(scaledLifetimeValue);
          PrestigeCurrency.Supremacy = Prestige.GetNextPsi(scaledLifetimeValue);
-         var preInfinityLimit = lifetimeCumulativeFunctionValue.Log10().Log10().ToDouble();
-         var preInfinityLimitSquared = preInfinityLimit * preInfinityLimit;
+         var lifetimeLogLog = lifetimeCumulativeFunctionValue.Log10().Log10().ToDouble();
+         var lifetimeLogLogSquared = lifetimeLogLog * lifetimeLogLog;
          // x is the double logarithm of the uncapped lifetime value, with a floor of 100. For
          // example, x = 100 gives 1.25 * (1371.34 - 546.61 + 386.216) = 1513.68, which is
          // truncated to 1513.
-         Stars.TickAmount = BigNumber.From((long)Math.Max(100, 1.25 * (0.137134 * preInfinityLimitSquared - 5.4661 * preInfinityLimit + 386.216)));
+         Stars.TickAmount = BigNumber.From((long)Math.Max(100, 1.25 * (0.137134 * lifetimeLogLogSquared - 5.4661 * lifetimeLogLog + 386.216)));
          Stars.TapAmount = starTapAmount;
          Rewards.Update();
          Achievements.TryUnlock();

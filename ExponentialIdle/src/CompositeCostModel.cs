@@ -77,9 +77,9 @@ namespace ExponentialIdle
 
 			// Pay for finishing the first model, then see how far the remainder goes in the
 			// second.
-			var consumedCurrency = currency - GetCumulativeCostAdd(baseLevel, _maxLevel - baseLevel);
+			var leftoverCurrency = currency - GetCumulativeCostAdd(baseLevel, _maxLevel - baseLevel);
 
-			var remaining = _secondCostModel.GetMaxAffordableAmountAdd(consumedCurrency, 0);
+			var remaining = _secondCostModel.GetMaxAffordableAmountAdd(leftoverCurrency, 0);
 			var offset = _maxLevel - baseLevel;
 			// Keeps offset + remaining from overflowing int.
 			if (int.MaxValue - offset < remaining)
@@ -101,9 +101,9 @@ namespace ExponentialIdle
 				return maxFirst;
 			}
 
-			var consumedCurrency = currency / GetCumulativeCostMult(baseLevel, _maxLevel - baseLevel);
+			var leftoverCurrency = currency / GetCumulativeCostMult(baseLevel, _maxLevel - baseLevel);
 
-			var remaining = _secondCostModel.GetMaxAffordableAmountMult(consumedCurrency, 0);
+			var remaining = _secondCostModel.GetMaxAffordableAmountMult(leftoverCurrency, 0);
 			var offset = _maxLevel - baseLevel;
 			if (int.MaxValue - offset < remaining)
 			{

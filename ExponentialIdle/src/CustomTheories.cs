@@ -248,8 +248,8 @@ namespace ExponentialIdle
             var isPrevOfficial = false;
             var isCurrOfficial = false;
 
-            var multUpdateI = IsPreTauMultiplier4Update(state2.Id, state2.PreviousVersion);
-            var multUpdateII = !IsPreTauMultiplier4Update(state2.Id, state2.Version);
+            var wasPreMultiplierUpdate = IsPreTauMultiplier4Update(state2.Id, state2.PreviousVersion);
+            var isPostMultiplierUpdate = !IsPreTauMultiplier4Update(state2.Id, state2.Version);
 
             if (prevUrl != null)
             {
@@ -277,7 +277,7 @@ namespace ExponentialIdle
 
                 // Saved tau from an official version before the multiplier update is raised to the
                 // fourth power only once, when moving to a version after the update.
-                if (isPrevOfficial && isCurrOfficial && multUpdateI && multUpdateII)
+                if (isPrevOfficial && isCurrOfficial && wasPreMultiplierUpdate && isPostMultiplierUpdate)
                 {
                     customTheory.Tau = GetEffectiveTau(state2.Id, state2.PreviousVersion, customTheory.Tau);
                     customTheory.LastPublication = GetEffectiveTau(state2.Id, state2.PreviousVersion, customTheory.LastPublication);

@@ -107,9 +107,9 @@ namespace ExponentialIdle
             // to its default.
             try
             {
-                var parser = Services.Context.ParseScript(Script);
-                AssertImageUri(parser);
-                Services.Context.Execute(parser);
+                var preparedScript = Services.Context.ParseScript(Script);
+                AssertImageUri(preparedScript);
+                Services.Context.Execute(preparedScript);
             }
             catch (Exception e)
             {

@@ -30,11 +30,11 @@ namespace ExponentialIdle
       public static bool IsOfficial(string url)
       {
          string releaseOfficialPrefix = RepositoryUrlPrefix + "v1.4.**/" + RepositoryOfficialFolder;
-         string betaOfficialPrefix = RepositoryUrlPrefix + "refs/tags/v1.4.**/" + RepositoryOfficialFolder;
+         string tagRefOfficialPrefix = RepositoryUrlPrefix + "refs/tags/v1.4.**/" + RepositoryOfficialFolder;
 
          // && binds tighter than ||, so the beta setting only gates the third alternative.
          return StartsWith(url, releaseOfficialPrefix)
-            || StartsWith(url, betaOfficialPrefix)
+            || StartsWith(url, tagRefOfficialPrefix)
             || UseBetaUrl && url.StartsWith(RepositoryOfficialUrlBeta);
       }
 
@@ -45,10 +45,10 @@ namespace ExponentialIdle
       public static bool IsFromRepository(string url)
       {
          string releasePrefix = RepositoryUrlPrefix + "v1.4.**/";
-         string betaPrefix = RepositoryUrlPrefix + "refs/tags/v1.4.**/";
+         string tagRefPrefix = RepositoryUrlPrefix + "refs/tags/v1.4.**/";
 
          return StartsWith(url, releasePrefix)
-            || StartsWith(url, betaPrefix)
+            || StartsWith(url, tagRefPrefix)
             || UseBetaUrl && url.StartsWith(RepositoryUrlBeta);
       }
 

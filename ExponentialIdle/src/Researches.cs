@@ -42,9 +42,9 @@ namespace ExponentialIdle
 
 			// Ids: the phi_i researches use 0 to 5, and the exponent, theories and multiplier
 			// researches use 101 to 103.
-			int current = 0;
+			int phiBaseId = 0;
 
-			int startCostModels = 100;
+			int otherBaseId = 100;
 
 			#region Theories Research
 			string stringTheoriesTitle = Localization.Get("StudentsResearchTheoriesTitle");
@@ -75,11 +75,11 @@ namespace ExponentialIdle
 				var costModel = new LinearCostModel(BigNumber.One, 0.50);
 				// Costs are floored so each level costs a whole number of students.
 				var actualCostModel = new CustomCostModel(level => costModel.GetCost(level).Floor());
-				var research = new Research(current, new StudentCurrencyModel(students), actualCostModel);
-				// Shows the current level, not newLevel.
-				research.GetDynamicDescription = newLevel => "\\(\\varphi_1 = dt^{" + research.Level + "}\\)";
+				var research = new Research(phiBaseId, new StudentCurrencyModel(students), actualCostModel);
+				// Shows the current level; the amount is not used.
+				research.GetDynamicDescription = amount => "\\(\\varphi_1 = dt^{" + research.Level + "}\\)";
 				research.GetPhiValue = (level) => time.EffectiveDelta.Pow(BigNumber.From(level));
-				research.CanBeRefunded = newLevel => true;
+				research.CanBeRefunded = amount => true;
 				// Called before Add, so Count + 1 is the 1-based index matching phi_i in the
 				// descriptions. Moving it after Add would shift every index by one.
 				SetPhiGetInfo(research, ResearchList.Count + 1);
@@ -89,10 +89,10 @@ namespace ExponentialIdle
 			{
 				var costModel = new LinearCostModel(BigNumber.One, 0.50);
 				var actualCostModel = new CustomCostModel(level => costModel.GetCost(level).Floor());
-				var research = new Research(current + 1, new StudentCurrencyModel(students), actualCostModel);
-				research.GetDynamicDescription = newLevel => "\\(\\varphi_2 = (1+t)^{" + research.Level + "\\times 0.7}\\)";
+				var research = new Research(phiBaseId + 1, new StudentCurrencyModel(students), actualCostModel);
+				research.GetDynamicDescription = amount => "\\(\\varphi_2 = (1+t)^{" + research.Level + "\\times 0.7}\\)";
 				research.GetPhiValue = level => (BigNumber.One + time.Value).Pow(BigNumber.From(0.7 * level));
-				research.CanBeRefunded = newLevel => true;
+				research.CanBeRefunded = amount => true;
 				SetPhiGetInfo(research, ResearchList.Count + 1);
 				ResearchList.Add(research);
 			}
@@ -100,10 +100,10 @@ namespace ExponentialIdle
 			{
 				var costModel = new LinearCostModel(BigNumber.One, 0.50);
 				var actualCostModel = new CustomCostModel(level => costModel.GetCost(level).Floor());
-				var research = new Research(current + 2, new StudentCurrencyModel(students), actualCostModel);
-				research.GetDynamicDescription = newLevel => "\\(\\varphi_3 = (1+\\star)^{" + research.Level + "}\\)";
+				var research = new Research(phiBaseId + 2, new StudentCurrencyModel(students), actualCostModel);
+				research.GetDynamicDescription = amount => "\\(\\varphi_3 = (1+\\star)^{" + research.Level + "}\\)";
 				research.GetPhiValue = (level) => (BigNumber.One + stars.Amount).Pow(BigNumber.From(level));
-				research.CanBeRefunded = newLevel => true;
+				research.CanBeRefunded = amount => true;
 				SetPhiGetInfo(research, ResearchList.Count + 1);
 				ResearchList.Add(research);
 			}
@@ -111,13 +111,13 @@ namespace ExponentialIdle
 			{
 				var costModel = new LinearCostModel(BigNumber.One, 0.50);
 				var actualCostModel = new CustomCostModel(level => costModel.GetCost(level).Floor());
-				var research = new Research(current + 3, new StudentCurrencyModel(students), actualCostModel);
+				var research = new Research(phiBaseId + 3, new StudentCurrencyModel(students), actualCostModel);
 				research.MaxLevel = 8;
-				research.GetDynamicDescription = newLevel => "\\(\\varphi_4 = (1+db)^{" + research.Level + "/ \\sqrt{100\\log_{10}(10+db)}}\\)";
+				research.GetDynamicDescription = amount => "\\(\\varphi_4 = (1+db)^{" + research.Level + "/ \\sqrt{100\\log_{10}(10+db)}}\\)";
 				// Example: with db = 0 the factor is 1. With db = 90 the exponent is
 				// level/sqrt(200), about level/14.1.
 				research.GetPhiValue = (level) => (BigNumber.One + prestige.GetDeltaB()).Pow(BigNumber.From(level) / (BigNumber.Hundred * (BigNumber.Ten + prestige.GetDeltaB()).Log10()).Sqrt());
-				research.CanBeRefunded = newLevel => true;
+				research.CanBeRefunded = amount => true;
 				SetPhiGetInfo(research, ResearchList.Count + 1);
 				ResearchList.Add(research);
 			}
@@ -125,24 +125,24 @@ namespace ExponentialIdle
 			{
 				var costModel = new LinearCostModel(BigNumber.One, 0.50);
 				var actualCostModel = new CustomCostModel(level => costModel.GetCost(level).Floor());
-				var research = new Research(current + 4, new StudentCurrencyModel(students), actualCostModel);
+				var research = new Research(phiBaseId + 4, new StudentCurrencyModel(students), actualCostModel);
 				research.MaxLevel = 8;
-				research.GetDynamicDescription = newLevel => "\\(\\varphi_5 = (1+d\\mu)^{" + research.Level + "/1300}\\)";
+				research.GetDynamicDescription = amount => "\\(\\varphi_5 = (1+d\\mu)^{" + research.Level + "/1300}\\)";
 				research.GetPhiValue = (level) => (BigNumber.One + prestige.GetDeltaMu()).Pow(BigNumber.From(level / 1300.0));
-				research.CanBeRefunded = newLevel => true;
+				research.CanBeRefunded = amount => true;
 				SetPhiGetInfo(research, ResearchList.Count + 1);
 				ResearchList.Add(research);
 			}
 			{
 				var costModel = new LinearCostModel(BigNumber.One, 0.50);
 				var actualCostModel = new CustomCostModel(level => costModel.GetCost(level).Floor());
-				var research = new Research(current + 5, new StudentCurrencyModel(students), actualCostModel);
+				var research = new Research(phiBaseId + 5, new StudentCurrencyModel(students), actualCostModel);
 				research.MaxLevel = 8;
-				research.GetDynamicDescription = newLevel => "\\(\\varphi_6 = (1+d\\psi)^{\\frac{" + research.Level + "}{225}\\times \\sqrt{\\log_{10}(10+d\\psi)}}\\)";
+				research.GetDynamicDescription = amount => "\\(\\varphi_6 = (1+d\\psi)^{\\frac{" + research.Level + "}{225}\\times \\sqrt{\\log_{10}(10+d\\psi)}}\\)";
 				// With dpsi = 0 the square root is 1 and the factor is 1.
 				research.GetPhiValue = (level) => (BigNumber.One + prestige.GetDeltaPsi()).Pow(BigNumber.From(level / 225.0) *
 					(BigNumber.Ten + prestige.GetDeltaPsi()).Log10().Sqrt());
-				research.CanBeRefunded = newLevel => true;
+				research.CanBeRefunded = amount => true;
 				SetPhiGetInfo(research, ResearchList.Count + 1);
 				ResearchList.Add(research);
 			}
@@ -156,7 +156,7 @@ namespace ExponentialIdle
 				var actualCurrencyModel = new StudentCurrencyModel(students);
 				// Two students per level. Six levels take the exponent on the product of phi_i
 				// from 1 up to 1.6.
-				var research = new Research(startCostModels + 1, actualCurrencyModel, costModel);
+				var research = new Research(otherBaseId + 1, actualCurrencyModel, costModel);
 				research.MaxLevel = 6;
 				research.GetDynamicDescription = (amount) => Localization.Format(stringXSupUpTitle, (0.1 * Math.Max(amount, 1)).ToString());
 				research.GetInfo = (amount) =>
@@ -174,7 +174,7 @@ namespace ExponentialIdle
 						return "\\(" + ofCurrent + "\\: \\rightarrow\\: " + ofDelta + "\\)";
 					}
 				};
-				research.CanBeRefunded = (level) => true;
+				research.CanBeRefunded = (amount) => true;
 				ExponentResearch = research;
 				ResearchList.Add(research);
 			}
@@ -200,7 +200,7 @@ namespace ExponentialIdle
 				};
 				var costModel = new CustomCostModel(level => BigNumber.From(costs[Math.Min(level, costs.Count - 1)]));
 				var actualCurrencyModel = new StudentCurrencyModel(students);
-				var research = new Research(startCostModels + 2, actualCurrencyModel, costModel);
+				var research = new Research(otherBaseId + 2, actualCurrencyModel, costModel);
 				research.MaxLevel = theories.TheoryList.Count;
 				var theoryNames = theories.TheoryList.Select(t => t.Name).ToList();
 				if (Localization.ActiveLanguage.IsRTL)
@@ -265,7 +265,7 @@ namespace ExponentialIdle
 				// Ten students for each of the three levels.
 				var costModel = new CustomCostModel(level => BigNumber.From(costs[Math.Min(level, costs.Count - 1)]));
 				var actualCurrencyModel = new StudentCurrencyModel(students);
-				var research = new Research(startCostModels + 3, actualCurrencyModel, costModel);
+				var research = new Research(otherBaseId + 3, actualCurrencyModel, costModel);
 				research.MaxLevel = 3;
 				research.GetDynamicDescription = (_) => 
 					Localization.Format(story.QEDChapter.IsUnlocked ? stringTheoryMultTitle2 : stringTheoryMultTitle, GetTheoryNextExtraBonusString());

@@ -1064,10 +1064,10 @@ namespace ExponentialIdle
             // because removing inside this loop would change States while it is being enumerated.
             foreach (var state in customTheories.States)
             {
-                if (customTheories.GetDescriptorById(state.Id, out CustomTheoryDescriptor prevDescriptor))
+                if (customTheories.GetDescriptorById(state.Id, out CustomTheoryDescriptor installedDescriptor))
                 {
                     if (!CustomTheoryRepository.IsFromRepository(state.Url) &&
-                            CustomTheoryRepository.IsFromRepository(prevDescriptor.Url))
+                            CustomTheoryRepository.IsFromRepository(installedDescriptor.Url))
                     {
                         idsToRemove.Add(state.Id);
                     }

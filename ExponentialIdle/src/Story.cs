@@ -35,7 +35,7 @@ namespace ExponentialIdle
 		{
 			var ee10 = BigNumber.From(1e10).Exp10();
 			var ee100 = BigNumber.From(1e100).Exp10();
-			var twenty = BigNumber.From(20);
+			var twenty = BigNumber.Twenty;
 			var e100 = BigNumber.From(100).Exp10();
 
 			Preface = Add(0, () => true);

@@ -232,19 +232,19 @@ namespace ExponentialIdle
 
             if (qChanged)
             {
-                BigNumber qq = BigNumber.One;
+                BigNumber qDot = BigNumber.One;
 
                 switch (step)
                 {
-                    // Only stages 3, 5, 6 and 7 have purchasable q rates. The other stages keep qq
+                    // Only stages 3, 5, 6 and 7 have purchasable q rates. The other stages keep qDot
                     // = 1, so q advances by the elapsed time.
-                    case 3: qq = GetQ31(_q31.Level) * GetQ32(_q32.Level); break;
-                    case 5: qq = GetQ51(_q51.Level) * GetQ52(_q52.Level); break;
-                    case 6: qq = GetQ61(_q61.Level) * GetQ62(_q62.Level); break;
-                    case 7: qq = GetQ71(_q71.Level) * GetQ72(_q72.Level); break;
+                    case 3: qDot = GetQ31(_q31.Level) * GetQ32(_q32.Level); break;
+                    case 5: qDot = GetQ51(_q51.Level) * GetQ52(_q52.Level); break;
+                    case 6: qDot = GetQ61(_q61.Level) * GetQ62(_q62.Level); break;
+                    case 7: qDot = GetQ71(_q71.Level) * GetQ72(_q72.Level); break;
                 }
 
-                BigNumber qDt = qq * dt;
+                BigNumber qDt = qDot * dt;
                 BigNumber oldQ = _q[_lemma.Level];
                 BigNumber newQ = oldQ + qDt;
 

@@ -5,7 +5,7 @@ namespace ExponentialIdle
 {
     public class TheoryIntegralCalculus : Theory
     {
-        #region Constants
+        #region State
 
         private BigNumber _q = BigNumber.Zero; // Main calculation
 
@@ -15,7 +15,7 @@ namespace ExponentialIdle
 
         private BigNumber _C = BigNumber.Zero; // Constant of integration
 
-        #endregion Constants
+        #endregion State
 
         #region Buyables
 
@@ -41,11 +41,11 @@ namespace ExponentialIdle
         public TheoryIntegralCalculus(int id)
             : base(id, Localization.Get("TheoryIntegralCalculusName"))
         {
-            var normal = AddCurrency();
+            var currency = AddCurrency();
 
             #region Theory Upgrades
 
-            _q1 = AddUpgrade(new TheoryUpgrade(0, normal, new FirstFreeCostModel(new ExponentialCostModel(15, MathExt.Log2(3))))
+            _q1 = AddUpgrade(new TheoryUpgrade(0, currency, new FirstFreeCostModel(new ExponentialCostModel(15, MathExt.Log2(3))))
             {
                 // _q1 is read inside its own initializer lambda. This works only because the
                 // lambda runs after AddUpgrade returns and the field is assigned.
@@ -53,58 +53,58 @@ namespace ExponentialIdle
                 GetInfo = amount => TheoryUtils.GetMathTo(GetQ1Info(_q1.Level), GetQ1Info(_q1.Level + amount))
             });
 
-            _q2 = AddUpgrade(new TheoryUpgrade(1, normal, new ExponentialCostModel(500, MathExt.Log2(100)))
+            _q2 = AddUpgrade(new TheoryUpgrade(1, currency, new ExponentialCostModel(500, MathExt.Log2(100)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetQ2Desc(_q2.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetQ2Info(_q2.Level), GetQ2Info(_q2.Level + amount))
             });
 
-            _r1 = AddUpgrade(new TheoryUpgrade(2, normal, new ExponentialCostModel(1e25, MathExt.Log2(100000)))
+            _r1 = AddUpgrade(new TheoryUpgrade(2, currency, new ExponentialCostModel(1e25, MathExt.Log2(100000)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetR1Desc(_r1.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetR1Info(_r1.Level), GetR1Info(_r1.Level + amount))
             });
 
-            _r2 = AddUpgrade(new TheoryUpgrade(3, normal, new ExponentialCostModel(1e30, MathExt.Log2(1e10)))
+            _r2 = AddUpgrade(new TheoryUpgrade(3, currency, new ExponentialCostModel(1e30, MathExt.Log2(1e10)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetR2Desc(_r2.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetR2Info(_r2.Level), GetR2Info(_r2.Level + amount))
             });
 
-            _c1 = AddUpgrade(new TheoryUpgrade(4, normal, new ExponentialCostModel(10, MathExt.Log2(2)))
+            _c1 = AddUpgrade(new TheoryUpgrade(4, currency, new ExponentialCostModel(10, MathExt.Log2(2)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetC1Desc(_c1.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetC1Info(_c1.Level), GetC1Info(_c1.Level + amount))
             });
 
-            _c2 = AddUpgrade(new TheoryUpgrade(5, normal, new ExponentialCostModel(100, MathExt.Log2(5)))
+            _c2 = AddUpgrade(new TheoryUpgrade(5, currency, new ExponentialCostModel(100, MathExt.Log2(5)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetC2Desc(_c2.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetC2Info(_c2.Level), GetC2Info(_c2.Level + amount))
             });
 
-            _c3 = AddUpgrade(new TheoryUpgrade(6, normal, new ExponentialCostModel(1e7, MathExt.Log2(1.255)))
+            _c3 = AddUpgrade(new TheoryUpgrade(6, currency, new ExponentialCostModel(1e7, MathExt.Log2(1.255)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetC3Desc(_c3.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetC3Info(_c3.Level), GetC3Info(_c3.Level + amount))
             });
 
-            _c4 = AddUpgrade(new TheoryUpgrade(7, normal, new ExponentialCostModel(1e25, MathExt.Log2(5e5)))
+            _c4 = AddUpgrade(new TheoryUpgrade(7, currency, new ExponentialCostModel(1e25, MathExt.Log2(5e5)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetC4Desc(_c4.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetC4Info(_c4.Level), GetC4Info(_c4.Level + amount))
             });
 
-            _c5 = AddUpgrade(new TheoryUpgrade(8, normal, new ExponentialCostModel(15, MathExt.Log2(3.9)))
+            _c5 = AddUpgrade(new TheoryUpgrade(8, currency, new ExponentialCostModel(15, MathExt.Log2(3.9)))
             {
                 GetDynamicDescription = amount => TheoryUtils.GetMath(GetC5Desc(_c5.Level)),
                 GetInfo = amount => TheoryUtils.GetMathTo(GetC5Info(_c5.Level), GetC5Info(_c5.Level + amount)),
                 IsAvailable = false
             });
 
-            AddPublicationUpgrade(0, normal, BigNumber.From(1e12)); // Publication Multiplier
-            AddBuyAllUpgrade(1, normal, BigNumber.From(1e15)); // Buy All
-            AddAutoBuyerUpgrade(2, normal, BigNumber.From(1e30)); // Auto Buyer
+            AddPublicationUpgrade(0, currency, BigNumber.From(1e12)); // Publication Multiplier
+            AddBuyAllUpgrade(1, currency, BigNumber.From(1e15)); // Buy All
+            AddAutoBuyerUpgrade(2, currency, BigNumber.From(1e30)); // Auto Buyer
 
             #endregion Theory Upgrades
 

@@ -83,7 +83,7 @@ namespace ExponentialIdle.Controller
             double minRatio = 0.5;
             // Simplifies to the logistic 1/(1 + e^-a). The exponent is 0.5 right after a prestige
             // and approaches 1 as time passes, reaching about 0.73 when a = 1.
-            BigNumber dilation = BigNumber.From((1.0 - minRatio) * 2.0 * (1.0 / (1.0 + System.Math.Pow(2.718281828459045, -a)) - 0.5) + minRatio);
+            BigNumber dilation = BigNumber.From((1.0 - minRatio) * 2.0 * (1.0 / (1.0 + System.Math.Pow(System.Math.E, -a)) - 0.5) + minRatio);
             // With exponent 0.5, a rate of 3 becomes (3 + 1)^0.5 - 1 = 1. With exponent 1, the
             // rate is unchanged.
             return (value + BigNumber.One).Pow(dilation) - BigNumber.One;

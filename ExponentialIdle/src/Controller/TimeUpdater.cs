@@ -223,8 +223,7 @@ namespace ExponentialIdle.Controller
         var deltaIntegral = _time.EffectiveDelta * BigNumber.From(elapsedTime);
 
         // Each tap adds one DeltaMultipliers step, whatever the elapsed time.
-        var dt1 = _time.DeltaMultipliers * BigNumber.From(taps);
-        var dt2 = deltaIntegral + dt1;
+        var totalDelta = deltaIntegral + _time.DeltaMultipliers * BigNumber.From(taps);
 
         // The integral expressed in units of the base Delta. For example, if EffectiveDelta is
         // 3×Delta, 0.1 s gives 0.3.
@@ -247,9 +246,9 @@ namespace ExponentialIdle.Controller
           if (origin != TickOrigin.Idle)
             _statistics.RealElapsedOnlineTime += elapsedTime;
 
-          _functionIntegrator.Integrate(dt2);
+          _functionIntegrator.Integrate(totalDelta);
 
-          _time.Value += dt2;
+          _time.Value += totalDelta;
 
           _starManager.TryAcquireStar(elapsedTime, _time.EffectiveDelta.ToDouble(), origin);
           // The cast drops fractional ticks, so 2.5 catch-up ticks count as 2.
