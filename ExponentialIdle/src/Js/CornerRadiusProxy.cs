@@ -16,7 +16,7 @@ namespace ExponentialIdle.Js
 {
     public partial class CornerRadiusProxy
     {
-        internal static CornerRadiusProxy From(Xamarin.Forms.CornerRadius t) => new CornerRadiusProxy { _cornerRadius = t };
+        internal static CornerRadiusProxy From(Xamarin.Forms.CornerRadius cornerRadius) => new CornerRadiusProxy { _cornerRadius = cornerRadius };
 
         internal Xamarin.Forms.CornerRadius ToCornerRadius() => _cornerRadius;
     }

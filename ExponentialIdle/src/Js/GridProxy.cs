@@ -98,16 +98,16 @@ namespace ExponentialIdle.Js
           // and 40 becomes an absolute 40. Absolute sizes are not multiplied by UIScale, unlike
           // the spacing.
           _grid.ColumnDefinitions.Clear();
-          foreach (double _definition in v)
+          foreach (double definition in v)
           {
-            if (_definition == _auto)
+            if (definition == _auto)
               _grid.ColumnDefinitions.Add(new Xamarin.Forms.ColumnDefinition { Width = Xamarin.Forms.GridLength.Auto });
-            else if (_definition == _star)
+            else if (definition == _star)
               _grid.ColumnDefinitions.Add(new Xamarin.Forms.ColumnDefinition { Width = Xamarin.Forms.GridLength.Star });
-            else if (_definition < 0)
-              _grid.ColumnDefinitions.Add(new Xamarin.Forms.ColumnDefinition { Width = new Xamarin.Forms.GridLength(-_definition, Xamarin.Forms.GridUnitType.Star) });
+            else if (definition < 0)
+              _grid.ColumnDefinitions.Add(new Xamarin.Forms.ColumnDefinition { Width = new Xamarin.Forms.GridLength(-definition, Xamarin.Forms.GridUnitType.Star) });
             else
-              _grid.ColumnDefinitions.Add(new Xamarin.Forms.ColumnDefinition { Width = (Xamarin.Forms.GridLength)_definition });
+              _grid.ColumnDefinitions.Add(new Xamarin.Forms.ColumnDefinition { Width = (Xamarin.Forms.GridLength)definition });
           }
       
         }, (v) => PrepareObjectToDefinitionList(nameof(columnDefinitions), v), null);
@@ -123,16 +123,16 @@ namespace ExponentialIdle.Js
         (v) =>
         {
           _grid.RowDefinitions.Clear();
-          foreach (double _definition in v)
+          foreach (double definition in v)
           {
-            if (_definition == _auto)
+            if (definition == _auto)
               _grid.RowDefinitions.Add(new Xamarin.Forms.RowDefinition { Height = Xamarin.Forms.GridLength.Auto });
-            else if (_definition == _star)
+            else if (definition == _star)
               _grid.RowDefinitions.Add(new Xamarin.Forms.RowDefinition { Height = Xamarin.Forms.GridLength.Star });
-            else if (_definition < 0)
-              _grid.RowDefinitions.Add(new Xamarin.Forms.RowDefinition { Height = new Xamarin.Forms.GridLength(-_definition, Xamarin.Forms.GridUnitType.Star) });
+            else if (definition < 0)
+              _grid.RowDefinitions.Add(new Xamarin.Forms.RowDefinition { Height = new Xamarin.Forms.GridLength(-definition, Xamarin.Forms.GridUnitType.Star) });
             else
-              _grid.RowDefinitions.Add(new Xamarin.Forms.RowDefinition { Height = (Xamarin.Forms.GridLength)_definition });
+              _grid.RowDefinitions.Add(new Xamarin.Forms.RowDefinition { Height = (Xamarin.Forms.GridLength)definition });
           }
       
         }, (v) => PrepareObjectToDefinitionList(nameof(rowDefinitions), v), null);
@@ -161,17 +161,17 @@ namespace ExponentialIdle.Js
                 
       
       var list = new System.Collections.Generic.List<double>();
-      foreach (object _object in objects)
+      foreach (object item in objects)
       {
-        if (_object is double)
+        if (item is double)
         {
-          var _number = (double)_object;
-          AssertionHelper.AssertGE(_number, 0);
-          list.Add(_number);
+          var number = (double)item;
+          AssertionHelper.AssertGE(number, 0);
+          list.Add(number);
         }
-        else if (_object is string)
+        else if (item is string)
         {
-          var str = (string)_object;
+          var str = (string)item;
           // "auto" is matched in any case, but "*" must be exact.
           if (str.ToLower() == "auto")
             list.Add(_auto);

@@ -589,7 +589,7 @@ namespace ExponentialIdle.Js
             {
                 ExceptionHelper.Throw("Achievement category id already in use.");
             }
-            return AddAchievementCategoryProxy(category);
+            return CreateAchievementCategoryProxy(category);
         }
 
         public AchievementProxy createAchievement(int id, string name, string description, object unlockCondition)
@@ -777,7 +777,7 @@ namespace ExponentialIdle.Js
             return _singularUpgrades.Last();
         }
 
-        private AchievementCategoryProxy AddAchievementCategoryProxy(AchievementCategory category)
+        private AchievementCategoryProxy CreateAchievementCategoryProxy(AchievementCategory category)
         {
             return new AchievementCategoryProxy(category);
         }

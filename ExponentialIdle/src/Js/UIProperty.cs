@@ -124,14 +124,13 @@ namespace ExponentialIdle.Js
             _value = castValue;
 
             // Set the value if necessary
-            if ((object)_setValue != null)
+            if (_setValue != null)
             {
-                Action<T> setValue = _setValue;
                 // The control update is queued under this property's UI id. Because _value is
                 // already updated, Get returns the new value before the control shows it.
                 _control.RegisterForTemporaryUILast(_uiActionId, () =>
                 {
-                    setValue(castValue);
+                    _setValue(castValue);
                 });
             }
         }
