@@ -195,7 +195,7 @@ namespace ExponentialIdle.View
                 var value = _app.TimeUpdater.SynchronizeWithGameThread(() => _app.Options.TheoryEquationFrameSizePercentage);
                 // The stored fraction is clamped to 15%–50%. For example, 0.8 on an 800 page
                 // becomes 0.5, giving a height of 400.
-                value = Math.Max(0.15, Math.Min(value, 0.5));
+                value = Math.Max(Options.MinEquationFrameSizePercentage, Math.Min(value, Options.MaxEquationFrameSizePercentage));
                 EquationFrame.HeightRequest = Application.Current.MainPage.Height * value;
                 _currencyBarUpdateNeeded = false;
             }
@@ -203,7 +203,6 @@ namespace ExponentialIdle.View
 
         private void OnCurrencyBarTouched(object sender, TouchActionEventArgs e)
         {
-            double defaultSize = 0.25;
             double mainPageHeight = Application.Current.MainPage.Height;
             if (e.Type == TouchActionType.Pressed)
             {
@@ -211,7 +210,7 @@ namespace ExponentialIdle.View
                 // Snapping is armed only if the frame is more than 1% away from the 25% default
                 // when the press begins. Otherwise a drag starting at the default would stick
                 // there.
-                _currencyBarSnapToOriginal = Math.Abs(EquationFrame.Height / mainPageHeight - defaultSize) > 0.01;
+                _currencyBarSnapToOriginal = Math.Abs(EquationFrame.Height / mainPageHeight - Options.DefaultEquationFrameSizePercentage) > 0.01;
                 _currencyBarLastTouch = e.AbsoluteLocation;
                 _mainEquationFrameHeight = EquationFrame.Height;
             }
@@ -222,8 +221,8 @@ namespace ExponentialIdle.View
                 // does not nudge the frame. After that, every move applies.
                 if (!_currencyBarTouchLocked || Math.Abs(delta) > 16)
                 {
-                    var minHeight = mainPageHeight * 0.15;
-                    var maxHeight = mainPageHeight * 0.5;
+                    var minHeight = mainPageHeight * Options.MinEquationFrameSizePercentage;
+                    var maxHeight = mainPageHeight * Options.MaxEquationFrameSizePercentage;
                     // The drag keeps its own unsnapped height, so a drag can leave the snap zone
                     // again. Bounds are 15% to 50% of the page height.
                     _mainEquationFrameHeight = Math.Max(minHeight, Math.Min(_mainEquationFrameHeight + delta, maxHeight));
@@ -231,9 +230,9 @@ namespace ExponentialIdle.View
                     // Snap applies only when the press started away from the default and the frame
                     // is now within 2% of it. For example, a page of 1000 and a height of 262 give
                     // 0.262, which is 0.012 off, so the frame snaps to 250.
-                    if (_currencyBarSnapToOriginal && Math.Abs(_mainEquationFrameHeight / mainPageHeight - defaultSize) < 0.02)
+                    if (_currencyBarSnapToOriginal && Math.Abs(_mainEquationFrameHeight / mainPageHeight - Options.DefaultEquationFrameSizePercentage) < 0.02)
                     {
-                        requestedHeight = mainPageHeight * defaultSize;
+                        requestedHeight = mainPageHeight * Options.DefaultEquationFrameSizePercentage;
                     }
                     EquationFrame.HeightRequest = requestedHeight;
                     _currencyBarLastTouch = e.AbsoluteLocation;

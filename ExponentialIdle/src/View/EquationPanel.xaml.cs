@@ -128,7 +128,7 @@ namespace ExponentialIdle.View
                     var requestedHeight = _app.TimeUpdater.SynchronizeWithGameThread(() => _app.Options.MainEquationFrameSizePercentage);
 
                     // Clamp the height (from getting too tiny or unreasonably large.)
-                    requestedHeight = System.Math.Max(0.15, System.Math.Min(requestedHeight, 0.50));
+                    requestedHeight = System.Math.Max(Options.MinEquationFrameSizePercentage, System.Math.Min(requestedHeight, Options.MaxEquationFrameSizePercentage));
 
                     MainEquationFrame.HeightRequest = Application.Current.MainPage.Height * requestedHeight;
 
@@ -159,7 +159,6 @@ namespace ExponentialIdle.View
 
         void OnCurrencyBarTouched(object sender, TouchActionEventArgs e)
         {
-            const double defaultRate = 0.25;
             var screenHeight = Application.Current.MainPage.Height;
 
             if (e.Type == TouchActionType.Pressed)
@@ -167,7 +166,7 @@ namespace ExponentialIdle.View
                 _currencyBarTouchLocked = true;
                 // Snapping is only enabled when the drag starts more than 1% away from the default
                 // 25%. A drag starting at the default moves freely.
-                _currencyBarSnapToOriginal = System.Math.Abs(MainEquationFrame.Height / screenHeight - defaultRate) > 0.01;
+                _currencyBarSnapToOriginal = System.Math.Abs(MainEquationFrame.Height / screenHeight - Options.DefaultEquationFrameSizePercentage) > 0.01;
                 _currencyBarLastTouch = e.AbsoluteLocation;
                 _mainEquationFrameHeight = MainEquationFrame.Height;
             }
@@ -180,8 +179,8 @@ namespace ExponentialIdle.View
                 // moving to 310 does nothing, while moving to 320 applies a diffY of 20.
                 if (!_currencyBarTouchLocked || System.Math.Abs(diffY) > 16)
                 {
-                    var minHeight = screenHeight * 0.15;
-                    var maxHeight = screenHeight * 0.50;
+                    var minHeight = screenHeight * Options.MinEquationFrameSizePercentage;
+                    var maxHeight = screenHeight * Options.MaxEquationFrameSizePercentage;
                     // The height is clamped to 15% to 50% of the screen, which is 120 to 400 on an
                     // 800-high screen.
                     _mainEquationFrameHeight = System.Math.Max(minHeight, System.Math.Min(_mainEquationFrameHeight + diffY, maxHeight));
@@ -190,9 +189,9 @@ namespace ExponentialIdle.View
                     // Within 2% of the default, the request snaps to exactly 25%. On an 800-high
                     // screen, 184 to 216 becomes 200. The unsnapped height keeps accumulating, so
                     // dragging further escapes the snap.
-                    if (_currencyBarSnapToOriginal && System.Math.Abs(_mainEquationFrameHeight / screenHeight - defaultRate) < 0.02)
+                    if (_currencyBarSnapToOriginal && System.Math.Abs(_mainEquationFrameHeight / screenHeight - Options.DefaultEquationFrameSizePercentage) < 0.02)
                     {
-                        requestedHeight = screenHeight * defaultRate;
+                        requestedHeight = screenHeight * Options.DefaultEquationFrameSizePercentage;
                     }
 
                     MainEquationFrame.HeightRequest = requestedHeight;

@@ -193,7 +193,7 @@ namespace ExponentialIdle.View
 				var frameHeightPercentage = _app.TimeUpdater.SynchronizeWithGameThread(() => _app.Options.TheoryEquationFrameSizePercentage);
 
 				// Clamp value
-				frameHeightPercentage = System.Math.Max(0.15, System.Math.Min(frameHeightPercentage, 0.5));
+				frameHeightPercentage = System.Math.Max(Options.MinEquationFrameSizePercentage, System.Math.Min(frameHeightPercentage, Options.MaxEquationFrameSizePercentage));
 
 				// Make adjustments
 				EquationFrame.HeightRequest = Application.Current.MainPage.Height * frameHeightPercentage;
@@ -205,14 +205,13 @@ namespace ExponentialIdle.View
 
 		private void OnCurrencyBarTouched(object sender, TouchActionEventArgs e)
 		{
-			var snapPoint = 0.25;
 			var absHeight = Application.Current.MainPage.Height;
 			if (e.Type == TouchActionType.Pressed)
 			{
 				_currencyBarTouchLocked = true;
 				// Snapping is only enabled when the drag starts more than 1% away from the 25%
 				// snap point, so a frame already resting there can be dragged off it freely.
-				_currencyBarSnapToOriginal = System.Math.Abs(EquationFrame.Height / absHeight - snapPoint) > 0.01;
+				_currencyBarSnapToOriginal = System.Math.Abs(EquationFrame.Height / absHeight - Options.DefaultEquationFrameSizePercentage) > 0.01;
 				_currencyBarLastTouch = e.AbsoluteLocation;
 				_mainEquationFrameHeight = EquationFrame.Height;
 			}
@@ -223,16 +222,16 @@ namespace ExponentialIdle.View
 				var v = e.AbsoluteLocation.Y - _currencyBarLastTouch.Y;
 				if (!_currencyBarTouchLocked || System.Math.Abs(v) > 16)
 				{
-					var min = absHeight * 0.15;
-					var max = absHeight * 0.5;
+					var min = absHeight * Options.MinEquationFrameSizePercentage;
+					var max = absHeight * Options.MaxEquationFrameSizePercentage;
 					// Limits match the clamp in UpdateCurrencyBar. With a page height of 800, the
 					// frame stays within 120..400, and a height of 210 (26.25%) snaps to 200
 					// because it is within 2% of 25%.
 					_mainEquationFrameHeight = System.Math.Max(min, System.Math.Min(_mainEquationFrameHeight + v, max));
 					var requestedHeight = _mainEquationFrameHeight;
-					if (_currencyBarSnapToOriginal && System.Math.Abs(_mainEquationFrameHeight / absHeight - snapPoint) < 0.02)
+					if (_currencyBarSnapToOriginal && System.Math.Abs(_mainEquationFrameHeight / absHeight - Options.DefaultEquationFrameSizePercentage) < 0.02)
 					{
-						requestedHeight = absHeight * snapPoint;
+						requestedHeight = absHeight * Options.DefaultEquationFrameSizePercentage;
 					}
 
 					EquationFrame.HeightRequest = requestedHeight;
