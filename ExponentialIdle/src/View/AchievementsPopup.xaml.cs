@@ -177,8 +177,8 @@ namespace ExponentialIdle.View
             string category = "";
             foreach(Achievement a in activeAchievements)
             {
-                bool isUserCategory = (a.Category.Id == -1);
-                if(!isUserCategory)
+                bool isUncategorized = (a.Category.Id == -1);
+                if(!isUncategorized)
                 {
                     // A header is emitted only in Category mode, whenever the category name
                     // differs from the previous entry's. Entries in category -1 never get a

@@ -214,8 +214,8 @@ namespace ExponentialIdle.View
                 if (_errorGrid is null)
                 {
                     string error = _app.Sync(() => theory.Services.Context.Error);
-                    var tapGestureRecognizer = new TouchEffect();
-                    tapGestureRecognizer.TouchAction += async (s, e) =>
+                    var errorTouchEffect = new TouchEffect();
+                    errorTouchEffect.TouchAction += async (s, e) =>
                     {
                         // The popup opens on release only, not on press.
                         if (e.Type == TouchActionType.Released)
@@ -250,7 +250,7 @@ namespace ExponentialIdle.View
                         VerticalOptions = LayoutOptions.Fill,
                         Effects =
                         {
-                            tapGestureRecognizer
+                            errorTouchEffect
                         }
                     };
                     // Covers column 0, row 1 of the theory grid.

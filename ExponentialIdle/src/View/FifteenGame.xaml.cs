@@ -498,14 +498,14 @@ namespace ExponentialIdle.View
 
 		void UpdateNumbers()
 		{
-			var darkBlue = (Color)Application.Current.Resources["ColorMediumBackground"];
+			var neutralColor = (Color)Application.Current.Resources["ColorMediumBackground"];
 			var tileDarkColor = (Color)Application.Current.Resources["ColorTorusTileDark"];
 			var tileLightColor = (Color)Application.Current.Resources["ColorTorusTileLight"];
 
 			for (int row = 0; row < _size; row++)
 				for (int col = 0; col < _size; col++)
 				{
-					Color tileColor = darkBlue;
+					Color tileColor = neutralColor;
 					// Colour follows the tile's solved position, so each colour travels with its
 					// tile.
 					var n = row * _size + col;

@@ -97,17 +97,17 @@ namespace ExponentialIdle.View
 
             if (_theory is CustomTheory customTheory)
             {
-                var (constMaxRho, constCurrencySymbol) = customTheory.GetCurrencyFromTau(maxRho);
-                var (constCurrencyTarget, _) = customTheory.GetCurrencyFromTau(currencyTarget);
-                var (constNextMilestone, _) = customTheory.GetCurrencyFromTau(nextMilestone);
+                var (customMaxRho, customCurrencySymbol) = customTheory.GetCurrencyFromTau(maxRho);
+                var (customCurrencyTarget, _) = customTheory.GetCurrencyFromTau(currencyTarget);
+                var (customNextMilestone, _) = customTheory.GetCurrencyFromTau(nextMilestone);
                 // Switch to the custom currency only when the max, target and symbol all convert.
                 // Otherwise the tau values and the theory symbol stay.
-                if (constMaxRho != null && constCurrencyTarget != null && constCurrencySymbol != null)
+                if (customMaxRho != null && customCurrencyTarget != null && customCurrencySymbol != null)
                 {
-                    maxRho = constMaxRho;
-                    currencyTarget = constCurrencyTarget;
-                    nextMilestone = constNextMilestone;
-                    currencySymbol = constCurrencySymbol;
+                    maxRho = customMaxRho;
+                    currencyTarget = customCurrencyTarget;
+                    nextMilestone = customNextMilestone;
+                    currencySymbol = customCurrencySymbol;
                 }
 
                 // This is set even when conversion failed, so custom theories always show the max

@@ -339,9 +339,9 @@ namespace ExponentialIdle.View
                 || progress == 1)
             {
                 // Each plotted point keeps the largest sample taken since the previous point.
-                float averageValue = _equationGraphAverageValues.Max();
+                float bucketMax = _equationGraphAverageValues.Max();
                 _equationGraphAverageValues.Clear();
-                _equationGraphValues.Add(averageValue);
+                _equationGraphValues.Add(bucketMax);
 
                 // Only one graph update is queued at a time. Values gathered meanwhile pile up for
                 // the next one, and the final call always goes through.

@@ -221,7 +221,7 @@ namespace ExponentialIdle.View
             var tickStarChance = $"{(_app.Stars.GetEffectiveProbability(.1, _app.Time.EffectiveDelta.ToDouble()) * 100):0.00#}" + "\\%";
             var tapStars = _app.Stars.TapAmount;
             var tickStars = _app.Stars.TickAmount;
-            var achievementCount = _app.Stars.AchievementAmount;
+            var achievementStars = _app.Stars.AchievementAmount;
             var totalStarAmount = _app.Stars.Amount;
             // Only active achievements count, in both the completed and the total figure. An
             // unlocked but inactive achievement is left out of both.
@@ -254,7 +254,7 @@ namespace ExponentialIdle.View
                 SetEntry(_tickStarChanceEntry, ToMathString(tickStarChance));
                 SetEntry(_tapStarsEntry, ToMathString(tapStars.ToString(0)));
                 SetEntry(_tickStarsEntry, ToMathString(tickStars.ToString(0)));
-                SetEntry(_achievementStarsEntry, ToMathString(achievementCount.ToString(0)));
+                SetEntry(_achievementStarsEntry, ToMathString(achievementStars.ToString(0)));
                 SetEntry(_totalStarsEntry, ToMathString(totalStarAmount.ToString(0)));
                 SetEntry(_achievementsEntry, ToMathString(achievementCompleted.ToString() + "/" + achievementTotal.ToString()));
                 SetEntry(_storyChaptersEntry, ToMathString(storyCompleted.ToString() + "/" + storyTotal.ToString()));

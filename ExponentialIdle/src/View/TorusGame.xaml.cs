@@ -670,14 +670,14 @@ namespace ExponentialIdle.View
 
 		void UpdateNumbers()
 		{
-			var darkBlue = (Color)Application.Current.Resources["ColorMediumBackground"];
+			var neutralColor = (Color)Application.Current.Resources["ColorMediumBackground"];
 			var tileDarkColor = (Color)Application.Current.Resources["ColorTorusTileDark"];
 			var tileLightColor = (Color)Application.Current.Resources["ColorTorusTileLight"];
 
 			for (int row = 0; row < _size; row++)
 				for (int col = 0; col < _size; col++)
 				{
-					Color tileColor = darkBlue;
+					Color tileColor = neutralColor;
 					// Colour follows the tile's solved position, so each colour travels with its
 					// tile.
 					var n = row * _size + col;
@@ -686,12 +686,12 @@ namespace ExponentialIdle.View
 					if (_colorMode == Options.TorusGameColorModes.Grayscale)
 					{
 						// Runs from 0 for tile 1 to 1 for the last tile.
-						var gap = n / (double)((_size * _size) - 1);
+						var t = n / (double)((_size * _size) - 1);
 
 						tileColor = new Color(
-							(1 - gap) * tileDarkColor.R + gap * tileLightColor.R,
-							(1 - gap) * tileDarkColor.G + gap * tileLightColor.G,
-							(1 - gap) * tileDarkColor.B + gap * tileLightColor.B);
+							(1 - t) * tileDarkColor.R + t * tileLightColor.R,
+							(1 - t) * tileDarkColor.G + t * tileLightColor.G,
+							(1 - t) * tileDarkColor.B + t * tileLightColor.B);
 					}
 					else if (_colorMode == Options.TorusGameColorModes.Insertion)
 					{
@@ -702,12 +702,12 @@ namespace ExponentialIdle.View
 						// _size, and the corner gets _size+1. At size 4, tile 13 gets 3/5 and tile
 						// 16 gets 1.
 						var n2 = (row2 == _size - 1 || col2 == _size - 1) ? ((col2 < _size - 1) ? (_size - 1) : ((row2 < _size - 1) ? _size : _size + 1)) : row2;
-						var gap = n2 / (double)(_size + 1);
+						var t = n2 / (double)(_size + 1);
 
 						tileColor = new Color(
-							(1 - gap) * tileDarkColor.R + gap * tileLightColor.R,
-							(1 - gap) * tileDarkColor.G + gap * tileLightColor.G,
-							(1 - gap) * tileDarkColor.B + gap * tileLightColor.B);
+							(1 - t) * tileDarkColor.R + t * tileLightColor.R,
+							(1 - t) * tileDarkColor.G + t * tileLightColor.G,
+							(1 - t) * tileDarkColor.B + t * tileLightColor.B);
 					}
 
 					_gridFrames[row, col].BackgroundColor = tileColor;
