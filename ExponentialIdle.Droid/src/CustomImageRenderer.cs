@@ -69,9 +69,9 @@ namespace ExponentialIdle.Droid
                 return;
             }
 
-            if ((e.NewElement as TintedImage) is TintedImage TintedImage)
+            if (e.NewElement is TintedImage tintedImage)
             {
-                _useTint = TintedImage.UseTint;
+                _useTint = tintedImage.UseTint;
             }
             else
             {

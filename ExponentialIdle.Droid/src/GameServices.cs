@@ -180,7 +180,7 @@ namespace ExponentialIdle.Droid
         public void SubmitScore(double score, Statistics statistics, Session session, double highestOfficialCT)
         {
             // Keeps three decimals, truncated: 12.3456 becomes 12345.
-            long clampedScore = (long)(score * 1000);
+            long scoreInThousandths = (long)(score * 1000);
 
             DateTime installationTime = statistics.InstallationTime;
             DateTime playingTime = DateTime.Now.ToUniversalTime();
@@ -198,7 +198,7 @@ namespace ExponentialIdle.Droid
             // characters.
             timeTag = timeTag.Substring(0, System.Math.Min(63, timeTag.Length));
 
-            SubmitScore(LEADERBOARD_HIGH_SCORE_ID, clampedScore, timeTag);
+            SubmitScore(LEADERBOARD_HIGH_SCORE_ID, scoreInThousandths, timeTag);
         }
 
         private void SubmitTimeScore(string leaderboardId, double milliseconds, long moves, Session session)

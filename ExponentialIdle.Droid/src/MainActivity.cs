@@ -43,8 +43,8 @@ namespace ExponentialIdle.Droid {
             Popup.Init(this);
             Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             Forms.Init(this, savedInstanceState);
-            var test = Xamarin.Essentials.Platform.AppContext;
-            var testc = Xamarin.Essentials.Platform.CurrentActivity;
+            _ = Xamarin.Essentials.Platform.AppContext;
+            _ = Xamarin.Essentials.Platform.CurrentActivity;
             // Runs after Xamarin.Essentials Platform.Init, because the scale check reads
             // DeviceInfo.
             UI.NonFontScalingFactor = GetSamsungAndroid12Scale();
