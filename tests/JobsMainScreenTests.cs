@@ -341,7 +341,7 @@ namespace ExponentialIdle.Tests
                 app.Function.Value = Rich;
                 app.Function.CumulativeValue = BigNumber.From(1e300);
                 app.StarBonuses.StarBonusList[5].BoughtLevel = 1;
-                app.StarBonuses.StarBonusList[8].BoughtLevel = 1;
+                app.StarBonuses.AutoPrestigeBonus.BoughtLevel = 1;
                 app.Automation.VariableAutoBuyer.IsActive = false;
                 app.Automation.PrestigeActive = true;
                 app.Session.HasAskedToRate = true;
@@ -374,7 +374,7 @@ namespace ExponentialIdle.Tests
             Pause(game, 300);
             Assert.Equal(time.ToString(), game.App.Time.Value.ToString());
         }
-            // The rules the jobs rest on, on the App alone.
+        // The rules the jobs rest on, on the App alone.
 
         [Fact]
         public void ATickGrowsTimeByDtAndFByEToTheDampenedBXDtOnceXIsBought()

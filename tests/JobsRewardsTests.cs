@@ -300,7 +300,7 @@ namespace ExponentialIdle.Tests
 
             game.Tap(Field<Frame[,]>(puzzle, "_gridFrames")[1, 1]);
 
-            ClaimAndCheck(game, services, game.App.Minigames.Arrow, Minigames.EncodeArrowSize(false, 4, 3), "arrow easy");
+            ClaimAndCheck(game, services, game.App.Minigames.Arrow, game.App.Minigames.Arrow.EasySize, "arrow easy");
         }
 
         [Fact]

@@ -222,7 +222,7 @@ namespace ExponentialIdle.Tests
             Assert.Equal("3", state["VariableLevel" + game.App.Variables.VariableList[0].Id]);
         }
 
-        // With offline progress: the save had it off, so the import asks first
+        // The save has offline progress off, so importing with it asks first
         [Fact]
         public void ImportWithOfflineProgressLoadsTheSaveAndCatchesUp()
         {
@@ -255,7 +255,6 @@ namespace ExponentialIdle.Tests
             Assert.True(IsTicking(game));
         }
 
-        // Cancelled, then without offline progress
         [Fact]
         public void ImportCanBeCancelledAndThenMadeWithoutOfflineProgress()
         {
@@ -325,7 +324,6 @@ namespace ExponentialIdle.Tests
             Assert.Equal(4, game.App.Variables.VariableList[0].Level);
         }
 
-        // An empty slot
         [Fact]
         public void SwitchingToAnEmptySlotStartsAFreshGameWithThePlayersOptions()
         {
@@ -455,7 +453,7 @@ namespace ExponentialIdle.Tests
             Assert.DoesNotContain("Off We Go", game.Render());
             game.Tap("Money (");
             game.Tap("Off We Go");
-            Assert.Contains(Localization.Pluralize("Star", (int)game.App.Achievements.AchievementList[0].Stars), game.Render());
+            Assert.Contains(Localization.Pluralize("Star", game.App.Achievements.AchievementList[0].Stars), game.Render());
         }
 
         // The answer is not made here, only that a wrong one unlocks nothing

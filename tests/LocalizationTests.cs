@@ -55,7 +55,7 @@ namespace ExponentialIdle.Tests
         }
 
         /// <summary>
-        /// Reads every file under ExponentialIdle/src, built or not yet: literal keys of Get and
+        /// Reads every file under ExponentialIdle/src, built or not: literal keys of Get and
         /// Pluralize, the text resources of the XAML, and the toggles' computed Enum{prefix}{value}.
         /// </summary>
         [Fact]

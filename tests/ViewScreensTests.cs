@@ -8,8 +8,8 @@ using Xunit;
 namespace ExponentialIdle.Tests
 {
     /// <summary>
-    /// The screens that had code but no XAML, on the headless phone: the instructions, the buyable
-    /// lists' info mode, the offline-progress splash and a switch to an empty save slot.
+    /// On the headless phone: the instructions pages, the buyable lists' info mode and the
+    /// offline-progress splash.
     /// </summary>
     public class ViewScreensTests
     {

@@ -1,5 +1,5 @@
-// Stand-in for Xam.Plugin.DeviceInfo: the device is an Android 11 phone, as in the
-// Xamarin.Essentials stand-in.
+// Stand-in for Xam.Plugin.DeviceInfo: the device is an Android phone, as in the
+// Xamarin.Essentials stand-in, here running Android 11.
 using System;
 using Plugin.DeviceInfo.Abstractions;
 
