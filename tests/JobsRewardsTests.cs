@@ -115,6 +115,22 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
+        public void APopupThatTheVideoHidesLetsGoOfTheGameWhenClosedAfterItComesBack()
+        {
+            using var game = Start();
+            var rewards = OpenRewards(game);
+            // On a phone the video covers the game, so the popup disappears while it plays.
+            Action hide = rewards.OnDisappearing;
+            AppServices.Instance.Ads.Rewarded += hide;
+            game.Tap("Watch an ad");
+            AppServices.Instance.Ads.Rewarded -= hide;
+            rewards.OnAppearing();
+
+            Assert.True(game.Screen.Back() && game.RunUntil(() => game.TopPopup == null));
+            Assert.DoesNotContain(game.App.TimeUpdater.TickCompleted.GetInvocationList(), handler => handler.Target == rewards);
+        }
+
+        [Fact]
         public void BuyingRemoveAdsEndsInTheStoresRefusalAndLeavesTheGameUnpaid()
         {
             using var game = Start();

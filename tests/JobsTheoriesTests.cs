@@ -299,18 +299,22 @@ namespace ExponentialIdle.Tests
         }
 
         [Fact]
-        public void TheTheoryAfterOneThatDrawsItsOwnEquationAreaShowsItsEquations()
+        public void AnEquationAreaDrawnByTheScriptHearsTouchesAtTheirPlaceAndTheTheoryAfterItShowsItsEquations()
         {
             var drawn = Script("var id = 'drawn'; var name = 'Drawn'; var rho = theory.createCurrency();\n" +
-                "var getEquationDelegate = () => ui.createLabel({ text: 'Drawn by the script' });\n");
+                "var label = ui.createLabel({ text: 'Drawn by the script', margin: new Thickness(10),\n" +
+                "  onTouched: e => label.text = (e.absoluteX > e.x && e.absoluteY > e.y) ? 'Touched in the panel' : 'Touched at the origin' });\n" +
+                "var getEquationDelegate = () => label;\n");
             var linear = Installed("/v1.4.40/official/linear-growth.js");
             using var game = AtCustomTheories(drawn, linear);
             game.App.Sync(() => game.App.CustomTheories.StartTheory("drawn"));
             Assert.True(game.RunUntil(() => game.Render().Contains("Drawn by the script")));
             Assert.False(game.Find<Grid>("EquationsGrid").IsVisible);
+            game.Tap("Drawn by the script");
+            Assert.True(game.RunUntil(() => game.Render().Contains("Touched in the panel")));
 
             game.App.Sync(() => game.App.CustomTheories.StartTheory(linear.Id));
-            Assert.True(game.RunUntil(() => ActiveCustomTheory(game)?.ScriptId == linear.Id && !game.Render().Contains("Drawn by the script")));
+            Assert.True(game.RunUntil(() => ActiveCustomTheory(game)?.ScriptId == linear.Id && !game.Render().Contains("Touched in the panel")));
             Assert.True(game.RunUntil(() => game.Find<Grid>("EquationsGrid").IsVisible));
         }
 

@@ -11,8 +11,8 @@ namespace ExponentialIdle.Js
     public class TouchEventProxy
     {
         /// <summary>
-        /// The platform event args are kept, and the coordinate properties read its Location on
-        /// every access.
+        /// The platform event args are kept, and the coordinate properties read its Location or
+        /// AbsoluteLocation on every access.
         /// </summary>
         private TouchActionEventArgs _event;
         /// <summary>
@@ -54,7 +54,7 @@ namespace ExponentialIdle.Js
         /// </summary>
         public double absoluteX
         {
-            get { return _event.Location.X; }
+            get { return _event.AbsoluteLocation.X; }
             set { ExceptionHelper.ThrowErrorPropertyModified(); }
         }
 
@@ -63,7 +63,7 @@ namespace ExponentialIdle.Js
         /// </summary>
         public double absoluteY
         {
-            get { return _event.Location.Y; }
+            get { return _event.AbsoluteLocation.Y; }
             set { ExceptionHelper.ThrowErrorPropertyModified(); }
         }
 

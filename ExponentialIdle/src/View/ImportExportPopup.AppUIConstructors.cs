@@ -4,7 +4,7 @@ namespace ExponentialIdle.View
 
     public partial class ImportExportPopup : PopupContentView
     {
-        private AppUI _app;
+        private AppUI _appUI;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ImportExportPopup" /> class.
@@ -19,7 +19,7 @@ namespace ExponentialIdle.View
 
         public ImportExportPopup(AppUI app, string saveLoadName)
         {
-            this._app = app;
+            this._appUI = app;
             this.InitializeComponent();
 
             foreach (var (saveLbl, saveBtn, i) in
@@ -31,10 +31,14 @@ namespace ExponentialIdle.View
                 saveLbl.Text = stateName;
                 // Each iteration declares a fresh stateName, so every command keeps its own slot's
                 // name.
-                saveBtn.Command = new Command(() =>
+                saveBtn.Command = new Command(async () =>
                 {
                     AppUI.Instance.SaveSession(); // Save current state before switching
                     Serializer.SetCurrentStateName(stateName);
+                    InstanceTracker.SlotIndex = i;
+                    // The slot's own state is loaded, so the next save does not write the running
+                    // game over it.
+                    await AppUI.Instance.RestartApp(false);
                 });
             }
         }

@@ -120,13 +120,13 @@ namespace ExponentialIdle.View {
             // the main thread.
             Dispatcher.BeginInvokeOnMainThread(() =>
             {
-                // A button is enabled only while its predicted gain is above zero, while its text
-                // shows the last gain, not the predicted one.
+                // A button is enabled only while its predicted gain is above zero, and its text
+                // shows that gain.
                 SupremacyButton.IsEnabled = IdleViewModel.Instance.PrestigeComponent.CurrentPredictedGainsSupremacy.Gt(0);
-                SupremacyButton.Text = string.Format(Local.Popup_SupremacyButton_Of, IdleViewModel.Instance.PrestigeComponent.LastGainedSupremacy.ToShortForm());
+                SupremacyButton.Text = string.Format(Local.Popup_SupremacyButton_Of, IdleViewModel.Instance.PrestigeComponent.CurrentPredictedGainsSupremacy.ToShortForm());
 
                 PrestigeButton.IsEnabled = IdleViewModel.Instance.PrestigeComponent.CurrentPredictedGainsPrestige.Gt(0);
-                PrestigeButton.Text = string.Format(Local.Popup_PrestigeButton_Of, Local.Popup_PrestigeButton_Prestige, IdleViewModel.Instance.PrestigeComponent.LastGainedPrestige.ToShortForm());
+                PrestigeButton.Text = string.Format(Local.Popup_PrestigeButton_Of, Local.Popup_PrestigeButton_Prestige, IdleViewModel.Instance.PrestigeComponent.CurrentPredictedGainsPrestige.ToShortForm());
             });
         }
     }

@@ -36,7 +36,7 @@ namespace ExponentialIdle.View
 
       // OnDisappearing kept the tick and session subscriptions while the video was up, so
       // subscribing again here would run each handler twice.
-      if (_isShowingAds) 
+      if (_instance == this) 
         return;
 
       _app.TimeUpdater.SynchronizeWithGameThread(() =>
@@ -51,8 +51,8 @@ namespace ExponentialIdle.View
           _hasSetCallbacks = true;
         }
 
-        // Static ad handlers act only on this popup; it is cleared to null whenever the popup
-        // disappears.
+        // Static ad handlers act only on this popup; it is cleared to null when the popup
+        // disappears, unless a video is showing.
         _instance = this;
         _app.TimeUpdater.TickCompleted += OnTickCompleted;
         _app.Session.PropertyChanged += OnSessionPropertyChanged;
@@ -77,8 +77,8 @@ namespace ExponentialIdle.View
     }
 
     /// <summary>
-    /// While a video is showing, subscriptions stay so the popup resumes updating when it
-    /// reappears.
+    /// While a video is showing, subscriptions and _instance stay, so the ad callbacks still reach
+    /// the popup and it resumes updating when it reappears.
     /// </summary>
     public override void OnDisappearing()
     {
@@ -86,9 +86,9 @@ namespace ExponentialIdle.View
       {
         _app.TimeUpdater.TickCompleted -= OnTickCompleted;
         _app.Session.PropertyChanged -= OnSessionPropertyChanged;
+        _instance = null;
       }
 
-      _instance = null;
       base.OnDisappearing();
     }
 

@@ -287,7 +287,7 @@ namespace ExponentialIdle.View
 							_permanentUpgradeList.StyleClass = new[] { "BuyableListClass" };
 							_permanentUpgradeList.Init(_app, theory.PermanentUpgradeList,
 								Localization.Get("TheoryPanelPermanent"), false, BuyableTypes.TheoryPermamentUpgrades,
-								theory.PermanentUpgradesBuyAmount, onBuyableTapped: hasPermanentUpgradeList ? async () => await OnSwitchBuyableList() : null);
+								theory.PermanentUpgradesBuyAmount, onBuyableTapped: hasUpgradeList ? async () => await OnSwitchBuyableList() : null);
 						}
 
 						if (hasSingularUpgradeList)
